@@ -1,0 +1,18 @@
+using Garvovex.Sense.Communication.Communication;
+using Garvovex.Sense.Communication.Communication.Header;
+using System;
+
+namespace Proxy.SessionEstablishment.Parsing
+{
+    /// <summary>
+    /// Reads HTTP headers from a stream asynchronously.
+    /// </summary>
+    public interface IHttpHeaderParser
+    {
+        void ParseRequestHeaders(AsyncStream stream, Action<IHttpRequestHeaders> onComplete, Action<Exception> onError);
+        /// <summary>
+        /// Reads response headers from the target stream.
+        /// </summary>
+        void ParseResponseHeaders(AsyncStream targetStream, Action<IHttpResponseHeaders> onComplete, Action<Exception> onError);
+    }
+}

@@ -1,0 +1,12 @@
+namespace Proxy.SessionEstablishment.Parsing
+{
+    /// <summary>
+    /// Outcome of URL parsing.
+    /// </summary>
+    public enum UrlParserResult
+    {
+        UnknownUrl,
+        RedirectToCorrectUrlFormat,
+        Success
+    }
+}

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace Proxy.Util
+{
+    /// <summary>
+    /// Host names accepted as valid.
+    /// </summary>
+    public interface IValidHostNamesProvider
+    {
+        IEnumerable<string> GetValidHostNames();
+    }
+}

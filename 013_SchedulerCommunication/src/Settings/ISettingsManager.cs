@@ -1,0 +1,25 @@
+using Scheduler.Monitoring.Logging.Scope;
+using System;
+using System.Threading.Tasks;
+
+using Scheduler.Domain.Model;
+
+namespace Scheduler.Communication.Settings
+{
+    /// <summary>
+    /// Current settings of the local and master schedulers and of the local engine, with an event
+    /// on update.
+    /// </summary>
+    public interface ISettingsManager : IServiceInfoSupplier
+    {
+        event EventHandler<SettingsManager.EventArgs> UpdatedEvent;
+
+        Task UpdateSettings();
+
+        SchedulerService LocalScheduler { get; }
+        SchedulerService MasterScheduler { get; }
+        EngineService LocalEngine { get; }
+
+        string LocalHostName { get; }
+    }
+}
