@@ -2,9 +2,7 @@ using Newtonsoft.Json;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Attributes;
 using Scheduler.Domain.Attributes;
-using Scheduler.Domain.Condensed;
 using Scheduler.Domain.Model.Interfaces.Common;
-using Scheduler.Domain.Model.Rest;
 using System;
 using System.Runtime.Serialization;
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Attributes;
 using Scheduler.Domain.Attributes;
-using Scheduler.Domain.Condensed;
 using Scheduler.Domain.Model.Interfaces.Common;
 using System;
 using System.Runtime.Serialization;

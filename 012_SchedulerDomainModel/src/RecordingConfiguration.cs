@@ -1,8 +1,6 @@
 using System.Runtime.Serialization;
-using Scheduler.Domain.Model.Utilities;
 using Scheduler.Domain.Model.Interfaces.Common;
 using Scheduler.Domain.Attributes;
-using Scheduler.Domain.Model.Validation;
 
 namespace Scheduler.Domain.Model
 {

@@ -3,7 +3,6 @@ using System.Runtime.Serialization;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Attributes;
 using Scheduler.Domain.Attributes;
-using Scheduler.Domain.Model.Events;
 
 
 namespace Scheduler.Domain.Model

@@ -3,8 +3,6 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Attributes;
-using Garvovex.Sense.ExtendedFramework.QliksenseService;
-using Garvovex.Sense.ExtendedFramework.QliksenseService.AuditLogging;
 
 namespace Proxy.Domain.Model
 {

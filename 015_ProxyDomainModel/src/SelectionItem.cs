@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Attributes;
-using Garvovex.Sense.ExtendedFramework.QliksenseService.AuditLogging;
 
 namespace Proxy.Domain.Model
 {

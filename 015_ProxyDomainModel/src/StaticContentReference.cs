@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Attributes;
-using Garvovex.Sense.Organization.Shared.Traits;
 
 namespace Proxy.Domain.Model
 {

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Attributes;
-using Garvovex.Sense.Organization.Shared.Traits;
 
 namespace Proxy.Domain.Model
 {
