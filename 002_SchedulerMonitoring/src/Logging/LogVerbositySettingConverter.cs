@@ -54,8 +54,7 @@ namespace Scheduler.Monitoring.Logging
                         verbosity = ConvertLogVerbositySettingValue(verbositySetting.LogVerbosityTaskExecution);
                         break;
                     case Facility.ProductionLogTaskActivity:
-                        // The two production-log facilities take the narrower audit-activity enum,
-                        // which has no Fatal, Error or Warning levels.
+                        // The two production-log facilities take the audit-activity enum.
                         verbosity = ConvertProductionLogVerbositySettingValue(verbositySetting.LogVerbosityAuditActivity);
                         break;
                     case Facility.ProductionLogTaskOperation:
@@ -100,7 +99,7 @@ namespace Scheduler.Monitoring.Logging
         }
 
         /// <summary>
-        /// Only Off, Info and Debug exist for this setting; anything else falls back to Info.
+        /// Only Off, Basic and Extended are mapped for this setting; anything else falls back to Info.
         /// </summary>
         private static QSLogLevel ConvertProductionLogVerbositySettingValue(LogVerbosityAuditActivityEnum logVerbositySetting)
         {
@@ -108,9 +107,9 @@ namespace Scheduler.Monitoring.Logging
             {
                 case LogVerbosityAuditActivityEnum.Off:
                     return QSLogLevel.Off;
-                case LogVerbosityAuditActivityEnum.Info:
+                case LogVerbosityAuditActivityEnum.Basic:
                     return QSLogLevel.Info;
-                case LogVerbosityAuditActivityEnum.Debug:
+                case LogVerbosityAuditActivityEnum.Extended:
                     return QSLogLevel.Debug;
             }
             return QSLogLevel.Info;

@@ -1,0 +1,90 @@
+// Stand-in for the maker's shared framework: the service's SSL certificates. Under Mono an HttpListener serves
+// HTTPS on a port once a certificate is bound to it as ~/.config/.mono/httplistener/PORT.cer and PORT.pvk (what
+// `httpcfg -add -port PORT -p12 FILE.pfx -pwd PW` writes); a self-made certificate for localhost is made with
+// openssl (PKCS#12 with the old encryption Mono reads) and bound with httpcfg.
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+
+namespace Garvovex.Sense.Communication.Security
+{
+    public interface ICertSetup
+    {
+        void InstallSSLIfNotPresent(int port);
+    }
+
+    public class CertSetup : ICertSetup
+    {
+        private static readonly object _lock = new object();
+
+        public static string BindingFolder =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", ".mono", "httplistener");
+
+        public void InstallSSLIfNotPresent(int port)
+        {
+            lock (_lock)
+            {
+                var cer = Path.Combine(BindingFolder, port.ToString(CultureInfo.InvariantCulture) + ".cer");
+                if (File.Exists(cer)) return;
+                var work = Path.Combine(Path.GetTempPath(), "certsetup-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(work);
+                try
+                {
+                    var password = Guid.NewGuid().ToString("N");
+                    Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost " +
+                        "-addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout key.pem -out cert.pem", work);
+                    Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:" + password +
+                        " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", work);
+                    Run("httpcfg", "-add -port " + port.ToString(CultureInfo.InvariantCulture) + " -p12 cert.pfx -pwd " + password, work);
+                }
+                finally
+                {
+                    Directory.Delete(work, true);
+                }
+            }
+        }
+
+        private static void Run(string program, string arguments, string folder)
+        {
+            var start = new ProcessStartInfo(program, arguments)
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (var process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException(program + " failed: " + error.Result);
+                }
+            }
+        }
+    }
+}
+
+namespace Garvovex.Sense.Common.Security.Certificates
+{
+    /// <summary>Tells when the service's certificates are in place; here they are made per port by ICertSetup,
+    /// so the event is raised at once.</summary>
+    public interface ICertificatesInstalled
+    {
+        event EventHandler CertificatesInstalledEventHandler;
+        void Start();
+    }
+
+    public class CertificatesInstalled : ICertificatesInstalled
+    {
+        public event EventHandler CertificatesInstalledEventHandler;
+
+        public void Start()
+        {
+            CertificatesInstalledEventHandler?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
