@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Garvovex.Sense.Common.Communication.REST.Client;
 using Garvovex.Sense.ExtendedFramework.Extensions;
+using Scheduler.Communication.Util;
 
 namespace Scheduler.Communication
 {
@@ -69,8 +70,7 @@ namespace Scheduler.Communication
         {
             var completionSource = new TaskCompletionSource<string>();
 
-            // Parameters are appended to the uri as a query string, and they are also handed to
-            // PostAsync below.
+            // Parameters are appended to the uri as a query string.
             if (parameters != null)
             {
                 var uriBuilder = new UriBuilder();
@@ -95,7 +95,7 @@ namespace Scheduler.Communication
             {
                 registration?.Dispose();
                 completionSource.TrySetException(ex);
-            }, parameters: parameters);
+            });
 
             return completionSource.Task;
         }

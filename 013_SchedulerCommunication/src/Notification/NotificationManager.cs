@@ -12,6 +12,7 @@ using Scheduler.Communication.Wrapper.Repository;
 using Scheduler.Domain.Model;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Communication.Notification
 {

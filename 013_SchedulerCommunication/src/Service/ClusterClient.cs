@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Scheduler.Communication.Wrapper.Repository;
 using Scheduler.Domain.Model;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Communication.Service
 {
@@ -22,7 +23,7 @@ namespace Scheduler.Communication.Service
 
         public async Task<ServerNodeConfiguration> GetLocalNode()
         {
-            return await _repositoryClient.GetLocal<ServerNodeConfiguration>(fillConnections: false);
+            return await _repositoryClient.GetLocal<ServerNodeConfiguration>(full: false);
         }
 
         public async Task<SchedulerService> GetMasterScheduler()
@@ -43,14 +44,14 @@ namespace Scheduler.Communication.Service
 
         public async Task<SchedulerService> GetLocalScheduler()
         {
-            var localScheduler = await _repositoryClient.GetLocal<SchedulerService>(fillConnections: false);
+            var localScheduler = await _repositoryClient.GetLocal<SchedulerService>(full: false);
             await AddServerNodeConfiguration(localScheduler);
             return localScheduler;
         }
 
         public async Task<EngineService> GetLocalEngine()
         {
-            var localEngine = await _repositoryClient.GetLocal<EngineService>(fillConnections: false);
+            var localEngine = await _repositoryClient.GetLocal<EngineService>(full: false);
             if (localEngine != null)
             {
                 localEngine.ServerNodeConfiguration =

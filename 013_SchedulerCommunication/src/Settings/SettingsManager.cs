@@ -4,6 +4,7 @@ using Scheduler.Communication.Service;
 using Scheduler.Domain.Model;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Communication.Settings
 {

@@ -25,7 +25,7 @@ namespace Scheduler.Communication.Util
         /// </summary>
         public static Measurement Begin(HealthMetrics healthMetrics)
         {
-            healthMetrics.Increment("OngoingCalls", by: 1);
+            healthMetrics.Increment("OngoingCalls", value: 1);
             return new Measurement(healthMetrics, Stopwatch.StartNew());
         }
 
@@ -38,8 +38,8 @@ namespace Scheduler.Communication.Util
             // Reads the elapsed time once so that the average, max, min and last metrics all get
             // the same value.
             var duration = Stopwatch.ElapsedMilliseconds;
-            HealthMetrics.Decrement("OngoingCalls", by: 1);
-            HealthMetrics.Increment("CallCount", by: 1);
+            HealthMetrics.Decrement("OngoingCalls", value: 1);
+            HealthMetrics.Increment("CallCount", value: 1);
             HealthMetrics.AppendAverage("Duration", value: duration);
             HealthMetrics.SetMax("MaxDuration", value: duration);
             HealthMetrics.SetMin("MinDuration", value: duration);

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 
 using Scheduler.Domain.Model;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Communication.Wrapper.Master
 {

@@ -6,6 +6,7 @@ using Scheduler.Communication.Util;
 using Scheduler.Monitoring.Health;
 using Garvovex.Sense.Communication.Communication;
 using Scheduler.Domain.Model;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Communication.Wrapper.Master
 {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 
 using Scheduler.Domain.Model;
 using Scheduler.Monitoring.Logging.Scope;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Communication.Wrapper.Repository
 {

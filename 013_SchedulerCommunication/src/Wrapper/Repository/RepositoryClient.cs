@@ -13,6 +13,7 @@ using Scheduler.Domain.Attributes;
 using Scheduler.Domain.Model;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Communication.Wrapper.Repository {
     /// <summary>
@@ -111,13 +112,13 @@ namespace Scheduler.Communication.Wrapper.Repository {
                 string uri = CreateUri<T>(id);
                 // "Waiting" is logged before the executor slot is taken and "Sending" inside it,
                 // so the gap between them is time spent queued behind the concurrency limit.
-                _log.System.TraceInfo(FormatHelper.With("Waiting to GET {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Waiting to GET {0}", uri));
                 T t = await Execute(FormatHelper.With("GET {0}", uri), client => {
-                    _log.System.TraceInfo(FormatHelper.With("Sending GET {0}", uri));
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sending GET {0}", uri));
                     return client.Get<T>(uri, null, null, cancellation);
                 }, cancellation);
 
-                _log.System.TraceInfo(FormatHelper.With("Sent GET {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sent GET {0}", uri));
                 return t;
             } catch (TaskCanceledException t) {
                 _log.System.Debug(FormatHelper.With("Get for Entity {0} with Id {1} was cancelled", typeof(T).Name, id), t);
@@ -142,13 +143,13 @@ namespace Scheduler.Communication.Wrapper.Repository {
                 // A GET on the local route returns the repository's own record of this type;
                 // "/full" asks for the complete form.
                 string uri = CreateUri<T>(true) + (full ? "/full" : "");
-                _log.System.TraceInfo(FormatHelper.With("Waiting to GET {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Waiting to GET {0}", uri));
                 T t = await Execute(FormatHelper.With("GET {0}", uri), client => {
-                    _log.System.TraceInfo(FormatHelper.With("Sending GET {0}", uri));
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sending GET {0}", uri));
                     return client.Get<T>(uri, null, null, cancellation);
                 }, cancellation);
 
-                _log.System.TraceInfo(FormatHelper.With("Sent GET {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sent GET {0}", uri));
                 return t;
             } catch (TaskCanceledException t) {
                 _log.System.Debug(FormatHelper.With("Get for local Entity {0} was cancelled", typeof(T).Name), t);
@@ -172,13 +173,13 @@ namespace Scheduler.Communication.Wrapper.Repository {
             CancellationToken cancellation = cancellationToken ?? CancellationToken.None;
             try {
 
-                _log.System.TraceInfo(FormatHelper.With("Waiting to GET {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Waiting to GET {0}", uri));
                 var o = await Execute(FormatHelper.With("GET {0}", uri), async client => {
-                    _log.System.TraceInfo(FormatHelper.With("Sending GET {0}", uri));
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sending GET {0}", uri));
                     var t = client.Get<T>(uri, null, parameters, cancellation);
                     return await t;
                 }, cancellation);
-                _log.System.TraceInfo(FormatHelper.With("Sent GET {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sent GET {0}", uri));
 
                 return o;
             } catch (TaskCanceledException t) {
@@ -207,15 +208,15 @@ namespace Scheduler.Communication.Wrapper.Repository {
                 // With no filter the request goes to the plain collection route, for example
                 // "task" or "task/full".
                 string uri = CreateUri<T>(false) + (full ? "/full" : "");
-                _log.System.TraceInfo(filter == null ? FormatHelper.With("Waiting to GET {0}", uri) : FormatHelper.With("Waiting to GET {0} [filter={1}]", uri, filter));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, filter == null ? FormatHelper.With("Waiting to GET {0}", uri) : FormatHelper.With("Waiting to GET {0} [filter={1}]", uri, filter));
                 // When a filter is set, the executor label begins with "Waiting to" even though
                 // the others use only the verb; it is used only for trace logs.
                 var t = await Execute(filter == null ? FormatHelper.With("GET {0}", uri) : FormatHelper.With("Waiting to GET {0} [filter={1}]", uri, filter), async client => {
-                    _log.System.TraceInfo(filter == null ? FormatHelper.With("Sending GET {0}", uri) : FormatHelper.With("Sending GET {0} [filter={1}]", uri, filter));
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, filter == null ? FormatHelper.With("Sending GET {0}", uri) : FormatHelper.With("Sending GET {0} [filter={1}]", uri, filter));
                     return await client.Get<List<T>>(uri, filter, null, cancellation);
                 }, cancellation);
 
-                _log.System.TraceInfo(filter == null ? FormatHelper.With("Sent GET {0}", uri) : FormatHelper.With("Sent GET {0} [filter={1}]", uri, filter));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, filter == null ? FormatHelper.With("Sent GET {0}", uri) : FormatHelper.With("Sent GET {0} [filter={1}]", uri, filter));
                 return t;
 
             } catch (TaskCanceledException t) {
@@ -242,16 +243,16 @@ namespace Scheduler.Communication.Wrapper.Repository {
             try {
                 // These calls give the format and argument separately instead of using
                 // FormatHelper, unlike the other methods here.
-                _log.System.TraceInfo("Waiting to POST {0}", uri);
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, "Waiting to POST {0}", uri);
                 TResult t = await Execute(FormatHelper.With("POST {0}", uri), async client => {
-                    _log.System.TraceInfo("Sending POST {0}", uri);
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, "Sending POST {0}", uri);
                     string result = await client.Post(uri, content, parameters, cancellation);
                     // The response body is read as a string and deserialized here, so a TResult
                     // that does not match the response fails inside the executor slot.
                     TResult deserialized = client.Deserialize<TResult>(result);
                     return deserialized;
                 }, cancellation);
-                _log.System.TraceInfo("Sent POST {0}", uri);
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, "Sent POST {0}", uri);
 
                 return t;
             } catch (TaskCanceledException t) {
@@ -276,9 +277,9 @@ namespace Scheduler.Communication.Wrapper.Repository {
             CancellationToken cancellation = cancellationToken ?? CancellationToken.None;
             try {
                 string uri = CreateUri<T>(false);
-                _log.System.TraceInfo("Waiting to POST {0}", uri);
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, "Waiting to POST {0}", uri);
                 T t = await Execute(FormatHelper.With("POST {0}", uri), async client => {
-                    _log.System.TraceInfo("Sending POST {0}", uri);
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, "Sending POST {0}", uri);
                     // ModifiedDate is set inside the executor, when the request is about to be
                     // sent, not when the call was queued, so a long wait in the queue does not
                     // give an older timestamp.
@@ -289,7 +290,7 @@ namespace Scheduler.Communication.Wrapper.Repository {
                 }, cancellation);
                 // This reads t.ID, so a null result from deserialization would throw here after
                 // the request has already succeeded.
-                _log.System.TraceInfo("Sent POST {0}, got back ID={1}", uri, t.ID);
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, "Sent POST {0}, got back ID={1}", uri, t.ID);
 
                 return t;
             } catch (TaskCanceledException t) {
@@ -317,15 +318,15 @@ namespace Scheduler.Communication.Wrapper.Repository {
                 // The id comes from the content, so the record is replaced at the route of its own
                 // ID.
                 string uri = CreateUri<T>(content.ID);
-                _log.System.TraceInfo(FormatHelper.With("Waiting to PUT {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Waiting to PUT {0}", uri));
                 await Execute(FormatHelper.With("PUT {0}", uri), client => {
-                    _log.System.TraceInfo(FormatHelper.With("Sending PUT {0}", uri));
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sending PUT {0}", uri));
                     // The content object passed in is changed in place, so the caller's instance
                     // gets the new ModifiedDate.
                     content.ModifiedDate = SystemTime.Now;
                     return client.Put(uri, content, cancellation);
                 }, cancellation);
-                _log.System.TraceInfo(FormatHelper.With("Sent PUT {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sent PUT {0}", uri));
             } catch (TaskCanceledException t) {
                 _log.System.Debug(FormatHelper.With("Put for Entity {0} with Id {1} was cancelled", typeof(T).Name, content.ID), t);
                 throw;
@@ -345,12 +346,12 @@ namespace Scheduler.Communication.Wrapper.Repository {
         public async Task Delete(string uri, CancellationToken? cancellationToken = null) {
             CancellationToken cancellation = cancellationToken ?? CancellationToken.None;
             try {
-                _log.System.TraceInfo(FormatHelper.With("Waiting to DELETE {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Waiting to DELETE {0}", uri));
                 await Execute(FormatHelper.With("DELETE {0}", uri), client => {
-                    _log.System.TraceInfo(FormatHelper.With("Sending DELETE {0}", uri));
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sending DELETE {0}", uri));
                     return client.Delete(uri, cancellation);
                 }, cancellation);
-                _log.System.TraceInfo(FormatHelper.With("Sent DELETE {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sent DELETE {0}", uri));
             } catch (TaskCanceledException t) {
                 _log.System.Debug(FormatHelper.With("Delete for URI {0} was cancelled", uri), t);
                 throw;
@@ -374,12 +375,12 @@ namespace Scheduler.Communication.Wrapper.Repository {
                 // Unlike Get, an empty id is not skipped here; a request is still sent to
                 // "<route>/" followed by the all-zero Guid.
                 string uri = CreateUri<T>(id);
-                _log.System.TraceInfo(FormatHelper.With("Waiting to DELETE {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Waiting to DELETE {0}", uri));
                 await Execute(FormatHelper.With("DELETE {0}", uri), client => {
-                    _log.System.TraceInfo(FormatHelper.With("Sending DELETE {0}", uri));
+                    _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sending DELETE {0}", uri));
                     return client.Delete(uri, cancellation);
                 }, cancellation);
-                _log.System.TraceInfo(FormatHelper.With("Sent DELETE {0}", uri));
+                _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sent DELETE {0}", uri));
             } catch (TaskCanceledException t) {
                 _log.System.Debug(FormatHelper.With("Delete for Entity {0} with Id {1} was cancelled", typeof(T).Name, id), t);
                 throw;

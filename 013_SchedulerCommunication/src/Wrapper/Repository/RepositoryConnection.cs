@@ -34,9 +34,9 @@ namespace Scheduler.Communication.Wrapper.Repository {
         /// after 10 tries.
         /// </summary>
         private readonly IBackoffRetryTaskExecutor _connectExecutor = new BackoffRetryTaskExecutor(
-            minBackoff: TimeSpan.FromSeconds(2),
-            maxBackoff: TimeSpan.FromSeconds(16),
-            timeoutFailNotificationIterationCount: 10);
+            initialInterval: TimeSpan.FromSeconds(2),
+            maxInterval: TimeSpan.FromSeconds(16),
+            slowDownTries: 10);
 
         /// <summary>
         /// The same REST client is returned on every call, whether or not Activate has finished.

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Scheduler.Domain.Model;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Communication.Wrapper.Slave
 {

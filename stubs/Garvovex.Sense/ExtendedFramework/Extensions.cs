@@ -1,0 +1,101 @@
+// Stand-in for the maker's shared framework: string, URI, task and formatting extensions.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Garvovex.Sense.ExtendedFramework.Extensions
+{
+    public static class Format
+    {
+        /// <summary>Formats an interpolated string with the invariant culture.</summary>
+        public static string AsInvariant(this FormattableString formattable) => formattable.ToString(CultureInfo.InvariantCulture);
+    }
+
+    public static class UriBuilderExtensions
+    {
+        /// <summary>Adds name=value (both escaped) to the builder's query.</summary>
+        public static UriBuilder AddQueryParameter(this UriBuilder builder, string name, string value)
+        {
+            var pair = Uri.EscapeDataString(name) + "=" + Uri.EscapeDataString(value ?? string.Empty);
+            var query = builder.Query.TrimStart('?');
+            builder.Query = string.IsNullOrEmpty(query) ? pair : query + "&" + pair;
+            return builder;
+        }
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static string AsCommaSeparatedString(this IEnumerable items) =>
+            items == null ? string.Empty : string.Join(", ", items.Cast<object>().Select(i => Convert.ToString(i, CultureInfo.InvariantCulture)));
+    }
+
+    public static class TaskExtensions
+    {
+        /// <summary>Lets the task run on; when it faults, the exception is thrown again on the thread pool, ending the process.</summary>
+        public static Task FailOnFaulted(this Task task)
+        {
+            return task.ContinueWith(t =>
+            {
+                var exception = t.Exception?.GetBaseException();
+                System.Threading.ThreadPool.QueueUserWorkItem(_ => throw new AggregateException("Unobserved failure of a background task", exception));
+            }, TaskContinuationOptions.OnlyOnFaulted);
+        }
+    }
+}
+
+namespace Garvovex.Sense.Common
+{
+    /// <summary>The clock of the service; Init(true) makes it follow the machine's UTC clock.</summary>
+    public static class SystemTime
+    {
+        private static Func<DateTime> _now = () => DateTime.UtcNow;
+
+        public static DateTime Now => _now();
+
+        public static void Init(bool utc)
+        {
+            _now = utc ? (Func<DateTime>)(() => DateTime.UtcNow) : () => DateTime.Now;
+        }
+    }
+}
+
+namespace Garvovex.Sense.Common.Communication
+{
+    public enum ServiceType
+    {
+        RepositoryService,
+        ProxyService,
+        SchedulerService,
+        QES
+    }
+
+    /// <summary>The addresses the services of a site answer on.</summary>
+    public static class URLGenerator
+    {
+        public static Uri GetDefaultServiceURL(ServiceType serviceType, string hostName)
+        {
+            switch (serviceType)
+            {
+                case ServiceType.RepositoryService: return GetServiceURL(serviceType, hostName, 4242);
+                case ServiceType.ProxyService: return GetServiceURL(serviceType, hostName, 4243);
+                case ServiceType.SchedulerService: return GetServiceURL(serviceType, hostName, 5050);
+                default: return GetServiceURL(serviceType, hostName, 4747);
+            }
+        }
+
+        /// <summary>For example https://host:5050/qss/ or, for the engine, wss://host:4747/.</summary>
+        public static Uri GetServiceURL(ServiceType serviceType, string hostName, int port)
+        {
+            switch (serviceType)
+            {
+                case ServiceType.RepositoryService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qrs/", hostName, port));
+                case ServiceType.ProxyService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qps/", hostName, port));
+                case ServiceType.SchedulerService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qss/", hostName, port));
+                default: return new Uri(string.Format(CultureInfo.InvariantCulture, "wss://{0}:{1}/", hostName, port));
+            }
+        }
+    }
+}
