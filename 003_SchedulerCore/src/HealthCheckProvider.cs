@@ -40,10 +40,10 @@ namespace Scheduler.Core
 
         public void Execute()
         {
-            // Every state other than Running fails, though the message always names Stopped.
+            // Every state other than Running fails.
             if (SchedulerServiceState != ServiceStateEnum.Running)
             {
-                Log.Debug($"Service state for Scheduler is  {ServiceStateEnum.Stopped}. HealthCheck set to status code {HttpStatusCode.ServiceUnavailable}");
+                Log.Debug($"Service state for Scheduler is  {SchedulerServiceState}. HealthCheck set to status code {HttpStatusCode.ServiceUnavailable}");
                 throw BackendException.Status(HttpStatusCode.ServiceUnavailable);
             }
 

@@ -34,6 +34,26 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
 
     public static class TaskExtensions
     {
+        /// <summary>A task that ends as the given one, except that a failure with a TException is handed to the
+        /// handler and counts as success.</summary>
+        public static Task Catch<TException>(this Task task, Action<TException> handler) where TException : Exception
+        {
+            return task.ContinueWith(t =>
+            {
+                if (t.IsFaulted)
+                {
+                    var exception = t.Exception.InnerExceptions.Count == 1 ? t.Exception.InnerException : t.Exception;
+                    if (exception is TException expected)
+                    {
+                        handler(expected);
+                        return;
+                    }
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
+                }
+                t.GetAwaiter().GetResult();
+            }, TaskContinuationOptions.ExecuteSynchronously);
+        }
+
         /// <summary>Lets the task run on; when it faults, the exception is thrown again on the thread pool, ending the process.</summary>
         public static Task FailOnFaulted(this Task task)
         {

@@ -164,40 +164,6 @@ namespace Garvovex.Sense.Logging
         protected IQSLog Log { get; }
     }
 
-    /// <summary>Trace facilities that can be switched on and off while running; active ones write to the trace log.</summary>
-    public interface ITraceLogger<T> where T : struct
-    {
-        IEnumerable<T> Facilities { get; }
-        bool IsActive(T facility);
-        void Activate(T facility);
-        void Deactivate(T facility);
-        void InfoFormat(IQSBasicLog log, T facility, string message, params object[] parameters);
-        void DebugFormat(IQSBasicLog log, T facility, string message, params object[] parameters);
-    }
-
-    public class TraceLogger<T> : ITraceLogger<T> where T : struct
-    {
-        private readonly ConcurrentDictionary<T, bool> _active = new ConcurrentDictionary<T, bool>();
-
-        public IEnumerable<T> Facilities => Enum.GetValues(typeof(T)).Cast<T>();
-        public bool IsActive(T facility) => _active.TryGetValue(facility, out var on) && on;
-        public void Activate(T facility) => _active[facility] = true;
-        public void Deactivate(T facility) => _active[facility] = false;
-
-        public void InfoFormat(IQSBasicLog log, T facility, string message, params object[] parameters)
-        {
-            if (IsActive(facility)) log.Info((object)("[" + facility + "] " + Format(message, parameters)));
-        }
-
-        public void DebugFormat(IQSBasicLog log, T facility, string message, params object[] parameters)
-        {
-            if (IsActive(facility)) log.Debug((object)("[" + facility + "] " + Format(message, parameters)));
-        }
-
-        private static string Format(string message, object[] parameters) =>
-            parameters == null || parameters.Length == 0 ? message : string.Format(CultureInfo.InvariantCulture, message, parameters);
-    }
-
     /// <summary>Writes audit activity and service entries as one line each, through the log manager's Audit and Service facilities.</summary>
     public interface ILogMaster
     {
@@ -304,6 +270,40 @@ namespace Garvovex.Sense.Logging.Utility
 
 namespace Garvovex.Sense.Common.Logging
 {
+    /// <summary>Trace facilities that can be switched on and off while running; active ones write to the trace log.</summary>
+    public interface ITraceLogger<T> where T : struct
+    {
+        IEnumerable<T> Facilities { get; }
+        bool IsActive(T facility);
+        void Activate(T facility);
+        void Deactivate(T facility);
+        void InfoFormat(Garvovex.Sense.Logging.IQSBasicLog log, T facility, string message, params object[] parameters);
+        void DebugFormat(Garvovex.Sense.Logging.IQSBasicLog log, T facility, string message, params object[] parameters);
+    }
+
+    public class TraceLogger<T> : ITraceLogger<T> where T : struct
+    {
+        private readonly ConcurrentDictionary<T, bool> _active = new ConcurrentDictionary<T, bool>();
+
+        public IEnumerable<T> Facilities => Enum.GetValues(typeof(T)).Cast<T>();
+        public bool IsActive(T facility) => _active.TryGetValue(facility, out var on) && on;
+        public void Activate(T facility) => _active[facility] = true;
+        public void Deactivate(T facility) => _active[facility] = false;
+
+        public void InfoFormat(Garvovex.Sense.Logging.IQSBasicLog log, T facility, string message, params object[] parameters)
+        {
+            if (IsActive(facility)) log.Info((object)("[" + facility + "] " + Format(message, parameters)));
+        }
+
+        public void DebugFormat(Garvovex.Sense.Logging.IQSBasicLog log, T facility, string message, params object[] parameters)
+        {
+            if (IsActive(facility)) log.Debug((object)("[" + facility + "] " + Format(message, parameters)));
+        }
+
+        private static string Format(string message, object[] parameters) =>
+            parameters == null || parameters.Length == 0 ? message : string.Format(CultureInfo.InvariantCulture, message, parameters);
+    }
+
     public enum UseCase
     {
         Undefined = 0,

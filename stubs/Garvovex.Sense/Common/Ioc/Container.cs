@@ -10,6 +10,8 @@ using Module = Autofac.Module;
 using Garvovex.Sense.Common.Communication.REST.Client;
 using Garvovex.Sense.Common.Communication.REST.Server;
 using Garvovex.Sense.Common.Ioc;
+using Garvovex.Sense.Common.Logging;
+using Garvovex.Sense.Common.Configuration;
 using Garvovex.Sense.Common.Security.Certificates;
 using Garvovex.Sense.Common.Security.Logging;
 using Garvovex.Sense.Common.Security.Privileges;
@@ -38,6 +40,7 @@ namespace Garvovex.Sense.Common.Ioc
             builder.RegisterType<BaseRESTClientFactory>().As<IBaseRESTClientFactory>().SingleInstance();
             builder.RegisterType<CertSetup>().As<ICertSetup>().SingleInstance();
             builder.RegisterType<CertificatesInstalled>().As<ICertificatesInstalled>().SingleInstance();
+            builder.RegisterType<AppSettingsUtil>().As<IAppSettingsUtil>().SingleInstance();
         }
     }
 }
