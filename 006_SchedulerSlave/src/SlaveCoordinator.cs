@@ -52,17 +52,17 @@ namespace Scheduler.Slave
 
     public Task Activate(bool startup)
     {
-      return _activationState.TransitionTo(ActivationState.ActivationStatus.ACTIVE);
+      return _activationState.TransitionTo(ActivationState.ActivationStatus.Active);
     }
 
     public Task Deactivate()
     {
-      return _activationState.TransitionTo(ActivationState.ActivationStatus.INACTIVE);
+      return _activationState.TransitionTo(ActivationState.ActivationStatus.Inactive);
     }
 
     public Task Shutdown()
     {
-      return _activationState.TransitionTo(ActivationState.ActivationStatus.SHUTDOWN);
+      return _activationState.TransitionTo(ActivationState.ActivationStatus.Closed);
     }
 
     /// <summary>
@@ -98,15 +98,15 @@ namespace Scheduler.Slave
         {
           switch (status)
           {
-            case ActivationState.ActivationStatus.ACTIVE:
+            case ActivationState.ActivationStatus.Active:
               await TransitionToActive();
               break;
-            case ActivationState.ActivationStatus.INACTIVE:
+            case ActivationState.ActivationStatus.Inactive:
               await TransitionToInactive();
               break;
             // Shutdown deactivates exactly like INACTIVE; the two differ only in the status
             // recorded by the activation state.
-            case ActivationState.ActivationStatus.SHUTDOWN:
+            case ActivationState.ActivationStatus.Closed:
               await TransitionToInactive();
               break;
           }

@@ -9,6 +9,8 @@ namespace Scheduler.Domain.Model
         Manual = 1,
         Timeout = 2,
         DeletedTask = 3,
+        Inactive = 4,
+        ApplicationStop = 5
     }
 
 }

@@ -7,9 +7,9 @@ namespace Scheduler.Master
     /// </summary>
     public interface IMasterCoordinator
     {
-        Task Activate(bool startup);
-        Task Deactivate();
-        Task Shutdown();
+        System.Threading.Tasks.Task Activate(bool startup);
+        System.Threading.Tasks.Task Deactivate();
+        System.Threading.Tasks.Task Shutdown();
     }
 
 }

@@ -316,7 +316,7 @@ namespace Scheduler.Master
                     case "SCHEMAEVENT":
                         switch (changeInfo.ChangeType)
                         {
-                            case ChangeType.Create:
+                            case ChangeType.Add:
                                 _scheduleManager.TriggerAdded(changeInfo.ObjectID);
                                 break;
                             case ChangeType.Update:
@@ -343,7 +343,7 @@ namespace Scheduler.Master
                     case "COMPOSITEEVENT":
                         switch (changeInfo.ChangeType)
                         {
-                            case ChangeType.Create:
+                            case ChangeType.Add:
                                 _chainManager.TriggerAdded(changeInfo.ObjectID);
                                 break;
                             case ChangeType.Update:
@@ -364,9 +364,9 @@ namespace Scheduler.Master
                             case ChangeType.Delete:
                                 // A delete or update for a task that is not loaded is ignored.
                                 var t = _taskManager.Get(changeInfo.ObjectID);
-                                t?.Delete();
+                                t?.Delete(UserInfo.Empty);
                                 break;
-                            case ChangeType.Create:
+                            case ChangeType.Add:
                                 _taskManager.TaskAdded(changeInfo.ObjectID);
                                 break;
                             case ChangeType.Update:
@@ -379,7 +379,7 @@ namespace Scheduler.Master
                     case "SCHEDULERSERVICE":
                         switch (changeInfo.ChangeType)
                         {
-                            case ChangeType.Create:
+                            case ChangeType.Add:
                                 _slaveManager.SchedulerAdded(changeInfo.ObjectID);
                                 break;
                             case ChangeType.Update:

@@ -21,7 +21,6 @@ namespace Scheduler.Master
         protected override void Load(ContainerBuilder builder)
         {
             builder.RegisterType<SlaveManager>().As<Slave.ISlaveManager>().SingleInstance();
-            builder.RegisterType<SlaveManagerResource>().As<ISlaveManager>().SingleInstance();
             builder.RegisterType<SlaveManagerResource>().As<ISlaveManagerResource>().SingleInstance();
 
             // Stores are created per dependency, so each consumer gets its own store instance.

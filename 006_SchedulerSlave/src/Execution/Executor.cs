@@ -77,7 +77,7 @@ namespace Scheduler.Slave.Execution
                 // Deregisters the execution first, so the running count drops before the
                 // coordinator hears of the result.
                 OnExecutionFinished();
-                Run(client => client.TaskStateChanged(_task.Id, ExecutionId, TaskExecutionStatus.Failed, exception.Message),
+                Run(client => client.TaskStateChanged(_task.Id, ExecutionId, TaskExecutionStatus.FinishedFail, exception.Message),
                     "Posting failed execution to Master failed");
                 _metrics.TaskFailedSlave();
             }
@@ -85,7 +85,7 @@ namespace Scheduler.Slave.Execution
             public void OnTaskSucceeded()
             {
                 OnExecutionFinished();
-                Run(client => client.TaskStateChanged(_task.Id, ExecutionId, TaskExecutionStatus.Success, String.Empty),
+                Run(client => client.TaskStateChanged(_task.Id, ExecutionId, TaskExecutionStatus.FinishedSuccess, String.Empty),
                     "Posting successful task execution to Master succeeded");
                 _metrics.TaskCompletedSlave();
             }
@@ -111,7 +111,7 @@ namespace Scheduler.Slave.Execution
                         Run(client => client.TaskStateChanged(taskId, executionId, newState, message),
                             "Posting execution state change to Master failed");
                         break;
-                    case TaskExecutionStatus.Reloading:
+                    case TaskExecutionStatus.Started:
                         Run(client => client.TaskStateChanged(taskId, executionId, newState, message),
                             "Posting execution state change to Master failed");
                         break;
@@ -119,10 +119,10 @@ namespace Scheduler.Slave.Execution
                         Run(client => client.TaskStateChanged(taskId, executionId, newState, message),
                             "Posting execution state change to Master failed");
                         break;
-                    case TaskExecutionStatus.Success:
+                    case TaskExecutionStatus.FinishedSuccess:
                         OnTaskSucceeded();
                         break;
-                    case TaskExecutionStatus.Failed:
+                    case TaskExecutionStatus.FinishedFail:
                         OnTaskFailed(new TaskFailedException(message));
                         break;
                     default:

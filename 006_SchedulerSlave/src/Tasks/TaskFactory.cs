@@ -47,7 +47,7 @@ namespace Scheduler.Slave.Tasks
             var abstractTask = LoadRepositoryTask(taskId);
             switch (abstractTask.TaskType)
             {
-                case TaskTypeEnum.ReloadTask:
+                case TaskTypeEnum.Reload:
                     {
                         var reloadTask = (Domain.Model.ReloadTask)abstractTask;
                         // Blocks on the async lookup because Create is synchronous.
@@ -55,12 +55,12 @@ namespace Scheduler.Slave.Tasks
                         logScope.System.Info(Format.AsInvariant($"The reload user for task {taskId} is set to {reloadingUser.UserDirectory}\\{reloadingUser.UserId}"));
                         return new ReloadTask(reloadTask, user, _engineConnectionManager, logScope, _reloadProviderFactory, _repositoryClient, reloadingUser);
                     }
-                case TaskTypeEnum.ExternalProgramTask:
+                case TaskTypeEnum.ExternalProgram:
                     {
                         var reloadTask = (Domain.Model.ExternalProgramTask) abstractTask;
                         return new ExternalProgramTask(reloadTask, user, _processManager, logScope);
                     }
-                case TaskTypeEnum.UserSyncTask:
+                case TaskTypeEnum.UserSync:
                     {
                         var userDirectoryProviderTask = (Domain.Model.UserSyncTask)abstractTask;
                         // The user sync task always talks to the central node's repository
@@ -98,13 +98,13 @@ namespace Scheduler.Slave.Tasks
 
             switch (abstractTask.TaskType)
             {
-                case TaskTypeEnum.ReloadTask:
+                case TaskTypeEnum.Reload:
                     return _repositoryClient.Get<Domain.Model.ReloadTask>(abstractTask.ID).Result;
 
-                case TaskTypeEnum.ExternalProgramTask:
+                case TaskTypeEnum.ExternalProgram:
                     return _repositoryClient.Get<Domain.Model.ExternalProgramTask>(abstractTask.ID).Result;
 
-                case TaskTypeEnum.UserSyncTask:
+                case TaskTypeEnum.UserSync:
                     return _repositoryClient.Get<Domain.Model.UserSyncTask>(abstractTask.ID).Result;
 
                 default:

@@ -49,7 +49,7 @@ namespace Scheduler.Slave.Verification
       // round trip.
       _engineConnectedCache = new CachedTaskResult<bool>(clock, TimeSpan.FromSeconds(ENGINE_VERIFICATION_INTERVAL_SECONDS), async () =>
       {
-        _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.SERVICE, "Updating engine connection status");
+        _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.HealthReport, "Updating engine connection status");
         var engineSdk = await engineSdkCache.Get();
         try
         {
@@ -253,7 +253,7 @@ namespace Scheduler.Slave.Verification
       }
       catch (Exception e)
       {
-        _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.SERVICE, "Engine connection failed: {0}", e.Message);
+        _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.HealthReport, "Engine connection failed: {0}", e.Message);
         // Clearing forces a fresh check next time instead of serving the failure for up to 5
         // seconds.
         _engineConnectedCache.Clear();

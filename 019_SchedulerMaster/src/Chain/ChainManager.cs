@@ -6,13 +6,12 @@ using System.Threading.Tasks;
 using Scheduler.Domain.Model;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
-using Scheduler.Monitoring.Util.Diag;
-using Scheduler.Util;
 using Garvovex.Sense.Common;
 using TaskHelper = Scheduler.Master.Util.TaskHelper;
 
 namespace Scheduler.Master.Chain
 {
+    using Task = System.Threading.Tasks.Task;
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1001:TypesThatOwnDisposableFieldsShouldBeDisposable")]
     public class ChainManager : IChainManager
     {

@@ -9,6 +9,7 @@ using Scheduler.Monitoring.Util;
 
 namespace Scheduler.Master.Chain
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// One dependency condition of a chain trigger: it tracks the last known state of a single task
     /// and whether that state matches the required one.
@@ -67,7 +68,7 @@ namespace Scheduler.Master.Chain
         {
             _log.System.Debug("Reset");
             _operational.TimeStamp = DateTimeUtilities.SQLMinValue;
-            _operational.CurrentState = RuleStateEnum.UnSatisfied;
+            _operational.CurrentState = RuleStateEnum.Undefined;
             await _store.UpdateCompositeEventRuleOperational(_operational);
         }
     }

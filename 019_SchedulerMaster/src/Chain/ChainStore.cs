@@ -9,6 +9,7 @@ using Scheduler.Monitoring.Logging.Scope;
 
 namespace Scheduler.Master.Chain
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Repository access for chain triggers; every call goes through the accessor with the owner's
     /// exception handler and cancellation token.

@@ -14,6 +14,7 @@ using Scheduler.Monitoring.Util;
 
 namespace Scheduler.Master.Chain
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// One chain trigger. All loads, rule updates and trigger attempts run through the event
     /// processor, which serialises them and retries failed loads.
@@ -147,12 +148,12 @@ namespace Scheduler.Master.Chain
         {
             if (IsIndependentOf(taskId))
             {
-                _log.System.TraceDebug(TraceLogFacility.MasterChain, "Triggered task {0} not among dependencies, skipping".With(taskId));
+                _log.System.TraceDebug(TraceLogFacility.ChainTriggers, "Triggered task {0} not among dependencies, skipping".With(taskId));
                 return Task.FromResult<object>(null);
             }
             return AddEvent<object>("Task Triggered", async retry =>
             {
-                await StateChanged(taskId, RuleStateEnum.UnSatisfied, eventTime);
+                await StateChanged(taskId, RuleStateEnum.Undefined, eventTime);
                 return null;
             }, user: user, eventTime: eventTime);
         }
@@ -161,12 +162,12 @@ namespace Scheduler.Master.Chain
         {
             if (IsIndependentOf(taskId))
             {
-                _log.System.TraceDebug(TraceLogFacility.MasterChain, "Succeeded task {0} not among dependencies, skipping".With(taskId));
+                _log.System.TraceDebug(TraceLogFacility.ChainTriggers, "Succeeded task {0} not among dependencies, skipping".With(taskId));
                 return Task.FromResult<object>(null);
             }
             return AddEvent<object>("Task Succeeded", async retry =>
             {
-                await StateChanged(taskId, RuleStateEnum.Finished, eventTime);
+                await StateChanged(taskId, RuleStateEnum.TaskSuccessful, eventTime);
                 return null;
             }, user: user, eventTime: eventTime);
         }
@@ -175,12 +176,12 @@ namespace Scheduler.Master.Chain
         {
             if (IsIndependentOf(taskId))
             {
-                _log.System.TraceDebug(TraceLogFacility.MasterChain, "Failed task {0} not among dependencies, skipping".With(taskId));
+                _log.System.TraceDebug(TraceLogFacility.ChainTriggers, "Failed task {0} not among dependencies, skipping".With(taskId));
                 return Task.FromResult<object>(null);
             }
             return AddEvent<object>("Task Failed", async retry =>
             {
-                await StateChanged(taskId, RuleStateEnum.Failed, eventTime);
+                await StateChanged(taskId, RuleStateEnum.TaskFail, eventTime);
                 return null;
             }, user: user, eventTime: eventTime);
         }

@@ -6,6 +6,7 @@ using Scheduler.Domain.Model;
 
 namespace Scheduler.Master.Chain
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Owns all chain triggers of the node and forwards task and trigger changes to them.
     /// </summary>

@@ -5,6 +5,7 @@ using Scheduler.Domain.Model;
 
 namespace Scheduler.Master.Chain
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Persistence for chain triggers, their per-rule state and trigger counts.
     /// </summary>

@@ -5,6 +5,7 @@ using Scheduler.Monitoring.Logging.Scope;
 
 namespace Scheduler.Master.Executor
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Tracks one task run on one node. _executionId and _running change together under
     /// _statusLock.

@@ -17,6 +17,7 @@ using Timeout = Scheduler.Master.Util.Timeout;
 
 namespace Scheduler.Master.Executor
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Owns an ActionPipe but is not disposable; it is treated as a singleton, so the pipe lives as
     /// long as the process.
@@ -121,7 +122,7 @@ namespace Scheduler.Master.Executor
             // Eligible only when the local scheduler is Master or Both. A missing local scheduler
             // compares as null and is also rejected.
             if (_settingsManager.LocalScheduler?.Settings.SchedulerServiceType != SchedulerServiceTypeEnum.Master && 
-                _settingsManager.LocalScheduler?.Settings.SchedulerServiceType != SchedulerServiceTypeEnum.Both)
+                _settingsManager.LocalScheduler?.Settings.SchedulerServiceType != SchedulerServiceTypeEnum.MasterAndSlave)
             {
                 throw new ExecutorEligibilityException(
                     "Scheduler is not Master. Not allowed to run Tasks",
@@ -217,7 +218,7 @@ namespace Scheduler.Master.Executor
                     }
                 }
 
-                log.System.TraceInfo(TraceLogFacility.SchedulerService, "Getting execution slave");
+                log.System.TraceInfo(TraceLogFacility.SlaveManagement, "Getting execution slave");
                 // Waits for a slave, passing the controller's cancellation token when there is
                 // one.
                 node = await _slaveManager.GetExecutionSlave(taskInfo.Task, controller?.CancellationToken);
@@ -229,7 +230,7 @@ namespace Scheduler.Master.Executor
                         "No slave scheduler found");
                 }
 
-                log.System.TraceInfo(TraceLogFacility.SchedulerService, "Getting slave service");
+                log.System.TraceInfo(TraceLogFacility.SlaveManagement, "Getting slave service");
                 Executor executor = new Executor(node, CreateResumedExecution);
                 Execution execution =
                     new Execution(log, taskInfo.Id, executor, controller, new Timeout(taskInfo.ExecutionTimeout),
@@ -250,7 +251,7 @@ namespace Scheduler.Master.Executor
                             // balanced.
                             node.TaskRemoved();
                             ReleaseApp(app);
-                        });
+                        }, Guid.Empty);
 
                 // Registered before the node is marked as assigned, so state events that arrive
                 // right away can find the execution.

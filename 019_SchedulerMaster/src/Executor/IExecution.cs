@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 
 namespace Scheduler.Master.Executor
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// One run of a task on an executor.
     /// </summary>

@@ -6,6 +6,7 @@ using System;
 
 namespace Scheduler.Master.Executor
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Receives the callbacks of running executions and provides their log scope and cancellation.
     /// </summary>

@@ -6,6 +6,7 @@ using Scheduler.Master.Info;
 
 namespace Scheduler.Master.Executor
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Creates executions, lists executors and dispatches execution events by task and execution
     /// id.

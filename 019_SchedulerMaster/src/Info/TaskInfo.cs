@@ -9,10 +9,10 @@ namespace Scheduler.Master.Info
     {
         public static bool IsTerminal(this TaskExecutionStatus status)
         {
-            return status == TaskExecutionStatus.Failed ||
+            return status == TaskExecutionStatus.FinishedFail ||
                    status == TaskExecutionStatus.Skipped ||
-                   status == TaskExecutionStatus.Finished ||
-                   status == TaskExecutionStatus.Values ||
+                   status == TaskExecutionStatus.FinishedFail ||
+                   status == TaskExecutionStatus.Reset ||
                    status == TaskExecutionStatus.Aborted ||
                    status == TaskExecutionStatus.FinishedSuccess ||
                    status == TaskExecutionStatus.Error;
@@ -52,9 +52,9 @@ namespace Scheduler.Master.Info
         public string Name => Task.Name;
 
         /// <summary>
-        /// Uses the same precedence as SessionTaskId. The cast makes the ?? chain operate on ITask.
+        /// Uses the same precedence as SessionTaskId. The casts make the ?? chain operate on ITask.
         /// </summary>
-        public ITask Task => (ITask) ReloadTask ?? ExternalProgramTask ?? UserSyncTask;
+        public ITask Task => (ITask) ReloadTask ?? (ITask) ExternalProgramTask ?? UserSyncTask;
         public ReloadTask ReloadTask { get; }
         public ExternalProgramTask ExternalProgramTask { get; }
         public UserSyncTask UserSyncTask { get; }

@@ -21,12 +21,12 @@ namespace Scheduler.Master.Resources
 
         public void TaskExecutionCompleted(Guid id, Guid executionid)
         {
-            _executionManager.ExecutionStateChanged(id, executionid, TaskExecutionStatus.TaskOk, null);
+            _executionManager.ExecutionStateChanged(id, executionid, TaskExecutionStatus.FinishedSuccess, null);
         }
 
         public void TaskExecutionFailed(Guid id, Guid executionid)
         {
-            _executionManager.ExecutionStateChanged(id, executionid, TaskExecutionStatus.TaskError, null);
+            _executionManager.ExecutionStateChanged(id, executionid, TaskExecutionStatus.FinishedFail, null);
         }
 
         public void TaskExecutionMessage(string message, Guid id, Guid executionid)

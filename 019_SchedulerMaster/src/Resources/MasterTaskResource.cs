@@ -9,6 +9,7 @@ using Scheduler.Domain.Model;
 using Scheduler.Master.Task;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
+using ITask = Scheduler.Master.Task.ITask;
 
 namespace Scheduler.Master.Resources
 {

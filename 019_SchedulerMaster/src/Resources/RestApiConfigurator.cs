@@ -28,7 +28,7 @@ namespace Scheduler.Master.Resources
                 IRESTEngine restEngine,
                 IDictionary<Type, Func<bool>> conditionalRegistrations = null)
             {
-                RegisterRoute<ISlaveManager>(restEngine, "/slaves", conditionalRegistrations);
+                RegisterRoute<ISlaveManagerResource>(restEngine, "/slaves", conditionalRegistrations);
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using NodaTime;
 using NodaTime.TimeZones;
-using Scheduler.Domain.Extensions;
 using Scheduler.Domain.Model;
 using Scheduler.Monitoring.Logging.Scope;
 
@@ -29,7 +28,7 @@ namespace Scheduler.Master.Schedule
         /// Resolves a local schedule time to UTC. Times that are skipped or repeated at a clock
         /// change follow RESOLVER.
         /// </summary>
-        public static DateTime ZoneIntoUtc(this SchemaEvent schemaEvent, LocalDateTime zoneLocalDateTime)
+        public static DateTime ZoneIntoUtc(this Domain.Model.SchemaEvent schemaEvent, LocalDateTime zoneLocalDateTime)
         {
             var scheduleZone = DateTimeZoneProviders.Tzdb[schemaEvent.TimeZone];
             // The DST mode may swap the named zone for a fixed offset before the local time is
@@ -42,7 +41,7 @@ namespace Scheduler.Master.Schedule
         /// <summary>
         /// The UTC time is only used to pick the local year that CalculateTimeZone scans.
         /// </summary>
-        public static DateTimeZone CalculateTimeZone(this SchemaEvent schemaEvent, DateTime utcTime)
+        public static DateTimeZone CalculateTimeZone(this Domain.Model.SchemaEvent schemaEvent, DateTime utcTime)
         {
             var scheduleZone = DateTimeZoneProviders.Tzdb[schemaEvent.TimeZone];
             return schemaEvent.CalculateTimeZone(Instant.FromDateTimeUtc(utcTime).InZone(scheduleZone).LocalDateTime, scheduleZone);
@@ -54,20 +53,20 @@ namespace Scheduler.Master.Schedule
         /// Coerce-to-DST takes the wall offset of the first interval that has daylight saving. If
         /// no interval in the year has daylight saving, the named zone is returned unchanged.
         /// </summary>
-        public static DateTimeZone CalculateTimeZone(this SchemaEvent schemaEvent, LocalDateTime zoneLocalDateTime, DateTimeZone scheduleZone)
+        public static DateTimeZone CalculateTimeZone(this Domain.Model.SchemaEvent schemaEvent, LocalDateTime zoneLocalDateTime, DateTimeZone scheduleZone)
         {
-            if (schemaEvent.DaylightSavingTime != DaylightSavingTimeEnum.IgnoreDaylightSavingTimeEnum)
+            if (schemaEvent.DaylightSavingTime != DaylightSavingTimeEnum.ObserveDaylightSavingTime)
             {
                 Instant startIntervalInstant = new LocalDateTime(zoneLocalDateTime.Year,1,1,0,0).InZone(scheduleZone, RESOLVER).ToInstant();
                 Instant endIntervalInstant = new LocalDateTime(zoneLocalDateTime.Year+1,1,1,0,0).InZone(scheduleZone, RESOLVER).ToInstant();
 
                 foreach (var zoneInterval in scheduleZone.GetZoneIntervals(startIntervalInstant, endIntervalInstant))
                 {
-                    if (schemaEvent.DaylightSavingTime == DaylightSavingTimeEnum.CoerceToStandardTimeEnum)
+                    if (schemaEvent.DaylightSavingTime == DaylightSavingTimeEnum.PermanentStandardTime)
                     {
                         return DateTimeZone.ForOffset(zoneInterval.StandardOffset);
                     }
-                    if (schemaEvent.DaylightSavingTime == DaylightSavingTimeEnum.CoerceToDaylightSavingTimeEnum)
+                    if (schemaEvent.DaylightSavingTime == DaylightSavingTimeEnum.PermanentDaylightSavingTime)
                     {
                         // Only the milliseconds component of the savings is tested.
                         if (zoneInterval.Savings.Milliseconds != 0) //isDst

@@ -7,6 +7,7 @@ using Scheduler.Master.Task;
 using Scheduler.Monitoring.Logging;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
+using ITask = Scheduler.Master.Task.ITask;
 
 namespace Scheduler.Master.Schedule
 {
@@ -46,7 +47,7 @@ namespace Scheduler.Master.Schedule
                 _log.System.Error("Failed to start task {0} with name {1}, not found", schemaEvent.Task.ID, schemaEvent.Task.Name);
                 return tcs.Task;
             }
-            _log.System.TraceInfo(TraceLogFacility.SCHEDULING, "Starting task {0} with name {1}", schemaEvent.Task.ID, schemaEvent.Task.Name);
+            _log.System.TraceInfo(TraceLogFacility.ScheduledTriggers, "Starting task {0} with name {1}", schemaEvent.Task.ID, schemaEvent.Task.Name);
             task.Start(user).Then(x => tcs.TrySetResult(x != Guid.Empty)).Catch<Exception>(ex =>
             {
                 tcs.TrySetResult(false);

@@ -1,5 +1,6 @@
 namespace Scheduler.Master.Slave
 {
+    using Task = System.Threading.Tasks.Task;
     using System;
     using System.Collections.Generic;
     using System.Threading;

@@ -15,6 +15,7 @@ using Scheduler.Monitoring.Util;
 
 namespace Scheduler.Master.Slave
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Master-side view of one worker node: its connection, liveness and assigned load; shared
     /// state is guarded by _statusLock.

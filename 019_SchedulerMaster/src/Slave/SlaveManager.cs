@@ -12,19 +12,19 @@ using Scheduler.Core.Resource.Master;
 using Scheduler.Domain.Model;
 using Scheduler.Monitoring;
 using Scheduler.Monitoring.Logging;
-using Scheduler.Monitoring.Logging.Events;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
 
 namespace Scheduler.Master.Slave
 {
+    using Task = System.Threading.Tasks.Task;
     /// <summary>
     /// Keeps an index of scheduler slave nodes keyed by service id, refreshes it from the cluster,
     /// and picks a node to run a task. All reads and writes of the index go through _statusLock.
     /// </summary>
     internal class SlaveManager : ISlaveManager, IDisposable
     {
-        private const TraceLogFacility SLAVE_MANAGEMENT = TraceLogFacility.SlaveNodeManagement;
+        private const TraceLogFacility SLAVE_MANAGEMENT = TraceLogFacility.SlaveManagement;
         private readonly ILogScope _log;
         private readonly IClock _clock;
         private readonly IMetrics _metrics;
@@ -188,7 +188,7 @@ namespace Scheduler.Master.Slave
 
             foreach (var slave in slaves)
             {
-                cancellation.CancelIfRequested("Execution slave request cancelled");
+                TaskUtil.CancelIfRequested(cancellation, "Execution slave request cancelled");
                 try
                 {
                     _log.System.TraceInfo(SLAVE_MANAGEMENT, "Getting slave service");
@@ -408,7 +408,7 @@ namespace Scheduler.Master.Slave
 
             // A disabled scheduler service is removed from the index rather than kept, so it can
             // never be chosen.
-            if (slaveInfo.Settings.SchedulerServiceType == SchedulerServiceTypeEnum.Disabled)
+            if (slaveInfo.ServerNodeConfiguration?.SchedulerEnabled == false)
             {
                 RemoveSlave(slaveInfo.ID);
                 return;

@@ -9,7 +9,7 @@ namespace Scheduler.Master.Slave
     /// <summary>
     /// Exposes the status and load of every known worker node for monitoring.
     /// </summary>
-    public class SlaveManagerResource : ISlaveManagerResource, ISlaveManager
+    public class SlaveManagerResource : ISlaveManagerResource
     {
         private readonly ISlaveManager _slaveManager;
 

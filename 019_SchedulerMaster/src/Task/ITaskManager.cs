@@ -21,7 +21,7 @@ namespace Scheduler.Master.Task
         /// - user: The user for which the session was created
         /// </summary>
         /// <param name="listener">The session update listener.</param>
-        void AddSessionListener(Action<Task, Guid, TaskSessionProgress, IUserInfo> listener);
+        void AddSessionListener(Action<MasterTask, Guid, TaskSessionProgress, IUserInfo> listener);
 
         /// <summary>
         /// Activates the task manager.

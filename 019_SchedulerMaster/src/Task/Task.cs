@@ -3,8 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Garvovex.Sense.Common.Logging;
 using Garvovex.Sense.ExtendedFramework.Extensions;
-using Scheduler.Core.Info;
-using Scheduler.Core.Util;
 using Scheduler.Domain.Model;
 using Scheduler.Master.Executor;
 using Scheduler.Master.Info;
@@ -22,9 +20,9 @@ namespace Scheduler.Master.Task
     /// - executions starting/handling/stopping
     /// - reloading and rescheduling task when it changes
     /// </summary>
-    public class Task : ITask, ITaskInfoSupplier, IAppInfoSupplier, IExecutionController
+    public class MasterTask : ITask, ITaskInfoSupplier, IAppInfoSupplier, IExecutionController
     {
-        private const TraceLogFacility TASKS = TraceLogFacility.Task;
+        private const TraceLogFacility TASKS = TraceLogFacility.Tasks;
 
         private readonly IClock _clock;
         private readonly ILogScope _log;
@@ -36,8 +34,8 @@ namespace Scheduler.Master.Task
         /// The bool tells the manager whether the removal is a deletion; the call returns whether
         /// the task was actually removed.
         /// </summary>
-        private readonly Func<Task, /* delete = */ bool, bool> _removeFromManagerFunc;
-        private readonly Action<Task, Guid, TaskSessionProgress, IUserInfo> _sessionProgressListener;
+        private readonly Func<MasterTask, /* delete = */ bool, bool> _removeFromManagerFunc;
+        private readonly Action<MasterTask, Guid, TaskSessionProgress, IUserInfo> _sessionProgressListener;
 
         private readonly ITaskSessionProgressTranslator _progressTranslator;
 
@@ -54,20 +52,20 @@ namespace Scheduler.Master.Task
         private TaskSession _session;
         private readonly object _payloadLock = new object();
 
-        public Task(IClock clock,
+        public MasterTask(IClock clock,
                     ILogScope logScope,
                     IMetrics metrics,
                     IExecutionManager executionManager,
                     Func<ILogScope, Action<Exception>, CancellationToken, ITaskStore> taskStoreFactory,
-                    Func<Task, /* asyncDeletion = */ bool, bool> removeFromManagerFunc,
-                    Action<Task, Guid, TaskSessionProgress, IUserInfo> sessionProgressListener,
+                    Func<MasterTask, /* asyncDeletion = */ bool, bool> removeFromManagerFunc,
+                    Action<MasterTask, Guid, TaskSessionProgress, IUserInfo> sessionProgressListener,
                     Guid id,
                     ITaskSessionProgressTranslator progressTranslator,
             TimeSpan? resetRetryInterval = null)
         {
             _clock = clock;
             Id = id;
-            _log = logScope.SubScope(GetType(), taskInfo: this, appInfo: this);
+            _log = logScope.SubScope(GetType(), taskInfoSupplier: this, appInfoSupplier: this);
             _metrics = metrics.With(_log);
             _executionManager = executionManager;
             _eventProcessor = new EntityEventProcessor(
@@ -302,7 +300,7 @@ namespace Scheduler.Master.Task
             return _eventProcessor.AddEvent<object>(
                 "Updated",
                 null,
-                asyncEvent: true);
+                checkUpdated: true);
         }
 
         public System.Threading.Tasks.Task ScheduleChanged()
@@ -330,7 +328,7 @@ namespace Scheduler.Master.Task
                 {
                     _log.System.Info("Aborting session after deletion");
                     _removeFromManagerFunc(this, true);
-                    await Session.Abort(user, AbortReasonEnum.TaskDeleted);
+                    await Session.Abort(user, AbortReasonEnum.DeletedTask);
                 }
                 else
                 {
@@ -342,12 +340,12 @@ namespace Scheduler.Master.Task
         public System.Threading.Tasks.Task Shutdown()
         {
             // A plain shutdown leaves the session untouched, while Deactivate also drops it.
-            return _eventProcessor.Shutdown(deactivating: false, shutdownHandling: () => { });
+            return _eventProcessor.Shutdown(quick: false, shutdownAction: () => { });
         }
 
         public System.Threading.Tasks.Task Deactivate()
         {
-            return _eventProcessor.Shutdown(deactivating: true, shutdownHandling: () => { Session?.Drop(); });
+            return _eventProcessor.Shutdown(quick: true, shutdownAction: () => { Session?.Drop(); });
         }
 
         private async System.Threading.Tasks.Task UpdateNextExecutionTime(CancellationToken? cancellation = null)
@@ -415,7 +413,7 @@ namespace Scheduler.Master.Task
                         return Guid.Empty;
                     }
                 },
-                asyncEvent: true);
+                checkUpdated: true);
         }
 
         public System.Threading.Tasks.Task Stop(IUserInfo user)
@@ -429,7 +427,7 @@ namespace Scheduler.Master.Task
                     _log.System.Info("Stopping task");
                     if (Session != null)
                     {
-                        await Session?.Abort(user, AbortReasonEnum.UserRequest);
+                        await Session?.Abort(user, AbortReasonEnum.Manual);
                     }
                     else
                     {
@@ -536,7 +534,7 @@ namespace Scheduler.Master.Task
 
                     return null;
                 },
-                asyncEvent: false);
+                checkUpdated: false);
         }
 
         public void ExecutionAbortTimeout(IExecution execution)
@@ -554,7 +552,7 @@ namespace Scheduler.Master.Task
 
                     return null;
                 },
-                asyncEvent: false);
+                checkUpdated: false);
         }
 
         private async System.Threading.Tasks.Task HandleNewExecutionResult(ExecutionResult newExecutionResult)

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Garvovex.Sense.ExtendedFramework.Extensions;
 using Garvovex.Sense.Logging;
-using Scheduler.Domain.Extensions;
 using Scheduler.Domain.Model;
 using Scheduler.Master.Executor;
 using Scheduler.Master.Info;
@@ -61,8 +60,8 @@ namespace Scheduler.Master.Task
 
         private bool _active;
         private readonly CancellationTokenSource _tokenSource = new CancellationTokenSource();
-        private readonly Dictionary<Guid, Task> _taskIndex = new Dictionary<Guid, Task>();
-        private readonly List<Action<Task, Guid, TaskSessionProgress, IUserInfo>> _listeners = new List<Action<Task, Guid, TaskSessionProgress, IUserInfo>>();
+        private readonly Dictionary<Guid, MasterTask> _taskIndex = new Dictionary<Guid, MasterTask>();
+        private readonly List<Action<MasterTask, Guid, TaskSessionProgress, IUserInfo>> _listeners = new List<Action<MasterTask, Guid, TaskSessionProgress, IUserInfo>>();
         private readonly object _statusLock = new object();
         
         public TaskManager(
@@ -137,7 +136,7 @@ namespace Scheduler.Master.Task
                     {
                         continue;
                     }
-                    var task = new Task(_clock, _log, _metrics, _executionManager, _storeFactory, HandleRemove, HandleSessionProgress, taskInfo.ID, _taskSessionProgressTranslator);
+                    var task = new MasterTask(_clock, _log, _metrics, _executionManager, _storeFactory, HandleRemove, HandleSessionProgress, taskInfo.ID, _taskSessionProgressTranslator);
                     _taskIndex[taskInfo.ID] = task;
                     // Refresh attaches no session or executor, unlike the initial Load.
                     result.Add(task.LoadExisting(taskInfo, null, null, cancellation));
@@ -190,7 +189,7 @@ namespace Scheduler.Master.Task
             }
         }
 
-        public void AddSessionListener(Action<Task, Guid, TaskSessionProgress, IUserInfo> listener)
+        public void AddSessionListener(Action<MasterTask, Guid, TaskSessionProgress, IUserInfo> listener)
         {
             lock (_listeners)
             {
@@ -201,7 +200,7 @@ namespace Scheduler.Master.Task
         /// <summary>
         /// Any status other than Success counts as a failure in the metrics.
         /// </summary>
-        private void HandleSessionProgress(Task task, Guid sessionId, TaskSessionProgress status, IUserInfo user)
+        private void HandleSessionProgress(MasterTask task, Guid sessionId, TaskSessionProgress status, IUserInfo user)
         {
             if (status == TaskSessionProgress.Success)
             {
@@ -211,13 +210,13 @@ namespace Scheduler.Master.Task
             {
                 _metrics.TaskFailedMaster();
             }
-            List<Action<Task, Guid, TaskSessionProgress, IUserInfo>> listeners;
+            List<Action<MasterTask, Guid, TaskSessionProgress, IUserInfo>> listeners;
             lock (_listeners)
             {
                 // Listeners are called on a copy, so a listener can register another listener
                 // without deadlocking or changing the list being enumerated. An exception in one
                 // listener is logged and does not stop the others.
-                listeners = new List<Action<Task, Guid, TaskSessionProgress, IUserInfo>>(_listeners);
+                listeners = new List<Action<MasterTask, Guid, TaskSessionProgress, IUserInfo>>(_listeners);
             }
             foreach (var listener in listeners)
             {
@@ -241,7 +240,7 @@ namespace Scheduler.Master.Task
             lock (_statusLock)
             {
                 CheckActive();
-                Task existingTask;
+                MasterTask existingTask;
                 if (_taskIndex.TryGetValue(taskId, out existingTask))
                 {
                     if (existingTask.WasAdded)
@@ -258,7 +257,7 @@ namespace Scheduler.Master.Task
                 
                 // WasAdded is set before the task is published in the index, so HandleRemove never
                 // sees it unflagged.
-                var newTask = new Task(_clock, _log, _metrics, _executionManager, _storeFactory, HandleRemove, HandleSessionProgress, taskId, _taskSessionProgressTranslator) {WasAdded = true};
+                var newTask = new MasterTask(_clock, _log, _metrics, _executionManager, _storeFactory, HandleRemove, HandleSessionProgress, taskId, _taskSessionProgressTranslator) {WasAdded = true};
                 
                 _taskIndex[taskId] = newTask;
                 
@@ -268,7 +267,7 @@ namespace Scheduler.Master.Task
 
         public ITask Get(Guid taskId)
         {
-            Task task;
+            MasterTask task;
             lock (_statusLock)
             {
                 CheckActive();
@@ -293,7 +292,7 @@ namespace Scheduler.Master.Task
         /// </summary>
         public ITask GetPossiblyNew(Guid taskId)
         {
-            Task task;
+            MasterTask task;
             Task<bool> waitForNew = null;
             lock (_statusLock)
             {
@@ -301,7 +300,7 @@ namespace Scheduler.Master.Task
                 _taskIndex.TryGetValue(taskId, out task);
                 if (task == null)
                 {
-                    task = new Task(_clock, _log, _metrics, _executionManager, _storeFactory, HandleRemove, HandleSessionProgress, taskId, _taskSessionProgressTranslator);
+                    task = new MasterTask(_clock, _log, _metrics, _executionManager, _storeFactory, HandleRemove, HandleSessionProgress, taskId, _taskSessionProgressTranslator);
                     _taskIndex[taskId] = task;
                     waitForNew = task.LoadNew();
                 }
@@ -349,7 +348,7 @@ namespace Scheduler.Master.Task
                     executorBySessionIndex.TryGetValue(session.ID, out executor);
                 }
                 
-                var task = new Task(_clock, _log, _metrics, _executionManager, _storeFactory, HandleRemove, HandleSessionProgress, taskInfo.ID, _taskSessionProgressTranslator);
+                var task = new MasterTask(_clock, _log, _metrics, _executionManager, _storeFactory, HandleRemove, HandleSessionProgress, taskInfo.ID, _taskSessionProgressTranslator);
                 // The load starts before the task is indexed, so until the next line runs, a
                 // lookup for this id can miss it.
                 result.Add(task.LoadExisting(taskInfo, session, executor, cancellation));
@@ -460,7 +459,7 @@ namespace Scheduler.Master.Task
         /// Returns true when the caller may treat the task as removed. While inactive it always
         /// returns true. A task flagged WasAdded is kept unless removeAdded is set.
         /// </summary>
-        private bool HandleRemove(Task task, bool removeAdded)
+        private bool HandleRemove(MasterTask task, bool removeAdded)
         {
             lock (_statusLock)
             {

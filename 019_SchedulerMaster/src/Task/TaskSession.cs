@@ -1,10 +1,10 @@
 namespace Scheduler.Master.Task
 {
+    using Task = System.Threading.Tasks.Task;
     using System;
     using System.Diagnostics.CodeAnalysis;
     using System.Threading.Tasks;
 
-    using Scheduler.Core.TaskExecution;
     using Scheduler.Domain.Model;
     using Scheduler.Master.Executor;
     using Scheduler.Monitoring;
@@ -33,7 +33,7 @@ namespace Scheduler.Master.Task
             ITaskSessionProgressTranslator progressTranslator)
         {
             this._clock = clock;
-            this._log = logScope.SubScope(this.GetType(), executorInfo: this, sessionInfoSupplier: this);
+            this._log = logScope.SubScope(this.GetType(), executorInfoSupplier: this, sessionInfoSupplier: this);
             this._metrics = metrics.With(this._log);
 
             this._checkPreconditionsAction = checkPreconditionsAction;
@@ -94,7 +94,7 @@ namespace Scheduler.Master.Task
 
             // This update runs only after preconditions pass and before an executor is reserved,
             // and it is the first progress event of the session.
-            await this._state.Update($"Execution result initiated", progressEvent: true, detail: this._state.Detail(DetailsTypeEnum.Info, FormatHelper.With("Changing task state to {0}", this._state.Status)));
+            await this._state.Update($"Execution result initiated", detail: this._state.Detail(DetailsTypeEnum.Information, FormatHelper.With("Changing task state to {0}", this._state.Status)));
 
 
             if (!await this.ReserveExecution(this._executionFactory))
@@ -121,7 +121,7 @@ namespace Scheduler.Master.Task
             if (!await this._state.Resume(sessionInfo))
             {
                 var detail = this._state.Detail(DetailsTypeEnum.Warning, "Execution session found but could not be resumed, session deleted");
-                await this.FinishSession(TaskExecutionStatus.Unknown, detail);
+                await this.FinishSession(TaskExecutionStatus.Reset, detail);
                 return;
             }
 
@@ -135,7 +135,7 @@ namespace Scheduler.Master.Task
             {
                 this._log.System.Warn("Execution session found during resume is not running in any slave scheduler and will be deleted.");
                 var detail = this._state.Detail(DetailsTypeEnum.Warning, "Execution session found but task not running in the slave scheduler, session deleted");
-                await this.FinishSession(TaskExecutionStatus.Unknown, detail);
+                await this.FinishSession(TaskExecutionStatus.Reset, detail);
                 return;
             }
 
@@ -151,7 +151,7 @@ namespace Scheduler.Master.Task
             {
                 this._log.System.Warn("ExecutionSession not in repository, will be terminated.");
                 var detail = this._state.Detail(DetailsTypeEnum.Warning, "Execution session not saved in store, terminated");
-                await this.FinishSession(TaskExecutionStatus.Unknown, detail);
+                await this.FinishSession(TaskExecutionStatus.Reset, detail);
                 return;
             }
 
@@ -161,7 +161,7 @@ namespace Scheduler.Master.Task
             {
                 this._log.System.Warn("Execution session found during reset is not running in any slave scheduler and will be deleted");
                 var detail = this._state.Detail(DetailsTypeEnum.Warning, "Execution session found but task not running in the slave scheduler, session deleted");
-                await this.FinishSession(TaskExecutionStatus.Unknown, detail);
+                await this.FinishSession(TaskExecutionStatus.Reset, detail);
                 return;
             }
 
@@ -277,7 +277,7 @@ namespace Scheduler.Master.Task
             if (!string.IsNullOrEmpty(message))
             {
                 this._log.Audit.Log(UseCase.TaskExecution, message: message);
-                detail = this._state.Detail(DetailsTypeEnum.Info, message);
+                detail = this._state.Detail(DetailsTypeEnum.Information, message);
             }
 
             // Started, Queued and Aborting are intermediate states and only update the stored
@@ -286,13 +286,13 @@ namespace Scheduler.Master.Task
             {
                 await this._state.Update("State change", newState, detail);
             }
-            else if (newState == TaskExecutionStatus.Success)
+            else if (newState == TaskExecutionStatus.FinishedSuccess)
             {
                 await this.FinishSession(newState, detail);
             }
-            else if (newState == TaskExecutionStatus.Failed)
+            else if (newState == TaskExecutionStatus.FinishedFail)
             {
-                await this.HandleExecutionFailure(newState, AbortReasonEnum.None, detail);
+                await this.HandleExecutionFailure(newState, AbortReasonEnum.Undefined, detail);
             }
             else if (newState == TaskExecutionStatus.Aborted)
             {
@@ -317,7 +317,7 @@ namespace Scheduler.Master.Task
 
             this._log.System.Info(FormatHelper.With("Message from slave: {0}", message));
             this._log.Audit.Log(UseCase.TaskExecution, message: message);
-            await this._state.Update("Execution message", detail: this._state.Detail(DetailsTypeEnum.Info, message));
+            await this._state.Update("Execution message", detail: this._state.Detail(DetailsTypeEnum.Information, message));
         }
 
         public async Task HandleExecutionScriptLogArchived(IExecution execution, ArchivedScriptLog archivedScriptLog)
@@ -330,10 +330,10 @@ namespace Scheduler.Master.Task
 
             this._log.System.Info(FormatHelper.With("Execution script log archived: {0}", archivedScriptLog.Id));
             await this._state.Update("Execution script log archived", 
-                scriptlogId: archivedScriptLog.Id, 
-                scriptlogLocation: archivedScriptLog.Location, 
-                scriptlogSize: archivedScriptLog.Size, 
-                detail: this._state.Detail(DetailsTypeEnum.Info, "Reference to scriptlog added"));
+                fileReferenceId: archivedScriptLog.Id, 
+                location: archivedScriptLog.Location, 
+                size: archivedScriptLog.Size, 
+                detail: this._state.Detail(DetailsTypeEnum.Information, "Reference to scriptlog added"));
         }
 
         private async Task ExecuteTask(DateTime startTime, Func<Task> prepareExecutionAction)
@@ -342,8 +342,8 @@ namespace Scheduler.Master.Task
             {
                 this._log.System.Info("Sending task to slave scheduler");
 
-                var detail = this._state.Detail(DetailsTypeEnum.Info, FormatHelper.With("Trying to start task. Sending task to slave scheduler {0}", this._execution.Executor.Name));
-                await this._state.Update("Execution start detail", detail: detail, progressEvent: false);
+                var detail = this._state.Detail(DetailsTypeEnum.Information, FormatHelper.With("Trying to start task. Sending task to slave scheduler {0}", this._execution.Executor.Name));
+                await this._state.Update("Execution start detail", detail: detail);
 
                 await prepareExecutionAction();
 
@@ -361,7 +361,7 @@ namespace Scheduler.Master.Task
             {
                 this._log.System.Error("Failed to start task on slave scheduler", e);
                 var detail = this._state.Detail(DetailsTypeEnum.Error, "Failed to start task in slave scheduler");
-                await this.HandleExecutionFailure(TaskExecutionStatus.UnableToStart, AbortReasonEnum.None, detail);
+                await this.HandleExecutionFailure(TaskExecutionStatus.Error, AbortReasonEnum.Undefined, detail);
             }
         }
 
@@ -393,37 +393,37 @@ namespace Scheduler.Master.Task
             {
                 this._log.System.Info("Could not execute task: {0}", e.Message);
                 this._log.Audit.Log(UseCase.TaskStart, message: "Max number of retries reached", resultCode: 80);
-                detail = this._state.Detail(DetailsTypeEnum.Info, e.Message);
-                status = TaskExecutionStatus.UnableToStart;
+                detail = this._state.Detail(DetailsTypeEnum.Information, e.Message);
+                status = TaskExecutionStatus.Error;
             }
             catch (NoExecutorFoundException e)
             {
                 this._log.System.Error("Could not reserve an executor for task: {0}", e.Message);
                 this._log.Audit.Log(UseCase.TaskStart, message: "No slaves found to execute task", resultCode: 40);
-                detail = this._state.Detail(DetailsTypeEnum.Info, e.ShortMessage);
-                status = TaskExecutionStatus.UnableToStart;
+                detail = this._state.Detail(DetailsTypeEnum.Information, e.ShortMessage);
+                status = TaskExecutionStatus.Error;
             }
             catch (AppNotExecutableException e)
             {
                 this._log.System.Info("Could not reserve an executor for task: {0}", e.Message);
                 this._log.Audit.Log(UseCase.TaskStart, message: e.Message, resultCode: e.ResultCode);
-                detail = this._state.Detail(DetailsTypeEnum.Info, e.ShortMessage);
-                status = TaskExecutionStatus.UnableToStart;
+                detail = this._state.Detail(DetailsTypeEnum.Information, e.ShortMessage);
+                status = TaskExecutionStatus.Error;
             }
             catch (Exception e)
             {
                 this._log.System.Error("Could not reserve an executor for task", e);
                 this._log.Audit.Log(UseCase.TaskStart, message: "Failed to find a slave to execute task", resultCode: 50);
-                status = TaskExecutionStatus.UnableToStart;
+                status = TaskExecutionStatus.Error;
             }
 
             // A factory that returns null without throwing still counts as a failed reservation.
             // status stays null only when an execution was obtained, so the return value is true
             // exactly when reservation succeeded.
-            status = status ?? (this._execution == null ? TaskExecutionStatus.UnableToStart : (TaskExecutionStatus?)null);
+            status = status ?? (this._execution == null ? TaskExecutionStatus.Error : (TaskExecutionStatus?)null);
 
             this._log.System.TraceInfo(TASKS, "Updating state when New Execution reserved");
-            await this._state.Update("Execution reservation attempted", status, detail, progressEvent: false);
+            await this._state.Update("Execution reservation attempted", status, detail);
             this._log.System.TraceInfo(TASKS, "Updated state when New Execution reserved");
 
             return !status.HasValue;
@@ -478,7 +478,7 @@ namespace Scheduler.Master.Task
 
             await this.ExecuteTask(startTime, async () =>
             {
-                await this._state.Update("Executing Retry", execution: this._execution, timeout: this._execution.TimeoutTime(startTime));
+                await this._state.Update("Executing Retry", execution: this._execution, abortTime: this._execution.TimeoutTime(startTime));
             });
 
             this._metrics.RetryTask();
@@ -499,23 +499,23 @@ namespace Scheduler.Master.Task
             {
                 this._log.System.Warn("Scheduler can't run tasks", e);
                 this._log.Audit.Log(UseCase.TaskStart, message: e.Message, resultCode: e.ResultCode);
-                status = TaskExecutionStatus.UnableToStart;
-                detail = this._state.Detail(DetailsTypeEnum.Info, e.ShortMessage);
+                status = TaskExecutionStatus.Error;
+                detail = this._state.Detail(DetailsTypeEnum.Information, e.ShortMessage);
             }
             catch (MaxRetriesReachedException e)
             {
                 this._log.System.Info("Max retries reached", e);
-                detail = this._state.Detail(DetailsTypeEnum.Info, e.Message);
+                detail = this._state.Detail(DetailsTypeEnum.Information, e.Message);
             }
             catch (TaskDisabledException e)
             {
                 this._log.System.Info("Task disabled", e);
                 this._log.Audit.Log(UseCase.TaskStart, message: "Task disabled", resultCode: 25);
-                status = TaskExecutionStatus.Disabled;
-                detail = this._state.Detail(DetailsTypeEnum.Info, e.Message);
+                status = TaskExecutionStatus.Skipped;
+                detail = this._state.Detail(DetailsTypeEnum.Information, e.Message);
             }
 
-            await this._state.Update("Failed preconditions", status, detail, progressEvent: false);
+            await this._state.Update("Failed preconditions", status, detail);
             return false;
         }
 

@@ -16,7 +16,7 @@ namespace Scheduler.Master.Task
             {
                 case TaskExecutionStatus.FinishedSuccess:
                     return TaskSessionProgress.Success;
-                case TaskExecutionStatus.FinishedAborted:
+                case TaskExecutionStatus.Aborted:
                     return TaskSessionProgress.Aborted;
                 default:
                     return TaskSessionProgress.Failure;

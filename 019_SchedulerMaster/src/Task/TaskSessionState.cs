@@ -2,13 +2,8 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Garvovex.Sense.Common.Logging;
-using Garvovex.Sense.Communication.Transport.ServiceCommunication;
 using Garvovex.Sense.ExtendedFramework;
-using Scheduler.Communication.Client.Transport.Callbacks.Details;
-using Scheduler.Communication.Client.Transport.Callbacks.Monitor;
-using Scheduler.Core.Repository.Stores;
 using Scheduler.Domain.Model;
-using Scheduler.Domain.Model.Settings;
 using Scheduler.Master.Executor;
 using Scheduler.Master.Info;
 using Scheduler.Monitoring;
@@ -157,7 +152,7 @@ namespace Scheduler.Master.Task
             // ID.
             await Update("Session created", execution: execution).ConfigureAwait(false);
 
-            _log.Audit.Log(UseCase.Initiating, text: message);
+            _log.Audit.Log(UseCase.Initiating, message: message);
         }
 
         public async Task StartRetry(DateTime startTime, int retries)
@@ -179,7 +174,7 @@ namespace Scheduler.Master.Task
 
             // Passing retries forces the session to be written. Resetting the abort reason clears
             // any abort from the previous attempt.
-            await Update("Retry", retries: retries, abortReason: AbortReasonEnum.None).ConfigureAwait(false);
+            await Update("Retry", retries: retries, abortReason: AbortReasonEnum.Undefined).ConfigureAwait(false);
         }
 
         public async Task<bool> Resume(ExecutionSession sessionInfo)
@@ -275,7 +270,7 @@ namespace Scheduler.Master.Task
                     "Changing task state from {0} to {1}",
                     origStatus, status);
 
-                _log.Audit.Log(UseCase.Updating, text: message);
+                _log.Audit.Log(UseCase.Updating, message: message);
 
                 result.Details.Add(Detail(DetailsTypeEnum.Information, message));
 
@@ -308,7 +303,7 @@ namespace Scheduler.Master.Task
                     "Execution result in non-terminal state found but no session, resetting");
 
                 await Update("Reset when in non-terminal state and no session", 
-                    status: TaskExecutionStatus.FinishedAbort,
+                    status: TaskExecutionStatus.Aborted,
                     detail: detail).ConfigureAwait(false);
             }            
         }

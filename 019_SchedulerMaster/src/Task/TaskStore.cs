@@ -21,6 +21,7 @@ using Scheduler.Monitoring.Util;
 namespace Scheduler.Master.Task
 {
     using Task = System.Threading.Tasks.Task;
+    using SchemaEvent = Scheduler.Domain.Model.SchemaEvent;
 
     public class TaskStore : ITaskStore
     {
@@ -46,7 +47,7 @@ namespace Scheduler.Master.Task
             return AccessWithoutTimeout(c => c.GetMany<Domain.Model.Task>(cancellationToken: _cancellationToken));
         }
 
-        public async Task<ITask> LoadTask(Guid id)
+        public async Task<Domain.Model.ITask> LoadTask(Guid id)
         {
             return await Access(c => c.GetTask(id, _cancellationToken));
         }
@@ -65,7 +66,7 @@ namespace Scheduler.Master.Task
             {
                 reloadTask = await Access(async c => await c.Get<Domain.Model.ReloadTask>(id, _cancellationToken));
             }
-            else if (type == TaskTypeEnum.ExecutableProgram)
+            else if (type == TaskTypeEnum.ExternalProgram)
             {
                 externalProgramTask = await Access(c => c.Get<Domain.Model.ExternalProgramTask>(id, _cancellationToken));
             }
@@ -147,7 +148,7 @@ namespace Scheduler.Master.Task
 
         public Task<List<ExecutionSession>> LoadAllExecutionSessions()
         {
-            return Access(c => c.GetMany<ExecutionSession>(orderByDescending: true));
+            return Access(c => c.GetMany<ExecutionSession>());
         }
 
         /// <summary>
@@ -197,7 +198,7 @@ namespace Scheduler.Master.Task
         /// Returns the lowest Next Execution of the schedules of the given task.
         /// If there are no schedules (e.g. because they are not enabled), SQLMinValue is returned
         /// </summary>
-        public async Task<DateTime> LoadNextTaskExecutionTime(ITask task)
+        public async Task<DateTime> LoadNextTaskExecutionTime(Domain.Model.ITask task)
         {
             if (!task.Enabled)
             {
@@ -213,7 +214,7 @@ namespace Scheduler.Master.Task
                     case TaskTypeEnum.Reload:
                         schemaEvents = await Access(c => c.GetMany<SchemaEvent>("ReloadTask.ID eq " + task.ID, true, _cancellationToken));
                         break;
-                    case TaskTypeEnum.ExecutableProgram:
+                    case TaskTypeEnum.ExternalProgram:
                         schemaEvents =
                             await Access(c => c.GetMany<SchemaEvent>("ExternalProgramTask.ID eq " + task.ID, true, _cancellationToken));
                         break;
@@ -281,7 +282,7 @@ namespace Scheduler.Master.Task
             return Access(c => c.Get<FileReference>(fileReferenceId, _cancellationToken));
         }
 
-        private static bool FilterSchemaEvent(SchemaEvent schemaEvent)
+        private static bool FilterSchemaEvent(Domain.Model.SchemaEvent schemaEvent)
         {
             try
             {

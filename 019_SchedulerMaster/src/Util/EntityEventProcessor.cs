@@ -25,7 +25,7 @@ namespace Scheduler.Master.Util
     [SuppressMessage("Microsoft.Design", "CA1001:TypesThatOwnDisposableFieldsShouldBeDisposable")]
     public class EntityEventProcessor
     {
-        private const TraceLogFacility ENTITY_EVENTS = TraceLogFacility.CommunicationEvents;
+        private const TraceLogFacility ENTITY_EVENTS = TraceLogFacility.EntityEvents;
         private static readonly TimeSpan DefaultResetRetryInterval = TimeSpan.FromSeconds(60);
         private static readonly TimeSpan DeletedSleepDuration = TimeSpan.FromSeconds(10);
         private readonly IClock _clock;

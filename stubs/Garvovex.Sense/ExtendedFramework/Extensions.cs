@@ -34,6 +34,23 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
 
     public static class TaskExtensions
     {
+        /// <summary>A task that completes when the given one ends, whether or not it failed.</summary>
+        public static Task IgnoreException(this Task task) => task.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.ExecuteSynchronously);
+
+        /// <summary>Runs the action after the task succeeded; a failure or cancellation is passed on.</summary>
+        public static Task Then(this Task task, Action next) =>
+            task.ContinueWith(t =>
+            {
+                t.GetAwaiter().GetResult();
+                next();
+            }, TaskContinuationOptions.ExecuteSynchronously);
+
+        public static Task Then<T>(this Task<T> task, Action<T> next) =>
+            task.ContinueWith(t => next(t.GetAwaiter().GetResult()), TaskContinuationOptions.ExecuteSynchronously);
+
+        public static Task Then<T>(this Task<T> task, Func<T, Task> next) =>
+            task.ContinueWith(t => next(t.GetAwaiter().GetResult()), TaskContinuationOptions.ExecuteSynchronously).Unwrap();
+
         /// <summary>A task that ends as the given one, except that a failure with a TException is handed to the
         /// handler and counts as success.</summary>
         public static Task Catch<TException>(this Task task, Action<TException> handler) where TException : Exception

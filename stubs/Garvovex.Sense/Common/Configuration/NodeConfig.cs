@@ -67,9 +67,9 @@ namespace Garvovex.Sense.Common.Configuration
                 : (T)TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text.Trim());
         }
 
-        public static explicit operator NodeConfigValue<T>(T value) => new NodeConfigValue<T>(value);
+        public static implicit operator NodeConfigValue<T>(T value) => new NodeConfigValue<T>(value);
 
-        public static explicit operator T(NodeConfigValue<T> value) => value.Value;
+        public static implicit operator T(NodeConfigValue<T> value) => value.Value;
 
         public override string ToString() => Convert.ToString(Value, CultureInfo.InvariantCulture);
     }
