@@ -1,0 +1,9 @@
+namespace Garvovex.Installer.Domain.Entity
+{
+    public enum InstallOperation
+    {
+        Install,
+        Uninstall,
+        Unpack
+    }
+}

@@ -1,0 +1,9 @@
+using Garvovex.Installer.Domain.Entity;
+
+namespace Garvovex.Installer.Domain.Interfaces
+{
+    public interface IManifestExtractor
+    {
+        InstallManifest ExtractManifest();
+    }
+}

@@ -1,0 +1,12 @@
+namespace Garvovex.Installer.Utility
+{
+    public enum CommandLineInstallOperationEnum
+    {
+        Help,
+        Ui,
+        Install,
+        Uninstall,
+        Unpack,
+        Incompatible
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garvovex.Installer.Utility.Interfaces
+{
+    public interface IFileSystemManager
+    {
+        bool DirectoryExists(string path);
+    }
+}
