@@ -40,7 +40,7 @@ namespace Garvovex.Installer.Domain
                 return Invalid(InstallOperation.Install, string.Format(CommonStrings.INSTALL_FOLDER_MISSING_MESSAGE, installLocation));
 
             var patches = _registryManager.GetInstalledPatches(manifest.ProductCode);
-            if (patches.Any(p => p.PatchCode == manifest.PatchCode))
+            if (patches.Any(p => string.Equals(p.PatchCode, manifest.PatchCode, StringComparison.OrdinalIgnoreCase)))
                 return Invalid(InstallOperation.Install, string.Format(CommonStrings.ALREADY_INSTALLED_MESSAGE, manifest.DisplayName));
 
             var newer = patches.FirstOrDefault(p => new Version(p.Version) >= new Version(manifest.Version));
@@ -70,7 +70,7 @@ namespace Garvovex.Installer.Domain
 
         private bool IsInstalled(InstallManifest manifest)
         {
-            return _registryManager.GetInstalledPatches(manifest.ProductCode).Any(p => p.PatchCode == manifest.PatchCode);
+            return _registryManager.GetInstalledPatches(manifest.ProductCode).Any(p => string.Equals(p.PatchCode, manifest.PatchCode, StringComparison.OrdinalIgnoreCase));
         }
 
         private static InstallConfiguration Invalid(InstallOperation operation, string message)

@@ -61,7 +61,7 @@ namespace Garvovex.Installer.Domain
             {
                 try
                 {
-                    foreach (var oldPatch in _registryManager.GetInstalledPatches(manifest.ProductCode).Where(p => p.PatchCode != manifest.PatchCode))
+                    foreach (var oldPatch in _registryManager.GetInstalledPatches(manifest.ProductCode).Where(p => !string.Equals(p.PatchCode, manifest.PatchCode, StringComparison.OrdinalIgnoreCase)))
                         _patchUninstaller.Uninstall(oldPatch);
                 }
                 catch (Exception e)
@@ -106,7 +106,7 @@ namespace Garvovex.Installer.Domain
 
         public InstallationResult Uninstall(InstallManifest manifest, bool hasUi, bool startServices)
         {
-            var patch = _registryManager.GetInstalledPatches(manifest.ProductCode).FirstOrDefault(p => p.PatchCode == manifest.PatchCode);
+            var patch = _registryManager.GetInstalledPatches(manifest.ProductCode).FirstOrDefault(p => string.Equals(p.PatchCode, manifest.PatchCode, StringComparison.OrdinalIgnoreCase));
             if (patch == null)
                 return Failed(string.Format(CommonStrings.UPDATE_NOT_INSTALLED_MESSAGE, manifest.DisplayName));
 
