@@ -78,6 +78,10 @@ namespace Installer.Tests
         {
             foreach (var patch in new RegistryManager().GetInstalledPatches(Manifest.ProductCode))
                 new RegistryManager().UnregisterPatch(patch.ProductCode, patch.PatchCode);
+            var backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                      "Garvovex", "Installer", "Backup", Manifest.PatchCode);
+            if (Directory.Exists(backup))
+                Directory.Delete(backup, true);
             Msi.UnregisterProduct(Manifest.ProductCode);
             ServiceControlManager.DeleteService(ServiceName);
             Directory.Delete(Folder, true);
