@@ -135,9 +135,13 @@ namespace RepositoryService
             {
                 id = IdOf(body) ?? Guid.NewGuid();
                 if (_byId.ContainsKey(id)) return null;
-                stored = body.DeepClone().AsObject();
-                RemoveProperty(stored, "id");
-                stored["id"] = id.ToString();
+                // The id leads, then the body's own properties.
+                stored = new JsonObject { ["id"] = id.ToString() };
+                foreach (var pair in body.DeepClone().AsObject().ToList())
+                {
+                    if (string.Equals(pair.Key, "id", StringComparison.OrdinalIgnoreCase)) continue;
+                    stored[pair.Key] = pair.Value?.DeepClone();
+                }
                 var now = Now();
                 if (!Filter.TryGetProperty(stored, "createdDate", out var created) || IsMinDate(created))
                 {

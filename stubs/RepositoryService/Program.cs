@@ -14,6 +14,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -73,6 +74,9 @@ namespace RepositoryService
 
     public sealed class Repository
     {
+        /// <summary>Text as it is: no \u escapes for quotes or angle brackets.</summary>
+        private static readonly JsonSerializerOptions Wire = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         private readonly EntityStore _store = new EntityStore();
         private readonly Notifier _notifier;
         private readonly Rules _rules;
@@ -449,7 +453,7 @@ namespace RepositoryService
         {
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/json; charset=utf-8";
-            await ctx.Response.WriteAsync(body.ToJsonString());
+            await ctx.Response.WriteAsync(body.ToJsonString(Wire));
         }
 
         private static Task Status(HttpContext ctx, int status, string message) =>
