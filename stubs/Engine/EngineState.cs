@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,7 +31,7 @@ namespace Engine
             if (!string.IsNullOrEmpty(seed))
             {
                 // The apps of a repository seed ("app": [{id, name}]) give the documents their names.
-                var root = JsonNode.Parse(File.ReadAllText(seed)).AsObject();
+                var root = JsonNode.Parse(File.ReadAllText(seed), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }).AsObject();
                 foreach (var pair in root.Where(p => p.Key.Equals("app", StringComparison.OrdinalIgnoreCase)))
                     foreach (var app in pair.Value?.AsArray().OfType<JsonObject>() ?? Enumerable.Empty<JsonObject>())
                         if (app["id"] != null) _appNames[app["id"].ToString()] = app["name"]?.ToString() ?? "";

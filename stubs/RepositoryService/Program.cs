@@ -2,6 +2,8 @@
 // entities by type seeded from a JSON file, with filters, change notifications, plain rule
 // evaluation, log archiving, user directory sync states and app exports. It answers every licence
 // question with "no licence".
+// Not written: the push of `app.update` messages into the PostgreSQL queue that the app
+// distribution service reads; `notification/mq` only keeps its subscriptions.
 //
 // Start: dotnet RepositoryService.dll --seed seed-scheduler.json [--port 4242] [--hostname localhost]
 //        [--cert FILE.pfx --certPassword PW] [--scriptLogFolder DIR] [--logRoot DIR]
@@ -101,7 +103,7 @@ namespace RepositoryService
             var seed = config["seed"];
             if (!string.IsNullOrEmpty(seed))
             {
-                _store.Seed(JsonNode.Parse(File.ReadAllText(seed)).AsObject());
+                _store.Seed(JsonNode.Parse(File.ReadAllText(seed), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }).AsObject());
                 _log.LogInformation("Seeded from {Seed}: {Types}", seed, string.Join(", ", _store.Types.Select(t => t + "=" + _store.GetAll(t).Count)));
             }
             _rules = new Rules(_store);
