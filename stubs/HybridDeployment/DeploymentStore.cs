@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace HybridDeployment
@@ -38,20 +39,16 @@ namespace HybridDeployment
             added = null;
             if (deployment == null) return "a deployment must be a JSON object";
 
-            var id = (string)deployment["id"];
-            if (id == null)
-            {
-                id = Guid.NewGuid().ToString();
-                deployment["id"] = id;
-            }
-            else if (!Guid.TryParse(id, out _))
-            {
-                return $"deployment id '{id}' is not a GUID";
-            }
+            var idNode = deployment["id"];
+            if (idNode != null && (idNode.GetValueKind() != JsonValueKind.String || !Guid.TryParse((string)idNode, out _)))
+                return $"deployment id {idNode.ToJsonString()} is not a GUID";
 
-            var serviceUrl = deployment["serviceUrl"]?.GetValueKind() == System.Text.Json.JsonValueKind.String ? (string)deployment["serviceUrl"] : null;
+            var serviceUrl = deployment["serviceUrl"]?.GetValueKind() == JsonValueKind.String ? (string)deployment["serviceUrl"] : null;
             if (serviceUrl == null || !Uri.TryCreate(serviceUrl, UriKind.Absolute, out _))
-                return $"deployment {id}: serviceUrl must be an absolute URL";
+                return $"deployment {idNode?.ToJsonString() ?? "without id"}: serviceUrl must be an absolute URL";
+
+            var id = idNode == null ? Guid.NewGuid().ToString() : (string)idNode;
+            deployment["id"] = id;
 
             lock (_lock)
             {

@@ -33,7 +33,15 @@ namespace HybridDeployment
             }
 
             var deployments = new DeploymentStore();
-            if (deploymentsFile != null) deployments.LoadFile(deploymentsFile);
+            try
+            {
+                if (deploymentsFile != null) deployments.LoadFile(deploymentsFile);
+            }
+            catch (Exception e) when (e is IOException || e is InvalidDataException || e is JsonException)
+            {
+                Console.Error.WriteLine(e.Message);
+                return 1;
+            }
 
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
             builder.WebHost.ConfigureKestrel(options =>

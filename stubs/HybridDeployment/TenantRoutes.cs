@@ -263,7 +263,7 @@ namespace HybridDeployment
 
             files.MapPatch("/{fileId}", async (HttpContext http, string fileId) =>
             {
-                if (http.Request.ContentType != "application/offset+octet-stream")
+                if (http.Request.ContentType?.Split(';')[0].Trim() != "application/offset+octet-stream")
                     return Results.StatusCode(StatusCodes.Status415UnsupportedMediaType);
                 if (!long.TryParse(http.Request.Headers["Upload-Offset"], out var offset))
                     return Results.BadRequest(Message("Upload-Offset is required"));
