@@ -21,7 +21,8 @@ namespace HybridDeployment
 
         public void LoadFile(string path)
         {
-            var array = JsonNode.Parse(File.ReadAllText(path)) as JsonArray
+            // The file may hold // comments.
+            var array = JsonNode.Parse(File.ReadAllText(path), documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }) as JsonArray
                         ?? throw new InvalidDataException($"{path}: expected a JSON array of deployments");
             foreach (var node in array)
             {
