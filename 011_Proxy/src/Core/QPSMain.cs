@@ -1,4 +1,3 @@
-using Proxy.Configuration;
 using Proxy.DefaultModules.Authentication;
 using Proxy.Domain.Model;
 using Proxy.Monitoring;

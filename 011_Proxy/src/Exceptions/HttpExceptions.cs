@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Runtime.Serialization;
 
 using Proxy.Core.Connection;
-using Proxy.Core.RequestHandling;
 using Proxy.Localization;
 
 using Garvovex.Sense.Common.Communication.SAML;

@@ -5,12 +5,10 @@ using Proxy.Communication.HttpChannel;
 using Proxy.Communication.WebSocketProtocol;
 using Proxy.Core;
 using Proxy.Core.Connection;
-using Proxy.Domain.Enum;
 using Proxy.Domain.Model;
 using Proxy.Exceptions;
 using Proxy.Localization;
 using Proxy.Settings;
-using Proxy.Settings.Model.SenseArgs;
 using Garvovex.Sense.Communication.Communication.Proxy;
 using Garvovex.Sense.Logging;
 

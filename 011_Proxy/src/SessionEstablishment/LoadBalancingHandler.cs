@@ -12,7 +12,6 @@ using Proxy.Monitoring;
 using Proxy.Util;
 using Proxy.Exceptions;
 using Proxy.Localization;
-using Proxy.PowerShell;
 using Garvovex.Sense.Communication.Communication.Header;
 using Garvovex.Sense.Communication.Communication.Proxy;
 using Garvovex.Sense.Logging;

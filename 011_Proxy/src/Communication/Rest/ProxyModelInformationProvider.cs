@@ -9,7 +9,6 @@ using Proxy.Api;
 using Proxy.Domain;
 using Proxy.Domain.Exceptions;
 using Proxy.Domain.Model;
-using Proxy.Domain.Rest;
 using Proxy.OpenApi;
 using Proxy.Settings;
 

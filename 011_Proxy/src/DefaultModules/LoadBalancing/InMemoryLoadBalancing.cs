@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Proxy.Core;
-using Proxy.Localization.GarvovexSenseProxy;
 using Proxy.Util;
 using Garvovex.Sense.Common;
 using Garvovex.Sense.ExtendedFramework.Extensions;

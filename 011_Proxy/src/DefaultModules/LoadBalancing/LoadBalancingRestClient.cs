@@ -1,7 +1,6 @@
 using System;
 using Proxy.Communication.Rest;
 using Proxy.Core;
-using Proxy.Localization.GarvovexSenseProxy;
 using Proxy.Util;
 using Garvovex.Sense.Common;
 using Garvovex.Sense.Common.Communication.REST.Client;

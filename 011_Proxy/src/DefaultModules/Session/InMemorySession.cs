@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Proxy.Core;
-using Proxy.Localization.GarvovexSenseProxy;
 using Proxy.Util;
 using Garvovex.Sense.Common;
 using Garvovex.Sense.Common.Logging;
