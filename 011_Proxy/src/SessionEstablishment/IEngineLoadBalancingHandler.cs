@@ -1,0 +1,11 @@
+using System;
+
+namespace Proxy.SessionEstablishment
+{
+    /// <summary>
+    /// Load balancing of engine requests.
+    /// </summary>
+    public interface IEngineLoadBalancingHandler : ILoadBalancingHandler, IDisposable
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Proxy.SessionEstablishment
+{
+    /// <summary>
+    /// Load balancing of printing requests.
+    /// </summary>
+    public interface IPrintingLoadBalancingHandler : ILoadBalancingHandler
+    {
+    }
+}
