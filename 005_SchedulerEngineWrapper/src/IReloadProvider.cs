@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 
 using Scheduler.Domain.Model;
 using Scheduler.EngineWrapper.EventArguments;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.EngineWrapper
 {

@@ -12,6 +12,7 @@ using Scheduler.EngineWrapper.Exceptions;
 using Scheduler.EngineWrapper.Model;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.EngineWrapper
 {

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Garvovex.Sense.ExtendedFramework.Extensions
@@ -12,6 +13,9 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
     {
         /// <summary>Formats an interpolated string with the invariant culture.</summary>
         public static string AsInvariant(this FormattableString formattable) => formattable.ToString(CultureInfo.InvariantCulture);
+
+        /// <summary>An already formatted text, as it is.</summary>
+        public static string AsInvariant(this string text) => text;
     }
 
     public static class UriBuilderExtensions
@@ -34,6 +38,26 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
 
     public static class TaskExtensions
     {
+        /// <summary>A cancelled task is handed to the handler and counts as success; other outcomes pass on.</summary>
+        public static Task HandleCanceled(this Task task, Action handler) =>
+            task.ContinueWith(t =>
+            {
+                if (t.IsCanceled)
+                {
+                    handler();
+                    return;
+                }
+                t.GetAwaiter().GetResult();
+            }, TaskContinuationOptions.ExecuteSynchronously);
+
+        /// <summary>Runs the action when the task has ended in any way; the task's outcome passes on.</summary>
+        public static Task Finally(this Task task, Action action) =>
+            task.ContinueWith(t =>
+            {
+                action();
+                t.GetAwaiter().GetResult();
+            }, TaskContinuationOptions.ExecuteSynchronously);
+
         /// <summary>A task that completes when the given one ends, whether or not it failed.</summary>
         public static Task IgnoreException(this Task task) => task.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.ExecuteSynchronously);
 
@@ -47,6 +71,23 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
 
         public static Task Then<T>(this Task<T> task, Action<T> next) =>
             task.ContinueWith(t => next(t.GetAwaiter().GetResult()), TaskContinuationOptions.ExecuteSynchronously);
+
+        /// <summary>Starts the next step after the task succeeded, unless the token was cancelled by then.</summary>
+        public static Task Then(this Task task, Func<Task> next, CancellationToken cancellation) =>
+            task.ContinueWith(t =>
+            {
+                t.GetAwaiter().GetResult();
+                cancellation.ThrowIfCancellationRequested();
+                return next();
+            }, TaskContinuationOptions.ExecuteSynchronously).Unwrap();
+
+        public static Task<T> Then<T>(this Task task, Func<Task<T>> next, CancellationToken cancellation) =>
+            task.ContinueWith(t =>
+            {
+                t.GetAwaiter().GetResult();
+                cancellation.ThrowIfCancellationRequested();
+                return next();
+            }, TaskContinuationOptions.ExecuteSynchronously).Unwrap();
 
         public static Task Then<T>(this Task<T> task, Func<T, Task> next) =>
             task.ContinueWith(t => next(t.GetAwaiter().GetResult()), TaskContinuationOptions.ExecuteSynchronously).Unwrap();
@@ -123,7 +164,7 @@ namespace Garvovex.Sense.Common.Communication
             }
         }
 
-        /// <summary>For example https://host:5050/qss/ or, for the engine, wss://host:4747/.</summary>
+        /// <summary>For example https://host:5050/qss/ or, for the engine, ws://host:4747/.</summary>
         public static Uri GetServiceURL(ServiceType serviceType, string hostName, int port)
         {
             switch (serviceType)
@@ -131,7 +172,7 @@ namespace Garvovex.Sense.Common.Communication
                 case ServiceType.RepositoryService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qrs/", hostName, port));
                 case ServiceType.ProxyService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qps/", hostName, port));
                 case ServiceType.SchedulerService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qss/", hostName, port));
-                default: return new Uri(string.Format(CultureInfo.InvariantCulture, "wss://{0}:{1}/", hostName, port));
+                default: return new Uri(string.Format(CultureInfo.InvariantCulture, "ws://{0}:{1}/", hostName, port));
             }
         }
     }

@@ -41,6 +41,8 @@ namespace Garvovex.Sense.Common.Ioc
             builder.RegisterType<CertSetup>().As<ICertSetup>().SingleInstance();
             builder.RegisterType<CertificatesInstalled>().As<ICertificatesInstalled>().SingleInstance();
             builder.RegisterType<AppSettingsUtil>().As<IAppSettingsUtil>().SingleInstance();
+            builder.RegisterType<Garvovex.Sense.Communication.Communication.WebSocketProtocol.WebSocketFactory>()
+                .As<Garvovex.Sense.Communication.Communication.WebSocketProtocol.IWebSocketFactory>().SingleInstance();
         }
     }
 }
