@@ -35,7 +35,7 @@ namespace Scheduler.Slave
       ITaskVerification taskVerification,
       ITaskFactory taskFactory)
     {
-      _log = logScope.SubScope(GetType(), settingsManager: settingsManager);
+      _log = logScope.SubScope(GetType(), serviceInfoSupplier: settingsManager);
       _settingsManager = settingsManager;
       _masterManager = masterManager;
       _engineConnectionManager = engineConnectionManager;

@@ -51,7 +51,7 @@ namespace Scheduler.Slave.Execution
                 // its executor.
                 ExecutionSession executionSession = new ExecutionSession(executionId, user);
 
-                ISchedulerTask task = _taskFactory.Create(taskId, user, _log.SubScope(GetType(), sessionSupplier: executionSession));
+                ISchedulerTask task = _taskFactory.Create(taskId, user, _log.SubScope(GetType(), sessionInfoSupplier: executionSession));
                 if (task == null)
                 {
                     _log.System.Info(FormatHelper.With("Task {0} not found, can not be started", taskId));

@@ -8,6 +8,7 @@ using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
 using Scheduler.Slave.Master;
 using Scheduler.Slave.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Slave.Execution
 {
@@ -32,7 +33,7 @@ namespace Scheduler.Slave.Execution
 
         public Executor(IExecutionSession executionSession, ISchedulerTask task, IMasterManager masterManager, IMetrics metrics, ILogScope logScope)
         {
-            this._log = logScope.SubScope(GetType(), null, task, sessionSupplier: executionSession);
+            this._log = logScope.SubScope(GetType(), null, task, sessionInfoSupplier: executionSession);
             SchedulerTask = task;
             ExecutionId = executionSession.Id;
             User = executionSession.User;

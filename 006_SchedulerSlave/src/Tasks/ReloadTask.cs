@@ -1,6 +1,5 @@
 using Scheduler.Communication.Wrapper.Repository;
 using Scheduler.Domain.Model;
-using Scheduler.Domain.Support.Comparers;
 using Scheduler.EngineWrapper;
 using Scheduler.EngineWrapper.EventArguments;
 using Scheduler.Monitoring.Logging.Scope;
