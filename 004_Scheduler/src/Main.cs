@@ -11,14 +11,10 @@ using Garvovex.Sense.Common.Configuration;
 using Garvovex.Sense.Common.Logging;
 using Scheduler.Application;
 using Scheduler.Bootstrap;
-using Scheduler.Communication.REST.Server;
 using Scheduler.Core;
-using Scheduler.Core.TaskExecution.Events;
 using Scheduler.Domain;
-using Scheduler.Domain.Models;
 using Scheduler.Monitoring.Logging;
 using Scheduler.Monitoring.Logging.Scope;
-using Scheduler.Slave.TaskExecution.EngineTaskExecution;
 using Garvovex.Sense.ExtendedFramework.Extensions;
 using Garvovex.Sense.Logging;
 

@@ -4,18 +4,15 @@ using Autofac;
 using Garvovex.Sense.Common.Logging;
 using Garvovex.Sense.Common.Monitoring;
 using Garvovex.Sense.Common.Security.Certificates;
-using Garvovex.Sense.Communication.Utility;
 using Garvovex.Sense.Logging;
 using Garvovex.Sense.IO;
 using Scheduler.Bootstrap;
 using Scheduler.Communication.Wrapper.Repository;
 using Scheduler.Core;
-using Scheduler.Core.Util;
 using Scheduler.Domain.Model;
-using Scheduler.Master.IOC;
 using Scheduler.Monitoring.Health;
 using Scheduler.Monitoring.Logging.Scope;
-using Scheduler.Slave.IOC;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Application
 {
@@ -112,7 +109,7 @@ namespace Scheduler.Application
             catch (Exception e)
             {
                 _log.System.Error("Failed when logging hardware information", e);
-                _log.Service.Log(UseCase.HardwareInformation, e.Message, "Hardware information", errorDetailLevel: 50, errorHint: "Failed when logging hardware information", exception: e);
+                _log.Service.Log(UseCase.HardwareInformation, e.Message, "Hardware information", resultCode: 50, errorMessage: "Failed when logging hardware information", exception: e);
                 // Rethrows so a hardware logging failure stops Start.
                 throw;
             }

@@ -6,7 +6,6 @@ using Garvovex.Sense.Common.Logging;
 using Garvovex.Sense.ExtendedFramework.Extensions;
 using Garvovex.Sense.IO;
 using Scheduler.Communication.Wrapper.Repository;
-using Scheduler.Core.Tasks.Support;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
 

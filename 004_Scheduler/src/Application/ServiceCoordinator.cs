@@ -18,6 +18,7 @@ using Scheduler.Monitoring.Util;
 using RestApiConfigurator = Scheduler.Master.Resources.RestApiConfigurator;
 using CoreRestApiConfigurator = Scheduler.Core.Resource.RestApiConfigurator;
 using Scheduler.Slave;
+using Task = System.Threading.Tasks.Task;
 
 namespace Scheduler.Application
 {

@@ -71,35 +71,6 @@ namespace Garvovex.Sense.Common.Security.Logging
 
 namespace Garvovex.Sense.Common
 {
-    public enum GarvovexService
-    {
-        Repository,
-        Proxy,
-        Scheduler,
-        Engine
-    }
-
-    /// <summary>Logs the machine's processors, memory and operating system to the service log.</summary>
-    public class HardwareInfo
-    {
-        private readonly IQSLogManager _logManager;
-        private readonly ILogMaster _logMaster;
-
-        public HardwareInfo(IQSLogManager logManager, ILogMaster logMaster)
-        {
-            _logManager = logManager;
-            _logMaster = logMaster;
-        }
-
-        public void LogHardwareInformation(UseCase useCase, GarvovexService service)
-        {
-            var message = string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                "{0} on {1}: {2} processors, OS {3}, 64-bit process {4}, CLR {5}",
-                service, Environment.MachineName, Environment.ProcessorCount, Environment.OSVersion, Environment.Is64BitProcess, Environment.Version);
-            _logMaster.AddServiceLogging(_logManager, GetType(), QSLogLevel.Info, null, null, null, "Hardware information", useCase, 0, "Success", message, null);
-        }
-    }
-
     public static class ConsoleUtility
     {
         public static bool GotConsole()
@@ -121,4 +92,41 @@ namespace Garvovex.Sense.Common
             Console.Write("\r" + new string(' ', Math.Max(0, Console.WindowWidth - 1)) + "\r");
         }
     }
+}
+
+namespace Garvovex.Sense.Common.Logging
+{
+    public enum GarvovexService
+    {
+        Repository,
+        Proxy,
+        Scheduler,
+        Engine
+    }
+
+}
+
+namespace Garvovex.Sense.Common.Monitoring
+{
+    /// <summary>Logs the machine's processors, memory and operating system to the service log.</summary>
+    public class HardwareInfo
+    {
+        private readonly IQSLogManager _logManager;
+        private readonly ILogMaster _logMaster;
+
+        public HardwareInfo(IQSLogManager logManager, ILogMaster logMaster)
+        {
+            _logManager = logManager;
+            _logMaster = logMaster;
+        }
+
+        public void LogHardwareInformation(UseCase useCase, GarvovexService service)
+        {
+            var message = string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                "{0} on {1}: {2} processors, OS {3}, 64-bit process {4}, CLR {5}",
+                service, Environment.MachineName, Environment.ProcessorCount, Environment.OSVersion, Environment.Is64BitProcess, Environment.Version);
+            _logMaster.AddServiceLogging(_logManager, GetType(), QSLogLevel.Info, null, null, null, "Hardware information", useCase, 0, "Success", message, null);
+        }
+    }
+
 }

@@ -32,6 +32,17 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
 
     public static class EnumerableExtensions
     {
+        /// <summary>The single flags set in a flags value, e.g. Stop | Start gives Stop, Start.</summary>
+        public static IEnumerable<T> AsList<T>(this T flags) where T : struct, Enum
+        {
+            var value = Convert.ToInt64(flags, CultureInfo.InvariantCulture);
+            return Enum.GetValues(typeof(T)).Cast<T>().Where(f =>
+            {
+                var bit = Convert.ToInt64(f, CultureInfo.InvariantCulture);
+                return bit != 0 && (value & bit) == bit;
+            }).ToList();
+        }
+
         public static string AsCommaSeparatedString(this IEnumerable items) =>
             items == null ? string.Empty : string.Join(", ", items.Cast<object>().Select(i => Convert.ToString(i, CultureInfo.InvariantCulture)));
     }

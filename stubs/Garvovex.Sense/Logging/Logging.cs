@@ -167,6 +167,9 @@ namespace Garvovex.Sense.Logging
     /// <summary>Writes audit activity and service entries as one line each, through the log manager's Audit and Service facilities.</summary>
     public interface ILogMaster
     {
+        /// <summary>Names the service the entries come from; a log manager given here is the default one.</summary>
+        void Initiate(GarvovexService service, IQSLogManager logManager);
+
         void AddAuditActivityLogging(IQSLogManager logManager, Type type, string userDirectory, string userId, string clientHost,
             string executionId, string packageId, string service, string objectId, string objectName, string commandSignature,
             string context, UseCase useCase, int resultCode, string outcome, string message, Exception exception, bool isError, QSLogLevel errorLevel);
@@ -181,11 +184,18 @@ namespace Garvovex.Sense.Logging
 
     public class LogMaster : ILogMaster
     {
+        public GarvovexService Service { get; private set; } = GarvovexService.Scheduler;
+
+        public void Initiate(GarvovexService service, IQSLogManager logManager)
+        {
+            Service = service;
+        }
+
         public void AddAuditActivityLogging(IQSLogManager logManager, Type type, string userDirectory, string userId, string clientHost,
             string executionId, string packageId, string service, string objectId, string objectName, string commandSignature,
             string context, UseCase useCase, int resultCode, string outcome, string message, Exception exception, bool isError, QSLogLevel errorLevel)
         {
-            var text = Join(userDirectory + "\\" + userId, clientHost, executionId, packageId, service, objectId, objectName, commandSignature,
+            var text = Join(Service, userDirectory + "\\" + userId, clientHost, executionId, packageId, service, objectId, objectName, commandSignature,
                 context, useCase, resultCode, outcome, message);
             Write(logManager.GetLogger(Facility.ProductionLogTaskActivity, type), isError ? errorLevel : QSLogLevel.Info, text, exception);
         }
