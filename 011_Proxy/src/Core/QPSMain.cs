@@ -13,7 +13,6 @@ using Garvovex.Sense.Common.Security.Certificates;
 using Garvovex.Sense.Common.Security.Logging;
 using Garvovex.Sense.Communication.Communication;
 using Garvovex.Sense.Communication.Security;
-using Garvovex.Sense.Communication.Utility;
 using Garvovex.Sense.ExtendedFramework.Extensions;
 using Garvovex.Sense.Logging;
 using Proxy.Communication.Rest;

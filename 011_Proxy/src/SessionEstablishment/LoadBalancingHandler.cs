@@ -11,6 +11,7 @@ using Proxy.Domain.Model;
 using Proxy.Monitoring;
 using Proxy.Util;
 using Proxy.Exceptions;
+using ModuleBase;
 using Proxy.Localization;
 using Garvovex.Sense.Communication.Communication.Header;
 using Garvovex.Sense.Communication.Communication.Proxy;

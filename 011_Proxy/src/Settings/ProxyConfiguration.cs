@@ -11,7 +11,6 @@ namespace Proxy.Settings
     using Garvovex.Sense.Common.Ioc.Attributes;
     using Garvovex.Sense.ExtendedFramework.Attributes;
     using Garvovex.Sense.ExtendedFramework.Extensions;
-    using Garvovex.Sense.ExtendedFramework.Reflection;
     using Ioc;
 
     using Garvovex.Sense.Logging;

@@ -11,6 +11,7 @@ using Proxy.SessionEstablishment;
 using Proxy.SessionEstablishment.Authentication;
 using Proxy.SessionEstablishment.Authentication.JWT;
 using Proxy.SessionEstablishment.Authentication.SAML;
+using Proxy.SessionEstablishment.Parsing;
 using Garvovex.Sense.Communication.Communication.Header;
 using Garvovex.Sense.ExtendedFramework.Collections;
 using Garvovex.Sense.Logging;

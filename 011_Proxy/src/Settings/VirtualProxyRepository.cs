@@ -14,7 +14,6 @@ using Proxy.Ioc;
 using Proxy.Monitoring;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Extensions;
-using Garvovex.Sense.ExtendedFramework.Http.Core;
 using Garvovex.Sense.Logging;
 
 namespace Proxy.Settings

@@ -27,7 +27,34 @@ namespace Garvovex.Sense.Logging
         SchedulerMonitoringService,
         Webservices,
         GarvovexSenseSchedulerService,
-        System
+        System,
+        AuditActivity,
+        AuditSecurity,
+        AuditSecurityLog,
+        ConnectionHandshake,
+        Configuration,
+        Default,
+        Event,
+        MessageOnly,
+        ModuleLoader,
+        PerformanceToolManager,
+        Proxies,
+        Proxy,
+        ProxyHttpStackEngine,
+        ProxyHttpStackRunner,
+        ProxyServiceInternal,
+        ProxyServiceOperations,
+        QPSAudit,
+        QPSCacheLogFacility,
+        RestAudit,
+        SaaS,
+        SENSE,
+        ServiceActivity,
+        ServiceHost,
+        ServiceLog,
+        ServiceSecurity,
+        SystemLog,
+        WebSocketPing
     }
 
     public enum QSLogLevel
@@ -240,8 +267,22 @@ namespace Garvovex.Sense.Logging
     {
         List<Tuple<Facility, IEnumerable<string>>> AdditionalColumns { get; }
         string LogConfigurationFilePath { get; }
-        List<Tuple<Facility, long>> MaxFileSizes { get; }
+        IList<Tuple<Facility, long>> MaxFileSizes { get; }
     }
+
+    public interface ILogData
+    {
+        string this[string column] { get; set; }
+    }
+
+    public class DefaultLoggingConfiguration : IQSLoggingConfiguration
+    {
+        public List<Tuple<Garvovex.Sense.Logging.Facility, IEnumerable<string>>> AdditionalColumns { get; protected set; }
+        public string LogConfigurationFilePath { get; protected set; }
+        public Garvovex.Sense.Common.Logging.LogDataFacilityMapping AdditionalColumnsLogDataMapping { get; protected set; }
+        public IList<Tuple<Garvovex.Sense.Logging.Facility, long>> MaxFileSizes { get; protected set; }
+    }
+
 
 }
 
@@ -330,16 +371,40 @@ namespace Garvovex.Sense.Common.Logging
         TaskAbort,
         TaskExecution,
         TaskStart,
-        TaskFinish
+        TaskFinish,
+        ServerStartup,
+        Shutdown,
+        ServiceAccountLogin,
+        LogProcessing,
+        Startup,
+        ProxyLicenseAccessApproval,
+        Setup,
+        MultipleSessionCookiesReceived,
+        ServerShutdown,
+        ReconfiguringCertificates,
+        Raptor,
+        Logout,
+        HttpResponseWarning,
+        ServiceStartup,
+        ServiceShutdown,
+        RequestListenerStop,
+        RequestListenerStart,
+        CommunicatioCleanup,
+        BackendWebSocketOpen,
+        StartupAuthetication,
+        SessionStart,
+        QvsClaimTicket,
+        ProxyStartupAndTermination,
+        ProxyServiceInbound,
+        LoginDescription,
+        GetWasRestarted,
+        GetSessionInfo,
+        BackendWebSocketClosed
     }
 
-    public interface ILogData
-    {
-        string this[string column] { get; set; }
-    }
 
     /// <summary>Values of a log entry's extra columns, by column name.</summary>
-    public class LogData : ILogData
+    public class LogData : Garvovex.Sense.Logging.ILogData
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
@@ -356,16 +421,10 @@ namespace Garvovex.Sense.Common.Logging
         }
     }
 
-    public class DefaultLoggingConfiguration : Garvovex.Sense.Logging.IQSLoggingConfiguration
-    {
-        public List<Tuple<Garvovex.Sense.Logging.Facility, IEnumerable<string>>> AdditionalColumns { get; protected set; }
-        public string LogConfigurationFilePath { get; protected set; }
-        public LogDataFacilityMapping AdditionalColumnsLogDataMapping { get; protected set; }
-        public List<Tuple<Garvovex.Sense.Logging.Facility, long>> MaxFileSizes { get; protected set; }
-    }
-
     public class LogDataFacilityMapping
     {
+        /// <summary>The log data whose columns each facility's entries carry.</summary>
+        public Dictionary<Garvovex.Sense.Logging.Facility, Garvovex.Sense.Logging.ILogData> Map { get; } = new Dictionary<Garvovex.Sense.Logging.Facility, Garvovex.Sense.Logging.ILogData>();
     }
 
     /// <summary>Receives the names of log files that have been rolled, to be archived.</summary>

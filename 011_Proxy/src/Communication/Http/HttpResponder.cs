@@ -12,7 +12,6 @@ using Proxy.Core.Connection.Validation;
 using Proxy.Exceptions;
 using Proxy.Localization;
 using Proxy.Properties;
-using Garvovex.Sense.Common.Localization;
 using Garvovex.Sense.Communication.Communication;
 using Garvovex.Sense.Communication.Communication.Header;
 using Garvovex.Sense.ExtendedFramework.Extensions;

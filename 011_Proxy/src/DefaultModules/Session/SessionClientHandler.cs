@@ -15,7 +15,6 @@ using Garvovex.Sense.Common;
 using Garvovex.Sense.Common.Communication.REST.Server;
 using Garvovex.Sense.Common.Logging;
 using Garvovex.Sense.ExtendedFramework.Extensions;
-using Garvovex.Sense.ExtendedFramework.Threading;
 using Garvovex.Sense.Logging;
 using ModuleBase;
 using SessionLogic;

@@ -10,6 +10,8 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
     public class RESTMethodLoggingAttribute : Attribute
     {
         public bool AuditActivityLog { get; set; }
+        public bool AuditSecurityLog { get; set; }
+        public bool AuditServiceLog { get; set; }
         public UseCase UseCase { get; set; }
         public GarvovexService Service { get; set; }
     }
