@@ -6,6 +6,9 @@ namespace Proxy.Domain.Model
         /// The values are implicit (Application = 0, Default = 1), so reordering them changes the
         /// stored numbers.
         /// </summary>
-        Application, Default
+        Application, Default,
+        // members the proxy (011) uses
+        Ui,
+        Api
     }
 }

@@ -25,5 +25,11 @@ namespace Proxy.Domain.Model
         /// Too many user assignments
         /// </summary>
         ExcessAssignment,
+        // members the proxy (011) uses
+        LoginAccessDenied,
+        UserDSingleAccessType,
+        NoCalAvailable,
+        Unknown,
+        ConcurrentAccessServiceFailure
     }
 }

@@ -16,7 +16,12 @@ namespace Proxy.Domain.Model {
         AppNotFound = 1,
         ProxyNotFound = 2,
         ProxyPrefixNotFound = 3,
-        AppNotEnabled = 4
+        AppNotEnabled = 4,
+        // members the proxy (011) uses
+        AppAssigned,
+        AppOpened,
+        BadRequest,
+        LoadBalancingFailed
     }
     /// <summary>
     /// enumerates lock types

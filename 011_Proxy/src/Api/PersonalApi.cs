@@ -115,7 +115,7 @@ namespace Proxy.Api
             // virtual proxy allows some anonymous access.
             if (_connectionDataValidator.TryGetTargetUri(connectionData, out targetUri)
                 && !string.IsNullOrEmpty(targetUri)
-                && connectionData.VirtualProxy.Settings.AnonymousAccessMode != AnonymousAccessModeEnum.NoAnonymous)
+                && connectionData.VirtualProxy.Settings.AnonymousAccessMode != AnonymousAccessModeEnum.NoAnonymousUser)
             {
                 // createTargetUri is false so that building the link does not register a new
                 // target URI for this request.

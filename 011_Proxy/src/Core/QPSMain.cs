@@ -660,7 +660,7 @@ namespace Proxy.Core
             else
             {
                 // This is a new proxy service settings (i.e. changed ID) so start listening after we fetched it
-                if (notificationEventArgs.ChangeInfo.ChangeType == ChangeType.Create)
+                if (notificationEventArgs.ChangeInfo.ChangeType == ChangeType.Add)
                 {
                     PollForSettings("Waiting for new proxy settings from local repository (after add notification)");
                 }

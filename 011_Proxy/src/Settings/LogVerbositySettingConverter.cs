@@ -93,8 +93,8 @@ namespace Proxy.Settings
         {
             switch (logVerbositySetting)
             {
-                case LogVerbosityAuditActivityEnum.Debug: return QSLogLevel.Debug;
-                case LogVerbosityAuditActivityEnum.Info: return QSLogLevel.Info;
+                case LogVerbosityAuditActivityEnum.Extended: return QSLogLevel.Debug;
+                case LogVerbosityAuditActivityEnum.Basic: return QSLogLevel.Info;
                 case LogVerbosityAuditActivityEnum.Off: return QSLogLevel.Off;
                 // Same fallback to Info as the full scale, for values outside Debug/Info/Off.
                 default: return QSLogLevel.Info;

@@ -10,6 +10,7 @@ namespace Proxy.Settings
 
     using Garvovex.Sense.Common.Ioc.Attributes;
     using Garvovex.Sense.ExtendedFramework.Attributes;
+    using Garvovex.Sense.ExtendedFramework.Reflection;
     using Garvovex.Sense.ExtendedFramework.Extensions;
     using Ioc;
 

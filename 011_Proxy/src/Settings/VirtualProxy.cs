@@ -141,7 +141,7 @@ namespace Proxy.Settings
             // A malformed header setting yields an empty collection rather than failing the
             // virtual proxy.
             AdditionalResponseHeaders = Parse( settings.AdditionalResponseHeaders, settings.Prefix );
-            if ( Settings.AuthenticationMethod == AuthenticationMethodEnum.HeaderAuthentication )
+            if ( Settings.AuthenticationMethod == AuthenticationMethodEnum.HeaderDynamicUserDirectory )
             {
                 HeaderAuthenticationDictionary = CreateDynamicHeaderAuthenticationCache();
             }

@@ -54,7 +54,8 @@ namespace Garvovex.Sense.Logging
         ServiceLog,
         ServiceSecurity,
         SystemLog,
-        WebSocketPing
+        WebSocketPing,
+        SENSE_PROXY_SERVICE
     }
 
     public enum QSLogLevel
@@ -64,7 +65,8 @@ namespace Garvovex.Sense.Logging
         Error,
         Warning,
         Info,
-        Debug
+        Debug,
+        Warn = Warning
     }
 
     public interface IQSBasicLog
@@ -404,7 +406,7 @@ namespace Garvovex.Sense.Common.Logging
 
 
     /// <summary>Values of a log entry's extra columns, by column name.</summary>
-    public class LogData : Garvovex.Sense.Logging.ILogData
+    public partial class LogData : Garvovex.Sense.Logging.ILogData
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 

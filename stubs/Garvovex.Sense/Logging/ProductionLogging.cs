@@ -34,6 +34,9 @@ namespace Garvovex.Sense.Logging
         {
         }
 
+        /// <summary>The result text of a failed call.</summary>
+        public static string GenerateErrorMessage(string reason) => "Error: " + reason;
+
         protected static Dictionary<string, string> Values(string[] columns, params object[] values)
         {
             var result = new Dictionary<string, string>();
@@ -136,6 +139,29 @@ namespace Garvovex.Sense.Logging
 namespace Garvovex.Sense.Common.Logging
 {
     using Garvovex.Sense.Logging;
+
+    public partial class LogData
+    {
+        public const string ProxySessionIdColumn = "ProxySessionId";
+
+        /// <summary>Log data of a proxy session (the id may be null) with the given extra columns.</summary>
+        public LogData(string proxySessionId, params string[] columns)
+            : this(new Dictionary<string, string> { [ProxySessionIdColumn] = proxySessionId }, new[] { ProxySessionIdColumn }.Concat(columns ?? new string[0]))
+        {
+        }
+    }
+
+    public static class TraceLoggerExtensions
+    {
+        public static void Info<T>(this ITraceLogger<T> traceLogger, IQSBasicLog log, T facility, string message) where T : struct
+            => traceLogger.InfoFormat(log, facility, message);
+
+        /// <summary>Errors of an active trace facility go to the log as errors.</summary>
+        public static void Error<T>(this ITraceLogger<T> traceLogger, IQSBasicLog log, T facility, string message, Exception ex = null) where T : struct
+        {
+            if (traceLogger.IsActive(facility)) log.Error("[" + facility + "] " + message, ex);
+        }
+    }
 
     /// <summary>Finds a service's rolled log files (any file of its log folder other than a facility's current
     /// "Name.txt") and hands them to the archiving worker: those present at ScanForLogs, then new ones as they appear.</summary>

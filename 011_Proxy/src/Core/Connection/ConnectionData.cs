@@ -151,7 +151,7 @@ namespace Proxy.Core.Connection
         {
             get
             {
-                return IsAuthenticated && !(VirtualProxy.Settings.AnonymousAccessMode == AnonymousAccessModeEnum.AllAccess && IsAnonymousSession) ? null : GetAuthenticationModuleUri(createClientTargetUriId: true);
+                return IsAuthenticated && !(VirtualProxy.Settings.AnonymousAccessMode == AnonymousAccessModeEnum.AlwaysAnonymous && IsAnonymousSession) ? null : GetAuthenticationModuleUri(createClientTargetUriId: true);
             }
         }
 
@@ -191,7 +191,7 @@ namespace Proxy.Core.Connection
             }
 
             // Send this request to the IDP
-            if (VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.Saml)
+            if (VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.SAML)
             {
                 return VirtualProxy.SamlAuthenticationHandler.GetRedirectToIdpUri(Request.UriId);
             }

@@ -110,8 +110,8 @@ namespace Proxy.Core.Connection
 
         public static bool AuthenticationModuleAllowed(this IConnectionData cd)
         {
-            return cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.Static ||
-                   cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.Saml;
+            return cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.HeaderStaticUserDirectory ||
+                   cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.SAML;
         }
 
         public static bool WindowsAuthenticationEnabledClient(this IConnectionData cd)

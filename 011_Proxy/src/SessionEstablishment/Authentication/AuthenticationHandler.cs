@@ -123,21 +123,21 @@ namespace Proxy.SessionEstablishment.Authentication
             {
                 switch (connectionData.VirtualProxy.Settings.AuthenticationMethod)
                 {
-                    case AuthenticationMethodEnum.ticket:
+                    case AuthenticationMethodEnum.Ticket:
                         // The ticket is consumed here, before the session cookie is checked. It is
                         // therefore used up even when an existing session is kept in the end.
                         authenticationContext.IncomingTicket = ConsumeIncomingTicket(connectionData);
                         break;
 
-                    case AuthenticationMethodEnum.header:
-                    case AuthenticationMethodEnum.headerUserDirectory:
+                    case AuthenticationMethodEnum.HeaderStaticUserDirectory:
+                    case AuthenticationMethodEnum.HeaderDynamicUserDirectory:
                         authenticationContext.User = CreateHeaderUser(connectionData);
                         break;
 
-                    case AuthenticationMethodEnum.saml:
+                    case AuthenticationMethodEnum.SAML:
                         authenticationContext.User = CreateSamlUser(connectionData);
                         break;
-                    case AuthenticationMethodEnum.jwt:
+                    case AuthenticationMethodEnum.JWT:
                         authenticationContext.User = CreateJwtUser(connectionData, out var isReplayedRequest);
                         authenticationContext.IsReplayedRequest = isReplayedRequest;
                         break;
@@ -211,7 +211,7 @@ namespace Proxy.SessionEstablishment.Authentication
             // CheckAuthenticationAttempt, and a new session replaces the old one.
             switch (connectionData.VirtualProxy.Settings.AuthenticationMethod)
             {
-                case AuthenticationMethodEnum.ticket:
+                case AuthenticationMethodEnum.Ticket:
                     if (!session.IsOkWithTicketAuthentication(authenticationContext, connectionData))
                     {
                         _auditLog.Info(new AuditLogData(connectionData), ((FormattableString)$"Discarding incoming session for user {BaseUser.ToString(session.BaseUser)}, ticket user is {authenticationContext.IncomingTicket.User}").AsInvariant());
@@ -219,8 +219,8 @@ namespace Proxy.SessionEstablishment.Authentication
                     }
                     break;
 
-                case AuthenticationMethodEnum.header:
-                case AuthenticationMethodEnum.headerUserDirectory:
+                case AuthenticationMethodEnum.HeaderStaticUserDirectory:
+                case AuthenticationMethodEnum.HeaderDynamicUserDirectory:
                     if (!session.IsOkWithHeaderAuthentication(authenticationContext, connectionData))
                     {
                         _auditLog.Info(new AuditLogData(connectionData), ((FormattableString)$"Discarding incoming session for user {BaseUser.ToString(session.BaseUser)}, header user is {authenticationContext.User}").AsInvariant());
@@ -228,14 +228,14 @@ namespace Proxy.SessionEstablishment.Authentication
                     }
                     break;
 
-                case AuthenticationMethodEnum.saml:
+                case AuthenticationMethodEnum.SAML:
                     if (!session.IsOkWithSamlAuthentication(authenticationContext, connectionData))
                     {
                         _auditLog.Info(new AuditLogData(connectionData), ((FormattableString)$"Discarding incoming session for user {BaseUser.ToString(session.BaseUser)}, SAML user is {authenticationContext.User}").AsInvariant());
                         return false;
                     }
                     break;
-                case AuthenticationMethodEnum.jwt:
+                case AuthenticationMethodEnum.JWT:
                     if (!session.IsOkWithJwtAuthentication(authenticationContext, connectionData))
                     {
                         _auditLog.Info(new AuditLogData(connectionData), ((FormattableString)$"Discarding incoming session for user {BaseUser.ToString(session.BaseUser)}, JWT user is {authenticationContext.User}").AsInvariant());
@@ -331,7 +331,7 @@ namespace Proxy.SessionEstablishment.Authentication
         /// </summary>
         public static bool IsAnonymousAccessRequired(IConnectionData connectionData)
         {
-            return connectionData.VirtualProxy.Settings.AnonymousAccessMode == AnonymousAccessModeEnum.alwaysForPublicPaths &&
+            return connectionData.VirtualProxy.Settings.AnonymousAccessMode == AnonymousAccessModeEnum.AlwaysAnonymous &&
                    (connectionData.Request.ProxySubpath.AnonymousAccess() == SubpathAnonymousAccess.None);
         }
 
@@ -349,13 +349,13 @@ namespace Proxy.SessionEstablishment.Authentication
 
             switch (connectionData.VirtualProxy.Settings.AnonymousAccessMode)
             {
-                case AnonymousAccessModeEnum.none:
+                case AnonymousAccessModeEnum.NoAnonymousUser:
                     return false;
 
-                case AnonymousAccessModeEnum.viaRequestParameter:
+                case AnonymousAccessModeEnum.AllowAnonymous:
                     return !connectionData.Request.ForceAuthentication && IsSubpathAnonymousAccessAllowed(connectionData);
 
-                case AnonymousAccessModeEnum.alwaysForPublicPaths:
+                case AnonymousAccessModeEnum.AlwaysAnonymous:
                 // An unrecognised mode is treated like alwaysForPublicPaths.
                 default:
                     return IsSubpathAnonymousAccessAllowed(connectionData);
@@ -384,7 +384,7 @@ namespace Proxy.SessionEstablishment.Authentication
 
             switch (connectionData.VirtualProxy.Settings.AuthenticationMethod)
             {
-                case AuthenticationMethodEnum.ticket:
+                case AuthenticationMethodEnum.Ticket:
                     if (authenticationContext.IncomingTicket != null && !IsAnonymousAccessRequired(connectionData))
                     {
                         authenticationContext.User = authenticationContext.IncomingTicket.User;
@@ -392,8 +392,8 @@ namespace Proxy.SessionEstablishment.Authentication
                     }
                     break;
 
-                case AuthenticationMethodEnum.header:
-                case AuthenticationMethodEnum.headerUserDirectory:
+                case AuthenticationMethodEnum.HeaderStaticUserDirectory:
+                case AuthenticationMethodEnum.HeaderDynamicUserDirectory:
                     if (authenticationContext.User != null)
                     {
                         // A header user is ignored when anonymous access is required. The request
@@ -409,14 +409,14 @@ namespace Proxy.SessionEstablishment.Authentication
                     }
                     break;
 
-                case AuthenticationMethodEnum.saml:
+                case AuthenticationMethodEnum.SAML:
                     if (authenticationContext.User != null && !IsAnonymousAccessRequired(connectionData))
                     {
                         authenticationContext.AuthenticationMethod = AUTHENTICATION_METHOD_SAML;
                     }
                     break;
 
-                case AuthenticationMethodEnum.jwt:
+                case AuthenticationMethodEnum.JWT:
                     if (!IsAnonymousAccessRequired(connectionData))
                     {
                         if (authenticationContext.User != null)
@@ -520,7 +520,7 @@ namespace Proxy.SessionEstablishment.Authentication
 
                 // The SAML NameId and SessionIndex are stored by session id only when SLO is
                 // enabled. The cast assumes a SAML proxy always produces a SamlUser.
-                if (connectionData.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.saml &&
+                if (connectionData.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.SAML &&
                     connectionData.VirtualProxy.Settings.SamlSlo)
                 {
                     var samlUser = (SamlUser)authenticationContext.User;
@@ -559,17 +559,17 @@ namespace Proxy.SessionEstablishment.Authentication
             {
                 // These methods never read the header, but the check above has already run, so a
                 // missing header can still clear the cookie.
-                case AuthenticationMethodEnum.ticket:
-                case AuthenticationMethodEnum.saml:
-                case AuthenticationMethodEnum.jwt:
+                case AuthenticationMethodEnum.Ticket:
+                case AuthenticationMethodEnum.SAML:
+                case AuthenticationMethodEnum.JWT:
                     return null;
 
-                case AuthenticationMethodEnum.header:
+                case AuthenticationMethodEnum.HeaderStaticUserDirectory:
                     userDirectory = connectionData.VirtualProxy.Settings.HeaderAuthenticationStaticUserDirectory;
                     userId = userData;
                     break;
 
-                case AuthenticationMethodEnum.headerUserDirectory:
+                case AuthenticationMethodEnum.HeaderDynamicUserDirectory:
                     // Matches are cached per header value through GetOrAdd. The pattern must
                     // define the named groups "ud" and "id".
                     Match match = connectionData.VirtualProxy.HeaderAuthenticationDictionary.GetOrAdd(userData);
@@ -725,7 +725,7 @@ namespace Proxy.SessionEstablishment.Authentication
                 : connectionData.VirtualProxy.Settings.SameSiteAttributeHttp;
             // When the setting is none, no SameSite attribute is written at all, rather than
             // "SameSite=none".
-            if (sameSiteAttribute != SameSiteAttributeHttpsEnum.none)
+            if (sameSiteAttribute != SameSiteAttributeHttpsEnum.NoAttribute)
             {
                 cookie += ((FormattableString)$"; SameSite={sameSiteAttribute}").AsInvariant();
             }

@@ -70,7 +70,7 @@ namespace Proxy.SessionEstablishment.Session
 
             logManager.GetLogger(Facility.SaaS, _declaringType)?.Info(
                 new AuditActivityLogData(Session.UserDirectory, Session.UserId, "Not available", SessionId, "0", "0", "0", Session.BaseUser.ToString(), string.Empty,
-                                         GarvovexService.QPS, $"/qps/sessionstart/{Session.UserId}", UseCase.SessionStart, 0, "Success"),
+                                         GarvovexService.Proxy, $"/qps/sessionstart/{Session.UserId}", UseCase.SessionStart, 0, "Success"),
                 $"Start session for user: '{Session.BaseUser}'".AsInvariant());
 
             // MinValue makes the first activity outside the constructor trigger a license request

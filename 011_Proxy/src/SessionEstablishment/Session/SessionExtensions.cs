@@ -18,7 +18,7 @@ namespace Proxy.SessionEstablishment.Session
         {
             if (session == null) return false;
 
-            if (connectionData.VirtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.JwtSimple)
+            if (connectionData.VirtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.JWT)
             {
                 return false;
             }
@@ -32,7 +32,7 @@ namespace Proxy.SessionEstablishment.Session
         {
             if (session == null) return false;
 
-            if (connectionData.VirtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.Saml)
+            if (connectionData.VirtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.SAML)
             {
                 return false;
             }
@@ -45,8 +45,8 @@ namespace Proxy.SessionEstablishment.Session
         {
             if (session == null) return false;
 
-            if (connectionData.VirtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.HeaderDynamic &&
-                connectionData.VirtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.HeaderStatic)
+            if (connectionData.VirtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.HeaderDynamicUserDirectory &&
+                connectionData.VirtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.HeaderStaticUserDirectory)
             {
                 return false;
             }

@@ -74,3 +74,14 @@ namespace Garvovex.Sense.Common.Communication.SAML
         }
     }
 }
+
+namespace Garvovex.Sense.Common.Communication.SAML
+{
+    using System.Text.RegularExpressions;
+
+    public static class SamlConstants
+    {
+        /// <summary>An attribute name in square brackets, e.g. "[Sales]", is a constant value rather than an attribute to read.</summary>
+        public static readonly Regex SAML_ATTRIBUTE_CONSTANT_VALUE_PATTERN = new Regex(@"^\[.*\]$");
+    }
+}

@@ -43,12 +43,12 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
     }
 
     /// <summary>The request being served; registered in the lifetime scope of each request.</summary>
-    public interface ICallContext
+    public partial interface ICallContext
     {
         HttpListenerRequest HttpRequest { get; }
     }
 
-    public class CallContext : ICallContext
+    public partial class CallContext : ICallContext
     {
         public CallContext() { }
 
@@ -93,7 +93,7 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
         void Deactivate();
     }
 
-    public interface IRESTEngineConfiguration
+    public partial interface IRESTEngineConfiguration
     {
         IRouteTable Routes { get; }
     }
@@ -133,7 +133,7 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
         public int Literals;
     }
 
-    internal class RESTEngine : IRESTEngine, IRESTEngineConfiguration, IRouteTable
+    internal partial class RESTEngine : IRESTEngine, IRESTEngineConfiguration, IRouteTable
     {
         private readonly ILifetimeScope _scope;
         private readonly IRESTEngineGlobalParameters _globals;

@@ -9,12 +9,12 @@ using System.IO;
 
 namespace Garvovex.Sense.Communication.Security
 {
-    public interface ICertSetup
+    public partial interface ICertSetup
     {
         void InstallSSLIfNotPresent(int port);
     }
 
-    public class CertSetup : ICertSetup
+    public partial class CertSetup : ICertSetup
     {
         private static readonly object _lock = new object();
 
@@ -72,13 +72,13 @@ namespace Garvovex.Sense.Common.Security.Certificates
 {
     /// <summary>Tells when the service's certificates are in place; here they are made per port by ICertSetup,
     /// so the event is raised at once.</summary>
-    public interface ICertificatesInstalled
+    public partial interface ICertificatesInstalled
     {
         event EventHandler CertificatesInstalledEventHandler;
         void Start();
     }
 
-    public class CertificatesInstalled : ICertificatesInstalled
+    public partial class CertificatesInstalled : ICertificatesInstalled
     {
         public event EventHandler CertificatesInstalledEventHandler;
 

@@ -571,7 +571,7 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
         /// </summary>
         private IEntityDescriptor GetSamlEntityDescriptor()
         {
-            if (_virtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.Saml ||
+            if (_virtualProxy.Settings.AuthenticationMethod != AuthenticationMethodEnum.SAML ||
                 string.IsNullOrEmpty(_virtualProxy.Settings.SamlMetadataIdP))
             {
                 return null;
@@ -594,8 +594,8 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
             // An unknown enum value yields null rather than a default algorithm.
             return samlSigningAlgorithmEnum switch
             {
-                SamlAttributeSigningAlgorithmEnum.Sha1 => "http://www.w3.org/2000/09/xmldsig#rsa-sha1",
-                SamlAttributeSigningAlgorithmEnum.Sha256 => "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256",
+                SamlAttributeSigningAlgorithmEnum.SHA1 => "http://www.w3.org/2000/09/xmldsig#rsa-sha1",
+                SamlAttributeSigningAlgorithmEnum.SHA256 => "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256",
                 _ => null
             };
         }
