@@ -119,7 +119,7 @@ namespace Proxy.Api
             {
                 // createTargetUri is false so that building the link does not register a new
                 // target URI for this request.
-                var loginUri = connectionData.GetAuthenticationModuleUri(createTargetUri: false);
+                var loginUri = connectionData.GetAuthenticationModuleUri(createClientTargetUriId: false);
                 if (loginUri != null)
                 {
                     response.Add("loginUri", loginUri.ToString());

@@ -19,6 +19,7 @@ namespace Proxy.Localization
         public static string proxy_communication_http_reason_phrase_404 => "Not Found";
         public static string proxy_communication_http_reason_phrase_405 => "Method Not Allowed";
         public static string proxy_communication_http_reason_phrase_500 => "Internal Server Error";
+        public static string proxy_communication_http_reason_phrase_403_verb_must_be_get => "Forbidden: only GET is allowed here.";
         public static string proxy_communication_http_supportmessage => "If the problem remains, contact your system administrator.";
         public static string proxy_communication_httpchannel_could_not_establish_connection => "Could not establish a connection to {0}.";
         public static string proxy_communication_streams_websocket_disposed => "The WebSocket stream has been disposed.";
@@ -34,7 +35,8 @@ namespace Proxy.Localization
         public static string proxy_core_access_request_denied => "Access denied (result code {0}).";
         public static string proxy_core_access_request_failed => "The access request failed.";
         public static string proxy_core_unable_to_authenticate_request => "Unable to authenticate the request.";
-        public static string proxy_core_unknown_route_type => "Unknown route type.";
+        public static string proxy_core_unknown_route_type => "Unknown route type for request type {0} and URI {1}.";
+        public static string proxy_core_unknown_request_type => "Unknown request type.";
         public static string proxy_malformed_http_request_header => "Malformed HTTP request header.";
         public static string proxy_malformed_http_response_header => "Malformed HTTP response header.";
         public static string proxy_sessionestablishment_authentication_bad_header_user => "The user given in the header is not valid.";

@@ -194,7 +194,7 @@ namespace Proxy.SessionEstablishment
             connectionData.AccessTypeResult = result;
             // This assumes the session already has a meta session. The result is applied to it so
             // it is shared across requests in the same session.
-            MetaSession metaSession = connectionData.VirtualProxy.SessionClient.GetMetaSession(connectionData.Session.SessionId);
+            var metaSession = connectionData.VirtualProxy.SessionClient.GetMetaSession(connectionData.Session.SessionId);
             metaSession.ProcessAccessTypeResult(result);
         }
 

@@ -92,7 +92,7 @@ namespace Proxy.Settings
                     .Where(kvp => kvp.Value.Contains("font"))
                     .ToDictionary(k => k.Key, v => v.Value);
 
-                RaiseLoadSuccessfulEventEvent();
+                LoadSuccessful?.Invoke(this, EventArgs.Empty);
 
             }
             catch (Exception e)
@@ -107,7 +107,7 @@ namespace Proxy.Settings
                 ProductionLogUtils.LogErrorToServiceLog(_serviceLog, null, UseCase.StartupAuthetication,
                     eMessage, e.HResult, e.Message);
 
-                RaiseLoadFailedEventEvent();
+                LoadFailed?.Invoke(this, EventArgs.Empty);
             }
         }
 

@@ -33,13 +33,13 @@ namespace Proxy.Util
 				resultText, secClass, Verbosity.WARNING);
 		}
 
-		public static void LogInfoToAuditActivityLog(IQSLog log, IConnectionData connectionData, UseCase uc, string freeText,
+		public static void LogInfoToAuditActivityLog(this IQSLog log, IConnectionData connectionData, UseCase uc, string freeText,
 			string commandSignature = "", int resultCode = 0, string resultText = "Success")
 		{
 			LogToProductionLog<AuditActivityLogData>(log, connectionData, uc, freeText, commandSignature, resultCode, resultText);
 		}
 
-		public static void LogErrorToAuditActivityLog(IQSLog log, IConnectionData connectionData, UseCase uc, string freeText,
+		public static void LogErrorToAuditActivityLog(this IQSLog log, IConnectionData connectionData, UseCase uc, string freeText,
 			string commandSignature = "", int resultCode = -1, string resultText = "Error")
 		{
 			LogToProductionLog<AuditActivityLogData>(log, connectionData, uc, freeText, commandSignature, resultCode, resultText,
@@ -59,7 +59,7 @@ namespace Proxy.Util
 			LogToProductionLog<ServiceLogData>(log, connectionData, uc, freeText, "", resultCode, resultText);
 		}
 
-		public static void LogErrorToServiceLog(IQSLog log, IConnectionData connectionData, UseCase uc, string freeText,
+		public static void LogErrorToServiceLog(this IQSLog log, IConnectionData connectionData, UseCase uc, string freeText,
 			int resultCode = -1, string resultText = "Error")
 		{
 			LogToProductionLog<ServiceLogData>(log, connectionData, uc, freeText, "", resultCode, resultText, verb: Verbosity.ERROR);

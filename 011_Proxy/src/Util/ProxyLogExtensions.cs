@@ -24,7 +24,7 @@ namespace Proxy.Util
         /// Keeps only letters, digits, space and - : &lt; &gt; = ( ) ', e.g. "a;b\n" becomes "ab".
         /// A null message throws.
         /// </summary>
-        public static string FilterExternalErrorMessage(string errorMessage)
+        public static string FilterExternalErrorMessage(this string errorMessage)
         {
             return Regex.Replace(errorMessage, "[^A-Za-z0-9\\-\\:\\<\\>\\=\\(\\)\\' ]", "");
         }

@@ -83,7 +83,7 @@ namespace Garvovex.Sense.Logging
         void Fatal(object message, Exception ex);
     }
 
-    public interface IQSLog : IQSBasicLog
+    public partial interface IQSLog : IQSBasicLog
     {
         bool IsDebugEnabled { get; }
         void Debug(ILogData logData, object message, Exception ex = null);
@@ -98,7 +98,7 @@ namespace Garvovex.Sense.Logging
         string LogFilePath { get; }
         IQSLog GetLogger(Facility facility, Type declaringType);
         IQSLog GetLogger(Facility facility, string logName);
-        void SetLogLevel(Dictionary<Facility, QSLogLevel> levels);
+        void SetLogLevel(IDictionary<Facility, QSLogLevel> levels);
     }
 
     /// <summary>Writes entries of all facilities: one file per facility in the log folder, Info and worse also to the console.</summary>
@@ -121,7 +121,7 @@ namespace Garvovex.Sense.Logging
 
         public IQSLog GetLogger(Facility facility, string logName) => new QSLog(this, facility, logName);
 
-        public void SetLogLevel(Dictionary<Facility, QSLogLevel> levels)
+        public void SetLogLevel(IDictionary<Facility, QSLogLevel> levels)
         {
             foreach (var level in levels) _levels[level.Key] = level.Value;
         }
@@ -151,7 +151,7 @@ namespace Garvovex.Sense.Logging
         private static string Clean(string s) => s?.Replace('\t', ' ').Replace("\r", " ").Replace("\n", " ") ?? "";
     }
 
-    internal class QSLog : IQSLog
+    internal partial class QSLog : IQSLog
     {
         private readonly QSLogManager _manager;
         private readonly Facility _facility;

@@ -18,7 +18,8 @@ namespace Garvovex.Sense.Logging
         None = 0,
         Authentication = 1,
         Authorization = 2,
-        Certificate = 3
+        Certificate = 3,
+        Security = 4
     }
 
     /// <summary>Columns shared by all production log entries.</summary>
@@ -49,7 +50,7 @@ namespace Garvovex.Sense.Logging
     {
         public AuditActivityLogData(string userDirectory, string userId, string origin, string proxySessionId, string proxyPackageId,
             string requestSequenceId, string objectId, string objectName, string command, GarvovexService service, string context,
-            UseCase useCase, int resultCode, string result)
+            UseCase useCase, int resultCode, string result = "Success")
             : base(ActivityColumns, Values(ActivityColumns, userDirectory, userId, origin, proxySessionId, proxyPackageId, requestSequenceId,
                 objectId, objectName, command, service, context, useCase, resultCode, result))
         {
@@ -84,21 +85,42 @@ namespace Garvovex.Sense.Logging
         }
     }
 
-    /// <summary>Formatted and lazily built messages on any log.</summary>
-    public static class QSLogFormatExtensions
+    /// <summary>Formatted and lazily built messages.</summary>
+    public partial interface IQSLog
     {
-        private static string F(string format, object[] args) =>
-            args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
+        void DebugFormat(string format, params object[] args);
+        void InfoFormat(string format, params object[] args);
+        void WarnFormat(string format, params object[] args);
+        void ErrorFormat(string format, params object[] args);
+        void DebugFormat(ILogData logData, string format, params object[] args);
+        void InfoFormat(ILogData logData, string format, params object[] args);
+        void WarnFormat(ILogData logData, string format, params object[] args);
+        void ErrorFormat(ILogData logData, string format, params object[] args);
+        void DebugFormat(ILogData logData, IFormatProvider provider, string format, params object[] args);
+        void InfoFormat(ILogData logData, IFormatProvider provider, string format, params object[] args);
+        void WarnFormat(ILogData logData, IFormatProvider provider, string format, params object[] args);
+        void ErrorFormat(ILogData logData, IFormatProvider provider, string format, params object[] args);
+        void Debug(Func<string> message);
+    }
 
-        public static void DebugFormat(this IQSLog log, string format, params object[] args) { if (log.IsDebugEnabled) log.Debug(F(format, args)); }
-        public static void InfoFormat(this IQSLog log, string format, params object[] args) => log.Info(F(format, args));
-        public static void WarnFormat(this IQSLog log, string format, params object[] args) => log.Warn(F(format, args));
-        public static void ErrorFormat(this IQSLog log, string format, params object[] args) => log.Error(F(format, args));
-        public static void DebugFormat(this IQSLog log, ILogData logData, string format, params object[] args) { if (log.IsDebugEnabled) log.Debug(logData, F(format, args)); }
-        public static void InfoFormat(this IQSLog log, ILogData logData, string format, params object[] args) => log.Info(logData, F(format, args));
-        public static void WarnFormat(this IQSLog log, ILogData logData, string format, params object[] args) => log.Warn(logData, F(format, args));
-        public static void ErrorFormat(this IQSLog log, ILogData logData, string format, params object[] args) => log.Error(logData, F(format, args));
-        public static void Debug(this IQSLog log, Func<string> message) { if (log.IsDebugEnabled) log.Debug(message()); }
+    internal partial class QSLog
+    {
+        private static string F(IFormatProvider provider, string format, object[] args) =>
+            args == null || args.Length == 0 ? format : string.Format(provider ?? CultureInfo.InvariantCulture, format, args);
+
+        public void DebugFormat(string format, params object[] args) { if (IsDebugEnabled) Debug(F(null, format, args)); }
+        public void InfoFormat(string format, params object[] args) => Info(F(null, format, args));
+        public void WarnFormat(string format, params object[] args) => Warn(F(null, format, args));
+        public void ErrorFormat(string format, params object[] args) => Error(F(null, format, args));
+        public void DebugFormat(ILogData logData, string format, params object[] args) { if (IsDebugEnabled) Debug(logData, F(null, format, args)); }
+        public void InfoFormat(ILogData logData, string format, params object[] args) => Info(logData, F(null, format, args));
+        public void WarnFormat(ILogData logData, string format, params object[] args) => Warn(logData, F(null, format, args));
+        public void ErrorFormat(ILogData logData, string format, params object[] args) => Error(logData, F(null, format, args));
+        public void DebugFormat(ILogData logData, IFormatProvider provider, string format, params object[] args) { if (IsDebugEnabled) Debug(logData, F(provider, format, args)); }
+        public void InfoFormat(ILogData logData, IFormatProvider provider, string format, params object[] args) => Info(logData, F(provider, format, args));
+        public void WarnFormat(ILogData logData, IFormatProvider provider, string format, params object[] args) => Warn(logData, F(provider, format, args));
+        public void ErrorFormat(ILogData logData, IFormatProvider provider, string format, params object[] args) => Error(logData, F(provider, format, args));
+        public void Debug(Func<string> message) { if (IsDebugEnabled) Debug(message()); }
     }
 
     /// <summary>The process-wide log manager the static logs write through; set once at start.</summary>

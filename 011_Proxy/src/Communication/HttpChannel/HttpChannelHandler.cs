@@ -235,7 +235,7 @@ namespace Proxy.Communication.HttpChannel {
                     _scopedFactory.Resolve<ICacheWrapperAsyncStream>(connectionData.ContainingScope) :
                     null;
 
-                var dest = cacheStream ?? connectionData.ClientStream;
+                var dest = (IAsyncStream)cacheStream ?? connectionData.ClientStream;
 
                 // A non-zero Content-Length always takes precedence. A response with neither a
                 // length nor chunked encoding is copied with a length of 0.

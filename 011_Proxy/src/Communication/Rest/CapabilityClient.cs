@@ -17,7 +17,7 @@ namespace Proxy.Communication.Rest
         /// </summary>
         public void GetCapabilities(AsyncHandler<List<Capability>> asyncHandler)
         {
-            CallAsync(asyncHandler, "api/capability/v1/list", RESTMethod.Get);
+            CallAsync(asyncHandler, "api/capability/v1/list", RESTMethod.Get, null, null);
         }
     }
 }

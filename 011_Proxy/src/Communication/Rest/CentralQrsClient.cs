@@ -18,7 +18,7 @@ namespace Proxy.Communication.Rest
         {
             // The user directory and ID are inserted into the path as they are, without escaping.
             // The call uses the proxy service account header.
-            CallAsync(asyncHandler, "qrs/user/sync/" + user.UserDirectory + "/" + user.UserId, RESTMethod.Get, header: GenerateProxyServiceAccountHeader());
+            CallAsync(asyncHandler, "qrs/user/sync/" + user.UserDirectory + "/" + user.UserId, RESTMethod.Get, null, null, additionalHeaders: GenerateProxyServiceAccountHeader());
         }
 
         public void SaveSamlUserAttributes(AsyncHandler<bool> asyncHandler, BaseUser user)
@@ -28,7 +28,7 @@ namespace Proxy.Communication.Rest
             var array = user.Attributes.Select(x => new UserAttribute { AttributeType = x.Attribute, AttributeValue = x.Value }).ToArray();
             // The directory and ID go into the query string as they are, without encoding, and the
             // request is sent with the proxy service account header.
-            CallAsync(asyncHandler, "qrs/user/attributes?userdirectory=" + user.UserDirectory + "&userid=" + user.UserId, RESTMethod.Put, array, header: GenerateProxyServiceAccountHeader());
+            CallAsync(asyncHandler, "qrs/user/attributes?userdirectory=" + user.UserDirectory + "&userid=" + user.UserId, RESTMethod.Put, array, null, additionalHeaders: GenerateProxyServiceAccountHeader());
         }
     }
 }

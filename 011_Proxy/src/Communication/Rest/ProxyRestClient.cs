@@ -12,6 +12,7 @@ using Proxy.Util;
 
 using Garvovex.Sense.Common.Communication.REST.Client;
 using Garvovex.Sense.Common.Communication.REST.Server;
+using Garvovex.Sense.Common.Logging;
 using Garvovex.Sense.Communication.Communication;
 using Garvovex.Sense.ExtendedFramework.Extensions;
 using Garvovex.Sense.Logging;

@@ -1,14 +1,9 @@
-using System;
-using Garvovex.Sense.Communication.Communication.WebSocketProtocol;
-
 namespace Proxy.Communication.WebSocketProtocol
 {
     /// <summary>
     /// The WebSocket towards the engine.
     /// </summary>
-    public interface IBackendWebSocket : IWebSocket
+    public interface IBackendWebSocket : IProxyWebSocket
     {
-        DateTime LastActivity { get; }
-        void UpdateLastActivity();
     }
 }

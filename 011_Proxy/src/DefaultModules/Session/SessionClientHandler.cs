@@ -141,15 +141,15 @@ namespace Proxy.DefaultModules.Session
             AsyncHandler<bool> syncHandler = new AsyncHandler<bool>(connectionData,
                 success =>
                 {
-                    _auditLog.Info(new AuditLogData(connectionData, baseUser: user), $"Syncing user attributes for user {user} was " + (success ? "" : "not ") + "successful");
+                    _auditLog.Info(new AuditLogData(connectionData, user: user), $"Syncing user attributes for user {user} was " + (success ? "" : "not ") + "successful");
                     _auditActivityLog.LogInfoToAuditActivityLog(connectionData, UseCase.Raptor, $"Syncing user attributes for user '{user}'", "NotifyOfPostSession", 0); 
                 }, ex =>
                 {
-                    _auditLog.Error(new AuditLogData(connectionData, baseUser: user), $"Error when trying to sync user attributes for {user}", ex);
+                    _auditLog.Error(new AuditLogData(connectionData, user: user), $"Error when trying to sync user attributes for {user}", ex);
                     var customMessage = $"Syncing user attributes for user '{user}' failed";
                     _auditActivityLog.LogErrorToAuditActivityLog(connectionData, UseCase.Raptor, customMessage, "NotifyOfPostSession", ex.HResult, ex.Message);
                     _serviceLog.LogErrorToServiceLog(connectionData, UseCase.Raptor, customMessage, ex.HResult, ex.Message);
-                    _auditLog.Info(new AuditLogData(connectionData, baseUser: user), $"Syncing user attributes for user {user} was not successful");
+                    _auditLog.Info(new AuditLogData(connectionData, user: user), $"Syncing user attributes for user {user} was not successful");
                 });
 
             // Anonymous users are never synced; the handler built above is then just discarded.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using Proxy.Domain.Model;
 using Garvovex.Sense.Communication.Communication;
 using Garvovex.Sense.Communication.Communication.Header;
@@ -51,6 +52,11 @@ namespace Proxy.SessionEstablishment.Parsing
             Action<Exception> onError)
         {
             NewHeaderParser().ParseResponseHeaders(targetStream, onComplete, onError);
+        }
+    
+        public NameValueCollection Parse(string headerText, bool hasStartLine)
+        {
+            return HeaderText.Parse(headerText, hasStartLine);
         }
     }
 }

@@ -1,6 +1,7 @@
 using Garvovex.Sense.Communication.Communication;
 using Garvovex.Sense.Communication.Communication.Header;
 using System;
+using System.Collections.Specialized;
 
 namespace Proxy.SessionEstablishment.Parsing
 {
@@ -14,5 +15,9 @@ namespace Proxy.SessionEstablishment.Parsing
         /// Reads response headers from the target stream.
         /// </summary>
         void ParseResponseHeaders(AsyncStream targetStream, Action<IHttpResponseHeaders> onComplete, Action<Exception> onError);
+        /// <summary>
+        /// Parses header text such as a virtual proxy's additional response headers.
+        /// </summary>
+        NameValueCollection Parse(string headerText, bool hasStartLine);
     }
 }

@@ -7,6 +7,7 @@ namespace Proxy.SessionEstablishment.Parsing
     {
         UnknownUrl,
         RedirectToCorrectUrlFormat,
-        Success
+        Success,
+        UnmatchedContentSecurityPolicy
     }
 }

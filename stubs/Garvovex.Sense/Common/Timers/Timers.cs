@@ -7,8 +7,9 @@ namespace Garvovex.Sense.Common.Timers
 {
     public class WrappedTimerParameters
     {
-        public WrappedTimerParameters(TimeSpan timeSpan, TimeSpan period, Action action, CancellationToken cancellationToken = default(CancellationToken))
+        public WrappedTimerParameters(TimeSpan timeSpan, TimeSpan period, Action action, CancellationToken cancellationToken = default(CancellationToken), Action<Exception> onError = null)
         {
+            OnError = onError;
             TimeSpan = timeSpan;
             Period = period;
             Action = action;
@@ -19,6 +20,7 @@ namespace Garvovex.Sense.Common.Timers
         public TimeSpan Period { get; }
         public Action Action { get; }
         public CancellationToken CancellationToken { get; }
+        public Action<Exception> OnError { get; }
     }
 
     public interface IWrappedTimer : IDisposable
@@ -46,9 +48,10 @@ namespace Garvovex.Sense.Common.Timers
             {
                 _parameters.Action?.Invoke();
             }
-            catch
+            catch (Exception ex)
             {
                 // a failing action must not end the timer thread
+                try { _parameters.OnError?.Invoke(ex); } catch { }
             }
         }
 

@@ -35,7 +35,8 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
     {
         Warning,
         Error,
-        Critical
+        Critical,
+        info
     }
 
     /// <summary>A message to the client: {"jsonrpc":"2.0","method":METHOD,"params":{...}}.</summary>

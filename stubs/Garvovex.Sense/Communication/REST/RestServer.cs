@@ -429,7 +429,7 @@ namespace Garvovex.Sense.Common.Communication.Server
 namespace Garvovex.Sense.Common.Exceptions
 {
     /// <summary>An error a REST method reports to its caller as an HTTP status.</summary>
-    public class BackendException : Exception
+    public partial class BackendException : Exception
     {
         public BackendException(HttpStatusCode statusCode, string message = null) : base(message ?? statusCode.ToString())
         {
