@@ -153,7 +153,7 @@ namespace Proxy.Api
             connectionData.VirtualProxy.SessionClient.DeleteUserWithNotification(
                 user,
                 new ClientNotification(ClientMessageMethod.Logout, "User logged out manually", ClientNotificationSeverity.info),
-                responseHandler.BeforeComplete(removedSessions =>
+                responseHandler.BeforeComplete<SessionLogic.SessionData[]>(removedSessions =>
                 {
                     _auditLog.InfoFormat(new AuditLogData(connectionData), "User {0} has logged out", user);
                     return string.Empty;

@@ -161,7 +161,7 @@ namespace Proxy.Core
                 if (ConnectionData.Request.RouteType == ProxyRouteType.Resource)
                 {
                     var connectionDataAccessTypeResult = ConnectionData.AccessTypeResult;
-                    return connectionDataAccessTypeResult == null || connectionDataAccessTypeResult.AccessType != AccessType.Anonymous;
+                    return connectionDataAccessTypeResult == null || connectionDataAccessTypeResult.AccessType != AccessTypeEnum.Anonymous;
                 }
 
                 return false;
