@@ -152,7 +152,7 @@ namespace Proxy.Api
             // clients with a logout message.
             connectionData.VirtualProxy.SessionClient.DeleteUserWithNotification(
                 user,
-                new ClientNotification(ClientMessageMethod.Logout, "User logged out manually", ClientNotificationSeverity.info),
+                new ClientNotification(ClientMessageMethod.Logout, "User logged out manually", ClientNotificationSeverity.Info),
                 responseHandler.BeforeComplete(removedSessions =>
                 {
                     _auditLog.InfoFormat(new AuditLogData(connectionData), "User {0} has logged out", user);

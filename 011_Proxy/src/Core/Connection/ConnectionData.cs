@@ -2,23 +2,23 @@ namespace Proxy.Core.Connection
 {
     using System;
     using Ioc;
-    using SelneTro.Common.Ioc.Attributes;
+    using Garvovex.Sense.Common.Ioc.Attributes;
     using Monitoring;
     using Proxy.Domain.Model;
     using Proxy.Util;
     using SessionEstablishment.Authentication;
     using Settings;
-    using SelneTro.Common;
-    using SelneTro.Common.Communication.REST.Server;
-    using SelneTro.ExtendedFramework;
-    using SelneTro.ExtendedFramework.Extensions;
-    using SelneTro.Logging;
+    using Garvovex.Sense.Common;
+    using Garvovex.Sense.Common.Communication.REST.Server;
+    using Garvovex.Sense.ExtendedFramework;
+    using Garvovex.Sense.ExtendedFramework.Extensions;
+    using Garvovex.Sense.Logging;
     using System.Collections.Generic;
     using System.Linq;
-    using SelneTro.Communication.Communication;
-    using SelneTro.Communication.Communication.Header;
-    using SelneTro.Communication.Communication.Proxy;
-    using SelneTro.Communication.Communication.Security;
+    using Garvovex.Sense.Communication.Communication;
+    using Garvovex.Sense.Communication.Communication.Header;
+    using Garvovex.Sense.Communication.Communication.Proxy;
+    using Garvovex.Sense.Communication.Communication.Security;
 
     [IoCInstancePerLifetime]
     public sealed class ConnectionData : IConnectionData, IDisposable

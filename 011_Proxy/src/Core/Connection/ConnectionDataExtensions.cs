@@ -2,12 +2,12 @@ namespace Proxy.Core.Connection
 {
     using Proxy.Domain.Model;
     using SessionEstablishment.Authentication;
-    using SelneTro.Communication.Communication;
-    using SelneTro.Communication.Communication.Proxy;
+    using Garvovex.Sense.Communication.Communication;
+    using Garvovex.Sense.Communication.Communication.Proxy;
     using System;
     using System.Text.RegularExpressions;
     using Proxy.Util;
-    using SelneTro.Logging;
+    using Garvovex.Sense.Logging;
 
     public static class ConnectionDataExtensions
     {

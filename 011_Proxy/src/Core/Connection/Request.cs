@@ -7,10 +7,10 @@ namespace Proxy.Core.Connection
     using System.Threading;
     using System.Web;
     using Proxy.Util;
-    using SelneTro.Communication.Communication;
-    using SelneTro.Communication.Communication.Header;
-    using SelneTro.Communication.Communication.Proxy;
-    using SelneTro.ExtendedFramework.Extensions;
+    using Garvovex.Sense.Communication.Communication;
+    using Garvovex.Sense.Communication.Communication.Header;
+    using Garvovex.Sense.Communication.Communication.Proxy;
+    using Garvovex.Sense.ExtendedFramework.Extensions;
 
     public class Request
     {

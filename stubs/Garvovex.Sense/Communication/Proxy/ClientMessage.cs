@@ -33,6 +33,7 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
 
     public enum ClientNotificationSeverity
     {
+        Info,
         Warning,
         Error,
         Critical

@@ -75,7 +75,10 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
 
         /// <summary>The subpath segments, which no virtual proxy prefix may take.</summary>
         public static IEnumerable<string> ForbiddenVirtualProxyPrefixes => Map.Values.Select(v => v.Subpath);
+    }
 
+    public static class ProxyUrlSubpathExtensions
+    {
         /// <summary>The route of a request: by its subpath, and whether it is a WebSocket.</summary>
         public static ProxyRouteType RouteType(this ProxySubpath subpath, ProxyRequestType requestType)
         {
@@ -83,7 +86,7 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
             {
                 return ProxyRouteType.Engine;
             }
-            if (!Map.TryGetValue(subpath, out var info))
+            if (!ProxySubpaths.Map.TryGetValue(subpath, out var info))
             {
                 return ProxyRouteType.Unknown;
             }
@@ -91,12 +94,12 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
         }
 
         public static SubpathAnonymousAccess AnonymousAccess(this ProxySubpath subpath)
-            => Map.TryGetValue(subpath, out var info) ? info.AnonymousAccess : SubpathAnonymousAccess.None;
+            => ProxySubpaths.Map.TryGetValue(subpath, out var info) ? info.AnonymousAccess : SubpathAnonymousAccess.None;
 
         /// <summary>The subpath as a user sees it in the URL, e.g. "hub"; "/" for the root.</summary>
         public static string ToUserString(this ProxySubpath subpath)
         {
-            if (Map.TryGetValue(subpath, out var info))
+            if (ProxySubpaths.Map.TryGetValue(subpath, out var info))
             {
                 return info.Subpath;
             }
