@@ -13,6 +13,7 @@ using Garvovex.Sense.Communication.Communication.Tcp;
 using Garvovex.Sense.Communication.Communication.WebSocketProtocol;
 using Garvovex.Sense.Communication.Log;
 using Garvovex.Sense.Communication.Security.Certificates;
+using Garvovex.Sense.ExtendedFramework.Extensions;
 
 namespace Garvovex.Sense.Common.Ioc
 {

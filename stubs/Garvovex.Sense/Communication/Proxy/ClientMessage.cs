@@ -33,10 +33,10 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
 
     public enum ClientNotificationSeverity
     {
+        Info,
         Warning,
         Error,
-        Critical,
-        info
+        Critical
     }
 
     /// <summary>A message to the client: {"jsonrpc":"2.0","method":METHOD,"params":{...}}.</summary>
