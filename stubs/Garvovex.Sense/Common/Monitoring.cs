@@ -33,14 +33,18 @@ namespace Garvovex.Sense.Common.Monitoring
         public string CounterName { get; }
         public CounterCreationData CreationData => new CounterCreationData(CounterName, CounterName, PerformanceCounterType.NumberOfItems64);
 
+        /// <summary>Starts the count at zero.</summary>
         public void Init()
         {
-            _counter = new PerformanceCounter(CategoryName, CounterName, false) { RawValue = 0 };
+            Counter.RawValue = 0;
         }
 
-        public void IncrementBy(int value) => _counter.IncrementBy(value);
+        public void IncrementBy(int value) => Counter.IncrementBy(value);
 
-        public long GetValue() => _counter.RawValue;
+        public long GetValue() => Counter.RawValue;
+
+        /// <summary>Bound to the counter of the category on first use.</summary>
+        private PerformanceCounter Counter => _counter ?? (_counter = new PerformanceCounter(CategoryName, CounterName, false));
     }
 
     public abstract class AbstractPerformanceCounterPool

@@ -255,7 +255,7 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
             string body = null;
             if (request.HasEntityBody)
             {
-                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8)) body = reader.ReadToEnd();
+                using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8, false, 4096, true)) body = reader.ReadToEnd();
             }
             var status = HttpStatusCode.OK;
             string answer = null;
@@ -264,9 +264,13 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
             Match match = null;
             lock (_routes)
             {
-                route = _routes.Where(r => r.Method.ToString() == request.HttpMethod)
-                    .OrderByDescending(r => r.Literals)
-                    .FirstOrDefault(r => (match = r.Path.Match(path)).Success);
+                var found = _routes.Where(r => r.Method.ToString() == request.HttpMethod)
+                    .Select(r => new { Route = r, Match = r.Path.Match(path) })
+                    .Where(x => x.Match.Success)
+                    .OrderByDescending(x => x.Route.Literals)
+                    .FirstOrDefault();
+                route = found?.Route;
+                match = found?.Match;
             }
             if (route == null)
             {
