@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Autofac;
+using Garvovex.Sense.Common.Logging;
+using Garvovex.Sense.Communication;
+using Garvovex.Sense.Logging;
+using Garvovex.Sense.Logging.Configuration;
+using Scheduler.Application;
+using Scheduler.Bootstrap;
+using Xunit;
+
+namespace Scheduler.Tests
+{
+    /// <summary>
+    /// Starts the scheduler in console mode the way Service.Main does (same container, same registrations,
+    /// Runner.Run with the command line), against the test repository, and stops it at the end.
+    /// </summary>
+    public sealed class SchedulerFixture : IDisposable
+    {
+        public static readonly string[] Arguments = { "-standalone", "/trace=Tasks,EntityEvents", "/record", "/apilogcontext" };
+
+        private readonly IContainer _container;
+        private readonly IRunner _runner;
+
+        public SchedulerFixture()
+        {
+            Repository = new RepositoryFixture();
+            var program = typeof(Runner).Assembly;
+            _container = IoCContainer.CreateContainer(program, builder =>
+            {
+                builder.RegisterType(program.GetType("Scheduler.Application.SchedulerLogEntityManagerWorker")).As<ILogEntityManagerWorker>().SingleInstance();
+                builder.RegisterType<ServiceCoordinator>().As<IServiceCoordinator>().SingleInstance();
+                builder.RegisterType<BootstrapHandler>().As<IBootstrapHandler>().SingleInstance();
+                builder.RegisterType<Application.Application>().As<IApplication>();
+                builder.RegisterType<Runner>().As<IRunner>();
+                builder.RegisterType(program.GetType("Scheduler.Main")).As<IMain>();
+            });
+            var configurationUtilProvider = _container.Resolve<Func<string, IConfigurationUtil>>();
+            _container.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtilProvider("Scheduler"));
+            _runner = _container.Resolve<IRunner>();
+            new Thread(() => _runner.Run(Arguments)) { IsBackground = true }.Start();
+
+            // Up when the slave has reported alive to the master, i.e. both roles are active.
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                try
+                {
+                    if (Call("GET", 5252, "/monitor/slaves").Body.Contains("\"isAlive\":true")) return;
+                }
+                catch (WebException)
+                {
+                }
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException("The scheduler did not start");
+        }
+
+        public RepositoryFixture Repository { get; }
+
+        public T Resolve<T>() => _container.Resolve<T>();
+
+        /// <summary>One HTTP(S) call to the scheduler on this machine; 5050 and 5151 speak HTTPS with the self-made certificate.</summary>
+        public static (int Status, string Body) Call(string method, int port, string path, string body = null)
+        {
+            var scheme = port == 5252 ? "http" : "https";
+            var request = (HttpWebRequest)WebRequest.Create($"{scheme}://localhost:{port}{path}");
+            request.Method = method;
+            request.Timeout = 20000;
+            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            if (method != "GET")
+            {
+                var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
+                request.ContentType = "application/json";
+                request.ContentLength = bytes.Length;
+                using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
+            }
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse failed)
+            {
+                response = failed;
+            }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                return ((int)response.StatusCode, reader.ReadToEnd());
+            }
+        }
+
+        public void Dispose()
+        {
+            _runner.StopCore();
+            _container.Dispose();
+            Repository.Dispose();
+        }
+    }
+
+    [CollectionDefinition("scheduler")]
+    public class SchedulerCollection : ICollectionFixture<SchedulerFixture>
+    {
+    }
+}
