@@ -164,7 +164,7 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
         public void Map<T>(string path)
         {
             var root = "/" + path.Trim('/');
-            var prefix = string.Equals(root, _basePath, StringComparison.OrdinalIgnoreCase) ? _basePath : _basePath + root;
+            var prefix = root == "/" || string.Equals(root, _basePath, StringComparison.OrdinalIgnoreCase) ? _basePath : _basePath + root;
             foreach (var type in new[] { typeof(T) }.Concat(typeof(T).GetInterfaces()))
             {
                 foreach (var method in type.GetMethods())
