@@ -8,7 +8,7 @@ using Garvovex.Sense.Logging.Configuration;
 
 namespace Proxy
 {
-    internal class Service : ServiceBase
+    public class Service : ServiceBase
     {
         public const string SERVICE_NAME = "GarvovexSenseProxyService";
 
@@ -30,15 +30,23 @@ namespace Proxy
         [MTAThread]
         public static void Main(string[] args)
         {
-            using (var container = IoCContainer.CreateContainer(builder => builder.RegisterType<Runner>().As<IRunner>()))
+            using (var container = CreateContainer())
             {
-                // The log manager is made for the proxy's log folder before anything logs.
-                var configurationUtil = container.Resolve<Func<string, IConfigurationUtil>>()("Proxy");
-                StaticLogs.LogManager = container.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtil);
-
                 _runner = container.Resolve<IRunner>();
                 _runner.Run(args);
             }
+        }
+
+        /// <summary>
+        /// The framework's and the proxy's registrations (ProxyInjectionModule), and the log manager
+        /// made for the proxy's log folder before anything logs.
+        /// </summary>
+        public static IContainer CreateContainer()
+        {
+            var container = IoCContainer.CreateContainer(typeof(Service).Assembly, builder => builder.RegisterType<Runner>().As<IRunner>());
+            var configurationUtil = container.Resolve<Func<string, IConfigurationUtil>>()("Proxy");
+            StaticLogs.LogManager = container.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtil);
+            return container;
         }
 
         protected override void OnStart(string[] args)

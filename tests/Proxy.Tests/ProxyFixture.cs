@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Autofac;
+using Xunit;
+
+namespace Proxy.Tests
+{
+    /// <summary>
+    /// Builds and starts the repository stand-in (stubs/RepositoryService) on localhost:4242 with
+    /// seed-proxy.json, then starts the proxy in console mode the way Service.Main does (same
+    /// container, Runner.Run with -standalone) and waits until its REST API answers on 4243.
+    /// </summary>
+    public sealed class ProxyFixture : IDisposable
+    {
+        public const string Api = "https://localhost:4243/qps";
+        private readonly Process _repository;
+        private readonly IContainer _container;
+
+        public ProxyFixture()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            var output = Path.Combine(Path.GetTempPath(), "proxy-tests-repository");
+            Run("dotnet", $"build \"{Path.Combine(root, "stubs", "RepositoryService", "RepositoryService.csproj")}\" -o \"{output}\"");
+            _repository = Process.Start(new ProcessStartInfo("dotnet",
+                $"\"{Path.Combine(output, "RepositoryService.dll")}\" --seed \"{Path.Combine(root, "stubs", "RepositoryService", "seed-proxy.json")}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            _repository.OutputDataReceived += (s, e) => { };
+            _repository.ErrorDataReceived += (s, e) => { };
+            _repository.BeginOutputReadLine();
+            _repository.BeginErrorReadLine();
+            WaitFor(() => Call("GET", "https://localhost:4242/qrs/about").Status == 200, "The repository stand-in did not start");
+
+            _container = Service.CreateContainer();
+            var runner = _container.Resolve<IRunner>();
+            new Thread(() => runner.Run(new[] { "-standalone" })) { IsBackground = true }.Start();
+            WaitFor(() => Call("GET", Api + "/alive").Body == "true", "The proxy did not start");
+        }
+
+        public T Resolve<T>() => _container.Resolve<T>();
+
+        public static (int Status, string Body) Call(string method, string uri, string body = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(uri);
+            request.Method = method;
+            request.Timeout = 20000;
+            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            if (body != null)
+            {
+                var bytes = Encoding.UTF8.GetBytes(body);
+                request.ContentType = "application/json";
+                request.ContentLength = bytes.Length;
+                using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
+            }
+            try
+            {
+                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                    return ((int)response.StatusCode, reader.ReadToEnd());
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse response)
+            {
+                using (response)
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                    return ((int)response.StatusCode, reader.ReadToEnd());
+            }
+        }
+
+        private static void WaitFor(Func<bool> condition, string failure)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(90))
+            {
+                try
+                {
+                    if (condition()) return;
+                }
+                catch (WebException)
+                {
+                }
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException(failure);
+        }
+
+        private static void Run(string program, string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                var text = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new InvalidOperationException(program + " " + arguments + " failed: " + text);
+            }
+        }
+
+        public void Dispose()
+        {
+            try { _container.Resolve<Core.IQPSMain>().Stop(); } catch { }
+            try { _repository.Kill(); } catch { }
+            _repository.Dispose();
+        }
+    }
+
+    [CollectionDefinition("proxy")]
+    public class ProxyCollection : ICollectionFixture<ProxyFixture>
+    {
+    }
+}
