@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Garvovex.Sense.UserDirectoryConnector;
@@ -134,20 +135,23 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
         private void SessionOptionsUpdate(LdapConnection ldapConnection, string[] flags, string[] locatorFlags, int protocolVersion)
         {
-            ldapConnection.SessionOptions.TcpKeepAlive = flags.Contains("tcpkeepalive");
-            ldapConnection.SessionOptions.AutoReconnect = flags.Contains("autoreconnect");
-            ldapConnection.SessionOptions.RootDseCache = flags.Contains("rootdsecache");
-            ldapConnection.SessionOptions.Sealing = flags.Contains("sealing");
+            // Outside Windows (libldap) these options do not exist and setting them throws, so there
+            // they are only set when a flag asks for them.
+            var windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+            if (windows || flags.Contains("tcpkeepalive")) ldapConnection.SessionOptions.TcpKeepAlive = flags.Contains("tcpkeepalive");
+            if (windows || flags.Contains("autoreconnect")) ldapConnection.SessionOptions.AutoReconnect = flags.Contains("autoreconnect");
+            if (windows || flags.Contains("rootdsecache")) ldapConnection.SessionOptions.RootDseCache = flags.Contains("rootdsecache");
+            if (windows || flags.Contains("sealing")) ldapConnection.SessionOptions.Sealing = flags.Contains("sealing");
             ldapConnection.SessionOptions.SecureSocketLayer = flags.Contains("securesocketlayer") ||
                                                               flags.Contains("ssl");
-            ldapConnection.SessionOptions.Signing = flags.Contains("signing");
+            if (windows || flags.Contains("signing")) ldapConnection.SessionOptions.Signing = flags.Contains("signing");
             if (!string.IsNullOrWhiteSpace(_settings["sasl"].Value))
                 ldapConnection.SessionOptions.SaslMethod = _settings["sasl"].Value;
             ldapConnection.SessionOptions.ProtocolVersion = protocolVersion;
-            ldapConnection.SessionOptions.LocatorFlag = LocatorFlags.None;
+            if (windows) ldapConnection.SessionOptions.LocatorFlag = LocatorFlags.None;
             foreach (var flagName in Enum.GetNames(typeof(LocatorFlags)))
             {
-                if (locatorFlags.Contains(flagName) &&
+                if (locatorFlags.Contains(flagName.ToLowerInvariant()) &&
                     Enum.TryParse(flagName, true, out LocatorFlags locVal))
                     ldapConnection.SessionOptions.LocatorFlag |= locVal;
             }

@@ -15,8 +15,24 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
         public DirectoryEntry Entry { get; }
 
-        /// <summary>Reading it binds to the entry, so it throws when the entry cannot be reached.</summary>
-        public object NativeObject => Entry.NativeObject;
+        /// <summary>
+        /// Reading it binds to the entry, so it throws when the entry cannot be reached. Mono has no
+        /// native object: there reading the entry's name binds and checks that the entry exists.
+        /// </summary>
+        public object NativeObject
+        {
+            get
+            {
+                try
+                {
+                    return Entry.NativeObject;
+                }
+                catch (NotImplementedException)
+                {
+                    return Entry.Name;
+                }
+            }
+        }
 
         public string Path => Entry.Path;
 
