@@ -5,6 +5,7 @@
 #   slapd.sh stop DIR         stops the slapd started in DIR
 # Directory: suffix dc=example,dc=com, admin cn=admin,dc=example,dc=com with password "secret".
 set -euo pipefail
+PATH="$PATH:/usr/sbin"
 HERE="$(cd "$(dirname "$0")" && pwd)"
 DIR="${2:?usage: slapd.sh start|stop DIR [PORT]}"
 
