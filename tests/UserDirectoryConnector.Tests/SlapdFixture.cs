@@ -40,7 +40,7 @@ namespace UserDirectoryConnector.Tests
 
         private void Script(params string[] args)
         {
-            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ldap", "slapd.sh");
+            string script = Path.Combine(Path.GetDirectoryName(typeof(SlapdFixture).Assembly.Location), "ldap", "slapd.sh");
             var start = new ProcessStartInfo("bash", "\"" + script + "\" " + args[0] + " \"" + _dir + "\" " + string.Join(" ", args.Skip(1)))
             {
                 UseShellExecute = false,

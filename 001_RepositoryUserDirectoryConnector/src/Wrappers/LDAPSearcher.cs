@@ -38,7 +38,15 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
         public void Dispose()
         {
-            _searcher.Dispose();
+            try
+            {
+                _searcher.Dispose();
+            }
+            catch (NullReferenceException)
+            {
+                // Mono's LDAP library can race its own reader thread while disconnecting the search's
+                // connection; the search is complete by then.
+            }
         }
     }
 
