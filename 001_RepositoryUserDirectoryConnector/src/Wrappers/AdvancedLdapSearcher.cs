@@ -158,8 +158,7 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
             if (!string.IsNullOrEmpty(_settings["certPath"].Value))
             {
-                var x509COllection = new X509Certificate2();
-                x509COllection.Import(_settings["certPath"].Value);
+                var x509COllection = new X509Certificate2(_settings["certPath"].Value);
                 ldapConnection.ClientCertificates.Add(x509COllection);
             }
             //Certificate debug is useful for SSL issue diagnostics if cert is configured.
