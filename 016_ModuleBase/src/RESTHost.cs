@@ -52,9 +52,16 @@ namespace ModuleBase
                 var uri = new UriBuilder("https", CertificateHandler.GetMachineName(), _argsHandler.HttpsPort).Uri;
                 _host = new WebServiceHost(_moduleImpl, uri);
 
-                var webHttpBinding = new WebHttpBinding();
+                var webHttpBinding = new WebHttpBinding(WebHttpSecurityMode.Transport);
                 webHttpBinding.Security.Mode = WebHttpSecurityMode.Transport;
                 webHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Certificate;
+                foreach (Type contract in _moduleImpl.GetType().GetInterfaces())
+                {
+                    if (contract.IsDefined(typeof(ServiceContractAttribute), false))
+                    {
+                        _host.AddServiceEndpoint(contract, webHttpBinding, "");
+                    }
+                }
 
                 _host.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpsGetEnabled = true, HttpsGetUrl = uri });
                 _host.Open();
@@ -126,7 +133,11 @@ namespace ModuleBase
             status = HttpStatusCode.InternalServerError;
             msg = ex.Message;
           }
-          throw new WebFaultException<string>(msg, status);
+          // Mono's System.ServiceModel.Web has no WebFaultException<T>: the status is set on the response.
+          var response = WebOperationContext.Current.OutgoingResponse;
+          response.StatusCode = status;
+          response.StatusDescription = msg;
+          return default(T);
         }
     }
 }
