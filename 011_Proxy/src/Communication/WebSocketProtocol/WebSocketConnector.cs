@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Garvovex.Sense.Communication.Communication;
-using Garvovex.Sense.Communication.Communication.IO;
 using Garvovex.Sense.Communication.Communication.WebSocketProtocol;
 using Garvovex.Sense.Logging;
 using Proxy.Localization;
