@@ -65,7 +65,7 @@ namespace Garvovex.Sense.Communication.Communication
             _readBuffer = new byte[BUFFER_SIZE];
             _localEndPoint = localEndPoint;
             _remoteEndPoint = remoteEndPoint;
-            _remoteUri = remoteUri ?? (remoteEndPoint is IPEndPoint ip ? new UriBuilder("tcp", ip.Address.ToString(), ip.Port).Uri : null);
+            _remoteUri = remoteUri ?? PeerUri(remoteEndPoint);
         }
 
         /// <summary>A wrapper: every operation goes to the inner stream unless a subclass overrides it.</summary>
@@ -352,6 +352,18 @@ namespace Garvovex.Sense.Communication.Communication
             }
             var exception = task.Exception.GetBaseException();
             return exception;
+        }
+
+        /// <summary>tcp://address:port of the peer, e.g. tcp://[::ffff:127.0.0.1]:50000.</summary>
+        private static Uri PeerUri(EndPoint endPoint)
+        {
+            if (!(endPoint is IPEndPoint ip))
+            {
+                return null;
+            }
+            var address = ip.Address.ToString().Replace("%", "%25");
+            var host = ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "[" + address + "]" : address;
+            return new Uri("tcp://" + host + ":" + ip.Port.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/");
         }
 
         private static Exception ClosedByPeer()
