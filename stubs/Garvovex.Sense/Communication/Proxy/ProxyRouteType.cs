@@ -3,14 +3,16 @@
 namespace Garvovex.Sense.Communication.Communication.Proxy
 {
     /// <summary>
-    /// The destination class of a request. Some names are one destination seen from two sides:
-    /// EngineData and Resource are engine traffic (Engine), and GlobalService is the central
-    /// repository (CentralRepository).
+    /// The destination class of a request. Some names are one destination seen from different
+    /// steps of the proxy: EngineClientApi, EngineData and Resource are engine client traffic
+    /// (Engine, sent to the engine node's own port), and GlobalService is the central repository
+    /// (CentralRepository).
     /// </summary>
     public enum ProxyRouteType
     {
         Unknown = 0,
         Engine,
+        EngineClientApi = Engine,
         EngineData = Engine,
         Resource = Engine,
         CentralRepository,
@@ -20,7 +22,6 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
         QrsServerNodeRepository,
         DataServicesRepository,
         EngineSpecificRepository,
-        EngineClientApi,
         MultiTenantEngineClientApi,
         EngineExternalApi,
         HubService,

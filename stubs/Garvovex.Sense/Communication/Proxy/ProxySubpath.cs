@@ -64,9 +64,9 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
             [ProxySubpath.Resources] = new ProxySubpathInfo("resources", ProxyRouteType.Engine, ProxyRouteType.Engine),
             [ProxySubpath.Ticket] = new ProxySubpathInfo("ticket", ProxyRouteType.Engine, ProxyRouteType.Engine),
             [ProxySubpath.Login] = new ProxySubpathInfo("login", ProxyRouteType.Engine, ProxyRouteType.Engine),
-            [ProxySubpath.Sso] = new ProxySubpathInfo("sso", ProxyRouteType.SsoAuthentication, ProxyRouteType.SsoAuthentication),
-            [ProxySubpath.SamlAcsExternal] = new ProxySubpathInfo("samlacs", ProxyRouteType.SsoAuthentication, ProxyRouteType.SsoAuthentication),
-            [ProxySubpath.SamlSlsExternal] = new ProxySubpathInfo("samlsls", ProxyRouteType.SsoAuthentication, ProxyRouteType.SsoAuthentication),
+            [ProxySubpath.Sso] = new ProxySubpathInfo("sso", ProxyRouteType.Engine, ProxyRouteType.Engine),
+            [ProxySubpath.SamlAcsExternal] = new ProxySubpathInfo("samlacs", ProxyRouteType.Engine, ProxyRouteType.Engine),
+            [ProxySubpath.SamlSlsExternal] = new ProxySubpathInfo("samlsls", ProxyRouteType.Engine, ProxyRouteType.Engine),
             // The proxy's own API on its listen port (/qps/user, /qps/logout, ...): answered by the proxy itself.
             [ProxySubpath.DeviceFlow] = new ProxySubpathInfo("qps", ProxyRouteType.PublicApi, ProxyRouteType.PublicApi),
             [ProxySubpath.DirectConnectStream] = new ProxySubpathInfo("dcs", ProxyRouteType.Engine, ProxyRouteType.Engine),
