@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
+using WebSocket = System.Net.WebSockets.WebSocket;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -247,12 +248,12 @@ namespace Garvovex.Sense.Communication.Communication.WebSocketProtocol
 {
     public interface IWebSocketFactory
     {
-        Task<WebSocket> ConnectAsync(Uri uri, IDictionary<string, string> headers, CancellationToken cancellation);
+        Task<System.Net.WebSockets.WebSocket> ConnectAsync(Uri uri, IDictionary<string, string> headers, CancellationToken cancellation);
     }
 
     public class WebSocketFactory : IWebSocketFactory
     {
-        public async Task<WebSocket> ConnectAsync(Uri uri, IDictionary<string, string> headers, CancellationToken cancellation)
+        public async Task<System.Net.WebSockets.WebSocket> ConnectAsync(Uri uri, IDictionary<string, string> headers, CancellationToken cancellation)
         {
             var socket = new ClientWebSocket();
             foreach (var header in headers) socket.Options.SetRequestHeader(header.Key, header.Value);
