@@ -1,0 +1,8 @@
+namespace Garvovex.ServiceUtils.QueryExpressions.ConditionalOperators
+{
+    public enum ConditionalOperator
+    {
+        And,
+        Or
+    }
+}
