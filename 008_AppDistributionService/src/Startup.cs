@@ -7,7 +7,16 @@ using AppDistributionService.DataAccess;
 using AppDistributionService.DistributionEvaluation;
 using AppDistributionService.Elastic;
 using AppDistributionService.Elastic.Engine;
+using AppDistributionService.Event;
 using AppDistributionService.Exceptions;
+using AppDistributionService.Extensions;
+using AppDistributionService.Deployments;
+using AppDistributionService.Deployments.OAuth;
+using AppDistributionService.Elastic.Tus;
+using AppDistributionService.Notifications;
+using AppDistributionService.Persistence;
+using AppDistributionService.Sense;
+using AppDistributionService.Sense.License;
 using AppDistributionService.Workflow;
 using AppDistributionService.Workflow.Locking;
 using Marten;
@@ -29,11 +38,15 @@ using Polly;
 using Garvovex.ServiceUtils.Configuration;
 using Garvovex.ServiceUtils.Extensions;
 using Garvovex.ServiceUtils.Logging;
+using Garvovex.ServiceUtils.MessageQueue;
+using Garvovex.ServiceUtils.MessageQueue.Handlers;
+using Garvovex.ServiceUtils.MessageQueue.Postgres;
 using Garvovex.ServiceUtils.MessageQueue.Postgres.Configuration;
 using Garvovex.ServiceUtils.Persistence.Pgsql;
 using Garvovex.ServiceUtils.Security.AntiForgery;
 using Garvovex.ServiceUtils.Security.Cryptography;
 using Garvovex.ServiceUtils.Swagger;
+using Garvovex.ServiceUtils.Validation;
 
 namespace AppDistributionService
 {
@@ -43,7 +56,7 @@ namespace AppDistributionService
 	using Microsoft.AspNetCore.Mvc.Versioning;
 	using Garvovex.ServiceUtils.Security.Certificates;
 	using Garvovex.ServiceUtils.Services;
-	using Swashbuckle.AspNetCore.Swagger;
+	using Microsoft.OpenApi;
 
 	public class Startup
 	{
@@ -84,12 +97,11 @@ namespace AppDistributionService
 					{
 						// One Swagger document per API version group, keyed by the "'v'V" group
 						// name set on the versioned API explorer below.
-						options.SwaggerDoc(description.GroupName, new Info
+						options.SwaggerDoc(description.GroupName, new OpenApiInfo
 						{
 							Title = $"App Distribution Service API",
 							Description = "Service for distributing Sense apps between hybrid environments.",
-							Version = ApiVersion,
-							TermsOfService = "None"
+							Version = ApiVersion
 						});
 					}
 
@@ -102,25 +114,25 @@ namespace AppDistributionService
 					// does not follow the content root.
 					options.IncludeXmlComments(commentsFilename);
 
-					// Swagger does not handle the [JsonConverter(typeof(StringEnumConverter))] attribute so we need this to show strings in the schema
-					options.DescribeAllEnumsAsStrings();
 				}
 			);
+			// Swagger follows the Newtonsoft settings below, whose StringEnumConverter shows enums as strings in the schema
+			services.AddSwaggerGenNewtonsoftSupport();
 
 			// Add framework services.
-			services.AddMvcCore()
+			var mvcBuilder = services.AddMvcCore(options => options.EnableEndpointRouting = false)
 				.AddControllersAsServices()
-				.AddVersionedApiExplorer(options => options.GroupNameFormat = "'v'V")
-				// Add API version info based on: https://github.com/Microsoft/aspnet-api-versioning/blob/master/samples/aspnetcore/SwaggerSample/Startup.cs
-				.AddJsonFormatters(options => options.Converters.Add(
+				.AddNewtonsoftJson(options => options.SerializerSettings.Converters.Add(
 					// serializes enums as strings for display in clients (JavaScript)
 					new StringEnumConverter {CamelCaseText = true}));
+			// Add API version info based on: https://github.com/Microsoft/aspnet-api-versioning/blob/master/samples/aspnetcore/SwaggerSample/Startup.cs
+			services.AddVersionedApiExplorer(options => options.GroupNameFormat = "'v'V");
+			StartupConfigurationService.ConfigureServices(services, mvcBuilder);
 
 			var pgsqlConfig = Configuration.CreateOrDefault<PostgresConfiguration>("Postgres");
 
-			// Each scope gets a new document store built from a freshly read Postgres section, so
-			// configuration edits take effect per request.
-			services.AddScoped<ISessionProvider>((IServiceProvider p) =>
+			// One document store for the service, built on first use from the Postgres section.
+			services.AddSingleton<IDocumentStore>((IServiceProvider p) =>
 			{
 				var postgresConfig = Configuration.CreateOrDefault<PostgresConfiguration>("Postgres");
 				var certificatesProviderService = p.GetService<CertificatesProviderService>();
@@ -142,14 +154,15 @@ namespace AppDistributionService
 
 				var documentStore = DocumentStore.For((StoreOptions config) =>
 				{
-					config.Connection(() => factory.Create(postgresConfig));
+					config.Connection(factory.Create(postgresConfig, System.Threading.CancellationToken.None).ConnectionString);
 					// Marten tables live in this schema, so all document access depends on this
 					// name.
 					config.DatabaseSchemaName = "app_distribution_service";
 				});
 
-				return new SessionProvider(() => new UnitOfWork(documentStore));
+				return documentStore;
 			});
+			services.AddScoped<ISessionProvider>(p => new SessionProvider(() => new UnitOfWork(p.GetRequiredService<IDocumentStore>())));
 
 			// These sections are read once at startup; later changes to them are not picked up by
 			// the singletons below.
@@ -205,6 +218,50 @@ namespace AppDistributionService
 
 				return factory;
 			});
+
+			var qrsConfig = Configuration.GetSection("Qrs").Create<QrsConfiguration>();
+			var hybridDeploymentConfig = Configuration.GetSection("HybridDeployment").Create<HybridDeploymentConfiguration>();
+			var accessControlConfig = Configuration.GetSection("AccessControl").Create<AccessControlConfiguration>();
+			var subscriptionConfig = Configuration.GetSection("Subscription").Create<SubscriptionConfiguration>();
+
+			services.AddHttpContextAccessor();
+			services.AddMemoryCache();
+			services.AddSingleton<CertificatesProviderService>();
+			services.AddQrsHttpClient(qrsConfig);
+			services.AddDeploymentHttpClient(hybridDeploymentConfig);
+			services.AddElasticHttpClient(elasticConfig);
+			services.AddTusHttpClient();
+
+			// Status rows are filtered by the repository's security rules when access control is on.
+			if (accessControlConfig.Enable)
+			{
+				services.AddScoped<IAuthorizationService, QrsAuthorizationService>();
+			}
+			else
+			{
+				services.AddSingleton<IAuthorizationService, PassThroughAuthorizationService>();
+			}
+			services.AddScoped<IAppDistributionStatusManager, AppDistributionStatusManager>();
+
+			// Workers: the app.update notifications, their handler and the sync workflow.
+			services.AddTransient<ISyncAppWorkflow, SyncAppWorkflow>();
+			services.AddTransient<IElasticClientFactory, ElasticClientFactory>();
+			services.AddTransient<ITusHttpClientFactory, TusHttpClientFactory>();
+			services.AddSingleton<IAuthenticationTokenProvider>(p => new CachingAuthenticationTokenProvider(
+				new AuthenticationTokenProvider(p.GetRequiredService<IHybridDeploymentRestClient>()),
+				p.GetRequiredService<Microsoft.Extensions.Caching.Memory.IMemoryCache>(),
+				p.GetRequiredService<ILoggerFactory>()));
+			services.AddSingleton<IFileStorageAdapter, FileStorageAdapter>();
+			services.AddTransient<UpdateHandler>();
+			services.AddSingleton<ITopicHandlerProvider, EventHandlerProvider>();
+			services.AddSingleton<INotificationLock, PgsqlAdvisoryNotificationLock>();
+			services.AddSingleton<IEventListener, PostgresEventListener>();
+			services.AddSingleton<IConsumerFactory, PostgresConsumerFactory>();
+			services.AddSingleton<IMessageQueue, MessageQueue>();
+			services.AddSingleton<EventManager>();
+			services.AddSingleton<IValidationService, LicenseValidationService>();
+			services.AddSingleton<ValidationStatusMonitor>();
+			services.AddSubscriptionHost(subscriptionConfig);
 		}
 
 		public void Configure(IApplicationBuilder app, IHostingEnvironment env, IApplicationLifetime appLifetime, IApiVersionDescriptionProvider provider)

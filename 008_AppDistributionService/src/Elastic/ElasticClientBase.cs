@@ -38,7 +38,7 @@ namespace AppDistributionService.Elastic
                 if (!response.IsSuccessStatusCode && !ignoreResponseCodes.Contains(response.StatusCode))
                 {
                     _logger.LogWarning("Could not {method} on {requesturi} - Response code: {responseCode} Reason phrase: {reason}", response.RequestMessage.Method, response.RequestMessage.RequestUri, response.StatusCode, response.ReasonPhrase);
-                    Model.WorkflowExceptionStrategy.ThrowException(response);
+                    AppDistributionService.Model.WorkflowExceptionStrategy.ThrowException(response);
                 }
             }
             catch (Exception e)

@@ -9,7 +9,6 @@ using AppDistributionService.Sense.Model.RuleBasedAppDistribution.Response;
 using AppDistributionService.Workflow;
 using AppDistributionService.Workflow.Interfaces;
 using Microsoft.Extensions.Logging;
-using Garvovex.ServiceUtils.Helpers;
 using Garvovex.ServiceUtils.Logging;
 using Garvovex.ServiceUtils.MessageQueue.Handlers;
 using IHybridDeploymentRestClient = AppDistributionService.Deployments.IHybridDeploymentRestClient;

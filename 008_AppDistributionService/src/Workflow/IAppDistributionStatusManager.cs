@@ -1,6 +1,5 @@
 using AppDistributionService.Controllers.TableDto;
 using AppDistributionService.Model;
-using AppDistributionService.Workflow.Model;
 using System;
 using System.Threading.Tasks;
 

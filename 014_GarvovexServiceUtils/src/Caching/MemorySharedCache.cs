@@ -11,7 +11,7 @@ namespace Garvovex.ServiceUtils.Caching
     /// A view on a shared IMemoryCache in which concurrent callers asking for the same missing key
     /// run the factory once; Reset removes every entry this view created.
     /// </summary>
-    public class MemorySharedCache
+    public class MemorySharedCache : IDisposable
     {
         private readonly IMemoryCache _cache;
         private readonly ILogger<MemorySharedCache> _logger;
@@ -23,7 +23,10 @@ namespace Garvovex.ServiceUtils.Caching
             _logger = logger;
         }
 
-        public async Task<T> GetOrCreateConcurrent<T>(object key, Func<ICacheEntry, Task<T>> factory)
+        /// <summary>
+        /// continueOnCapturedContext is passed to ConfigureAwait of the waits inside.
+        /// </summary>
+        public async Task<T> GetOrCreateConcurrent<T>(object key, Func<ICacheEntry, Task<T>> factory, bool continueOnCapturedContext = true)
         {
             if (_cache.TryGetValue(key, out T value))
             {
@@ -31,7 +34,7 @@ namespace Garvovex.ServiceUtils.Caching
             }
 
             var keyLock = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
-            await keyLock.WaitAsync();
+            await keyLock.WaitAsync().ConfigureAwait(continueOnCapturedContext);
             try
             {
                 if (_cache.TryGetValue(key, out value))
@@ -42,7 +45,7 @@ namespace Garvovex.ServiceUtils.Caching
                 _logger.LogTrace("Creating cache entry for {key}.", key);
                 using (var entry = _cache.CreateEntry(key))
                 {
-                    value = await factory(entry);
+                    value = await factory(entry).ConfigureAwait(continueOnCapturedContext);
                     entry.Value = value;
                 }
 
@@ -62,6 +65,19 @@ namespace Garvovex.ServiceUtils.Caching
             }
 
             _logger.LogDebug("Cache entries removed.");
+        }
+
+        /// <summary>
+        /// Removes this view's entries from the shared cache.
+        /// </summary>
+        public void Dispose()
+        {
+            Reset();
+            foreach (var keyLock in _locks.Values)
+            {
+                keyLock.Dispose();
+            }
+            _locks.Clear();
         }
     }
 }

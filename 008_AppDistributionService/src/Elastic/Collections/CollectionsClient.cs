@@ -1,6 +1,5 @@
 using AppDistributionService.Elastic.Model;
-using AppDistributionService.Sense.Repository;
-using Baseline;
+using JasperFx.Core;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Garvovex.ServiceUtils.Http;
