@@ -83,6 +83,8 @@ namespace AppDistributionService
 			services.AddApiVersioning(options =>
 			{
 				options.ReportApiVersions = true;
+				// The controllers carry no [ApiController], so versioning must not be limited to API controllers.
+				options.UseApiBehavior = false;
 			});
 
 			// Register the Swagger generator, defining one or more Swagger documents
@@ -122,6 +124,7 @@ namespace AppDistributionService
 			// Add framework services.
 			var mvcBuilder = services.AddMvcCore(options => options.EnableEndpointRouting = false)
 				.AddControllersAsServices()
+				.AddApiExplorer()
 				.AddNewtonsoftJson(options => options.SerializerSettings.Converters.Add(
 					// serializes enums as strings for display in clients (JavaScript)
 					new StringEnumConverter {CamelCaseText = true}));

@@ -15,7 +15,17 @@ namespace AppDistributionService.DataAccess
         /// Default ordering by id, with its key type kept alongside for callers that build the
         /// generic call by reflection.
         /// </summary>
-        public static Expression<Func<T, Guid>> DefaultOrderBy { get; } = e => ((IPersistentModel)e).Id;
+        public static Expression<Func<T, Guid>> DefaultOrderBy { get; } = OrderById();
         public static Type DefaultOrderByType { get; } = typeof(Guid);
+
+        /// <summary>
+        /// e => e.Id on the document type itself, not through the interface, so Marten can
+        /// translate it to SQL.
+        /// </summary>
+        private static Expression<Func<T, Guid>> OrderById()
+        {
+            var e = Expression.Parameter(typeof(T), "e");
+            return Expression.Lambda<Func<T, Guid>>(Expression.Property(e, nameof(IPersistentModel.Id)), e);
+        }
     }
 }

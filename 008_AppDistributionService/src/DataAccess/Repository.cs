@@ -6,6 +6,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading.Tasks;
 using AppDistributionService.Model;
+using Marten;
 
 namespace AppDistributionService.DataAccess
 {
@@ -48,7 +49,7 @@ namespace AppDistributionService.DataAccess
 
         public async Task<T> GetById(Guid id)
         {
-            return await Task.Run(() => Query.FirstOrDefault(x => x.Id == id));
+            return await Query.FirstOrDefaultAsync(x => x.Id == id);
         }
 
         public Task<IEnumerable<T>> GetWhere(Type entityType, object[] parameters)
@@ -62,7 +63,7 @@ namespace AppDistributionService.DataAccess
         {
             // Ordering by id gives stable pages; without top and skip this returns the first 25
             // rows.
-            return await Task.Run(() => Query.Where(expression).OrderBy(o => o.Id).Skip(skip ?? 0).Take(top ?? 25).ToList());
+            return await Query.Where(expression).OrderBy(o => o.Id).Skip(skip ?? 0).Take(top ?? 25).ToListAsync();
         }
 
         public async Task<IEnumerable<T>> GetWhere<TKey>(
@@ -82,7 +83,7 @@ namespace AppDistributionService.DataAccess
             // skip 50, top 25 returns rows 51 to 75.
             query = query.Skip(skip ?? 0).Take(top ?? 25);
 
-            return await Task.Run(() => query.ToList());
+            return await query.ToListAsync();
         }
     }
 }

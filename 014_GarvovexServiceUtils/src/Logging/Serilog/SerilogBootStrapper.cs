@@ -24,6 +24,9 @@ namespace Garvovex.ServiceUtils.Logging.Serilog
 
             var loggerConfiguration = new LoggerConfiguration()
                 .MinimumLevel.Is(loggingConfig.LogLevel)
+                // The framework's own request and HTTP client traces only from warnings up.
+                .MinimumLevel.Override("Microsoft", global::Serilog.Events.LogEventLevel.Warning)
+                .MinimumLevel.Override("System", global::Serilog.Events.LogEventLevel.Warning)
                 .Enrich.FromLogContext()
                 .Enrich.WithSequence()
                 .Enrich.WithLogLevel()
