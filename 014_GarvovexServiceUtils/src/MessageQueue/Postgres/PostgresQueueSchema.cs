@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Npgsql;
@@ -12,26 +13,21 @@ namespace Garvovex.ServiceUtils.MessageQueue.Postgres
     internal static class PostgresQueueSchema
     {
         private static readonly SemaphoreSlim Lock = new SemaphoreSlim(1, 1);
-        private static bool _created;
+        private static readonly HashSet<string> Created = new HashSet<string>();
 
         public static string TableName(EventSourceConfiguration config) => $"{Quote(config.Schema)}.{Quote(config.Table)}";
 
         public static async Task EnsureCreated(NpgsqlConnection connection, EventSourceConfiguration config, CancellationToken token)
         {
-            if (_created)
-            {
-                return;
-            }
-
+            var table = TableName(config);
             await Lock.WaitAsync(token);
             try
             {
-                if (_created)
+                if (Created.Contains(table))
                 {
                     return;
                 }
 
-                var table = TableName(config);
                 var function = $"{Quote(config.Schema)}.{Quote(config.Table + "_notify")}";
                 var channel = config.Channel.Replace("'", "''");
                 using (var command = connection.CreateCommand())
@@ -44,7 +40,7 @@ namespace Garvovex.ServiceUtils.MessageQueue.Postgres
                     await command.ExecuteNonQueryAsync(token);
                 }
 
-                _created = true;
+                Created.Add(table);
             }
             finally
             {
