@@ -51,20 +51,23 @@ namespace AppDistribution.Tests
 
             var certificate = CreateCertificate(out var pemPath);
             var repositoryPort = FreePort();
-            _repository = StartRepository(certificate, repositoryPort);
+            CloudUrl = $"http://localhost:{FreePort()}/cloud";
+            _repository = StartRemoteServices(certificate, repositoryPort, new Uri(CloudUrl).Port);
 
             ServicePort = FreePort();
             var logPath = Path.Combine(Path.GetTempPath(), "app-distribution-tests-log");
-            var args = new[]
+            Arguments = new[]
             {
                 $"--Server:Port={ServicePort}",
                 $"--Postgres:Database={Postgres.Database}",
                 $"--Qrs:Url=https://localhost:{repositoryPort}/qrs",
                 $"--Qrs:RootCertificate:Path={pemPath}",
-                $"--HybridDeployment:Url=https://localhost:{FreePort()}/hds",
+                $"--HybridDeployment:Url=https://localhost:{repositoryPort}/hds",
+                $"--HybridDeployment:RootCertificate:Path={pemPath}",
                 $"--Features:TempContent:AppDataPath={Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app-distribution-tests-data")).FullName}",
                 $"/LogPath={logPath}"
             };
+            var args = Arguments;
             new Thread(() => Program.Main(args)) { IsBackground = true }.Start();
 
             Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{ServicePort}/") };
@@ -80,6 +83,18 @@ namespace AppDistribution.Tests
         }
 
         public PostgresConfiguration Postgres { get; }
+
+        /// <summary>
+        /// The command line the service was started with.
+        /// </summary>
+        public string[] Arguments { get; }
+
+        /// <summary>
+        /// Base address of the cloud tenant stand-in (plain HTTP) that deployments point to.
+        /// </summary>
+        public string CloudUrl { get; }
+
+        public RemoteState Remote { get; } = new RemoteState();
 
         public int ServicePort { get; }
 
@@ -121,12 +136,17 @@ namespace AppDistribution.Tests
             _repository.StopAsync().GetAwaiter().GetResult();
         }
 
-        private WebApplication StartRepository(X509Certificate2 certificate, int port)
+        private WebApplication StartRemoteServices(X509Certificate2 certificate, int port, int cloudPort)
         {
             var builder = WebApplication.CreateBuilder();
             builder.Logging.ClearProviders();
-            builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
+            builder.WebHost.ConfigureKestrel(options =>
+            {
+                options.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate));
+                options.Listen(IPAddress.Loopback, cloudPort);
+            });
             var app = builder.Build();
+            RemoteServices.Map(app, Remote, CloudUrl);
             app.MapPost("/qrs/systemrule/security/evaluatebyid", async context =>
             {
                 if (context.Request.Query["xrfkey"] != context.Request.Headers["X-Garvovex-XrfKey"])
