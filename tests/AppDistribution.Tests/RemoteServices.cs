@@ -30,6 +30,7 @@ namespace AppDistribution.Tests
         public ConcurrentDictionary<string, JObject> Items { get; } = new ConcurrentDictionary<string, JObject>();
         public ConcurrentBag<(string CollectionId, string ItemId)> CollectionItems { get; } = new ConcurrentBag<(string, string)>();
         public ConcurrentDictionary<string, byte[]> ImportedApps { get; } = new ConcurrentDictionary<string, byte[]>();
+        public ConcurrentDictionary<string, MemoryStream> TempFiles { get; } = new ConcurrentDictionary<string, MemoryStream>();
         public ConcurrentQueue<string> Tokens { get; } = new ConcurrentQueue<string>();
     }
 
@@ -106,10 +107,40 @@ namespace AppDistribution.Tests
                 state.CollectionItems.Add((collectionId, (string)link["id"]));
                 return Results.StatusCode(201);
             }));
+            // tus uploads: create, then PATCH the bytes at the offset the server has.
+            app.MapPost("/cloud/api/v1/temp-contents/files", (HttpContext context) => Authorized(context, state, () =>
+            {
+                var id = Guid.NewGuid().ToString("N");
+                state.TempFiles[id] = new MemoryStream();
+                context.Response.Headers.Location = $"/cloud/api/v1/temp-contents/files/{id}";
+                return Results.StatusCode(201);
+            }));
+            app.MapMethods("/cloud/api/v1/temp-contents/files/{id}", new[] { "PATCH" }, (HttpContext context, string id) => Authorized(context, state, () =>
+            {
+                if (!state.TempFiles.TryGetValue(id, out var file))
+                {
+                    return Results.NotFound();
+                }
+                if (long.Parse(context.Request.Headers["Upload-Offset"]) != file.Length)
+                {
+                    return Results.Conflict();
+                }
+                context.Request.Body.CopyToAsync(file).Wait();
+                context.Response.Headers["Upload-Offset"] = file.Length.ToString();
+                return Results.NoContent();
+            }));
             app.MapPost("/cloud/api/v1/apps/import", (HttpContext context) => Authorized(context, state, () =>
             {
                 var body = new MemoryStream();
-                context.Request.Body.CopyToAsync(body).Wait();
+                var fileId = context.Request.Query["fileId"].ToString();
+                if (fileId.Length > 0)
+                {
+                    body = state.TempFiles[fileId];
+                }
+                else
+                {
+                    context.Request.Body.CopyToAsync(body).Wait();
+                }
                 var engineAppId = Guid.NewGuid().ToString();
                 state.ImportedApps[engineAppId] = body.ToArray();
                 return Results.Json(new { attributes = new { id = engineAppId, name = "imported", owner = "tester", createdDate = DateTime.UtcNow, modifiedDate = DateTime.UtcNow } });

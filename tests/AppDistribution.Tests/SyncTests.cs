@@ -30,8 +30,10 @@ namespace AppDistribution.Tests
             _service = service;
         }
 
-        [Fact]
-        public async Task UpdateNotification_CopiesPublishedAppToAllowedDeploymentAndFilesItInTagCollections()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task UpdateNotification_CopiesPublishedAppToAllowedDeploymentAndFilesItInTagCollections(bool chunkedUploads)
         {
             var remote = _service.Remote;
             var appId = Guid.NewGuid();
@@ -58,7 +60,7 @@ namespace AppDistribution.Tests
                 .UseContentRoot(AppContext.BaseDirectory)
                 .ConfigureAppConfiguration(config => config
                     .AddJsonFile("appsettings.json")
-                    .AddCommandLine(_service.Arguments.Where(a => a.StartsWith("--")).Append("--Features:ChunkedUploads=false").ToArray()))
+                    .AddCommandLine(_service.Arguments.Where(a => a.StartsWith("--")).Append($"--Features:ChunkedUploads={chunkedUploads}").ToArray()))
                 .UseStartup<Startup>()
                 .ConfigureServices(services => services.AddSingleton<IStartupConfigurationService, StartupConfigurationService>())
                 .Build();
@@ -79,6 +81,8 @@ namespace AppDistribution.Tests
 
             // The app file went to the allowed deployment's tenant, as an item filed in the tag's collection.
             var imported = Assert.Single(remote.ImportedApps, a => Encoding.UTF8.GetString(a.Value) == "app file " + appId);
+            // Chunked uploads go through the tenant's temp contents (tus) before the import.
+            Assert.Equal(chunkedUploads, remote.TempFiles.Values.Any(f => Encoding.UTF8.GetString(f.ToArray()) == "app file " + appId));
             var item = Assert.Single(remote.Items.Values, i => (string)i["resourceId"] == imported.Key);
             Assert.Equal("app", (string)item["resourceType"]);
             var collection = Assert.Single(remote.Collections, c => c.Value == tag);
