@@ -31,6 +31,7 @@ namespace AppDistribution.Tests
         public ConcurrentBag<(string CollectionId, string ItemId)> CollectionItems { get; } = new ConcurrentBag<(string, string)>();
         public ConcurrentDictionary<string, byte[]> ImportedApps { get; } = new ConcurrentDictionary<string, byte[]>();
         public ConcurrentDictionary<string, MemoryStream> TempFiles { get; } = new ConcurrentDictionary<string, MemoryStream>();
+        public ConcurrentDictionary<string, JObject> Subscriptions { get; } = new ConcurrentDictionary<string, JObject>();
         public ConcurrentQueue<string> Tokens { get; } = new ConcurrentQueue<string>();
     }
 
@@ -69,6 +70,15 @@ namespace AppDistribution.Tests
                 Results.Json(new { downloadPath = $"/tempcontent/{ticket}/{id}.qvf" }));
             app.MapGet("/tempcontent/{ticket:guid}/{id:guid}.qvf", (Guid ticket, Guid id) =>
                 state.AppFiles.TryGetValue(id, out var bytes) ? Results.Bytes(bytes, "application/octet-stream") : Results.NotFound());
+
+            app.MapPost("/qrs/notification/mq", async (HttpContext context) =>
+            {
+                var id = Guid.NewGuid().ToString();
+                state.Subscriptions[id] = JObject.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync());
+                return Results.Json(new { value = id });
+            });
+            app.MapPost("/qrs/notification/mq/{id}", (string id) => Results.Json(new { value = state.Subscriptions.ContainsKey(id) }));
+            app.MapDelete("/qrs/notification/mq/{id}", (string id) => state.Subscriptions.TryRemove(id, out _) ? Results.NoContent() : Results.NotFound());
 
             // Hybrid deployment service (no license route: the service stays unlicensed)
             app.MapGet("/hds/deployments", () => Results.Json(state.Deployments.Select(d => new { id = d.Key, name = d.Value })));

@@ -17,6 +17,8 @@ using Marten;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
@@ -116,6 +118,37 @@ namespace AppDistribution.Tests
         /// x-garvovex-user header of each security rule evaluation received.
         /// </summary>
         public ConcurrentQueue<string> EvaluatedUsers { get; } = new ConcurrentQueue<string>();
+
+        /// <summary>
+        /// Builds (does not start) a host of the service from its own Startup, with the service's
+        /// command line plus extra settings, and runs the action on a scope of its services. The
+        /// Startup makes its logger factory the process-wide one; the running service's is put
+        /// back afterwards.
+        /// </summary>
+        public async Task WithServiceHost(Func<IServiceProvider, Task> action, params string[] settings)
+        {
+            var serviceLoggerFactory = Garvovex.ServiceUtils.Logging.LoggingProvider.LoggerFactory;
+            try
+            {
+                using (var host = new WebHostBuilder()
+                    .UseKestrel()
+                    .UseContentRoot(AppContext.BaseDirectory)
+                    .ConfigureAppConfiguration(config => config
+                        .AddJsonFile("appsettings.json")
+                        .AddCommandLine(Arguments.Where(a => a.StartsWith("--")).Concat(settings).ToArray()))
+                    .UseStartup<Startup>()
+                    .ConfigureServices(services => services.AddSingleton<IStartupConfigurationService, StartupConfigurationService>())
+                    .Build())
+                using (var scope = host.Services.CreateScope())
+                {
+                    await action(scope.ServiceProvider);
+                }
+            }
+            finally
+            {
+                Garvovex.ServiceUtils.Logging.LoggingProvider.LoggerFactory = serviceLoggerFactory;
+            }
+        }
 
         public HttpRequestMessage Request(HttpMethod method, string path, string body = null)
         {

@@ -2,16 +2,12 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using AppDistributionService;
 using AppDistributionService.Event;
 using AppDistributionService.Model;
 using Marten;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Garvovex.ServiceUtils.Configuration;
-using Garvovex.ServiceUtils.Logging;
 using Xunit;
 
 namespace AppDistribution.Tests
@@ -52,32 +48,11 @@ namespace AppDistribution.Tests
                 customProperties = new[] { new { definition = new { name = "Tags" }, value = tag } }
             });
 
-            // The service's Startup makes its logger factory the process-wide one; the running
-            // service's is put back once this host is gone.
-            var serviceLoggerFactory = LoggingProvider.LoggerFactory;
-            var host = new WebHostBuilder()
-                .UseKestrel()
-                .UseContentRoot(AppContext.BaseDirectory)
-                .ConfigureAppConfiguration(config => config
-                    .AddJsonFile("appsettings.json")
-                    .AddCommandLine(_service.Arguments.Where(a => a.StartsWith("--")).Append($"--Features:ChunkedUploads={chunkedUploads}").ToArray()))
-                .UseStartup<Startup>()
-                .ConfigureServices(services => services.AddSingleton<IStartupConfigurationService, StartupConfigurationService>())
-                .Build();
-
-            try
+            await _service.WithServiceHost(async services =>
             {
-                using (host)
-                using (var scope = host.Services.CreateScope())
-                {
-                    var handler = scope.ServiceProvider.GetRequiredService<UpdateHandler>();
-                    await handler.HandleEvent(new UpdateNotificationsEvent { ResourceId = appId.ToString() });
-                }
-            }
-            finally
-            {
-                LoggingProvider.LoggerFactory = serviceLoggerFactory;
-            }
+                var handler = services.GetRequiredService<UpdateHandler>();
+                await handler.HandleEvent(new UpdateNotificationsEvent { ResourceId = appId.ToString() });
+            }, $"--Features:ChunkedUploads={chunkedUploads}");
 
             // The app file went to the allowed deployment's tenant, as an item filed in the tag's collection.
             var imported = Assert.Single(remote.ImportedApps, a => Encoding.UTF8.GetString(a.Value) == "app file " + appId);
