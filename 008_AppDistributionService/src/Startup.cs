@@ -281,7 +281,7 @@ namespace AppDistributionService
 				// has begun.
 				context.Response.OnStarting(() =>
 				{
-					context.Response.Headers.Add("Cache-Control", "no-cache, max-age=0");
+					context.Response.Headers["Cache-Control"] = "no-cache, max-age=0";
 					return Task.CompletedTask;
 				});
 

@@ -73,7 +73,7 @@ namespace AppDistributionService.Notifications
                 Logger.LogInformation("Starting Message Queue.");
 
                 // Make sure message queue has started
-                await _startupPolicy.ExecuteAsync(() => _monitor.Wait(_ => AddSubscriptions(), "Initialize Message Queue", token));
+                await _startupPolicy.ExecuteAsync(ct => _monitor.Wait(_ => AddSubscriptions(), "Initialize Message Queue", ct), token);
 
                 // Starts the queue and event handlers only after subscriptions were added
                 // successfully.
