@@ -110,7 +110,7 @@ namespace Proxy.Core.Connection
 
         public static bool AuthenticationModuleAllowed(this IConnectionData cd)
         {
-            return cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.HeaderStaticUserDirectory ||
+            return cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.Ticket ||
                    cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.SAML;
         }
 

@@ -18,7 +18,8 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
         Ticket,
         Login,
         Sso,
-        SamlAcsExternal,
+        /// <summary>The assertion consumer: the same subpath as Sso.</summary>
+        SamlAcsExternal = Sso,
         SamlSlsExternal,
         DeviceFlow,
         DirectConnectStream,
@@ -65,7 +66,6 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
             [ProxySubpath.Ticket] = new ProxySubpathInfo("ticket", ProxyRouteType.Engine, ProxyRouteType.Engine),
             [ProxySubpath.Login] = new ProxySubpathInfo("login", ProxyRouteType.Engine, ProxyRouteType.Engine),
             [ProxySubpath.Sso] = new ProxySubpathInfo("sso", ProxyRouteType.Engine, ProxyRouteType.Engine),
-            [ProxySubpath.SamlAcsExternal] = new ProxySubpathInfo("samlacs", ProxyRouteType.Engine, ProxyRouteType.Engine),
             [ProxySubpath.SamlSlsExternal] = new ProxySubpathInfo("samlsls", ProxyRouteType.Engine, ProxyRouteType.Engine),
             // The proxy's own API on its listen port (/qps/user, /qps/logout, ...): answered by the proxy itself.
             [ProxySubpath.DeviceFlow] = new ProxySubpathInfo("qps", ProxyRouteType.PublicApi, ProxyRouteType.PublicApi),

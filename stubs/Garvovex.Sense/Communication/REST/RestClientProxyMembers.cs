@@ -16,7 +16,12 @@ namespace Garvovex.Sense.Common.Communication.REST.Client
 
         public static void GetAsync(this IBaseRESTClient client, string uriSuffix, Action<IRestResponse> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
-            client.GetAsync(uriSuffix, onComplete, onError, headers, null);
+            client.GetAsync(uriSuffix, response =>
+            {
+                // No answer at all (refused, unreachable) is an error of the call, as for the other verbs.
+                if (!response.GotResponse) onError(new System.Net.WebException("No response to GET " + uriSuffix, System.Net.WebExceptionStatus.ConnectFailure));
+                else onComplete(response);
+            }, onError, headers, null);
 
         public static void PostAsync(this IBaseRESTClient client, string uriSuffix, object content, Action<string> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
