@@ -62,7 +62,16 @@ namespace Garvovex.Sense.Communication.Communication.Header
                     onError(e);
                     return;
                 }
-                onComplete(headers);
+                // What the request's handling throws on this thread (e.g. a refused login with its
+                // status) is reported through onError, which answers the client.
+                try
+                {
+                    onComplete(headers);
+                }
+                catch (Exception e)
+                {
+                    onError(e);
+                }
             }, e =>
             {
                 idle.Stop();
