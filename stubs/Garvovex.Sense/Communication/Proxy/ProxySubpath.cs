@@ -23,6 +23,8 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
         SamlSlsExternal,
         DeviceFlow,
         DirectConnectStream,
+        /// <summary>The engine's client API ("api"), where the bot channel's /api/messages also arrives.</summary>
+        Api,
         Qrs
     }
 
@@ -70,6 +72,7 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
             // The proxy's own API on its listen port (/qps/user, /qps/logout, ...): answered by the proxy itself.
             [ProxySubpath.DeviceFlow] = new ProxySubpathInfo("qps", ProxyRouteType.PublicApi, ProxyRouteType.PublicApi),
             [ProxySubpath.DirectConnectStream] = new ProxySubpathInfo("dcs", ProxyRouteType.Engine, ProxyRouteType.Engine),
+            [ProxySubpath.Api] = new ProxySubpathInfo("api", ProxyRouteType.EngineClientApi, ProxyRouteType.EngineClientApi),
             [ProxySubpath.Qrs] = new ProxySubpathInfo("qrs", ProxyRouteType.GlobalService, ProxyRouteType.GlobalService, SubpathAnonymousAccess.Partial)
         };
 
