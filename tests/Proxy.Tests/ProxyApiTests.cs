@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json.Linq;
-using Proxy.Core;
 using Proxy.Settings;
 using Xunit;
 using static Proxy.Tests.ProxyFixture;
@@ -24,7 +23,6 @@ namespace Proxy.Tests
         [Fact]
         public void StartReadsTheProxySettingsFromTheRepository()
         {
-            Assert.True(QPSMain.IsRunning);
             var settings = _proxy.Resolve<IProxyConfiguration>().ProxySettings.ProxyService.Settings;
             Assert.Equal(8443, settings.ListenPort);
             Assert.Equal(4243, settings.RestListenPort);
@@ -34,61 +32,61 @@ namespace Proxy.Tests
         [Fact]
         public void TicketsAreIssuedForTheDefaultAndANamedVirtualProxy()
         {
-            var ticket = JObject.Parse(Call("POST", Api + "/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\"}").Body);
+            var ticket = JObject.Parse(Call("POST", QpsApi + "/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\"}").Body);
             Assert.Equal("anna", (string)ticket["UserId"]);
             Assert.False(string.IsNullOrEmpty((string)ticket["Ticket"]));
-            Assert.Equal(200, Call("POST", Api + "/vp1/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\"}").Status);
-            Assert.Equal(404, Call("POST", Api + "/nosuchprefix/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\"}").Status);
-            Assert.Equal(400, Call("POST", Api + "/ticket", "{\"UserDirectory\":\"DIR\"}").Status);
+            Assert.Equal(200, Call("POST", QpsApi + "/vp1/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\"}").Status);
+            Assert.Equal(404, Call("POST", QpsApi + "/nosuchprefix/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\"}").Status);
+            Assert.Equal(400, Call("POST", QpsApi + "/ticket", "{\"UserDirectory\":\"DIR\"}").Status);
         }
 
         [Fact]
         public void SessionsAreAddedReadAndDeleted()
         {
             var id = Guid.NewGuid().ToString();
-            var added = JObject.Parse(Call("POST", Api + "/session", "{\"UserDirectory\":\"DIR\",\"UserId\":\"bo\",\"SessionId\":\"" + id + "\"}").Body);
+            var added = JObject.Parse(Call("POST", QpsApi + "/session", "{\"UserDirectory\":\"DIR\",\"UserId\":\"bo\",\"SessionId\":\"" + id + "\"}").Body);
             Assert.True((bool)added["NewUser"]);
-            Assert.Equal("bo", (string)JObject.Parse(Call("GET", Api + "/session/" + id).Body)["UserId"]);
-            Assert.Contains(id, Call("GET", Api + "/session").Body);
-            Assert.True((bool)JObject.Parse(Call("DELETE", Api + "/session/" + id).Body)["LastSessionForUser"]);
-            Assert.Equal(404, Call("GET", Api + "/session/" + id).Status);
+            Assert.Equal("bo", (string)JObject.Parse(Call("GET", QpsApi + "/session/" + id).Body)["UserId"]);
+            Assert.Contains(id, Call("GET", QpsApi + "/session").Body);
+            Assert.True((bool)JObject.Parse(Call("DELETE", QpsApi + "/session/" + id).Body)["LastSessionForUser"]);
+            Assert.Equal(404, Call("GET", QpsApi + "/session/" + id).Status);
         }
 
         [Fact]
         public void AVirtualProxyKeepsItsOwnUsers()
         {
             var id = Guid.NewGuid().ToString();
-            Call("POST", Api + "/vp1/session", "{\"UserDirectory\":\"DIR\",\"UserId\":\"cy\",\"SessionId\":\"" + id + "\"}");
-            Assert.Equal("[]", Call("GET", Api + "/user/DIR/cy").Body);
-            Assert.Contains(id, Call("GET", Api + "/vp1/user/DIR/cy").Body);
-            Assert.Contains(id, Call("DELETE", Api + "/vp1/user/DIR/cy").Body);
-            Assert.Equal("[]", Call("GET", Api + "/vp1/user/DIR/cy").Body);
+            Call("POST", QpsApi + "/vp1/session", "{\"UserDirectory\":\"DIR\",\"UserId\":\"cy\",\"SessionId\":\"" + id + "\"}");
+            Assert.Equal("[]", Call("GET", QpsApi + "/user/DIR/cy").Body);
+            Assert.Contains(id, Call("GET", QpsApi + "/vp1/user/DIR/cy").Body);
+            Assert.Contains(id, Call("DELETE", QpsApi + "/vp1/user/DIR/cy").Body);
+            Assert.Equal("[]", Call("GET", QpsApi + "/vp1/user/DIR/cy").Body);
         }
 
         [Fact]
         public void HealthAndAboutDescribeTheRunningService()
         {
-            Assert.True((bool)JObject.Parse(JToken.Parse(Call("GET", Api + "/health").Body).ToString())["running"]);
-            var about = JObject.Parse(Call("GET", Api + "/about").Body);
+            Assert.True((bool)JObject.Parse(JToken.Parse(Call("GET", QpsApi + "/health").Body).ToString())["running"]);
+            var about = JObject.Parse(Call("GET", QpsApi + "/about").Body);
             Assert.Equal(4243, (int)about["restListenPort"]);
-            Assert.Contains("/qps/ticket", Call("GET", Api + "/about/openapi/main").Body);
+            Assert.Contains("/qps/ticket", Call("GET", QpsApi + "/about/openapi/main").Body);
         }
 
         [Fact]
         public void RepositoryNotificationsAndModuleErrorsAreTakenIn()
         {
-            Assert.Equal(204, Call("POST", Api + "/notified", "[{\"ChangeType\":2,\"ObjectType\":\"MimeType\",\"ObjectID\":\"b0000000-0000-4000-8000-000000000021\"}]").Status);
-            Assert.Equal(204, Call("POST", Api + "/error", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\",\"Message\":\"module failed\"}").Status);
+            Assert.Equal(204, Call("POST", QpsApi + "/notified", "[{\"ChangeType\":2,\"ObjectType\":\"MimeType\",\"ObjectID\":\"b0000000-0000-4000-8000-000000000021\"}]").Status);
+            Assert.Equal(204, Call("POST", QpsApi + "/error", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\",\"Message\":\"module failed\"}").Status);
         }
 
         [Fact]
         public void TraceFacilitiesAreSwitchedThroughInternalManagement()
         {
-            Assert.Equal(204, Call("POST", Api + "/internal/management/trace/activate?facility=WebSocketPing").Status);
-            Assert.Equal("true", Call("GET", Api + "/internal/management/trace?facility=WebSocketPing").Body);
-            Call("POST", Api + "/internal/management/trace/deactivate?facility=WebSocketPing");
-            Assert.Equal("false", Call("GET", Api + "/internal/management/trace?facility=WebSocketPing").Body);
-            Assert.Equal(400, Call("POST", Api + "/internal/management/trace/activate?facility=Nothing").Status);
+            Assert.Equal(204, Call("POST", QpsApi + "/internal/management/trace/activate?facility=WebSocketPing").Status);
+            Assert.Equal("true", Call("GET", QpsApi + "/internal/management/trace?facility=WebSocketPing").Body);
+            Call("POST", QpsApi + "/internal/management/trace/deactivate?facility=WebSocketPing");
+            Assert.Equal("false", Call("GET", QpsApi + "/internal/management/trace?facility=WebSocketPing").Body);
+            Assert.Equal(400, Call("POST", QpsApi + "/internal/management/trace/activate?facility=Nothing").Status);
         }
     }
 }

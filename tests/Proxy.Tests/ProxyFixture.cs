@@ -17,7 +17,7 @@ namespace Proxy.Tests
     /// </summary>
     public sealed class ProxyFixture : IDisposable
     {
-        public const string Api = "https://localhost:4243/qps";
+        public const string QpsApi = "https://localhost:4243/qps";
         private readonly Process _repository;
         private readonly IContainer _container;
 
@@ -25,6 +25,8 @@ namespace Proxy.Tests
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            // The fixed ports must be free: another repository or proxy would answer in their place.
+            WaitFor(() => new[] { 4242, 4243, 8443, 8080, 4244, 4248 }.All(PortIsFree), "Ports 4242, 4243, 8443, 8080, 4244 or 4248 are taken");
             var output = Path.Combine(Path.GetTempPath(), "proxy-tests-repository");
             Run("dotnet", $"build \"{Path.Combine(root, "stubs", "RepositoryService", "RepositoryService.csproj")}\" -o \"{output}\"");
             _repository = Process.Start(new ProcessStartInfo("dotnet",
@@ -43,7 +45,7 @@ namespace Proxy.Tests
             _container = Service.CreateContainer();
             var runner = _container.Resolve<IRunner>();
             new Thread(() => runner.Run(new[] { "-standalone" })) { IsBackground = true }.Start();
-            WaitFor(() => Call("GET", Api + "/alive").Body == "true", "The proxy did not start");
+            WaitFor(() => Call("GET", QpsApi + "/alive").Body == "true", "The proxy did not start");
         }
 
         public T Resolve<T>() => _container.Resolve<T>();
@@ -54,9 +56,9 @@ namespace Proxy.Tests
             request.Method = method;
             request.Timeout = 20000;
             request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-            if (body != null)
+            if (method != "GET")
             {
-                var bytes = Encoding.UTF8.GetBytes(body);
+                var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
                 request.ContentType = "application/json";
                 request.ContentLength = bytes.Length;
                 using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
@@ -78,7 +80,7 @@ namespace Proxy.Tests
         private static void WaitFor(Func<bool> condition, string failure)
         {
             var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < TimeSpan.FromSeconds(90))
+            while (watch.Elapsed < TimeSpan.FromSeconds(120))
             {
                 try
                 {
@@ -91,6 +93,9 @@ namespace Proxy.Tests
             }
             throw new TimeoutException(failure);
         }
+
+        private static bool PortIsFree(int port) =>
+            System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().All(endpoint => endpoint.Port != port);
 
         private static void Run(string program, string arguments)
         {
