@@ -31,7 +31,8 @@ namespace Garvovex.Sense.Communication.Security.Certificates
                 // not resolvable: the plain host name is the best there is
             }
             var domain = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
-            return string.IsNullOrEmpty(domain) || hostName.Contains(".") ? hostName : hostName + "." + domain;
+            // Mono reports an unset domain as "(none)".
+            return string.IsNullOrEmpty(domain) || domain == "(none)" || hostName.Contains(".") ? hostName : hostName + "." + domain;
         }
 
         public IPHostEntry GetHostEntry(string hostName)
