@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 namespace Scheduler.Tests
 {
     /// <summary>
-    /// A small in-memory repository on https://localhost:4242/qrs for the tests (HttpListener, certificate
+    /// A small in-memory repository on https://localhost:14242/qrs for the tests (4242 is left to the repository stand-in) (HttpListener, certificate
     /// bound the way the scheduler binds its own): GET|POST|PUT|DELETE {type}[/{id}], {type}/local, /full,
     /// ?filter=PATH eq VALUE, about, notification registration. It records every request.
     /// </summary>
@@ -46,15 +46,22 @@ namespace Scheduler.Tests
             Entity("repositoryservice", new JObject { ["serverNodeConfiguration"] = Reference(node) });
             NodeId = (string)node["id"];
 
-            new CertSetup().InstallSSLIfNotPresent(4242);
-            _listener.Prefixes.Add("https://+:4242/qrs/");
+            new CertSetup().InstallSSLIfNotPresent(Port);
+            _listener.Prefixes.Add($"https://+:{Port}/qrs/");
             _listener.Start();
             Task.Run(Serve);
         }
 
+        public const int Port = 14242;
+
+        public static Uri Uri => new Uri($"https://localhost:{Port}/qrs");
+
         public string NodeId { get; }
 
         public ConcurrentQueue<string> Requests { get; } = new ConcurrentQueue<string>();
+
+        /// <summary>The bodies sent with POST and PUT, by entity type.</summary>
+        public ConcurrentQueue<(string Type, JObject Body)> Writes { get; } = new ConcurrentQueue<(string, JObject)>();
 
         private static JObject Stamp(JObject o)
         {
@@ -66,7 +73,8 @@ namespace Scheduler.Tests
 
         private static JObject Reference(JObject o) => new JObject { ["id"] = o["id"] };
 
-        private JObject Entity(string type, JObject o)
+        /// <summary>Stores an entity as the repository would (id and audit fields set).</summary>
+        public JObject Entity(string type, JObject o)
         {
             Stamp(o);
             _store.GetOrAdd(type, _ => new ConcurrentDictionary<string, JObject>())[(string)o["id"]] = o;
@@ -102,7 +110,10 @@ namespace Scheduler.Tests
             var request = context.Request;
             string body;
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8, false, 4096, true)) body = reader.ReadToEnd();
-            var parts = request.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(p => p.ToLowerInvariant()).ToList();
+            // The type may span segments ("executionresult/detail"); it ends at an id, "local" or "full".
+            var segments = request.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(p => p.ToLowerInvariant()).ToList();
+            var typeLength = segments.TakeWhile(p => !Guid.TryParse(p, out _) && p != "local" && p != "full").Count();
+            var parts = new[] { string.Join("/", segments.Take(typeLength)) }.Concat(segments.Skip(typeLength)).Where(p => p.Length > 0).ToList();
             Requests.Enqueue(request.HttpMethod + " " + string.Join("/", parts) + request.Url.Query);
             var (status, answer) = Handle(request.HttpMethod, parts, request.QueryString["filter"], body);
             var bytes = Encoding.UTF8.GetBytes(answer?.ToString(Newtonsoft.Json.Formatting.None) ?? string.Empty);
@@ -118,7 +129,11 @@ namespace Scheduler.Tests
             if (parts.Count == 0) return (404, null);
             if (parts[0] == "about") return (200, new JObject { ["buildVersion"] = "test" });
             if (parts[0] == "notification") return method == "POST" ? (201, (JToken)Guid.NewGuid().ToString()) : (204, null);
-            var entities = _store.GetOrAdd(parts[0], _ => new ConcurrentDictionary<string, JObject>());
+            // "task" answers with the tasks of every kind, as the repository's task endpoint does.
+            var entities = parts[0] == "task"
+                ? new ConcurrentDictionary<string, JObject>(new[] { "reloadtask", "externalprogramtask", "usersynctask" }
+                    .SelectMany(t => _store.GetOrAdd(t, _ => new ConcurrentDictionary<string, JObject>())))
+                : _store.GetOrAdd(parts[0], _ => new ConcurrentDictionary<string, JObject>());
             var rest = parts.Skip(1).Where(p => p != "full").ToList();
             switch (method)
             {
@@ -140,6 +155,7 @@ namespace Scheduler.Tests
                 case "PUT":
                     var o = JObject.Parse(string.IsNullOrEmpty(body) ? "{}" : body);
                     if (rest.Count > 0) o["id"] = rest[0];
+                    Writes.Enqueue((parts[0], (JObject)o.DeepClone()));
                     return (method == "POST" ? 201 : 200, Entity(parts[0], o));
                 case "DELETE":
                     if (rest.Count > 0) entities.TryRemove(rest[0], out _);

@@ -12,6 +12,7 @@ using Garvovex.Sense.Logging;
 using Garvovex.Sense.Logging.Configuration;
 using Scheduler.Application;
 using Scheduler.Bootstrap;
+using Scheduler.Communication.Wrapper.Repository;
 using Xunit;
 
 namespace Scheduler.Tests
@@ -39,6 +40,9 @@ namespace Scheduler.Tests
                 builder.RegisterType<Application.Application>().As<IApplication>();
                 builder.RegisterType<Runner>().As<IRunner>();
                 builder.RegisterType(program.GetType("Scheduler.Main")).As<IMain>();
+                // The one change from Service.Main: the repository of the tests, not the one on 4242.
+                builder.RegisterType<RepositoryConnection>().As<IRepositoryConnection>()
+                    .WithParameter("repositoryUri", RepositoryFixture.Uri).SingleInstance();
             });
             var configurationUtilProvider = _container.Resolve<Func<string, IConfigurationUtil>>();
             _container.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtilProvider("Scheduler"));
