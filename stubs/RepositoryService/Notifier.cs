@@ -1,7 +1,10 @@
 // Stand-in for the repository service: change notifications. Callers register a callback URL for
 // a type (`POST notification?name=TYPE[&id=...]`); every add, update or delete of an entity of
 // that type is POSTed to the URL as a JSON list of change infos. Also the message-queue
-// subscriptions (`notification/mq`) the app distribution service registers and renews.
+// subscriptions (`notification/mq`) the app distribution service registers and renews: a change of an
+// entity that a subscription asks for (entityTypeName, filterChangeType, filterEntityId,
+// filterChangedPropertyName) is written as a message of the subscription's topic into the PostgreSQL
+// queue, when one is given.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -31,11 +34,13 @@ namespace RepositoryService
         private readonly HttpClient _http;
         private readonly ILogger _log;
         private readonly Func<(Guid NodeId, string HostName)> _originator;
+        private readonly MessageQueue _queue;
 
-        public Notifier(ILogger log, Func<(Guid, string)> originator)
+        public Notifier(ILogger log, Func<(Guid, string)> originator, MessageQueue queue)
         {
             _log = log;
             _originator = originator;
+            _queue = queue;
             // The callers' notification endpoints use self-made certificates on this machine.
             var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator };
             _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
@@ -79,6 +84,46 @@ namespace RepositoryService
                 if (registration.Id.HasValue && registration.Id.Value != change.Id) continue;
                 _outbox.Writer.TryWrite((registration.Callback, new JsonArray(info.DeepClone())));
             }
+            WriteMessages(change);
+        }
+
+        /// <summary>One message per topic whose subscriptions ask for this change.</summary>
+        private void WriteMessages(EntityChange change)
+        {
+            if (_queue == null) return;
+            var topics = _mqSubscriptions.Values.Where(s => SubscriptionMatches(s, change))
+                .Select(s => s["topic"]?.ToString()).Where(t => !string.IsNullOrEmpty(t)).Distinct();
+            foreach (var topic in topics)
+            {
+                var payload = new JsonObject
+                {
+                    ["entityId"] = change.Id.ToString(),
+                    ["changeType"] = change.Kind.ToString(),
+                    ["entityChangedProperties"] = new JsonArray(change.ChangedProperties.Select(p => (JsonNode)p).ToArray())
+                };
+                try
+                {
+                    _queue.Write(topic, payload);
+                }
+                catch (Exception e)
+                {
+                    _log.LogError("MQ message {Topic} for {Id} not written: {Message}", topic, change.Id, e.Message);
+                }
+            }
+        }
+
+        private static bool SubscriptionMatches(JsonObject subscription, EntityChange change)
+        {
+            string Field(string name) => Filter.TryGetProperty(subscription, name, out var v) && v != null ? v.ToString() : null;
+            if (!string.Equals(Field("entityTypeName"), change.Type, StringComparison.OrdinalIgnoreCase)) return false;
+            // A change type filter is the number or the name of the change kind; 0 (undefined) or none is any.
+            var changeType = Field("filterChangeType");
+            if (!string.IsNullOrEmpty(changeType) && changeType != "0" && !string.Equals(changeType, "Undefined", StringComparison.OrdinalIgnoreCase) &&
+                changeType != ((int)change.Kind).ToString() && !string.Equals(changeType, change.Kind.ToString(), StringComparison.OrdinalIgnoreCase))
+                return false;
+            if (Guid.TryParse(Field("filterEntityId"), out var entityId) && entityId != Guid.Empty && entityId != change.Id) return false;
+            var property = Field("filterChangedPropertyName");
+            return string.IsNullOrEmpty(property) || change.ChangedProperties.Contains(property, StringComparer.OrdinalIgnoreCase);
         }
 
         private async Task SendLoop()

@@ -1,13 +1,12 @@
 // Stand-in for the repository service: HTTPS on localhost:4242, base /qrs. An in-memory store of
 // entities by type seeded from a JSON file, with filters, change notifications, plain rule
 // evaluation, log archiving, user directory sync states and app exports. It answers every licence
-// question with "no licence".
-// Not written: the push of `app.update` messages into the PostgreSQL queue that the app
-// distribution service reads; `notification/mq` only keeps its subscriptions.
+// question with "no licence". With --mqConnection, changes that `notification/mq` subscriptions ask
+// for are written as messages into the PostgreSQL queue that the app distribution service reads.
 //
 // Start: dotnet RepositoryService.dll --seed seed-scheduler.json [--port 4242] [--hostname localhost]
-//        [--cert FILE.pfx --certPassword PW] [--scriptLogFolder DIR] [--logRoot DIR]
-//        [--archiveFolder DIR] [--syncDelaySeconds 2]
+//        [--cert FILE.pfx --certPassword PW] [--certOut FILE.pem] [--scriptLogFolder DIR] [--logRoot DIR]
+//        [--archiveFolder DIR] [--syncDelaySeconds 2] [--mqConnection "Host=...;Database=...;Username=...;Password=..."]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,6 +37,8 @@ namespace RepositoryService
             var config = builder.Configuration;
             int port = config.GetValue("port", 4242);
             var certificate = Certificates.Load(config["cert"], config["certPassword"]);
+            // The certificate (no key) as PEM, for callers that pin or trust it.
+            if (!string.IsNullOrEmpty(config["certOut"])) File.WriteAllText(config["certOut"], certificate.ExportCertificatePem());
             builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhost(port, listen => listen.UseHttps(certificate, https =>
             {
                 // Callers that present a client certificate (mutual TLS) are let in as well.
@@ -107,7 +108,9 @@ namespace RepositoryService
                 _log.LogInformation("Seeded from {Seed}: {Types}", seed, string.Join(", ", _store.Types.Select(t => t + "=" + _store.GetAll(t).Count)));
             }
             _rules = new Rules(_store);
-            _notifier = new Notifier(log, () => (EntityStore.IdOf(LocalNode()) ?? Guid.Empty, _hostName));
+            var mqConnection = config["mqConnection"];
+            _notifier = new Notifier(log, () => (EntityStore.IdOf(LocalNode()) ?? Guid.Empty, _hostName),
+                string.IsNullOrEmpty(mqConnection) ? null : new MessageQueue(mqConnection, log));
             _store.Changed += _notifier.OnChange;
         }
 
@@ -280,8 +283,8 @@ namespace RepositoryService
         /// `POST notification?name=TYPE[&id=...]` (body: the callback URL), `DELETE
         /// notification?handle=`, and the message-queue subscriptions `POST notification/mq`
         /// (register), `POST notification/mq/{id}` (renew: does it exist), `DELETE
-        /// notification/mq/{id}`. Change notices for the message queue are not written anywhere
-        /// (the push of `app.update` into PostgreSQL is not part of this stand-in).
+        /// notification/mq/{id}`. While a subscription exists, the changes it asks for go into the
+        /// PostgreSQL message queue (see Notifier).
         /// </summary>
         private async Task Notification(HttpContext ctx, string[] s)
         {
