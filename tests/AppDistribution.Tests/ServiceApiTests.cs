@@ -52,12 +52,9 @@ namespace AppDistribution.Tests
             {
                 apps[i] = Guid.NewGuid();
                 await _service.StatusManager.Initialize(apps[i], Guid.NewGuid(), $"{tag}-app{i + 1}", $"{tag}-dep{i + 1}");
-                // The repository lets the caller read every app but the second one.
-                if (i != 1)
-                {
-                    _service.ReadableApps[apps[i]] = true;
-                }
             }
+            // The repository's rules let the caller read every app but the second one.
+            await _service.AllowRead(apps[0], apps[2], apps[3]);
             await _service.StatusManager.Initialize(Guid.NewGuid(), Guid.NewGuid(), "other-app", $"{tag}-dep9");
 
             var body = "{\"columns\":[{\"name\":\"App\",\"definition\":\"sourceAppName\"},{\"name\":\"Deployment\",\"definition\":\"deploymentName\"},{\"name\":\"Unknown\",\"definition\":\"nothing\"}]}";
@@ -72,8 +69,6 @@ namespace AppDistribution.Tests
                 Assert.Single(rows);
                 Assert.Equal(new[] { $"{tag}-app3", $"{tag}-dep3" }, rows[0]);
             }
-
-            Assert.Contains("UserDirectory=TEST; UserId=tester", _service.EvaluatedUsers);
         }
 
         [Fact]
@@ -92,7 +87,7 @@ namespace AppDistribution.Tests
         public async Task GetById_ReturnsReadableRowElseNotFound()
         {
             var readableApp = Guid.NewGuid();
-            _service.ReadableApps[readableApp] = true;
+            await _service.AllowRead(readableApp);
             var readable = await _service.StatusManager.Initialize(readableApp, Guid.NewGuid(), "readable-app", "dep");
             var hidden = await _service.StatusManager.Initialize(Guid.NewGuid(), Guid.NewGuid(), "hidden-app", "dep");
 

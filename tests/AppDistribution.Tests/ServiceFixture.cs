@@ -12,6 +12,8 @@ using System.Threading.Tasks;
 using AppDistributionService;
 using AppDistributionService.Authorization;
 using AppDistributionService.DataAccess;
+using AppDistributionService.Event;
+using AppDistributionService.Notifications;
 using AppDistributionService.Workflow;
 using Marten;
 using Microsoft.AspNetCore.Builder;
@@ -23,21 +25,35 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Npgsql;
 using Garvovex.ServiceUtils.Configuration;
+using Garvovex.ServiceUtils.MessageQueue;
 using Garvovex.ServiceUtils.Persistence.Pgsql;
+using Xunit;
 
 namespace AppDistribution.Tests
 {
     /// <summary>
-    /// Starts, once for all tests, a repository stand-in (HTTPS on localhost, answering
-    /// systemrule/security/evaluatebyid) and the service itself through Program.Main on a free
-    /// localhost port, on the PostgreSQL database app_distribution_test that .ci/run creates.
+    /// Starts, once for all tests, the stand-ins as processes - the repository (HTTPS on a free localhost
+    /// port, seed-distribution.json, app.update messages into the queue of the test database) and the hybrid
+    /// deployment service with its tenants (deployments.sample.json on a free port) - and the service itself
+    /// through Program.Main on a free localhost port, on the PostgreSQL database app_distribution_test that
+    /// .ci/run creates.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
         public const string XrfKey = "abcdefghijklmnop";
 
-        private readonly WebApplication _repository;
+        // The apps and deployments of stubs/RepositoryService/seed-distribution.json and
+        // stubs/HybridDeployment/deployments.sample.json.
+        public static readonly Guid SalesApp = Guid.Parse("a1000000-0000-4000-8000-000000000001");
+        public static readonly Guid BudgetApp = Guid.Parse("a1000000-0000-4000-8000-000000000002");
+        public static readonly Guid InternalApp = Guid.Parse("a1000000-0000-4000-8000-000000000003");
+        public static readonly Guid TenantOneDeployment = Guid.Parse("3f2b8c1e-5d4a-4e7b-9c61-2a8f0d7e4b15");
+        public static readonly Guid FailingDeployment = Guid.Parse("8a7d1f40-2c3b-4b9e-8f05-6e1c9b2d3a77");
+
+        private readonly StandInProcess _repository;
+        private readonly StandInProcess _hybridDeployment;
 
         public ServiceFixture()
         {
@@ -51,29 +67,53 @@ namespace AppDistribution.Tests
                 Password = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes("app_distribution"))
             };
 
-            var certificate = CreateCertificate(out var pemPath);
+            var root = StandInProcess.RepositoryRoot;
+            var temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app-distribution-tests")).FullName;
+            var pemPath = Path.Combine(temp, $"repository-{Guid.NewGuid():N}.pem");
             var repositoryPort = FreePort();
-            CloudUrl = $"http://localhost:{FreePort()}/cloud";
-            _repository = StartRemoteServices(certificate, repositoryPort, new Uri(CloudUrl).Port);
-
-            ServicePort = FreePort();
-            var logPath = Path.Combine(Path.GetTempPath(), "app-distribution-tests-log");
-            Arguments = new[]
+            var hybridDeploymentPort = FreePort();
+            // The sample deployments name tenants of the stand-in on its default port.
+            var deploymentsPath = Path.Combine(temp, $"deployments-{Guid.NewGuid():N}.json");
+            File.WriteAllText(deploymentsPath, File.ReadAllText(Path.Combine(root, "stubs", "HybridDeployment", "deployments.sample.json"))
+                .Replace("http://localhost:4960/", $"http://localhost:{hybridDeploymentPort}/"));
+            try
             {
-                $"--Server:Port={ServicePort}",
-                $"--Postgres:Database={Postgres.Database}",
-                $"--Qrs:Url=https://localhost:{repositoryPort}/qrs",
-                $"--Qrs:RootCertificate:Path={pemPath}",
-                $"--HybridDeployment:Url=https://localhost:{repositoryPort}/hds",
-                $"--HybridDeployment:RootCertificate:Path={pemPath}",
-                $"--Features:TempContent:AppDataPath={Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app-distribution-tests-data")).FullName}",
-                $"/LogPath={logPath}"
-            };
-            var args = Arguments;
-            new Thread(() => Program.Main(args)) { IsBackground = true }.Start();
+                _repository = new StandInProcess("RepositoryService",
+                    "--port", repositoryPort.ToString(),
+                    "--seed", Path.Combine(root, "stubs", "RepositoryService", "seed-distribution.json"),
+                    "--certOut", pemPath,
+                    "--mqConnection", $"Host=localhost;Database={Postgres.Database};Username=app_distribution;Password=app_distribution");
+                _hybridDeployment = new StandInProcess("HybridDeployment", "--port", hybridDeploymentPort.ToString(), "--deployments", deploymentsPath);
+                WaitUntilServing(_repository, () => File.Exists(pemPath) ? RepositoryClient(pemPath, repositoryPort).GetAsync("about") : null);
+                Repository = RepositoryClient(pemPath, repositoryPort);
+                HybridDeployment = new HttpClient { BaseAddress = new Uri($"http://localhost:{hybridDeploymentPort}/") };
+                WaitUntilServing(_hybridDeployment, () => HybridDeployment.GetAsync("deployments"));
 
-            Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{ServicePort}/") };
-            WaitForHealth().GetAwaiter().GetResult();
+                ServicePort = FreePort();
+                Arguments = new[]
+                {
+                    $"--Server:Port={ServicePort}",
+                    $"--Postgres:Database={Postgres.Database}",
+                    $"--Qrs:Url=https://localhost:{repositoryPort}/qrs",
+                    $"--Qrs:RootCertificate:Path={pemPath}",
+                    $"--HybridDeployment:Url=http://localhost:{hybridDeploymentPort}",
+                    // Consumers look for messages every second, so retries of a failed message come soon.
+                    "--MessageQueue:NotificationTimeoutSeconds=1",
+                    $"--Features:TempContent:AppDataPath={Directory.CreateDirectory(Path.Combine(temp, "data")).FullName}",
+                    $"/LogPath={Path.Combine(temp, "log")}"
+                };
+                var args = Arguments;
+                new Thread(() => Program.Main(args)) { IsBackground = true }.Start();
+
+                Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{ServicePort}/") };
+                WaitForHealth().GetAwaiter().GetResult();
+            }
+            catch
+            {
+                _repository?.Dispose();
+                _hybridDeployment?.Dispose();
+                throw;
+            }
 
             var factory = new DbConnectionFactory(NullLoggerFactory.Instance);
             Store = DocumentStore.For(options =>
@@ -92,11 +132,14 @@ namespace AppDistribution.Tests
         public string[] Arguments { get; }
 
         /// <summary>
-        /// Base address of the cloud tenant stand-in (plain HTTP) that deployments point to.
+        /// The repository stand-in at https://localhost:PORT/qrs/, trusting its certificate only.
         /// </summary>
-        public string CloudUrl { get; }
+        public HttpClient Repository { get; }
 
-        public RemoteState Remote { get; } = new RemoteState();
+        /// <summary>
+        /// The hybrid deployment stand-in; its tenants are at tenants/NAME/.
+        /// </summary>
+        public HttpClient HybridDeployment { get; }
 
         public int ServicePort { get; }
 
@@ -110,14 +153,101 @@ namespace AppDistribution.Tests
         public AppDistributionStatusManager StatusManager { get; }
 
         /// <summary>
-        /// Apps the repository stand-in lets the caller read.
+        /// Adds a Security rule at the repository stand-in by which the test user (TEST/tester, as
+        /// Request sends it) may read these apps.
         /// </summary>
-        public ConcurrentDictionary<Guid, bool> ReadableApps { get; } = new ConcurrentDictionary<Guid, bool>();
+        public async Task AllowRead(params Guid[] apps)
+        {
+            var rule = new JObject
+            {
+                ["name"] = "tester reads",
+                ["category"] = "Security",
+                ["resourceFilter"] = string.Join(",", apps.Select(a => "App_" + a)),
+                ["rule"] = "userDirectory eq 'TEST' and userId eq 'tester'",
+                ["actions"] = 2,
+                ["disabled"] = false
+            };
+            using (var response = await Repository.PostAsync("systemrule", new StringContent(rule.ToString(), System.Text.Encoding.UTF8, "application/json")))
+            {
+                response.EnsureSuccessStatusCode();
+            }
+        }
 
         /// <summary>
-        /// x-garvovex-user header of each security rule evaluation received.
+        /// Changes an app at the repository stand-in (a new description), which answers once any
+        /// app.update message for it is in the queue.
         /// </summary>
-        public ConcurrentQueue<string> EvaluatedUsers { get; } = new ConcurrentQueue<string>();
+        public async Task UpdateApp(Guid app)
+        {
+            var body = new JObject { ["description"] = "changed " + Guid.NewGuid() };
+            using (var response = await Repository.PutAsync($"app/{app}", new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json")))
+            {
+                response.EnsureSuccessStatusCode();
+            }
+        }
+
+        /// <summary>
+        /// Messages about this entity in the service's queue (message_queue.messages).
+        /// </summary>
+        public async Task<long> QueuedMessages(Guid entity)
+        {
+            using (var connection = await new DbConnectionFactory(NullLoggerFactory.Instance).ConnectAsync(Postgres, CancellationToken.None))
+            using (var command = new NpgsqlCommand("SELECT count(*) FROM message_queue.messages WHERE payload->>'entityId' = @id", connection))
+            {
+                command.Parameters.AddWithValue("id", entity.ToString());
+                return (long)await command.ExecuteScalarAsync();
+            }
+        }
+
+        /// <summary>
+        /// What a tenant of the hybrid deployment stand-in received: apps, collections with their items, files.
+        /// </summary>
+        public async Task<JObject> Received(string tenant)
+        {
+            return JObject.Parse(await HybridDeployment.GetStringAsync($"tenants/{tenant}/received"));
+        }
+
+        /// <summary>
+        /// Runs the action while a host of the service (see WithServiceHost) handles app.update messages:
+        /// what SubscriptionHostService starts once the licence is valid - the notification/mq
+        /// subscriptions at the repository, the message queue and the event manager's handlers - started
+        /// here directly, past the licence check; stopped and removed afterwards.
+        /// </summary>
+        public Task WithMessageQueue(Func<IServiceProvider, Task> action, params string[] settings)
+        {
+            return WithServiceHost(async services =>
+            {
+                var subscriptions = services.GetRequiredService<ISubscriptionManager>();
+                var queue = services.GetRequiredService<IMessageQueue>();
+                var events = services.GetRequiredService<EventManager>();
+                await subscriptions.AddSubscriptions();
+                queue.Start();
+                events.Initialize();
+                try
+                {
+                    await action(services);
+                }
+                finally
+                {
+                    queue.Stop();
+                    events.RemoveSubscriptions();
+                    await subscriptions.RemoveSubscriptions();
+                }
+            }, settings);
+        }
+
+        public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 30)
+        {
+            for (var i = 0; i < seconds * 5; i++)
+            {
+                if (await condition())
+                {
+                    return;
+                }
+                await Task.Delay(200);
+            }
+            Assert.Fail("Condition not met in time.");
+        }
 
         /// <summary>
         /// Builds (does not start) a host of the service from its own Startup, with the service's
@@ -165,44 +295,54 @@ namespace AppDistribution.Tests
         public void Dispose()
         {
             Client.Dispose();
+            Repository.Dispose();
+            HybridDeployment.Dispose();
             Store.Dispose();
-            _repository.StopAsync().GetAwaiter().GetResult();
+            _repository.Dispose();
+            _hybridDeployment.Dispose();
         }
 
-        private WebApplication StartRemoteServices(X509Certificate2 certificate, int port, int cloudPort)
+        private static HttpClient RepositoryClient(string pemPath, int port)
         {
-            var builder = WebApplication.CreateBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.ConfigureKestrel(options =>
+            var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(pemPath));
+            var handler = new HttpClientHandler
             {
-                options.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate));
-                options.Listen(IPAddress.Loopback, cloudPort);
-            });
-            var app = builder.Build();
-            RemoteServices.Map(app, Remote, CloudUrl);
-            app.MapPost("/qrs/systemrule/security/evaluatebyid", async context =>
-            {
-                if (context.Request.Query["xrfkey"] != context.Request.Headers["X-Garvovex-XrfKey"])
-                {
-                    context.Response.StatusCode = 400;
-                    return;
-                }
+                ServerCertificateCustomValidationCallback = (request, presented, chain, errors) => presented != null && presented.RawData.SequenceEqual(certificate.RawData)
+            };
+            return new HttpClient(handler) { BaseAddress = new Uri($"https://localhost:{port}/qrs/") };
+        }
 
-                EvaluatedUsers.Enqueue(context.Request.Headers["x-garvovex-user"].ToString());
-                var request = JObject.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync());
-                var privileges = request["privileges"].Select(p => (int)p).ToArray();
-                var answer = request["resources"]
-                    .Select(r => new
+        /// <summary>
+        /// Waits until the stand-in answers a request with success; fails with its output when it ended.
+        /// </summary>
+        private static void WaitUntilServing(StandInProcess standIn, Func<Task<HttpResponseMessage>> request)
+        {
+            for (var i = 0; i < 150; i++)
+            {
+                if (standIn.HasExited)
+                {
+                    throw new InvalidOperationException("The stand-in ended:\n" + standIn.Output);
+                }
+                try
+                {
+                    var pending = request();
+                    if (pending != null)
                     {
-                        ResourceId = (Guid)r["ResourceId"],
-                        ResourceType = (string)r["ResourceType"],
-                        Privileges = ReadableApps.ContainsKey((Guid)r["ResourceId"]) ? privileges : new int[0]
-                    });
-                context.Response.ContentType = "application/json";
-                await context.Response.WriteAsync(JsonConvert.SerializeObject(answer));
-            });
-            app.StartAsync().GetAwaiter().GetResult();
-            return app;
+                        using (var response = pending.GetAwaiter().GetResult())
+                        {
+                            if (response.IsSuccessStatusCode)
+                            {
+                                return;
+                            }
+                        }
+                    }
+                }
+                catch (HttpRequestException)
+                {
+                }
+                Thread.Sleep(200);
+            }
+            throw new TimeoutException("The stand-in did not answer:\n" + standIn.Output);
         }
 
         private async Task WaitForHealth()
@@ -225,21 +365,6 @@ namespace AppDistribution.Tests
                 await Task.Delay(250);
             }
             throw new TimeoutException("The service did not answer /health.");
-        }
-
-        private static X509Certificate2 CreateCertificate(out string pemPath)
-        {
-            using (var rsa = RSA.Create(2048))
-            {
-                var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                var san = new SubjectAlternativeNameBuilder();
-                san.AddDnsName("localhost");
-                request.CertificateExtensions.Add(san.Build());
-                var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-                pemPath = Path.Combine(Path.GetTempPath(), $"app-distribution-tests-{Guid.NewGuid():N}.pem");
-                File.WriteAllText(pemPath, certificate.ExportCertificatePem());
-                return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
-            }
         }
 
         private static int FreePort()

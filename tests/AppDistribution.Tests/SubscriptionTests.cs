@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Threading.Tasks;
 using AppDistributionService.Notifications;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,24 +18,28 @@ namespace AppDistribution.Tests
         [Fact]
         public async Task Subscriptions_AreRegisteredPingedAndRemovedAtTheRepository()
         {
+            // The app no rule distributes: a message about it, if any, is left for later tests to handle.
+            var app = ServiceFixture.InternalApp;
+            var before = await _service.QueuedMessages(app);
+
             // The running service is unlicensed (its deployment service answers no licence), so it
-            // registered nothing.
-            Assert.Empty(_service.Remote.Subscriptions);
+            // subscribed to nothing and the repository's app changes go nowhere.
+            await _service.UpdateApp(app);
+            Assert.Equal(before, await _service.QueuedMessages(app));
 
             await _service.WithServiceHost(async services =>
             {
                 var manager = services.GetRequiredService<ISubscriptionManager>();
                 await manager.AddSubscriptions();
-
-                var subscription = Assert.Single(_service.Remote.Subscriptions).Value;
-                Assert.Equal("app-distribution-service", (string)subscription["serviceName"]);
-                Assert.Equal("App", (string)subscription["entityTypeName"]);
-                Assert.Equal("app.update", (string)subscription["topic"]);
                 Assert.True(await manager.KeepAlive());
+                // While subscribed, a change of an app is an app.update message in the service's queue.
+                await _service.UpdateApp(app);
+                Assert.Equal(before + 1, await _service.QueuedMessages(app));
 
                 await manager.RemoveSubscriptions();
-                Assert.Empty(_service.Remote.Subscriptions);
                 Assert.False(await manager.KeepAlive());
+                await _service.UpdateApp(app);
+                Assert.Equal(before + 1, await _service.QueuedMessages(app));
             });
         }
     }

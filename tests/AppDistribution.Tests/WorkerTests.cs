@@ -73,15 +73,15 @@ namespace AppDistribution.Tests
                     received.Enqueue(message);
                     return Task.CompletedTask;
                 });
-                await WaitFor(async () => await Scalar<bool>(config, "SELECT to_regclass('\"mq_test\".\"messages\"') IS NOT NULL"));
+                await ServiceFixture.WaitFor(async () => await Scalar<bool>(config, "SELECT to_regclass('\"mq_test\".\"messages\"') IS NOT NULL"));
 
                 var appId = Guid.NewGuid().ToString();
                 await Insert(config, "app.update", $"{{\"entityId\":\"{appId}\",\"changeType\":\"Update\"}}");
                 var otherTopic = "other." + appId;
                 await Insert(config, otherTopic, "{}");
 
-                await WaitFor(() => Task.FromResult(received.Any(m => m.Payload.ResourceId == appId)));
-                await WaitFor(async () => await Scalar<long>(config, "SELECT count(*) FROM \"mq_test\".\"messages\" WHERE topic = 'app.update'") == 0);
+                await ServiceFixture.WaitFor(() => Task.FromResult(received.Any(m => m.Payload.ResourceId == appId)));
+                await ServiceFixture.WaitFor(async () => await Scalar<long>(config, "SELECT count(*) FROM \"mq_test\".\"messages\" WHERE topic = 'app.update'") == 0);
                 Assert.Single(received, m => m.Payload.ResourceId == appId);
                 Assert.Equal(ChangeType.Update, received.Single(m => m.Payload.ResourceId == appId).Payload.ChangeType);
                 // A topic nobody subscribed to stays in the table.
@@ -103,10 +103,10 @@ namespace AppDistribution.Tests
                     Interlocked.Increment(ref attempts);
                     throw new InvalidOperationException("handler failed");
                 });
-                await WaitFor(async () => await Scalar<bool>(config, "SELECT to_regclass('\"mq_test\".\"failing\"') IS NOT NULL"));
+                await ServiceFixture.WaitFor(async () => await Scalar<bool>(config, "SELECT to_regclass('\"mq_test\".\"failing\"') IS NOT NULL"));
                 await Insert(config, "app.update", $"{{\"entityId\":\"{Guid.NewGuid()}\"}}");
 
-                await WaitFor(async () => await Scalar<long>(config, "SELECT count(*) FROM \"mq_test\".\"failing\"") == 0);
+                await ServiceFixture.WaitFor(async () => await Scalar<long>(config, "SELECT count(*) FROM \"mq_test\".\"failing\"") == 0);
                 // Two failures keep the message, the third gives it up.
                 Assert.Equal(3, attempts);
             }
@@ -122,7 +122,7 @@ namespace AppDistribution.Tests
             var runs = 0;
 
             var first = notificationLock.Lock(async () => { Interlocked.Increment(ref runs); await release.Task; }, payload, CancellationToken.None);
-            await WaitFor(() => Task.FromResult(Volatile.Read(ref runs) == 1));
+            await ServiceFixture.WaitFor(() => Task.FromResult(Volatile.Read(ref runs) == 1));
             Assert.True(await notificationLock.Lock(() => { Interlocked.Increment(ref runs); return Task.CompletedTask; }, payload, CancellationToken.None));
             release.SetResult(true);
             Assert.True(await first);
@@ -169,19 +169,6 @@ namespace AppDistribution.Tests
                 command.Parameters.AddWithValue("topic", (object)topic ?? DBNull.Value);
                 return (T)await command.ExecuteScalarAsync();
             }
-        }
-
-        private static async Task WaitFor(Func<Task<bool>> condition)
-        {
-            for (var i = 0; i < 100; i++)
-            {
-                if (await condition())
-                {
-                    return;
-                }
-                await Task.Delay(200);
-            }
-            Assert.Fail("Condition not met in time.");
         }
     }
 }
