@@ -33,7 +33,7 @@ namespace AppDistribution.Tests
             var app = ServiceFixture.SalesApp;
             // Rows of earlier runs go first, so the row seen is this sync's.
             await _service.StatusManager.Purge(app, ServiceFixture.TenantOneDeployment);
-            await _service.WithMessageQueue(async services =>
+            await _service.WithMessageQueue(async () =>
             {
                 await _service.UpdateApp(app);
                 // The message is deleted once handled.
@@ -66,7 +66,7 @@ namespace AppDistribution.Tests
         public async Task AppTheRulesDoNotAllow_GoesNowhere_AndAFailingDeploymentGetsAFailureRow()
         {
             await _service.StatusManager.Purge(ServiceFixture.BudgetApp, ServiceFixture.FailingDeployment);
-            await _service.WithMessageQueue(async services =>
+            await _service.WithMessageQueue(async () =>
             {
                 await _service.UpdateApp(ServiceFixture.InternalApp);
                 await _service.UpdateApp(ServiceFixture.BudgetApp);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -16,14 +15,10 @@ using AppDistributionService.Event;
 using AppDistributionService.Notifications;
 using AppDistributionService.Workflow;
 using Marten;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Garvovex.ServiceUtils.Configuration;
@@ -54,6 +49,7 @@ namespace AppDistribution.Tests
 
         private readonly StandInProcess _repository;
         private readonly StandInProcess _hybridDeployment;
+        private readonly string[] _files;
 
         public ServiceFixture()
         {
@@ -74,6 +70,7 @@ namespace AppDistribution.Tests
             var hybridDeploymentPort = FreePort();
             // The sample deployments name tenants of the stand-in on its default port.
             var deploymentsPath = Path.Combine(temp, $"deployments-{Guid.NewGuid():N}.json");
+            _files = new[] { pemPath, deploymentsPath };
             File.WriteAllText(deploymentsPath, File.ReadAllText(Path.Combine(root, "stubs", "HybridDeployment", "deployments.sample.json"))
                 .Replace("http://localhost:4960/", $"http://localhost:{hybridDeploymentPort}/"));
             try
@@ -213,7 +210,7 @@ namespace AppDistribution.Tests
         /// subscriptions at the repository, the message queue and the event manager's handlers - started
         /// here directly, past the licence check; stopped and removed afterwards.
         /// </summary>
-        public Task WithMessageQueue(Func<IServiceProvider, Task> action, params string[] settings)
+        public Task WithMessageQueue(Func<Task> action, params string[] settings)
         {
             return WithServiceHost(async services =>
             {
@@ -225,7 +222,7 @@ namespace AppDistribution.Tests
                 events.Initialize();
                 try
                 {
-                    await action(services);
+                    await action();
                 }
                 finally
                 {
@@ -236,9 +233,9 @@ namespace AppDistribution.Tests
             }, settings);
         }
 
-        public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 30)
+        public static async Task WaitFor(Func<Task<bool>> condition)
         {
-            for (var i = 0; i < seconds * 5; i++)
+            for (var i = 0; i < 150; i++)
             {
                 if (await condition())
                 {
@@ -300,6 +297,10 @@ namespace AppDistribution.Tests
             Store.Dispose();
             _repository.Dispose();
             _hybridDeployment.Dispose();
+            foreach (var file in _files)
+            {
+                File.Delete(file);
+            }
         }
 
         private static HttpClient RepositoryClient(string pemPath, int port)
@@ -337,8 +338,9 @@ namespace AppDistribution.Tests
                         }
                     }
                 }
-                catch (HttpRequestException)
+                catch (Exception e) when (e is HttpRequestException || e is CryptographicException)
                 {
+                    // Not listening yet, or its certificate file not yet whole.
                 }
                 Thread.Sleep(200);
             }
