@@ -88,5 +88,15 @@ namespace Proxy.Tests
             Assert.Equal("false", Call("GET", QpsApi + "/internal/management/trace?facility=WebSocketPing").Body);
             Assert.Equal(400, Call("POST", QpsApi + "/internal/management/trace/activate?facility=Nothing").Status);
         }
+
+        [Fact]
+        public void ATicketOnTheListenPortOpensASessionButNoLicenceIsGranted()
+        {
+            var ticket = (string)JObject.Parse(Call("POST", QpsApi + "/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"dan\"}").Body)["Ticket"];
+            var (status, page) = Call("GET", "https://localhost:8443/hub/?garvovexTicket=" + ticket);
+            Assert.Equal(403, status);
+            Assert.Contains("access request failed", page);
+            Assert.Contains("\"dan\"", Call("GET", QpsApi + "/user/DIR/dan").Body);
+        }
     }
 }
