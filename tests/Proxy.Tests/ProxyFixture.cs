@@ -13,7 +13,7 @@ namespace Proxy.Tests
     /// <summary>
     /// Builds and starts the repository stand-in (stubs/RepositoryService) on localhost:4242 with
     /// seed-proxy.json, then starts the proxy in console mode the way Service.Main does (same
-    /// container, Runner.Run with -standalone; -nocapabilities as no capability service runs here)
+    /// container, Runner.Run with -standalone)
     /// and waits until its REST API answers on 4243.
     /// </summary>
     public sealed class ProxyFixture : IDisposable
@@ -45,7 +45,7 @@ namespace Proxy.Tests
 
             _container = Service.CreateContainer();
             var runner = _container.Resolve<IRunner>();
-            new Thread(() => runner.Run(new[] { "-standalone", "-nocapabilities" })) { IsBackground = true }.Start();
+            new Thread(() => runner.Run(new[] { "-standalone" })) { IsBackground = true }.Start();
             WaitFor(() => Call("GET", QpsApi + "/alive").Body == "true", "The proxy did not start");
         }
 

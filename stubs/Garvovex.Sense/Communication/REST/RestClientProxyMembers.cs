@@ -14,9 +14,14 @@ namespace Garvovex.Sense.Common.Communication.REST.Client
         public static IBaseRESTClient Create(this IBaseRESTClientFactory factory, Uri baseUri) =>
             factory.Create(baseUri, GarvovexSenseService.Proxy);
 
+        /// <summary>A server that cannot be reached is an error (a WebException), not an empty answer.</summary>
         public static void GetAsync(this IBaseRESTClient client, string uriSuffix, Action<IRestResponse> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
-            client.GetAsync(uriSuffix, onComplete, onError, headers, null);
+            client.GetAsync(uriSuffix, response =>
+            {
+                if (response.GotResponse) onComplete(response);
+                else onError(new WebException("No response from " + uriSuffix, WebExceptionStatus.ConnectFailure));
+            }, onError, headers, null);
 
         public static void PostAsync(this IBaseRESTClient client, string uriSuffix, object content, Action<string> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
