@@ -42,7 +42,7 @@ namespace Scheduler.Tests
                 ["serverNodeConfiguration"] = Reference(node),
                 ["settings"] = Stamp(new JObject { ["schedulerServiceType"] = 2, ["maxConcurrentEngines"] = 4, ["engineTimeout"] = 30, ["logVerbosity"] = Stamp(verbosity) })
             });
-            Entity("engineservice", new JObject { ["serverNodeConfiguration"] = Reference(node), ["settings"] = Stamp(new JObject { ["listenerPorts"] = new JArray(4747) }) });
+            Entity("engineservice", new JObject { ["serverNodeConfiguration"] = Reference(node), ["settings"] = Stamp(new JObject { ["listenerPorts"] = new JArray(EngineFixture.Port) }) });
             Entity("repositoryservice", new JObject { ["serverNodeConfiguration"] = Reference(node) });
             NodeId = (string)node["id"];
 
@@ -129,6 +129,7 @@ namespace Scheduler.Tests
             if (parts.Count == 0) return (404, null);
             if (parts[0] == "about") return (200, new JObject { ["buildVersion"] = "test" });
             if (parts[0] == "notification") return method == "POST" ? (201, (JToken)Guid.NewGuid().ToString()) : (204, null);
+            if (parts[0] == "log/archive/folder/script") return (201, new JObject { ["id"] = Guid.NewGuid(), ["location"] = JToken.Parse(body), ["size"] = 0 });
             // "task" answers with the tasks of every kind, as the repository's task endpoint does.
             var entities = parts[0] == "task"
                 ? new ConcurrentDictionary<string, JObject>(new[] { "reloadtask", "externalprogramtask", "usersynctask" }

@@ -30,7 +30,9 @@ namespace Scheduler.Tests
 
         public SchedulerFixture()
         {
+            Environment.SetEnvironmentVariable("GARVOVEX_SENSE_PROGRAMDATA", DataFolder);
             Repository = new RepositoryFixture();
+            Engine = new EngineFixture();
             var program = typeof(Runner).Assembly;
             _container = IoCContainer.CreateContainer(program, builder =>
             {
@@ -65,7 +67,12 @@ namespace Scheduler.Tests
             throw new TimeoutException("The scheduler did not start");
         }
 
+        /// <summary>Logs and data of the scheduler under test.</summary>
+        public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "scheduler-tests-" + Guid.NewGuid().ToString("N"));
+
         public RepositoryFixture Repository { get; }
+
+        public EngineFixture Engine { get; }
 
         public T Resolve<T>() => _container.Resolve<T>();
 
@@ -105,6 +112,7 @@ namespace Scheduler.Tests
             _runner.StopCore();
             _container.Dispose();
             Repository.Dispose();
+            Engine.Dispose();
         }
     }
 

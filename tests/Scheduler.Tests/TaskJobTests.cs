@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using Scheduler.Domain.Model;
 using Xunit;
 
 namespace Scheduler.Tests
@@ -17,18 +18,37 @@ namespace Scheduler.Tests
             _scheduler = scheduler;
         }
 
+        /// <summary>Whether the master got the call, as its API log (on by /apilogcontext) and communication record (on by /record) show.</summary>
+        private static bool MasterReceived(string path)
+        {
+            var folder = Path.Combine(SchedulerFixture.DataFolder, "Log", "Scheduler");
+            var deadline = DateTime.UtcNow.AddSeconds(40);
+            do
+            {
+                foreach (var file in Directory.GetFiles(folder, "*.txt"))
+                {
+                    using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    {
+                        if (reader.ReadToEnd().Contains(path)) return true;
+                    }
+                }
+                Thread.Sleep(200);
+            } while (DateTime.UtcNow < deadline);
+            return false;
+        }
+
         /// <summary>
         /// Starts behind the master's licence check: the execution is handed to the slave as the master
         /// does, the slave runs the program and reports the outcome back to the master.
         /// </summary>
         [Fact]
-        public void TheSlaveRunsAnExternalProgramTaskAndReportsItsCompletionToTheMaster()
+        public void TheSlaveRunsAnExternalProgramTaskAndReportsItsSuccessToTheMaster()
         {
             var marker = Path.Combine(Path.GetTempPath(), "scheduler-test-" + Guid.NewGuid().ToString("N"));
             var task = _scheduler.Repository.Entity("externalprogramtask", new JObject
             {
-                ["name"] = "touch", ["taskType"] = 1, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
-                ["path"] = "/usr/bin/touch", ["parameters"] = marker, ["customProperties"] = new JArray(), ["tags"] = new JArray()
+                ["name"] = "sh", ["taskType"] = 1, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
+                ["path"] = "/bin/sh", ["parameters"] = $"-c \"sleep 1; touch {marker}\"", ["customProperties"] = new JArray(), ["tags"] = new JArray()
             });
             var id = (string)task["id"];
             var execution = Guid.NewGuid();
@@ -36,10 +56,30 @@ namespace Scheduler.Tests
             var started = SchedulerFixture.Call("POST", 5151, $"/qss/execution/{id}/start/{execution}?userinfo=INTERNAL;sa_repository");
             Assert.Equal(204, started.Status);
 
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!_scheduler.Repository.Requests.Any(r => r.Contains($"{id}/{execution}/completed")) && DateTime.UtcNow < deadline) Thread.Sleep(200);
+            Assert.True(MasterReceived($"/qss/execution/{id}/{execution}/statuschange?newstate={(int)TaskExecutionStatus.FinishedSuccess}"));
             Assert.True(File.Exists(marker));
             File.Delete(marker);
+        }
+
+        /// <summary>Also behind the master's licence check: the slave reloads an app through the engine and reports completion.</summary>
+        [Fact]
+        public void TheSlaveReloadsAnAppThroughTheEngineAndReportsItsSuccessToTheMaster()
+        {
+            var app = _scheduler.Repository.Entity("app", new JObject { ["name"] = "Sales", ["owner"] = new JObject { ["userDirectory"] = "DIR", ["userId"] = "anna" } });
+            var task = _scheduler.Repository.Entity("reloadtask", new JObject
+            {
+                ["name"] = "reload", ["taskType"] = 0, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
+                ["app"] = new JObject { ["id"] = app["id"], ["name"] = "Sales" }, ["customProperties"] = new JArray(), ["tags"] = new JArray()
+            });
+            var id = (string)task["id"];
+            var execution = Guid.NewGuid();
+
+            Assert.Equal(204, SchedulerFixture.Call("POST", 5151, $"/qss/execution/{id}/start/{execution}?userinfo=INTERNAL;sa_repository").Status);
+
+            Assert.True(MasterReceived($"/qss/execution/{id}/{execution}/statuschange?newstate={(int)TaskExecutionStatus.FinishedSuccess}"));
+            var calls = _scheduler.Engine.Calls.ToList();
+            Assert.True(calls.IndexOf("OpenDoc") < calls.IndexOf("DoReloadEx") && calls.IndexOf("DoReloadEx") < calls.IndexOf("DoSave"));
+            Assert.Contains("GetProgress", calls);
         }
     }
 }

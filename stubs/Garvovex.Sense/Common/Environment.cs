@@ -15,11 +15,13 @@ namespace Garvovex.Sense.IO
         string GetRepositoryFolder();
     }
 
-    /// <summary>The product's data folder: app setting "ProgramDataFolder", else ~/.local/share/Garvovex/Sense.</summary>
+    /// <summary>The product's data folder: app setting "ProgramDataFolder", else the environment variable
+    /// GARVOVEX_SENSE_PROGRAMDATA, else ~/.local/share/Garvovex/Sense.</summary>
     public class SystemFolderInformation : ISystemFolderInformation
     {
         private string Root =>
             ConfigurationManager.AppSettings["ProgramDataFolder"] ??
+            Environment.GetEnvironmentVariable("GARVOVEX_SENSE_PROGRAMDATA") ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Garvovex", "Sense");
 
         public string GetLogFolder() => Path.Combine(Root, "Log");

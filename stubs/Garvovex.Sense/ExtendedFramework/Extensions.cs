@@ -175,7 +175,7 @@ namespace Garvovex.Sense.Common.Communication
             }
         }
 
-        /// <summary>For example https://host:5050/qss/ or, for the engine, ws://host:4747/.</summary>
+        /// <summary>For example https://host:5050/qss/ or, for the engine's WebSocket endpoint, ws://host:4747/app/.</summary>
         public static Uri GetServiceURL(ServiceType serviceType, string hostName, int port)
         {
             switch (serviceType)
@@ -183,7 +183,7 @@ namespace Garvovex.Sense.Common.Communication
                 case ServiceType.RepositoryService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qrs/", hostName, port));
                 case ServiceType.ProxyService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qps/", hostName, port));
                 case ServiceType.SchedulerService: return new Uri(string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/qss/", hostName, port));
-                default: return new Uri(string.Format(CultureInfo.InvariantCulture, "ws://{0}:{1}/", hostName, port));
+                default: return new Uri(string.Format(CultureInfo.InvariantCulture, "ws://{0}:{1}/app/", hostName, port));
             }
         }
     }
