@@ -19,6 +19,9 @@ namespace Scheduler.Tests
         [Fact]
         public void StartReadsTheLocalSettingsAndRegistersForNotifications()
         {
+            // The coordinator's own registrations follow the settings update, so they may come a little later.
+            var deadline = DateTime.UtcNow.AddSeconds(15);
+            while (!_scheduler.Repository.Requests.Contains("POST notification?name=SCHEDULERSERVICE") && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(200);
             var requests = _scheduler.Repository.Requests.ToList();
             Assert.Contains("GET about", requests);
             Assert.Contains(requests, r => r.StartsWith("GET schedulerservice/local", StringComparison.Ordinal));

@@ -18,11 +18,28 @@ namespace Scheduler.Tests
             _scheduler = scheduler;
         }
 
+        [Fact]
+        public void TheMasterStartsNoTaskWhileTheRepositoryAnswersUnlicensed()
+        {
+            var task = _scheduler.Repository.Entity("externalprogramtask", new JObject
+            {
+                ["name"] = "never", ["taskType"] = 1, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
+                ["path"] = "/bin/true", ["parameters"] = "", ["customProperties"] = new JArray(), ["tags"] = new JArray()
+            });
+            var id = (string)task["id"];
+            var change = new JArray(new JObject { ["changeType"] = 1, ["objectType"] = "ExternalProgramTask", ["objectID"] = id });
+            Assert.Equal(204, SchedulerFixture.Call("POST", 5050, "/qss/notifier/notified", change.ToString()).Status);
+
+            var started = SchedulerFixture.Call("POST", 5050, $"/qss/task/{id}/start/synchronous?userinfo=INTERNAL;sa_repository");
+            Assert.Contains(_scheduler.Repository.Requests, r => r == "GET license");
+            Assert.False(MasterReceived($"/qss/execution/{id}/start/", 3));
+        }
+
         /// <summary>Whether the master got the call, as its API log (on by /apilogcontext) and communication record (on by /record) show.</summary>
-        private static bool MasterReceived(string path)
+        private static bool MasterReceived(string path, int seconds = 40)
         {
             var folder = Path.Combine(SchedulerFixture.DataFolder, "Log", "Scheduler");
-            var deadline = DateTime.UtcNow.AddSeconds(40);
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
             do
             {
                 foreach (var file in Directory.GetFiles(folder, "*.txt"))
