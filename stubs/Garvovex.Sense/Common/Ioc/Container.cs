@@ -51,6 +51,7 @@ namespace Garvovex.Sense.Communication
 {
     public static class IoCContainer
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static IContainer CreateContainer(Action<ContainerBuilder> register = null)
         {
             return CreateContainer(Assembly.GetCallingAssembly(), register);
