@@ -98,5 +98,36 @@ namespace Proxy.Tests
             Assert.Contains("access request failed", page);
             Assert.Contains("\"dan\"", Call("GET", QpsApi + "/user/DIR/dan").Body);
         }
+
+        [Fact]
+        public void AVirtualProxyAddedInTheRepositoryIsServedAfterItsNotification()
+        {
+            const string repository = "https://localhost:4242/qrs";
+            var virtualProxy = JObject.Parse(Call("GET", repository + "/virtualproxyconfig/b0000000-0000-4000-8000-000000000012").Body);
+            virtualProxy["id"] = "b0000000-0000-4000-8000-0000000000a3";
+            virtualProxy["prefix"] = "vp3";
+            virtualProxy["sessionCookieHeaderName"] = "X-Garvovex-Session-vp3";
+            Assert.Equal(201, Call("POST", repository + "/virtualproxyconfig", virtualProxy.ToString()).Status);
+            var proxyService = JObject.Parse(Call("GET", repository + "/proxyservice/local").Body);
+            ((JArray)proxyService["settings"]["virtualProxies"]).Add(new JObject { ["id"] = "b0000000-0000-4000-8000-0000000000a3" });
+            Assert.Equal(200, Call("PUT", repository + "/proxyservice/" + proxyService["id"], proxyService.ToString()).Status);
+
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!Answers(QpsApi + "/vp3/session") && watch.Elapsed < TimeSpan.FromSeconds(30)) System.Threading.Thread.Sleep(500);
+            Assert.Equal("[]", Call("GET", QpsApi + "/vp3/session").Body);
+        }
+
+        /// <summary>The proxy restarts its listeners on new settings: until then a call may find no one.</summary>
+        private static bool Answers(string uri)
+        {
+            try
+            {
+                return Call("GET", uri).Status == 200;
+            }
+            catch (System.Net.WebException)
+            {
+                return false;
+            }
+        }
     }
 }
