@@ -94,9 +94,23 @@ namespace Proxy.Tests
         {
             var ticket = (string)JObject.Parse(Call("POST", QpsApi + "/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"dan\"}").Body)["Ticket"];
             var (status, page) = Call("GET", "https://localhost:8443/hub/?garvovexTicket=" + ticket);
+            var cookie = LastSetCookie.Split(';')[0];
             Assert.Equal(403, status);
             Assert.Contains("access request failed", page);
             Assert.Contains("\"dan\"", Call("GET", QpsApi + "/user/DIR/dan").Body);
+
+            // The session cookie reaches the personal API on the same port.
+            Assert.Equal("{\"userDirectory\":\"DIR\",\"userId\":\"dan\"}", Call("GET", "https://localhost:8443/qps/user", cookie: cookie).Body);
+        }
+
+        [Fact]
+        public void TheLoginModuleShowsItsFormAndRefusesPasswordsItCannotCheck()
+        {
+            var (status, form) = Call("GET", "https://localhost:4244/internal_forms_authentication/?targetId=t1");
+            Assert.Equal(200, status);
+            Assert.Contains("value=\"t1\"", form);
+            Assert.Equal(401, Call("POST", "https://localhost:4244/internal_forms_authentication/?targetId=t1", "username=DIR%5Canna&pwd=secret",
+                contentType: "application/x-www-form-urlencoded").Status);
         }
 
         [Fact]

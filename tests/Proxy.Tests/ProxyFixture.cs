@@ -51,16 +51,22 @@ namespace Proxy.Tests
 
         public T Resolve<T>() => _container.Resolve<T>();
 
-        public static (int Status, string Body) Call(string method, string uri, string body = null)
+        /// <summary>The Set-Cookie header of the last answer on this thread.</summary>
+        [ThreadStatic]
+        public static string LastSetCookie;
+
+        public static (int Status, string Body) Call(string method, string uri, string body = null, string cookie = null, string contentType = "application/json")
         {
             var request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = method;
+            request.AllowAutoRedirect = false;
+            if (cookie != null) request.Headers["Cookie"] = cookie;
             request.Timeout = 20000;
             request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             if (method != "GET")
             {
                 var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
-                request.ContentType = "application/json";
+                request.ContentType = contentType;
                 request.ContentLength = bytes.Length;
                 using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
             }
@@ -68,10 +74,14 @@ namespace Proxy.Tests
             {
                 using (var response = (HttpWebResponse)request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    LastSetCookie = response.Headers["Set-Cookie"];
                     return ((int)response.StatusCode, reader.ReadToEnd());
+                }
             }
             catch (WebException e) when (e.Response is HttpWebResponse response)
             {
+                LastSetCookie = response.Headers["Set-Cookie"];
                 using (response)
                 using (var reader = new StreamReader(response.GetResponseStream()))
                     return ((int)response.StatusCode, reader.ReadToEnd());
