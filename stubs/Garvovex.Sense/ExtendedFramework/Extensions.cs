@@ -49,78 +49,83 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
 
     public static class TaskExtensions
     {
-        /// <summary>A cancelled task is handed to the handler and counts as success; other outcomes pass on.</summary>
-        public static Task HandleCanceled(this Task task, Action handler) =>
-            task.ContinueWith(t =>
-            {
-                if (t.IsCanceled)
-                {
-                    handler();
-                    return;
-                }
-                t.GetAwaiter().GetResult();
-            }, TaskContinuationOptions.ExecuteSynchronously);
-
-        /// <summary>Runs the action when the task has ended in any way; the task's outcome passes on.</summary>
-        public static Task Finally(this Task task, Action action) =>
-            task.ContinueWith(t =>
-            {
-                action();
-                t.GetAwaiter().GetResult();
-            }, TaskContinuationOptions.ExecuteSynchronously);
-
-        /// <summary>A task that completes when the given one ends, whether or not it failed.</summary>
-        public static Task IgnoreException(this Task task) => task.ContinueWith(t => { _ = t.Exception; }, TaskContinuationOptions.ExecuteSynchronously);
-
-        /// <summary>Runs the action after the task succeeded; a failure or cancellation is passed on.</summary>
-        public static Task Then(this Task task, Action next) =>
-            task.ContinueWith(t =>
-            {
-                t.GetAwaiter().GetResult();
-                next();
-            }, TaskContinuationOptions.ExecuteSynchronously);
-
-        public static Task Then<T>(this Task<T> task, Action<T> next) =>
-            task.ContinueWith(t => next(t.GetAwaiter().GetResult()), TaskContinuationOptions.ExecuteSynchronously);
-
-        /// <summary>Starts the next step after the task succeeded, unless the token was cancelled by then.</summary>
-        public static Task Then(this Task task, Func<Task> next, CancellationToken cancellation) =>
-            task.ContinueWith(t =>
-            {
-                t.GetAwaiter().GetResult();
-                cancellation.ThrowIfCancellationRequested();
-                return next();
-            }, TaskContinuationOptions.ExecuteSynchronously).Unwrap();
-
-        public static Task<T> Then<T>(this Task task, Func<Task<T>> next, CancellationToken cancellation) =>
-            task.ContinueWith(t =>
-            {
-                t.GetAwaiter().GetResult();
-                cancellation.ThrowIfCancellationRequested();
-                return next();
-            }, TaskContinuationOptions.ExecuteSynchronously).Unwrap();
-
-        public static Task Then<T>(this Task<T> task, Func<T, Task> next) =>
-            task.ContinueWith(t => next(t.GetAwaiter().GetResult()), TaskContinuationOptions.ExecuteSynchronously).Unwrap();
-
         /// <summary>A task that ends as the given one, except that a failure with a TException is handed to the
         /// handler and counts as success.</summary>
-        public static Task Catch<TException>(this Task task, Action<TException> handler) where TException : Exception
+        public static async Task Catch<TException>(this Task task, Action<TException> handler) where TException : Exception
         {
-            return task.ContinueWith(t =>
+            try
             {
-                if (t.IsFaulted)
-                {
-                    var exception = t.Exception.InnerExceptions.Count == 1 ? t.Exception.InnerException : t.Exception;
-                    if (exception is TException expected)
-                    {
-                        handler(expected);
-                        return;
-                    }
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
-                }
-                t.GetAwaiter().GetResult();
-            }, TaskContinuationOptions.ExecuteSynchronously);
+                await task.ConfigureAwait(false);
+            }
+            catch (TException e)
+            {
+                handler(e);
+            }
+        }
+
+        /// <summary>A cancelled task is handed to the handler and counts as success; other outcomes pass on.</summary>
+        public static async Task HandleCanceled(this Task task, Action handler)
+        {
+            try
+            {
+                await task.ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (task.IsCanceled)
+            {
+                handler();
+            }
+        }
+
+        /// <summary>Runs the action when the task has ended in any way; the task's outcome passes on.</summary>
+        public static async Task Finally(this Task task, Action action)
+        {
+            try
+            {
+                await task.ConfigureAwait(false);
+            }
+            finally
+            {
+                action();
+            }
+        }
+
+        /// <summary>A task that completes when the given one ends, whether or not it failed.</summary>
+        public static async Task IgnoreException(this Task task)
+        {
+            try
+            {
+                await task.ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                // the outcome is of no interest to the caller
+            }
+        }
+
+        /// <summary>Runs the next step after the task succeeded; a failure or cancellation is passed on.</summary>
+        public static async Task Then(this Task task, Action next)
+        {
+            await task.ConfigureAwait(false);
+            next();
+        }
+
+        public static async Task Then<T>(this Task<T> task, Action<T> next) => next(await task.ConfigureAwait(false));
+
+        public static async Task Then<T>(this Task<T> task, Func<T, Task> next) => await next(await task.ConfigureAwait(false)).ConfigureAwait(false);
+
+        /// <summary>Starts the next step after the task succeeded, unless the token was cancelled by then.</summary>
+        public static async Task Then(this Task task, Func<Task> next, CancellationToken cancellation)
+        {
+            await task.ConfigureAwait(false);
+            cancellation.ThrowIfCancellationRequested();
+            await next().ConfigureAwait(false);
+        }
+
+        public static async Task<T> Then<T>(this Task task, Func<Task<T>> next, CancellationToken cancellation)
+        {
+            await task.ConfigureAwait(false);
+            cancellation.ThrowIfCancellationRequested();
+            return await next().ConfigureAwait(false);
         }
 
         /// <summary>Lets the task run on; when it faults, the exception is thrown again on the thread pool, ending the process.</summary>
