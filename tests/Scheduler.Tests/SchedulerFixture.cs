@@ -113,6 +113,14 @@ namespace Scheduler.Tests
             _container.Dispose();
             Repository.Dispose();
             Engine.Dispose();
+            try
+            {
+                Directory.Delete(DataFolder, true);
+            }
+            catch (IOException)
+            {
+                // a log file still open is left behind in the temporary folder
+            }
         }
     }
 
