@@ -270,6 +270,25 @@ namespace Garvovex.Sense.Common.Communication.REST.Client
             });
         }
 
+        /// <summary>The proxy's form of GetAsync: no answer, or a status of 400 or more, comes to errorCallback as the WebException.</summary>
+        internal void GetAsyncOrFail(string uriSuffix, Action<IRestResponse> successCallback, Action<Exception> errorCallback, IDictionary<string, string> additionalHeaders)
+        {
+            Task.Run(() =>
+            {
+                IRestResponse response;
+                try
+                {
+                    response = Send("GET", Build(uriSuffix), null, true, additionalHeaders, true);
+                }
+                catch (Exception e)
+                {
+                    errorCallback?.Invoke(e);
+                    return;
+                }
+                successCallback?.Invoke(response);
+            });
+        }
+
         public void DeleteAsync(string uriSuffix, Action successCallback, Action<Exception> errorCallback, RESTCallFlags callFlags = RESTCallFlags.None, IDictionary<string, string> additionalHeaders = null, ICallContext callContext = null) =>
             Run(() => Text("DELETE", uriSuffix, null, additionalHeaders), _ => successCallback?.Invoke(), errorCallback);
         public void DeleteAsync(string uriSuffix, Action<string> successCallback, Action<Exception> errorCallback, RESTCallFlags callFlags = RESTCallFlags.None, IDictionary<string, string> additionalHeaders = null, ICallContext callContext = null) =>

@@ -15,8 +15,11 @@ namespace Garvovex.Sense.Common.Communication.REST.Client
             factory.Create(baseUri, GarvovexSenseService.Proxy);
 
         public static void GetAsync(this IBaseRESTClient client, string uriSuffix, Action<IRestResponse> onComplete, Action<Exception> onError,
-            IDictionary<string, string> headers = null) =>
-            client.GetAsync(uriSuffix, onComplete, onError, headers, null);
+            IDictionary<string, string> headers = null)
+        {
+            if (client is BaseRESTClient baseClient) baseClient.GetAsyncOrFail(uriSuffix, onComplete, onError, headers);
+            else client.GetAsync(uriSuffix, onComplete, onError, headers, null);
+        }
 
         public static void PostAsync(this IBaseRESTClient client, string uriSuffix, object content, Action<string> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
