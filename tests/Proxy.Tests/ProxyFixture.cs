@@ -13,11 +13,12 @@ namespace Proxy.Tests
     /// <summary>
     /// Builds and starts the repository stand-in (stubs/RepositoryService) on localhost:4242 with
     /// seed-proxy.json, then starts the proxy in console mode the way Service.Main does (same
-    /// container, Runner.Run with -standalone) and waits until its REST API answers on 4243.
+    /// container, Runner.Run with -standalone)
+    /// and waits until its REST API answers on 4243.
     /// </summary>
     public sealed class ProxyFixture : IDisposable
     {
-        public const string Api = "https://localhost:4243/qps";
+        public const string QpsApi = "https://localhost:4243/qps";
         private readonly Process _repository;
         private readonly IContainer _container;
 
@@ -25,6 +26,8 @@ namespace Proxy.Tests
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            // The fixed ports must be free: another repository or proxy would answer in their place.
+            WaitFor(() => new[] { 4242, 4243, 8443, 8080, 4244, 4248 }.All(PortIsFree), "Ports 4242, 4243, 8443, 8080, 4244 or 4248 are taken");
             var output = Path.Combine(Path.GetTempPath(), "proxy-tests-repository");
             Run("dotnet", $"build \"{Path.Combine(root, "stubs", "RepositoryService", "RepositoryService.csproj")}\" -o \"{output}\"");
             _repository = Process.Start(new ProcessStartInfo("dotnet",
@@ -43,21 +46,27 @@ namespace Proxy.Tests
             _container = Service.CreateContainer();
             var runner = _container.Resolve<IRunner>();
             new Thread(() => runner.Run(new[] { "-standalone" })) { IsBackground = true }.Start();
-            WaitFor(() => Call("GET", Api + "/alive").Body == "true", "The proxy did not start");
+            WaitFor(() => Call("GET", QpsApi + "/alive").Body == "true", "The proxy did not start");
         }
 
         public T Resolve<T>() => _container.Resolve<T>();
 
-        public static (int Status, string Body) Call(string method, string uri, string body = null)
+        /// <summary>The Set-Cookie header of the last answer on this thread.</summary>
+        [ThreadStatic]
+        public static string LastSetCookie;
+
+        public static (int Status, string Body) Call(string method, string uri, string body = null, string cookie = null, string contentType = "application/json")
         {
             var request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = method;
+            request.AllowAutoRedirect = false;
+            if (cookie != null) request.Headers["Cookie"] = cookie;
             request.Timeout = 20000;
             request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-            if (body != null)
+            if (method != "GET")
             {
-                var bytes = Encoding.UTF8.GetBytes(body);
-                request.ContentType = "application/json";
+                var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
+                request.ContentType = contentType;
                 request.ContentLength = bytes.Length;
                 using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
             }
@@ -65,10 +74,14 @@ namespace Proxy.Tests
             {
                 using (var response = (HttpWebResponse)request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    LastSetCookie = response.Headers["Set-Cookie"];
                     return ((int)response.StatusCode, reader.ReadToEnd());
+                }
             }
             catch (WebException e) when (e.Response is HttpWebResponse response)
             {
+                LastSetCookie = response.Headers["Set-Cookie"];
                 using (response)
                 using (var reader = new StreamReader(response.GetResponseStream()))
                     return ((int)response.StatusCode, reader.ReadToEnd());
@@ -78,7 +91,7 @@ namespace Proxy.Tests
         private static void WaitFor(Func<bool> condition, string failure)
         {
             var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < TimeSpan.FromSeconds(90))
+            while (watch.Elapsed < TimeSpan.FromSeconds(120))
             {
                 try
                 {
@@ -91,6 +104,9 @@ namespace Proxy.Tests
             }
             throw new TimeoutException(failure);
         }
+
+        private static bool PortIsFree(int port) =>
+            System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().All(endpoint => endpoint.Port != port);
 
         private static void Run(string program, string arguments)
         {

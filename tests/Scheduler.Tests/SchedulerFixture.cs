@@ -12,6 +12,7 @@ using Garvovex.Sense.Logging;
 using Garvovex.Sense.Logging.Configuration;
 using Scheduler.Application;
 using Scheduler.Bootstrap;
+using Scheduler.Communication.Wrapper.Repository;
 using Xunit;
 
 namespace Scheduler.Tests
@@ -29,7 +30,9 @@ namespace Scheduler.Tests
 
         public SchedulerFixture()
         {
+            Environment.SetEnvironmentVariable("GARVOVEX_SENSE_PROGRAMDATA", DataFolder);
             Repository = new RepositoryFixture();
+            Engine = new EngineFixture();
             var program = typeof(Runner).Assembly;
             _container = IoCContainer.CreateContainer(program, builder =>
             {
@@ -39,6 +42,9 @@ namespace Scheduler.Tests
                 builder.RegisterType<Application.Application>().As<IApplication>();
                 builder.RegisterType<Runner>().As<IRunner>();
                 builder.RegisterType(program.GetType("Scheduler.Main")).As<IMain>();
+                // The one change from Service.Main: the repository of the tests, not the one on 4242.
+                builder.RegisterType<RepositoryConnection>().As<IRepositoryConnection>()
+                    .WithParameter("repositoryUri", RepositoryFixture.Uri).SingleInstance();
             });
             var configurationUtilProvider = _container.Resolve<Func<string, IConfigurationUtil>>();
             _container.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtilProvider("Scheduler"));
@@ -61,7 +67,12 @@ namespace Scheduler.Tests
             throw new TimeoutException("The scheduler did not start");
         }
 
+        /// <summary>Logs and data of the scheduler under test.</summary>
+        public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "scheduler-tests-" + Guid.NewGuid().ToString("N"));
+
         public RepositoryFixture Repository { get; }
+
+        public EngineFixture Engine { get; }
 
         public T Resolve<T>() => _container.Resolve<T>();
 
@@ -101,6 +112,15 @@ namespace Scheduler.Tests
             _runner.StopCore();
             _container.Dispose();
             Repository.Dispose();
+            Engine.Dispose();
+            try
+            {
+                Directory.Delete(DataFolder, true);
+            }
+            catch (IOException)
+            {
+                // a log file still open is left behind in the temporary folder
+            }
         }
     }
 

@@ -14,6 +14,7 @@ namespace Garvovex.Sense.Common.Communication.REST.Client
         public static IBaseRESTClient Create(this IBaseRESTClientFactory factory, Uri baseUri) =>
             factory.Create(baseUri, GarvovexSenseService.Proxy);
 
+        /// <summary>A server that cannot be reached, or an error status, is an error (the WebException), not an answer.</summary>
         public static void GetAsync(this IBaseRESTClient client, string uriSuffix, Action<IRestResponse> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null)
         {
