@@ -183,6 +183,9 @@ namespace RepositoryService
                 case "userdirectoryconnector" when s.Length == 2 && At(1) == "syncuserdirectories" && method == "POST":
                     await SyncUserDirectories(ctx);
                     return;
+                case "loadbalancing" when s.Length == 3 && At(1) == "validnodes" && At(2) == "extended" && method == "POST":
+                    await Json(ctx, 200, new LoadBalancing(_store).ValidNodes((await Body(ctx)).AsObject()));
+                    return;
                 case "app" when s.Length == 4 && At(2) == "export" && method == "POST":
                     await Export(ctx, s[1], s[3]);
                     return;

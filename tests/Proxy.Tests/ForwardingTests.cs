@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Proxy.Domain.Model;
+using Proxy.Settings;
+using Xunit;
+using static Proxy.Tests.ProxyFixture;
+
+namespace Proxy.Tests
+{
+    /// <summary>
+    /// Starts the engine stand-in (stubs/Engine) over TLS on localhost:4747, as the proxy reaches
+    /// engines without -forcenossl, and stops it at the end.
+    /// </summary>
+    public sealed class EngineFixture : IDisposable
+    {
+        private readonly Process _engine;
+
+        public EngineFixture()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            var output = Path.Combine(Path.GetTempPath(), "proxy-tests-engine");
+            using (var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{Path.Combine(root, "stubs", "Engine", "Engine.csproj")}\" -o \"{output}\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                build.StandardOutput.ReadToEnd();
+                build.WaitForExit();
+            }
+            _engine = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(output, "Engine.dll")}\" --https true")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            _engine.OutputDataReceived += (s, e) => { };
+            _engine.ErrorDataReceived += (s, e) => { };
+            _engine.BeginOutputReadLine();
+            _engine.BeginErrorReadLine();
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                try
+                {
+                    using (var client = new TcpClient("localhost", 4747)) return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(300);
+                }
+            }
+            throw new TimeoutException("The engine stand-in did not start");
+        }
+
+        public void Dispose()
+        {
+            try { _engine.Kill(); } catch { }
+            _engine.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The proxy's listen ports (8443, and 8080 with AllowHttp, from seed-proxy.json): authentication,
+    /// the licence request to the repository (whose stand-in always refuses), and the forwarding to
+    /// the engine stand-in that sits behind that check.
+    /// </summary>
+    [Collection("proxy")]
+    public class ForwardingTests : IClassFixture<EngineFixture>
+    {
+        private const string Http = "http://localhost:8080";
+        private const string Https = "https://localhost:8443";
+        private readonly ProxyFixture _proxy;
+
+        public ForwardingTests(ProxyFixture proxy, EngineFixture engine)
+        {
+            _proxy = proxy;
+        }
+
+        private sealed class Answer
+        {
+            public int Status;
+            public string Reason;
+            public WebHeaderCollection Headers;
+            public string Body;
+            public string Cookie(string name) =>
+                (Headers["Set-Cookie"] ?? "").Split(';').Select(p => p.Trim()).Where(p => p.StartsWith(name + "=")).Select(p => p.Substring(name.Length + 1)).FirstOrDefault();
+        }
+
+        private static Answer Send(string method, string uri, IDictionary<string, string> headers = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(uri);
+            request.Method = method;
+            request.Timeout = 20000;
+            request.AllowAutoRedirect = false;
+            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            foreach (var header in headers ?? new Dictionary<string, string>()) request.Headers[header.Key] = header.Value;
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse r)
+            {
+                response = r;
+            }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                return new Answer { Status = (int)response.StatusCode, Reason = response.StatusDescription, Headers = response.Headers, Body = reader.ReadToEnd() };
+        }
+
+        private static string Ticket(string user, string prefix = "") =>
+            (string)JObject.Parse(Call("POST", QpsApi + prefix + "/ticket", "{\"UserDirectory\":\"DIR\",\"UserId\":\"" + user + "\"}").Body)["Ticket"];
+
+        /// <summary>
+        /// What the repository would answer for a user with a licence: given to the session's meta
+        /// session, the proxy's own record of the licence answer, as the licence step stores it.
+        /// </summary>
+        private void GrantAsTheLicenceStepWould(string sessionId, string prefix = "")
+        {
+            _proxy.Resolve<IVirtualProxyRepository>().GetProxyFromPrefix(prefix).SessionClient.GetMetaSession(sessionId)
+                .ProcessAccessTypeResult(new AccessTypeResult { AccessGranted = true, AccessType = AccessTypeEnum.NamedCals, Duration = "PT1H" });
+        }
+
+        [Fact]
+        public void ATicketLogsInTheLicenceIsRefusedAndPastTheCheckTheEngineAnswers()
+        {
+            var unauthenticated = Send("GET", Http + "/hub/hello?x=1");
+            Assert.Equal(401, unauthenticated.Status);
+
+            var refused = Send("GET", Http + "/hub/hello?x=1&garvovexTicket=" + Ticket("fwd1"));
+            Assert.Equal(403, refused.Status);
+            Assert.Contains("The access request failed", refused.Body);
+            var session = refused.Cookie("X-Garvovex-Session-HTTP");
+            Assert.False(string.IsNullOrEmpty(session));
+            Assert.Contains(session, Call("GET", QpsApi + "/session/" + session).Body);
+
+            GrantAsTheLicenceStepWould(session);
+            var forwarded = Send("GET", Http + "/hub/hello?x=1", new Dictionary<string, string> { ["Cookie"] = "X-Garvovex-Session-HTTP=" + session });
+            Assert.Equal(200, forwarded.Status);
+            var echo = JObject.Parse(forwarded.Body);
+            Assert.Equal("/hub/hello", (string)echo["path"]);
+            Assert.Equal("?x=1", (string)echo["query"]);
+        }
+    }
+}
