@@ -5,8 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Proxy.Domain.Model;
 using Proxy.Settings;
@@ -146,6 +148,51 @@ namespace Proxy.Tests
             var echo = JObject.Parse(forwarded.Body);
             Assert.Equal("/hub/hello", (string)echo["path"]);
             Assert.Equal("?x=1", (string)echo["query"]);
+        }
+            private static ClientWebSocket OpenWebSocket(string uri, string cookie)
+        {
+            var socket = new ClientWebSocket();
+            socket.Options.SetRequestHeader("Cookie", cookie);
+            socket.ConnectAsync(new Uri(uri), CancellationToken.None).Wait(20000);
+            return socket;
+        }
+
+        private static string Receive(ClientWebSocket socket)
+        {
+            var buffer = new byte[65536];
+            var text = new StringBuilder();
+            WebSocketReceiveResult result;
+            do
+            {
+                var receive = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                Assert.True(receive.Wait(20000), "no WebSocket message within 20 s");
+                result = receive.Result;
+                if (result.MessageType == WebSocketMessageType.Close) return null;
+                text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            } while (!result.EndOfMessage);
+            return text.ToString();
+        }
+
+        [Fact]
+        public void AWebSocketIsRefusedByTheLicenceAndPastTheCheckReachesTheEngine()
+        {
+            var refused = Send("GET", Http + "/hub/hello?garvovexTicket=" + Ticket("fwd2"));
+            var session = refused.Cookie("X-Garvovex-Session-HTTP");
+            var cookie = "X-Garvovex-Session-HTTP=" + session;
+
+            using (var socket = OpenWebSocket("ws://localhost:8080/hub/ws", cookie))
+            {
+                Assert.Contains("AccessDenied", Receive(socket));
+            }
+
+            GrantAsTheLicenceStepWould(session);
+            using (var socket = OpenWebSocket("ws://localhost:8080/hub/ws", cookie))
+            {
+                socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("hello engine")), WebSocketMessageType.Text, true, CancellationToken.None).Wait(20000);
+                // The proxy's own message (who is logged in) comes ahead of the engine's first one.
+                Assert.Contains("fwd2", Receive(socket));
+                Assert.Equal("hello engine", Receive(socket));
+            }
         }
     }
 }
