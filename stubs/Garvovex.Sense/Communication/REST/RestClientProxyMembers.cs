@@ -14,14 +14,13 @@ namespace Garvovex.Sense.Common.Communication.REST.Client
         public static IBaseRESTClient Create(this IBaseRESTClientFactory factory, Uri baseUri) =>
             factory.Create(baseUri, GarvovexSenseService.Proxy);
 
-        /// <summary>A server that cannot be reached is an error (a WebException), not an empty answer.</summary>
+        /// <summary>A server that cannot be reached, or an error status, is an error (the WebException), not an answer.</summary>
         public static void GetAsync(this IBaseRESTClient client, string uriSuffix, Action<IRestResponse> onComplete, Action<Exception> onError,
-            IDictionary<string, string> headers = null) =>
-            client.GetAsync(uriSuffix, response =>
-            {
-                if (response.GotResponse) onComplete(response);
-                else onError(new WebException("No response from " + uriSuffix, WebExceptionStatus.ConnectFailure));
-            }, onError, headers, null);
+            IDictionary<string, string> headers = null)
+        {
+            if (client is BaseRESTClient baseClient) baseClient.GetAsyncOrFail(uriSuffix, onComplete, onError, headers);
+            else client.GetAsync(uriSuffix, onComplete, onError, headers, null);
+        }
 
         public static void PostAsync(this IBaseRESTClient client, string uriSuffix, object content, Action<string> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
