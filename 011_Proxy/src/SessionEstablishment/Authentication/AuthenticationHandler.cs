@@ -312,7 +312,7 @@ namespace Proxy.SessionEstablishment.Authentication
                 ProcessAccessRequest(onCompleteHandler, result);
             }
 
-            _licenseAccessRequester.RequestAccess(connectionData, SetAccessTypeResult, SetAccessTypeResultWithConnectionError, precheck:true);
+            _licenseAccessRequester.RequestAccess(connectionData, SetAccessTypeResult, SetAccessTypeResultWithConnectionError);
         }
 
         private static void ProcessAccessRequest(AsyncHandler onCompleteHandler, AccessTypeResult result)

@@ -10,7 +10,7 @@ namespace Garvovex.Sense.Communication.Communication.Header
     {
         string Verb { get; set; }
 
-        /// <summary>The request target as sent: path and query, e.g. "/hub/?qlikTicket=x".</summary>
+        /// <summary>The request target as sent: path and query, e.g. "/hub/?garvovexTicket=x".</summary>
         string Path { get; set; }
 
         RequestCookies Cookies { get; }
