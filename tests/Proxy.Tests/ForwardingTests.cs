@@ -132,8 +132,9 @@ namespace Proxy.Tests
         [Fact]
         public void ATicketLogsInTheLicenceIsRefusedAndPastTheCheckTheEngineAnswers()
         {
+            // Without a ticket the browser is sent to the login module.
             var unauthenticated = Send("GET", Http + "/hub/hello?x=1");
-            Assert.Equal(401, unauthenticated.Status);
+            Assert.Equal(302, unauthenticated.Status);
 
             var refused = Send("GET", Http + "/hub/hello?x=1&garvovexTicket=" + Ticket("fwd1"));
             Assert.Equal(403, refused.Status);
