@@ -82,7 +82,16 @@ namespace Proxy.DefaultModules.Authentication
                     return false;
                 }
 
-                var hash = File.ReadAllLines("/etc/shadow").Select(line => line.Split(':')).FirstOrDefault(fields => fields.Length > 1 && fields[0] == userId)?[1];
+                string hash;
+                try
+                {
+                    hash = File.ReadAllLines("/etc/shadow").Select(line => line.Split(':')).FirstOrDefault(fields => fields.Length > 1 && fields[0] == userId)?[1];
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    // Not running as root: no password can be checked.
+                    return false;
+                }
                 if (string.IsNullOrEmpty(hash) || hash[0] == '!' || hash[0] == '*')
                 {
                     return false;
