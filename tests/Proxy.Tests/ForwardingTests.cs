@@ -79,9 +79,64 @@ namespace Proxy.Tests
         private const string Https = "https://localhost:8443";
         private readonly ProxyFixture _proxy;
 
+        private const string Repository = "https://localhost:4242/qrs";
+        /// <summary>A load balancing module on this machine (LoadBalancingModuleBaseUri of "lbm").</summary>
+        private const string LoadBalancingModule = "http://localhost:9410/lbm/";
+        private static readonly object _virtualProxiesLock = new object();
+        private static bool _virtualProxiesAdded;
+        private static readonly List<string> _prioritized = new List<string>();
+
         public ForwardingTests(ProxyFixture proxy, EngineFixture engine)
         {
             _proxy = proxy;
+            lock (_virtualProxiesLock)
+            {
+                if (!_virtualProxiesAdded) AddVirtualProxies();
+                _virtualProxiesAdded = true;
+            }
+        }
+
+        /// <summary>
+        /// Virtual proxies for header (static and dynamic user directory) and anonymous
+        /// authentication and one with an external load balancing module, made in the repository
+        /// as an administrator would; the proxy takes them in after the repository's notification.
+        /// </summary>
+        private static void AddVirtualProxies()
+        {
+            var template = JObject.Parse(Call("GET", Repository + "/virtualproxyconfig/b0000000-0000-4000-8000-000000000012").Body);
+            var proxyService = JObject.Parse(Call("GET", Repository + "/proxyservice/local").Body);
+            var added = new[]
+            {
+                ("f1", "hdr", new JObject { ["authenticationMethod"] = 1, ["headerAuthenticationHeaderName"] = "X-Fwd-User", ["headerAuthenticationStaticUserDirectory"] = "HDR" }),
+                ("f2", "hdrdyn", new JObject { ["authenticationMethod"] = 2, ["headerAuthenticationHeaderName"] = "X-Fwd-User", ["headerAuthenticationDynamicUserDirectory"] = "$ud\\\\$id" }),
+                ("f3", "anon", new JObject { ["anonymousAccessMode"] = 1 }),
+                ("f4", "anonalways", new JObject { ["anonymousAccessMode"] = 2 }),
+                ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule })
+            };
+            foreach (var (id, prefix, settings) in added)
+            {
+                var virtualProxy = (JObject)template.DeepClone();
+                virtualProxy["id"] = "b0000000-0000-4000-8000-0000000000" + id;
+                virtualProxy["prefix"] = prefix;
+                virtualProxy["sessionCookieHeaderName"] = "X-Fwd-Session-" + prefix;
+                virtualProxy.Merge(settings);
+                Assert.Equal(201, Call("POST", Repository + "/virtualproxyconfig", virtualProxy.ToString()).Status);
+                ((JArray)proxyService["settings"]["virtualProxies"]).Add(new JObject { ["id"] = virtualProxy["id"] });
+            }
+            Assert.Equal(200, Call("PUT", Repository + "/proxyservice/" + proxyService["id"], proxyService.ToString()).Status);
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                try
+                {
+                    if (Call("GET", QpsApi + "/lbm/session").Status == 200 && Send("GET", Http + "/hdr/hub/").Status != 0) return;
+                }
+                catch (WebException)
+                {
+                }
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException("The proxy did not take in the new virtual proxies");
         }
 
         private sealed class Answer
@@ -193,6 +248,37 @@ namespace Proxy.Tests
                 Assert.Contains("fwd2", Receive(socket));
                 Assert.Equal("hello engine", Receive(socket));
             }
+        }
+    
+        [Fact]
+        public void AHeaderLogsInWithAStaticOrADynamicUserDirectory()
+        {
+            var withoutHeader = Send("GET", Http + "/hdr/hub/");
+            Assert.Equal(302, withoutHeader.Status);
+
+            var refused = Send("GET", Http + "/hdr/hub/", new Dictionary<string, string> { ["X-Fwd-User"] = "hal" });
+            Assert.Equal(403, refused.Status);
+            Assert.NotNull(refused.Cookie("X-Fwd-Session-hdr-HTTP"));
+            Assert.Contains("\"hal\"", Call("GET", QpsApi + "/hdr/user/HDR/hal").Body);
+
+            Assert.Equal(403, Send("GET", Http + "/hdrdyn/hub/", new Dictionary<string, string> { ["X-Fwd-User"] = "DYN\\ida" }).Status);
+            Assert.Contains("\"ida\"", Call("GET", QpsApi + "/hdrdyn/user/DYN/ida").Body);
+            Assert.Equal(400, Send("GET", Http + "/hdrdyn/hub/", new Dictionary<string, string> { ["X-Fwd-User"] = "no-directory" }).Status);
+        }
+
+        [Fact]
+        public void AnonymousAccessGivesAnAnonymousSessionAndAlwaysAnonymousIgnoresTickets()
+        {
+            Assert.Equal(401, Send("GET", Http + "/hub/").Status);
+
+            var anonymous = Send("GET", Http + "/anon/hub/");
+            Assert.Equal(403, anonymous.Status);
+            var session = JObject.Parse(Call("GET", QpsApi + "/anon/session/" + anonymous.Cookie("X-Fwd-Session-anon-HTTP")).Body);
+            Assert.Equal("NONE", (string)session["UserDirectory"]);
+            Assert.StartsWith("anonymous", (string)session["UserId"]);
+
+            var always = Send("GET", Http + "/anonalways/hub/?garvovexTicket=" + Ticket("fwd3", "/anonalways"));
+            Assert.Equal("NONE", (string)JObject.Parse(Call("GET", QpsApi + "/anonalways/session/" + always.Cookie("X-Fwd-Session-anonalways-HTTP")).Body)["UserDirectory"]);
         }
     }
 }

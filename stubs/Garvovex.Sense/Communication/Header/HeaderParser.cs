@@ -62,7 +62,15 @@ namespace Garvovex.Sense.Communication.Communication.Header
                     onError(e);
                     return;
                 }
-                onComplete(headers);
+                // The request's handling starts in onComplete: what it throws there is the request's error.
+                try
+                {
+                    onComplete(headers);
+                }
+                catch (Exception e)
+                {
+                    onError(e);
+                }
             }, e =>
             {
                 idle.Stop();
