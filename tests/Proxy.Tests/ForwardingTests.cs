@@ -280,5 +280,43 @@ namespace Proxy.Tests
             var always = Send("GET", Http + "/anonalways/hub/?garvovexTicket=" + Ticket("fwd3", "/anonalways"));
             Assert.Equal("NONE", (string)JObject.Parse(Call("GET", QpsApi + "/anonalways/session/" + always.Cookie("X-Fwd-Session-anonalways-HTTP")).Body)["UserDirectory"]);
         }
+    
+        [Fact]
+        public void AnExternalLoadBalancingModulePrioritizesTheEngines()
+        {
+            var calls = new List<JObject>();
+            using (var module = new HttpListener())
+            {
+                module.Prefixes.Add(LoadBalancingModule);
+                module.Start();
+                // The module answers with the engines it was given, in reverse order.
+                module.BeginGetContext(Serve, null);
+                void Serve(IAsyncResult result)
+                {
+                    HttpListenerContext context;
+                    try { context = module.EndGetContext(result); } catch (Exception) { return; }
+                    module.BeginGetContext(Serve, null);
+                    var request = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
+                    lock (calls) calls.Add(request);
+                    request["GarvovexSenseEngines"] = new JArray(((JArray)request["GarvovexSenseEngines"]).Reverse());
+                    var answer = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/lbm/loadbalancing/prioritize" ? request.ToString() : "{}");
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+
+                var session = Send("GET", Http + "/lbm/hub/?garvovexTicket=" + Ticket("fwd4", "/lbm")).Cookie("X-Fwd-Session-lbm-HTTP");
+                GrantAsTheLicenceStepWould(session, "lbm");
+                var forwarded = Send("GET", Http + "/lbm/hub/page", new Dictionary<string, string> { ["Cookie"] = "X-Fwd-Session-lbm-HTTP=" + session });
+                Assert.Equal(200, forwarded.Status);
+                Assert.Equal("/hub/page", (string)JObject.Parse(forwarded.Body)["path"]);
+                lock (calls)
+                {
+                    Assert.Single(calls);
+                    Assert.Equal("__hubapp", (string)calls[0]["AppName"]);
+                    Assert.Equal("wss://localhost:4747/", (string)calls[0]["GarvovexSenseEngines"][0]);
+                }
+            }
+        }
     }
 }
