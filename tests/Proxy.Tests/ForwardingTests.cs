@@ -155,6 +155,8 @@ namespace Proxy.Tests
             request.Method = method;
             request.Timeout = 20000;
             request.AllowAutoRedirect = false;
+            // Each call on a connection of its own: the proxy ends some connections after their answer.
+            request.KeepAlive = false;
             request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             foreach (var header in headers ?? new Dictionary<string, string>()) request.Headers[header.Key] = header.Value;
             HttpWebResponse response;
@@ -317,6 +319,27 @@ namespace Proxy.Tests
                     Assert.Equal("wss://localhost:4747/", (string)calls[0]["GarvovexSenseEngines"][0]);
                 }
             }
+        }
+    
+        [Fact]
+        public void ThePersonalApiShowsTheUserAndLogoutEndsTheSessionAndTellsItsWebSocket()
+        {
+            var session = Send("GET", Http + "/hub/?garvovexTicket=" + Ticket("fwd5")).Cookie("X-Garvovex-Session-HTTP");
+            var cookie = new Dictionary<string, string> { ["Cookie"] = "X-Garvovex-Session-HTTP=" + session };
+            Assert.Contains(session, Call("GET", QpsApi + "/session").Body);
+            Assert.Contains("\"userId\":\"fwd5\"", Send("GET", Http + "/qps/user", cookie).Body);
+            Assert.Contains(Send("GET", Http + "/qps/restarted").Body, new[] { "true", "false" });
+            Assert.Equal(400, Send("GET", Http + "/qps/logout", cookie).Status);
+
+            GrantAsTheLicenceStepWould(session);
+            using (var socket = OpenWebSocket("ws://localhost:8080/hub/ws", cookie["Cookie"]))
+            {
+                Assert.Equal(204, Send("DELETE", Http + "/qps/user", cookie).Status);
+                Assert.Contains("Logout", Receive(socket));
+            }
+            Assert.Equal(404, Call("GET", QpsApi + "/session/" + session).Status);
+            Assert.Contains("\"session\":\"inactive\"", Send("GET", Http + "/qps/user", cookie).Body);
+            Assert.Equal(200, Send("GET", Http + "/qps/logout", cookie).Status);
         }
     }
 }
