@@ -79,9 +79,64 @@ namespace Proxy.Tests
         private const string Https = "https://localhost:8443";
         private readonly ProxyFixture _proxy;
 
+        private const string Repository = "https://localhost:4242/qrs";
+        /// <summary>A load balancing module on this machine (LoadBalancingModuleBaseUri of "lbm").</summary>
+        private const string LoadBalancingModule = "http://localhost:9410/lbm/";
+        private static readonly object _virtualProxiesLock = new object();
+        private static bool _virtualProxiesAdded;
+        private static readonly List<string> _prioritized = new List<string>();
+
         public ForwardingTests(ProxyFixture proxy, EngineFixture engine)
         {
             _proxy = proxy;
+            lock (_virtualProxiesLock)
+            {
+                if (!_virtualProxiesAdded) AddVirtualProxies();
+                _virtualProxiesAdded = true;
+            }
+        }
+
+        /// <summary>
+        /// Virtual proxies for header (static and dynamic user directory) and anonymous
+        /// authentication and one with an external load balancing module, made in the repository
+        /// as an administrator would; the proxy takes them in after the repository's notification.
+        /// </summary>
+        private static void AddVirtualProxies()
+        {
+            var template = JObject.Parse(Call("GET", Repository + "/virtualproxyconfig/b0000000-0000-4000-8000-000000000012").Body);
+            var proxyService = JObject.Parse(Call("GET", Repository + "/proxyservice/local").Body);
+            var added = new[]
+            {
+                ("f1", "hdr", new JObject { ["authenticationMethod"] = 1, ["headerAuthenticationHeaderName"] = "X-Fwd-User", ["headerAuthenticationStaticUserDirectory"] = "HDR" }),
+                ("f2", "hdrdyn", new JObject { ["authenticationMethod"] = 2, ["headerAuthenticationHeaderName"] = "X-Fwd-User", ["headerAuthenticationDynamicUserDirectory"] = "$ud\\\\$id" }),
+                ("f3", "anon", new JObject { ["anonymousAccessMode"] = 1 }),
+                ("f4", "anonalways", new JObject { ["anonymousAccessMode"] = 2 }),
+                ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule })
+            };
+            foreach (var (id, prefix, settings) in added)
+            {
+                var virtualProxy = (JObject)template.DeepClone();
+                virtualProxy["id"] = "b0000000-0000-4000-8000-0000000000" + id;
+                virtualProxy["prefix"] = prefix;
+                virtualProxy["sessionCookieHeaderName"] = "X-Fwd-Session-" + prefix;
+                virtualProxy.Merge(settings);
+                Assert.Equal(201, Call("POST", Repository + "/virtualproxyconfig", virtualProxy.ToString()).Status);
+                ((JArray)proxyService["settings"]["virtualProxies"]).Add(new JObject { ["id"] = virtualProxy["id"] });
+            }
+            Assert.Equal(200, Call("PUT", Repository + "/proxyservice/" + proxyService["id"], proxyService.ToString()).Status);
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                try
+                {
+                    if (Call("GET", QpsApi + "/lbm/session").Status == 200 && Send("GET", Http + "/hdr/hub/").Status != 0) return;
+                }
+                catch (WebException)
+                {
+                }
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException("The proxy did not take in the new virtual proxies");
         }
 
         private sealed class Answer
@@ -100,6 +155,8 @@ namespace Proxy.Tests
             request.Method = method;
             request.Timeout = 20000;
             request.AllowAutoRedirect = false;
+            // Each call on a connection of its own: the proxy ends some connections after their answer.
+            request.KeepAlive = false;
             request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             foreach (var header in headers ?? new Dictionary<string, string>()) request.Headers[header.Key] = header.Value;
             HttpWebResponse response;
@@ -194,6 +251,96 @@ namespace Proxy.Tests
                 Assert.Contains("fwd2", Receive(socket));
                 Assert.Equal("hello engine", Receive(socket));
             }
+        }
+    
+        [Fact]
+        public void AHeaderLogsInWithAStaticOrADynamicUserDirectory()
+        {
+            var withoutHeader = Send("GET", Http + "/hdr/hub/");
+            Assert.Equal(302, withoutHeader.Status);
+
+            var refused = Send("GET", Http + "/hdr/hub/", new Dictionary<string, string> { ["X-Fwd-User"] = "hal" });
+            Assert.Equal(403, refused.Status);
+            Assert.NotNull(refused.Cookie("X-Fwd-Session-hdr-HTTP"));
+            Assert.Contains("\"hal\"", Call("GET", QpsApi + "/hdr/user/HDR/hal").Body);
+
+            Assert.Equal(403, Send("GET", Http + "/hdrdyn/hub/", new Dictionary<string, string> { ["X-Fwd-User"] = "DYN\\ida" }).Status);
+            Assert.Contains("\"ida\"", Call("GET", QpsApi + "/hdrdyn/user/DYN/ida").Body);
+            Assert.Equal(400, Send("GET", Http + "/hdrdyn/hub/", new Dictionary<string, string> { ["X-Fwd-User"] = "no-directory" }).Status);
+        }
+
+        [Fact]
+        public void AnonymousAccessGivesAnAnonymousSessionAndAlwaysAnonymousIgnoresTickets()
+        {
+            Assert.Equal(401, Send("GET", Http + "/hub/").Status);
+
+            var anonymous = Send("GET", Http + "/anon/hub/");
+            Assert.Equal(403, anonymous.Status);
+            var session = JObject.Parse(Call("GET", QpsApi + "/anon/session/" + anonymous.Cookie("X-Fwd-Session-anon-HTTP")).Body);
+            Assert.Equal("NONE", (string)session["UserDirectory"]);
+            Assert.StartsWith("anonymous", (string)session["UserId"]);
+
+            var always = Send("GET", Http + "/anonalways/hub/?garvovexTicket=" + Ticket("fwd3", "/anonalways"));
+            Assert.Equal("NONE", (string)JObject.Parse(Call("GET", QpsApi + "/anonalways/session/" + always.Cookie("X-Fwd-Session-anonalways-HTTP")).Body)["UserDirectory"]);
+        }
+    
+        [Fact]
+        public void AnExternalLoadBalancingModulePrioritizesTheEngines()
+        {
+            var calls = new List<JObject>();
+            using (var module = new HttpListener())
+            {
+                module.Prefixes.Add(LoadBalancingModule);
+                module.Start();
+                // The module answers with the engines it was given, in reverse order.
+                module.BeginGetContext(Serve, null);
+                void Serve(IAsyncResult result)
+                {
+                    HttpListenerContext context;
+                    try { context = module.EndGetContext(result); } catch (Exception) { return; }
+                    module.BeginGetContext(Serve, null);
+                    var request = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
+                    lock (calls) calls.Add(request);
+                    request["GarvovexSenseEngines"] = new JArray(((JArray)request["GarvovexSenseEngines"]).Reverse());
+                    var answer = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/lbm/loadbalancing/prioritize" ? request.ToString() : "{}");
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+
+                var session = Send("GET", Http + "/lbm/hub/?garvovexTicket=" + Ticket("fwd4", "/lbm")).Cookie("X-Fwd-Session-lbm-HTTP");
+                GrantAsTheLicenceStepWould(session, "lbm");
+                var forwarded = Send("GET", Http + "/lbm/hub/page", new Dictionary<string, string> { ["Cookie"] = "X-Fwd-Session-lbm-HTTP=" + session });
+                Assert.Equal(200, forwarded.Status);
+                Assert.Equal("/hub/page", (string)JObject.Parse(forwarded.Body)["path"]);
+                lock (calls)
+                {
+                    Assert.Single(calls);
+                    Assert.Equal("__hubapp", (string)calls[0]["AppName"]);
+                    Assert.Equal("wss://localhost:4747/", (string)calls[0]["GarvovexSenseEngines"][0]);
+                }
+            }
+        }
+    
+        [Fact]
+        public void ThePersonalApiShowsTheUserAndLogoutEndsTheSessionAndTellsItsWebSocket()
+        {
+            var session = Send("GET", Http + "/hub/?garvovexTicket=" + Ticket("fwd5")).Cookie("X-Garvovex-Session-HTTP");
+            var cookie = new Dictionary<string, string> { ["Cookie"] = "X-Garvovex-Session-HTTP=" + session };
+            Assert.Contains(session, Call("GET", QpsApi + "/session").Body);
+            Assert.Contains("\"userId\":\"fwd5\"", Send("GET", Http + "/qps/user", cookie).Body);
+            Assert.Contains(Send("GET", Http + "/qps/restarted").Body, new[] { "true", "false" });
+            Assert.Equal(400, Send("GET", Http + "/qps/logout", cookie).Status);
+
+            GrantAsTheLicenceStepWould(session);
+            using (var socket = OpenWebSocket("ws://localhost:8080/hub/ws", cookie["Cookie"]))
+            {
+                Assert.Equal(204, Send("DELETE", Http + "/qps/user", cookie).Status);
+                Assert.Contains("Logout", Receive(socket));
+            }
+            Assert.Equal(404, Call("GET", QpsApi + "/session/" + session).Status);
+            Assert.Contains("\"session\":\"inactive\"", Send("GET", Http + "/qps/user", cookie).Body);
+            Assert.Equal(200, Send("GET", Http + "/qps/logout", cookie).Status);
         }
     }
 }

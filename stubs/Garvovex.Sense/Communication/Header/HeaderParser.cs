@@ -62,8 +62,7 @@ namespace Garvovex.Sense.Communication.Communication.Header
                     onError(e);
                     return;
                 }
-                // What the request's handling throws on this thread (e.g. a refused login with its
-                // status) is reported through onError, which answers the client.
+                // The request's handling starts in onComplete: what it throws there is the request's error.
                 try
                 {
                     onComplete(headers);
