@@ -101,7 +101,7 @@ namespace Scheduler.Master.Executor
             IExecutionStore store = controller == null ? _executionStore : _executionStore.With(controller.LogScope);
             // The license is cached for 10 seconds, so frequent eligibility checks reuse one
             // lookup instead of querying the repository each time.
-            var license = _licenseCache.Get(() => 
+            var license = await _licenseCache.Get(() => 
                 store.LoadLicense(ex => controller?.ExecutionStoreCommunicationFailed(ex), controller?.CancellationToken ?? CancellationToken.None));
             if (license == null)
             {
