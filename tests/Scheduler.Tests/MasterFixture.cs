@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Autofac;
+using Garvovex.Sense.Common.Logging;
+using Garvovex.Sense.Communication;
+using Garvovex.Sense.Logging;
+using Garvovex.Sense.Logging.Configuration;
+using Newtonsoft.Json.Linq;
+using Scheduler.Application;
+using Scheduler.Bootstrap;
+using Scheduler.Communication.Wrapper.Repository;
+using Scheduler.Master.Executor;
+using Scheduler.Master.Info;
+using Xunit;
+
+namespace Scheduler.Tests
+{
+    /// <summary>
+    /// The repository stand-in (stubs/RepositoryService, a process on its own port, seeded with
+    /// seed-scheduler.json) and the scheduler started as Service.Main starts it, `-standalone`, talking to
+    /// that repository. The stand-in refuses every licence, so tasks the tests name in
+    /// <see cref="BehindLicenceCheck"/> begin past the master's licence check; every other task meets it.
+    /// </summary>
+    public sealed class MasterFixture : IDisposable
+    {
+        public const int RepositoryPort = 14343;
+        private readonly Process _repository;
+        private readonly IContainer _container;
+        private readonly IRunner _runner;
+
+        public MasterFixture()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "RepositoryService"))) root = Path.GetDirectoryName(root);
+            var standIn = Directory.GetFiles(Path.Combine(root, "stubs", "RepositoryService", "bin"), "RepositoryService.dll", SearchOption.AllDirectories)
+                .Where(f => f.Contains("net10.0")).OrderByDescending(File.GetLastWriteTimeUtc).First();
+            var seed = Path.Combine(root, "stubs", "RepositoryService", "seed-scheduler.json");
+            _repository = Process.Start(new ProcessStartInfo("dotnet", $"\"{standIn}\" --seed \"{seed}\" --port {RepositoryPort}")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            });
+            _repository.OutputDataReceived += (s, e) => { };
+            _repository.ErrorDataReceived += (s, e) => { };
+            _repository.BeginOutputReadLine();
+            _repository.BeginErrorReadLine();
+            WaitFor(() => Repository("GET", "about").Status == 200, "The repository stand-in did not start");
+
+            var program = typeof(Runner).Assembly;
+            _container = IoCContainer.CreateContainer(program, builder =>
+            {
+                builder.RegisterType(program.GetType("Scheduler.Application.SchedulerLogEntityManagerWorker")).As<ILogEntityManagerWorker>().SingleInstance();
+                builder.RegisterType<ServiceCoordinator>().As<IServiceCoordinator>().SingleInstance();
+                builder.RegisterType<BootstrapHandler>().As<IBootstrapHandler>().SingleInstance();
+                builder.RegisterType<Application.Application>().As<IApplication>();
+                builder.RegisterType<Runner>().As<IRunner>();
+                builder.RegisterType(program.GetType("Scheduler.Main")).As<IMain>();
+                builder.RegisterType<RepositoryConnection>().As<IRepositoryConnection>()
+                    .WithParameter("repositoryUri", new Uri($"https://localhost:{RepositoryPort}/qrs")).SingleInstance();
+                builder.RegisterType<ExecutionManager>().AsSelf().SingleInstance();
+                builder.Register(c => new BehindLicenceCheck(c.Resolve<ExecutionManager>(), TasksBehindLicenceCheck)).As<IExecutionManager>().SingleInstance();
+            });
+            var configurationUtilProvider = _container.Resolve<Func<string, IConfigurationUtil>>();
+            _container.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtilProvider("Scheduler"));
+            _runner = _container.Resolve<IRunner>();
+            new Thread(() => _runner.Run(new[] { "-standalone" })) { IsBackground = true }.Start();
+            WaitFor(() => Call("GET", "http://localhost:5252/monitor/slaves").Body.Contains("\"isAlive\":true"), "The scheduler did not start");
+        }
+
+        /// <summary>Ids of the tasks whose starts begin past the licence check.</summary>
+        public ConcurrentDictionary<Guid, bool> TasksBehindLicenceCheck { get; } = new ConcurrentDictionary<Guid, bool>();
+
+        public T Resolve<T>() => _container.Resolve<T>();
+
+        public (int Status, string Body) Repository(string method, string path, JToken body = null) =>
+            Call(method, $"https://localhost:{RepositoryPort}/qrs/{path}", body?.ToString());
+
+        /// <summary>Adds an entity to the repository stand-in (which notifies the scheduler) and returns it.</summary>
+        public JObject Add(string type, JObject entity)
+        {
+            var answer = Repository("POST", type, entity);
+            Assert.Equal(201, answer.Status);
+            return JObject.Parse(answer.Body);
+        }
+
+        /// <summary>An enabled external program task with its operational record.</summary>
+        public Guid AddProgramTask(string name, string path, string parameters, int maxRetries = 0, bool behindLicenceCheck = true)
+        {
+            var operational = Add("externalprogramtaskoperational", new JObject());
+            var task = Add("externalprogramtask", new JObject
+            {
+                ["name"] = name, ["taskType"] = 1, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = maxRetries,
+                ["path"] = path, ["parameters"] = parameters, ["operational"] = new JObject { ["id"] = operational["id"] },
+                ["customProperties"] = new JArray(), ["tags"] = new JArray()
+            });
+            var id = (Guid)task["id"];
+            if (behindLicenceCheck) TasksBehindLicenceCheck[id] = true;
+            return id;
+        }
+
+        /// <summary>The execution results of a task, waited for until one meets the condition.</summary>
+        public List<JObject> WaitForResults(Guid taskId, Func<JObject, bool> condition, int seconds = 40)
+        {
+            List<JObject> results = null;
+            Func<bool> found = () =>
+            {
+                results = JArray.Parse(Repository("GET", "executionresult/full?filter=" + Uri.EscapeDataString($"taskID eq {taskId}")).Body).Cast<JObject>().ToList();
+                return results.Any(condition);
+            };
+            try
+            {
+                WaitFor(found, "", seconds);
+            }
+            catch (TimeoutException)
+            {
+                throw new TimeoutException($"No such execution result of task {taskId} in {new JArray(results)}");
+            }
+            return results;
+        }
+
+        public static void WaitFor(Func<bool> condition, string failure, int seconds = 60)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(seconds))
+            {
+                try
+                {
+                    if (condition()) return;
+                }
+                catch (WebException)
+                {
+                }
+                Thread.Sleep(300);
+            }
+            throw new TimeoutException(failure);
+        }
+
+        public static (int Status, string Body) Call(string method, string url, string body = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = method;
+            request.Timeout = 30000;
+            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            if (method != "GET")
+            {
+                var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
+                request.ContentType = "application/json";
+                request.ContentLength = bytes.Length;
+                using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
+            }
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse failed)
+            {
+                response = failed;
+            }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                return ((int)response.StatusCode, reader.ReadToEnd());
+            }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                _runner.StopCore();
+                _container.Dispose();
+            }
+            finally
+            {
+                if (!_repository.HasExited) _repository.Kill();
+                _repository.WaitForExit(10000);
+                _repository.Dispose();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The master's execution manager, with the eligibility check (licence, master present) left out for
+    /// the tasks the tests name: their starts begin past the licence check. Everything else is the master's own.
+    /// </summary>
+    public sealed class BehindLicenceCheck : IExecutionManager
+    {
+        private readonly IExecutionManager _inner;
+        private readonly ConcurrentDictionary<Guid, bool> _tasks;
+
+        public BehindLicenceCheck(IExecutionManager inner, ConcurrentDictionary<Guid, bool> tasks)
+        {
+            _inner = inner;
+            _tasks = tasks;
+        }
+
+        public System.Threading.Tasks.Task VerifyExecutionElegibility(IExecutionController controller) =>
+            controller is Master.Task.ITask task && _tasks.ContainsKey(task.Id)
+                ? System.Threading.Tasks.Task.FromResult(0)
+                : _inner.VerifyExecutionElegibility(controller);
+
+        public void ActivateEventListening() => _inner.ActivateEventListening();
+        public void ActivateEventProcessing() => _inner.ActivateEventProcessing();
+        public void Deactivate() => _inner.Deactivate();
+        public List<IExecutor> GetAllExecutors() => _inner.GetAllExecutors();
+        public System.Threading.Tasks.Task<IExecution> CreateNewExecution(TaskInfo taskInfo, IExecutionController controller) => _inner.CreateNewExecution(taskInfo, controller);
+        public void ExecutionStateChanged(Guid taskId, Guid executionId, Domain.Model.TaskExecutionStatus newState, string message) => _inner.ExecutionStateChanged(taskId, executionId, newState, message);
+        public void ExecutionMessageReceived(Guid taskId, Guid executionId, string message) => _inner.ExecutionMessageReceived(taskId, executionId, message);
+        public void ExecutionScriptLogArchived(Guid taskId, Guid executionId, Domain.Model.ArchivedScriptLog archivedScriptLog) => _inner.ExecutionScriptLogArchived(taskId, executionId, archivedScriptLog);
+    }
+
+    /// <summary>Runs alone, after the collections that run in parallel: the scheduler's ports are fixed.</summary>
+    [CollectionDefinition("master", DisableParallelization = true)]
+    public class MasterCollection : ICollectionFixture<MasterFixture>
+    {
+    }
+}

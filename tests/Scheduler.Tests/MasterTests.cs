@@ -1,0 +1,155 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Scheduler.Tests
+{
+    /// <summary>The master's jobs against the repository stand-in: start and stop, time triggers, chains, dispatch, reloads.</summary>
+    [Collection("master")]
+    public class MasterTests
+    {
+        private const string Admin = "INTERNAL%5Cadmin";
+        private const int FinishedSuccess = 7, FinishedFail = 8, Aborted = 6, Skipped = 9, Error = 11;
+        private static readonly Guid Echo = new Guid("d0000000-0000-4000-8000-000000000002");
+        private readonly MasterFixture _master;
+
+        public MasterTests(MasterFixture master)
+        {
+            _master = master;
+        }
+
+        private static (int Status, string Body) Master(string method, string path) => MasterFixture.Call(method, "https://localhost:5050/qss/" + path);
+
+        private static string[] Messages(JObject result) => result["details"].Select(d => (string)d["message"]).ToArray();
+
+        [Fact]
+        public void StartIsRefusedWithoutALicence()
+        {
+            var started = Master("POST", $"task/{Echo}/start/synchronous?userinfo={Admin}");
+
+            Assert.Equal(200, started.Status);
+            Assert.Equal(Guid.Empty, JToken.Parse(started.Body).ToObject<Guid>());
+            var refused = _master.WaitForResults(Echo, r => (int)r["status"] == Error).First(r => (int)r["status"] == Error);
+            Assert.Contains("License not found", Messages(refused));
+        }
+
+        [Fact]
+        public void StartSynchronousRunsTheTaskOnTheSlaveAndWritesTheResult()
+        {
+            var task = _master.AddProgramTask("echo", "/bin/echo", "started by the master");
+
+            var started = Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}");
+
+            var session = JToken.Parse(started.Body).ToObject<Guid>();
+            Assert.NotEqual(Guid.Empty, session);
+            var result = _master.WaitForResults(task, r => (int)r["status"] == FinishedSuccess).Single();
+            Assert.Equal(session, (Guid)result["executionID"]);
+            Assert.Contains(Messages(result), m => m.Contains("Sending task to slave scheduler localhost"));
+            var operational = JObject.Parse(_master.Repository("GET", $"externalprogramtask/{task}").Body)["operational"];
+            MasterFixture.WaitFor(() => (Guid?)JObject.Parse(_master.Repository("GET", $"externalprogramtask/{task}").Body).SelectToken("operational.lastExecutionResult.id") == (Guid)result["id"],
+                "The task's operational record has not the last result");
+        }
+
+        [Fact]
+        public void AFailingTaskIsRetriedUpToItsMaximum()
+        {
+            var task = _master.AddProgramTask("missing", "/nonexistent/program", "", maxRetries: 1);
+
+            Master("POST", $"task/{task}/start?userinfo={Admin}");
+
+            var results = _master.WaitForResults(task, r => Messages(r).Contains("Max retries reached (1)"));
+            Assert.Equal(2, results.Count);
+            Assert.All(results, r => Assert.Equal(FinishedFail, (int)r["status"]));
+            Assert.All(results, r => Assert.Contains(Messages(r), m => m.Contains("Sending task to slave scheduler")));
+        }
+
+        [Fact]
+        public void StopAbortsTheRunningTask()
+        {
+            var task = _master.AddProgramTask("sleep", "/bin/sleep", "60");
+            Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}");
+            _master.WaitForResults(task, r => Messages(r).Any(m => m.Contains("to Started")));
+
+            var stopped = Master("POST", $"task/{task}/stop?userinfo={Admin}");
+
+            Assert.Equal(204, stopped.Status);
+            _master.WaitForResults(task, r => (int)r["status"] == Aborted);
+        }
+
+        [Fact]
+        public void ATimeTriggerStartsItsTaskWhenDueAndRecordsIt()
+        {
+            var task = _master.AddProgramTask("timed", "/bin/echo", "time trigger");
+            var operational = _master.Add("schemaeventoperational", new JObject { ["timesTriggered"] = 0 });
+            var start = DateTime.UtcNow.AddSeconds(5);
+            // A once event at a wall-clock time of New York, a few seconds ahead.
+            var local = TimeZoneInfo.ConvertTimeFromUtc(start, TimeZoneInfo.FindSystemTimeZoneById("America/New_York"));
+            _master.Add("schemaevent", new JObject
+            {
+                ["name"] = "once", ["enabled"] = true, ["eventType"] = 0, ["timeZone"] = "America/New_York", ["daylightSavingTime"] = 0,
+                ["startDate"] = local.ToString("yyyy-MM-ddTHH:mm:ss"), ["expirationDate"] = "9999-01-01T00:00:00",
+                ["schemaFilterDescription"] = new JArray("* * - * * * * *"), ["incrementDescription"] = "0 0 0 0", ["incrementOption"] = 0,
+                ["externalProgramTask"] = new JObject { ["id"] = task }, ["operational"] = new JObject { ["id"] = operational["id"] }
+            });
+
+            var result = _master.WaitForResults(task, r => (int)r["status"] == FinishedSuccess).Single();
+
+            Assert.True((DateTime)result["startTime"] >= start.AddSeconds(-1));
+            MasterFixture.WaitFor(() => (int)JObject.Parse(_master.Repository("GET", $"schemaeventoperational/{operational["id"]}").Body)["timesTriggered"] == 1,
+                "The event's operational record was not written back");
+        }
+
+        [Fact]
+        public void AChainStartsItsTaskWhenTheWatchedTaskSucceeds()
+        {
+            var first = _master.AddProgramTask("first", "/bin/echo", "first");
+            var second = _master.AddProgramTask("second", "/bin/echo", "second");
+            var ruleOperational = _master.Add("compositeeventruleoperational", new JObject { ["currentState"] = 0 });
+            var operational = _master.Add("compositeeventoperational", new JObject { ["timesTriggered"] = 0 });
+            _master.Add("compositeevent", new JObject
+            {
+                ["name"] = "after first", ["enabled"] = true, ["eventType"] = 1,
+                ["timeConstraint"] = new JObject { ["id"] = Guid.NewGuid(), ["days"] = 0, ["hours"] = 0, ["minutes"] = 10, ["seconds"] = 0 },
+                ["compositeRules"] = new JArray(new JObject
+                {
+                    ["id"] = Guid.NewGuid(), ["ruleState"] = 1, ["externalProgramTask"] = new JObject { ["id"] = first },
+                    ["operational"] = new JObject { ["id"] = ruleOperational["id"] }
+                }),
+                ["externalProgramTask"] = new JObject { ["id"] = second }, ["operational"] = new JObject { ["id"] = operational["id"] }
+            });
+            System.Threading.Thread.Sleep(2000);
+
+            Master("POST", $"task/{first}/start?userinfo={Admin}");
+
+            _master.WaitForResults(first, r => (int)r["status"] == FinishedSuccess);
+            _master.WaitForResults(second, r => (int)r["status"] == FinishedSuccess);
+        }
+
+        [Fact]
+        public void TheMonitorShowsTheSlaveWithItsLoad()
+        {
+            var slaves = JArray.Parse(MasterFixture.Call("GET", "http://localhost:5252/monitor/slaves").Body);
+            var loads = JArray.Parse(MasterFixture.Call("GET", "http://localhost:5252/monitor/slaves/currentload").Body);
+
+            Assert.Equal("https://localhost:5151/qss", (string)Assert.Single(slaves)["uri"]);
+            Assert.NotNull(Assert.Single(loads));
+        }
+
+        [Fact]
+        public void ARepositoryChangeReloadsTheTask()
+        {
+            var task = _master.AddProgramTask("disabled later", "/bin/echo", "never");
+            Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}");
+            _master.WaitForResults(task, r => (int)r["status"] == FinishedSuccess);
+
+            // The stand-in posts the change to the master's notifier/notified.
+            _master.Repository("PUT", $"externalprogramtask/{task}", new JObject { ["enabled"] = false });
+            System.Threading.Thread.Sleep(2000);
+            Master("POST", $"task/{task}/start?userinfo={Admin}");
+
+            var refused = _master.WaitForResults(task, r => Messages(r).Contains("Task is disabled")).First(r => Messages(r).Contains("Task is disabled"));
+            Assert.Equal(Skipped, (int)refused["status"]);
+        }
+    }
+}
