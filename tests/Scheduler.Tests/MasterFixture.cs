@@ -50,10 +50,23 @@ namespace Scheduler.Tests
             _repository.ErrorDataReceived += (s, e) => { };
             _repository.BeginOutputReadLine();
             _repository.BeginErrorReadLine();
+            try
+            {
+                _runner = Start(out _container);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
+
+        private IRunner Start(out IContainer container)
+        {
             WaitFor(() => Repository("GET", "about").Status == 200, "The repository stand-in did not start");
 
             var program = typeof(Runner).Assembly;
-            _container = IoCContainer.CreateContainer(program, builder =>
+            var _container = container = IoCContainer.CreateContainer(program, builder =>
             {
                 builder.RegisterType(program.GetType("Scheduler.Application.SchedulerLogEntityManagerWorker")).As<ILogEntityManagerWorker>().SingleInstance();
                 builder.RegisterType<ServiceCoordinator>().As<IServiceCoordinator>().SingleInstance();
@@ -68,9 +81,14 @@ namespace Scheduler.Tests
             });
             var configurationUtilProvider = _container.Resolve<Func<string, IConfigurationUtil>>();
             _container.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtilProvider("Scheduler"));
-            _runner = _container.Resolve<IRunner>();
-            new Thread(() => _runner.Run(new[] { "-standalone" })) { IsBackground = true }.Start();
+            var runner = _container.Resolve<IRunner>();
+            new Thread(() => runner.Run(new[] { "-standalone" })) { IsBackground = true }.Start();
             WaitFor(() => Call("GET", "http://localhost:5252/monitor/slaves").Body.Contains("\"isAlive\":true"), "The scheduler did not start");
+            // Near the end of the master's start: the seed's time trigger has its next run written back.
+            WaitFor(() => !Repository("GET", "schemaeventoperational/f0000000-0000-4000-8000-000000000011").Body.Contains("\"nextExecution\":\"1753"),
+                "The master did not start");
+            Thread.Sleep(2000);
+            return runner;
         }
 
         /// <summary>Ids of the tasks whose starts begin past the licence check.</summary>
@@ -174,8 +192,8 @@ namespace Scheduler.Tests
         {
             try
             {
-                _runner.StopCore();
-                _container.Dispose();
+                _runner?.StopCore();
+                _container?.Dispose();
             }
             finally
             {

@@ -242,6 +242,7 @@ namespace Scheduler.Application
                     }
                     finally
                     {
+                        _metricsController.DeactivateRESTEnginge();
                         await Task.WhenAll(_notificationRegistration.StopListening(), _master.Shutdown(), _slave.Shutdown());
                     }
                 }
