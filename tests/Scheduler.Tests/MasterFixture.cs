@@ -34,9 +34,11 @@ namespace Scheduler.Tests
         private readonly Process _repository;
         private readonly IContainer _container;
         private readonly IRunner _runner;
+        private readonly string _dataFolder = Path.Combine(Path.GetTempPath(), "scheduler-master-tests-" + Guid.NewGuid().ToString("N"));
 
         public MasterFixture()
         {
+            Environment.SetEnvironmentVariable("GARVOVEX_SENSE_PROGRAMDATA", _dataFolder);
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs", "RepositoryService"))) root = Path.GetDirectoryName(root);
             var standIn = Directory.GetFiles(Path.Combine(root, "stubs", "RepositoryService", "bin"), "RepositoryService.dll", SearchOption.AllDirectories)
@@ -200,6 +202,14 @@ namespace Scheduler.Tests
                 if (!_repository.HasExited) _repository.Kill();
                 _repository.WaitForExit(10000);
                 _repository.Dispose();
+                try
+                {
+                    Directory.Delete(_dataFolder, true);
+                }
+                catch (IOException)
+                {
+                    // a log file still open is left behind in the temporary folder
+                }
             }
         }
     }
