@@ -31,7 +31,9 @@ namespace Scheduler.Tests
     public sealed class MasterFixture : IDisposable
     {
         public const int RepositoryPort = 14343;
+        public const int EnginePort = 14848;
         private readonly Process _repository;
+        private readonly Process _engine;
         private readonly IContainer _container;
         private readonly IRunner _runner;
         private readonly string _dataFolder = Path.Combine(Path.GetTempPath(), "scheduler-master-tests-" + Guid.NewGuid().ToString("N"));
@@ -41,17 +43,11 @@ namespace Scheduler.Tests
             Environment.SetEnvironmentVariable("GARVOVEX_SENSE_PROGRAMDATA", _dataFolder);
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs", "RepositoryService"))) root = Path.GetDirectoryName(root);
-            var standIn = Directory.GetFiles(Path.Combine(root, "stubs", "RepositoryService", "bin"), "RepositoryService.dll", SearchOption.AllDirectories)
-                .Where(f => f.Contains("net10.0")).OrderByDescending(File.GetLastWriteTimeUtc).First();
             var seed = Path.Combine(root, "stubs", "RepositoryService", "seed-scheduler.json");
-            _repository = Process.Start(new ProcessStartInfo("dotnet", $"\"{standIn}\" --seed \"{seed}\" --port {RepositoryPort}")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            });
-            _repository.OutputDataReceived += (s, e) => { };
-            _repository.ErrorDataReceived += (s, e) => { };
-            _repository.BeginOutputReadLine();
-            _repository.BeginErrorReadLine();
+            _repository = StandIn(root, "RepositoryService", $"--seed \"{seed}\" --port {RepositoryPort}");
+            _engine = StandIn(root, "Engine", $"--seed \"{seed}\" --port {EnginePort} --reloadSeconds 1");
+            // A failed start ends the test host (Environment.Exit) without disposing the fixture.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => StopStandIns();
             try
             {
                 _runner = Start(out _container);
@@ -63,9 +59,28 @@ namespace Scheduler.Tests
             }
         }
 
+        /// <summary>A stand-in of stubs/ as a process, built with the tests (bin/CONFIGURATION/net10.0).</summary>
+        private static Process StandIn(string root, string name, string arguments)
+        {
+            var dll = Directory.GetFiles(Path.Combine(root, "stubs", name, "bin"), name + ".dll", SearchOption.AllDirectories)
+                .Where(f => f.Contains("net10.0")).OrderByDescending(File.GetLastWriteTimeUtc).First();
+            var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            });
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
         private IRunner Start(out IContainer container)
         {
             WaitFor(() => Repository("GET", "about").Status == 200, "The repository stand-in did not start");
+            // The node's engine is the engine stand-in of the tests.
+            Assert.Equal(200, Repository("PUT", "engineservice/a0000000-0000-4000-8000-000000000004",
+                new JObject { ["settings"] = new JObject { ["id"] = "a0000000-0000-4000-8000-000000000014", ["modifiedByUserName"] = "INTERNAL\\sa_repository", ["listenerPorts"] = new JArray(EnginePort) } }).Status);
 
             var program = typeof(Runner).Assembly;
             var _container = container = IoCContainer.CreateContainer(program, builder =>
@@ -190,6 +205,22 @@ namespace Scheduler.Tests
             }
         }
 
+        private void StopStandIns()
+        {
+            foreach (var process in new[] { _repository, _engine })
+            {
+                try
+                {
+                    if (!process.HasExited) process.Kill();
+                    process.WaitForExit(10000);
+                }
+                catch (InvalidOperationException)
+                {
+                    // already stopped and disposed
+                }
+            }
+        }
+
         public void Dispose()
         {
             try
@@ -199,9 +230,7 @@ namespace Scheduler.Tests
             }
             finally
             {
-                if (!_repository.HasExited) _repository.Kill();
-                _repository.WaitForExit(10000);
-                _repository.Dispose();
+                StopStandIns();
                 try
                 {
                     Directory.Delete(_dataFolder, true);

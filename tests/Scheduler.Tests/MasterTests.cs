@@ -65,6 +65,27 @@ namespace Scheduler.Tests
         }
 
         [Fact]
+        public void AReloadRunsThroughTheEngineAndTheMasterTakesItsArchivedScriptLog()
+        {
+            var app = _master.Add("app", new JObject { ["name"] = "Budget", ["owner"] = new JObject { ["userDirectory"] = "INTERNAL", ["userId"] = "admin" } });
+            var operational = _master.Add("reloadtaskoperational", new JObject());
+            var task = (Guid)_master.Add("reloadtask", new JObject
+            {
+                ["name"] = "reload Budget", ["taskType"] = 0, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
+                ["app"] = new JObject { ["id"] = app["id"] }, ["operational"] = new JObject { ["id"] = operational["id"] },
+                ["customProperties"] = new JArray(), ["tags"] = new JArray()
+            })["id"];
+            _master.TasksBehindLicenceCheck[task] = true;
+
+            Master("POST", $"task/{task}/start?userinfo={Admin}");
+
+            var result = _master.WaitForResults(task, r => (int)r["status"] == FinishedSuccess).Single();
+            Assert.Equal((Guid)app["id"], (Guid)result["appID"]);
+            Assert.Contains("Reference to scriptlog added", Messages(result));
+            Assert.NotEqual(Guid.Empty, (Guid)result["fileReferenceID"]);
+        }
+
+        [Fact]
         public void StopAbortsTheRunningTask()
         {
             var task = _master.AddProgramTask("sleep", "/bin/sleep", "60");
