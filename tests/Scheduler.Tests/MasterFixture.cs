@@ -45,7 +45,7 @@ namespace Scheduler.Tests
             while (!Directory.Exists(Path.Combine(root, "stubs", "RepositoryService"))) root = Path.GetDirectoryName(root);
             var seed = Path.Combine(root, "stubs", "RepositoryService", "seed-scheduler.json");
             _repository = StandIn(root, "RepositoryService", $"--seed \"{seed}\" --port {RepositoryPort}");
-            _engine = StandIn(root, "Engine", $"--seed \"{seed}\" --port {EnginePort} --reloadSeconds 1");
+            _engine = StandIn(root, "Engine", $"--seed \"{seed}\" --port {EnginePort} --reloadSeconds 3");
             // A failed start ends the test host (Environment.Exit) without disposing the fixture.
             AppDomain.CurrentDomain.ProcessExit += (s, e) => StopStandIns();
             try

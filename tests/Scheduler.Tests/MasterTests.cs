@@ -65,24 +65,35 @@ namespace Scheduler.Tests
         }
 
         [Fact]
-        public void AReloadRunsThroughTheEngineAndTheMasterTakesItsArchivedScriptLog()
+        public void AReloadRunsThroughTheEngineOnePerAppAndTheMasterTakesItsArchivedScriptLog()
         {
             var app = _master.Add("app", new JObject { ["name"] = "Budget", ["owner"] = new JObject { ["userDirectory"] = "INTERNAL", ["userId"] = "admin" } });
-            var operational = _master.Add("reloadtaskoperational", new JObject());
-            var task = (Guid)_master.Add("reloadtask", new JObject
-            {
-                ["name"] = "reload Budget", ["taskType"] = 0, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
-                ["app"] = new JObject { ["id"] = app["id"] }, ["operational"] = new JObject { ["id"] = operational["id"] },
-                ["customProperties"] = new JArray(), ["tags"] = new JArray()
-            })["id"];
-            _master.TasksBehindLicenceCheck[task] = true;
+            var task = ReloadTask(app, "reload Budget");
+            var other = ReloadTask(app, "reload Budget again");
 
-            Master("POST", $"task/{task}/start?userinfo={Admin}");
+            Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}");
+            Master("POST", $"task/{other}/start?userinfo={Admin}");
 
             var result = _master.WaitForResults(task, r => (int)r["status"] == FinishedSuccess).Single();
             Assert.Equal((Guid)app["id"], (Guid)result["appID"]);
             Assert.Contains("Reference to scriptlog added", Messages(result));
             Assert.NotEqual(Guid.Empty, (Guid)result["fileReferenceID"]);
+            // One run per app: the second reload of the app meets the first one running.
+            var refused = _master.WaitForResults(other, r => Messages(r).Contains("App already updating.")).First();
+            Assert.DoesNotContain(Messages(refused), m => m.Contains("Sending task to slave"));
+        }
+
+        private Guid ReloadTask(JObject app, string name)
+        {
+            var operational = _master.Add("reloadtaskoperational", new JObject());
+            var task = (Guid)_master.Add("reloadtask", new JObject
+            {
+                ["name"] = name, ["taskType"] = 0, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
+                ["app"] = new JObject { ["id"] = app["id"] }, ["operational"] = new JObject { ["id"] = operational["id"] },
+                ["customProperties"] = new JArray(), ["tags"] = new JArray()
+            })["id"];
+            _master.TasksBehindLicenceCheck[task] = true;
+            return task;
         }
 
         [Fact]
