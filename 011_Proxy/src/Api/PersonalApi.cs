@@ -115,11 +115,11 @@ namespace Proxy.Api
             // virtual proxy allows some anonymous access.
             if (_connectionDataValidator.TryGetTargetUri(connectionData, out targetUri)
                 && !string.IsNullOrEmpty(targetUri)
-                && connectionData.VirtualProxy.Settings.AnonymousAccessMode != AnonymousAccessModeEnum.NoAnonymous)
+                && connectionData.VirtualProxy.Settings.AnonymousAccessMode != AnonymousAccessModeEnum.NoAnonymousUser)
             {
                 // createTargetUri is false so that building the link does not register a new
                 // target URI for this request.
-                var loginUri = connectionData.GetAuthenticationModuleUri(createTargetUri: false);
+                var loginUri = connectionData.GetAuthenticationModuleUri(createClientTargetUriId: false);
                 if (loginUri != null)
                 {
                     response.Add("loginUri", loginUri.ToString());
@@ -153,7 +153,7 @@ namespace Proxy.Api
             connectionData.VirtualProxy.SessionClient.DeleteUserWithNotification(
                 user,
                 new ClientNotification(ClientMessageMethod.Logout, "User logged out manually", ClientNotificationSeverity.Info),
-                responseHandler.BeforeComplete(removedSessions =>
+                responseHandler.BeforeComplete<SessionLogic.SessionData[]>(removedSessions =>
                 {
                     _auditLog.InfoFormat(new AuditLogData(connectionData), "User {0} has logged out", user);
                     return string.Empty;

@@ -43,12 +43,12 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
     }
 
     /// <summary>The request being served; registered in the lifetime scope of each request.</summary>
-    public interface ICallContext
+    public partial interface ICallContext
     {
         HttpListenerRequest HttpRequest { get; }
     }
 
-    public class CallContext : ICallContext
+    public partial class CallContext : ICallContext
     {
         public CallContext() { }
 
@@ -93,7 +93,7 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
         void Deactivate();
     }
 
-    public interface IRESTEngineConfiguration
+    public partial interface IRESTEngineConfiguration
     {
         IRouteTable Routes { get; }
     }
@@ -133,7 +133,7 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
         public int Literals;
     }
 
-    internal class RESTEngine : IRESTEngine, IRESTEngineConfiguration, IRouteTable
+    internal partial class RESTEngine : IRESTEngine, IRESTEngineConfiguration, IRouteTable
     {
         private readonly ILifetimeScope _scope;
         private readonly IRESTEngineGlobalParameters _globals;
@@ -164,7 +164,7 @@ namespace Garvovex.Sense.Common.Communication.REST.Server
         public void Map<T>(string path)
         {
             var root = "/" + path.Trim('/');
-            var prefix = string.Equals(root, _basePath, StringComparison.OrdinalIgnoreCase) ? _basePath : _basePath + root;
+            var prefix = root == "/" || string.Equals(root, _basePath, StringComparison.OrdinalIgnoreCase) ? _basePath : _basePath + root;
             foreach (var type in new[] { typeof(T) }.Concat(typeof(T).GetInterfaces()))
             {
                 foreach (var method in type.GetMethods())
@@ -433,7 +433,7 @@ namespace Garvovex.Sense.Common.Communication.Server
 namespace Garvovex.Sense.Common.Exceptions
 {
     /// <summary>An error a REST method reports to its caller as an HTTP status.</summary>
-    public class BackendException : Exception
+    public partial class BackendException : Exception
     {
         public BackendException(HttpStatusCode statusCode, string message = null) : base(message ?? statusCode.ToString())
         {
