@@ -100,8 +100,11 @@ namespace Scheduler.Tests
         public void StopAbortsTheRunningTask()
         {
             var task = _master.AddProgramTask("sleep", "/bin/sleep", "60");
-            Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}");
+            var session = Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}").Body;
             _master.WaitForResults(task, r => Messages(r).Any(m => m.Contains("to Started")));
+            // One session per task, kept in the repository while it runs.
+            Assert.Equal(Guid.Empty, JToken.Parse(Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}").Body).ToObject<Guid>());
+            Assert.Contains(JToken.Parse(session).ToObject<Guid>().ToString(), _master.Repository("GET", "executionsession").Body);
 
             var stopped = Master("POST", $"task/{task}/stop?userinfo={Admin}");
 
