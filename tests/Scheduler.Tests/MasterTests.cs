@@ -113,6 +113,21 @@ namespace Scheduler.Tests
         }
 
         [Fact]
+        public void ARunPastItsSessionTimeoutIsAborted()
+        {
+            // The shortest session time-out is one minute (0 counts as 1).
+            var task = _master.AddProgramTask("too long", "/bin/sleep", "120");
+            _master.Repository("PUT", $"externalprogramtask/{task}", new JObject { ["taskSessionTimeout"] = 0 });
+            System.Threading.Thread.Sleep(1000);
+
+            Master("POST", $"task/{task}/start?userinfo={Admin}");
+
+            var result = _master.WaitForResults(task, r => (int)r["status"] == Aborted, 100).Single();
+            var started = (DateTime)result["startTime"];
+            Assert.InRange(((DateTime)result["stopTime"] - started).TotalSeconds, 59, 90);
+        }
+
+        [Fact]
         public void ATimeTriggerStartsItsTaskWhenDueAndRecordsIt()
         {
             var task = _master.AddProgramTask("timed", "/bin/echo", "time trigger");
