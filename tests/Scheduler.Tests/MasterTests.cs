@@ -10,6 +10,7 @@ namespace Scheduler.Tests
     public class MasterTests
     {
         private const string Admin = "INTERNAL%5Cadmin";
+        private const int TaskSuccessful = 1, TaskFail = 2;
         private const int FinishedSuccess = 7, FinishedFail = 8, Aborted = 6, Skipped = 9, Error = 11;
         private static readonly Guid Echo = new Guid("d0000000-0000-4000-8000-000000000002");
         private readonly MasterFixture _master;
@@ -150,30 +151,57 @@ namespace Scheduler.Tests
                 "The event's operational record was not written back");
         }
 
+        /// <summary>A chain (composite event) starting its task when every rule (task, wanted outcome) holds within the time limit.</summary>
+        private Guid Chain(int limitSeconds, params (Guid Task, int State)[] rules)
+        {
+            var chained = _master.AddProgramTask("chained", "/bin/echo", "chained");
+            var operational = _master.Add("compositeeventoperational", new JObject { ["timesTriggered"] = 0 });
+            _master.Add("compositeevent", new JObject
+            {
+                ["name"] = "chain", ["enabled"] = true, ["eventType"] = 1,
+                ["timeConstraint"] = new JObject { ["id"] = Guid.NewGuid(), ["days"] = 0, ["hours"] = 0, ["minutes"] = 0, ["seconds"] = limitSeconds },
+                ["compositeRules"] = new JArray(rules.Select(rule => new JObject
+                {
+                    ["id"] = Guid.NewGuid(), ["ruleState"] = rule.State, ["externalProgramTask"] = new JObject { ["id"] = rule.Task },
+                    ["operational"] = new JObject { ["id"] = _master.Add("compositeeventruleoperational", new JObject { ["currentState"] = 0 })["id"] }
+                })),
+                ["externalProgramTask"] = new JObject { ["id"] = chained }, ["operational"] = new JObject { ["id"] = operational["id"] }
+            });
+            System.Threading.Thread.Sleep(2000);
+            return chained;
+        }
+
+        private void Run(Guid task, int status)
+        {
+            Master("POST", $"task/{task}/start?userinfo={Admin}");
+            _master.WaitForResults(task, r => (int)r["status"] == status);
+        }
+
         [Fact]
         public void AChainStartsItsTaskWhenTheWatchedTaskSucceeds()
         {
             var first = _master.AddProgramTask("first", "/bin/echo", "first");
-            var second = _master.AddProgramTask("second", "/bin/echo", "second");
-            var ruleOperational = _master.Add("compositeeventruleoperational", new JObject { ["currentState"] = 0 });
-            var operational = _master.Add("compositeeventoperational", new JObject { ["timesTriggered"] = 0 });
-            _master.Add("compositeevent", new JObject
-            {
-                ["name"] = "after first", ["enabled"] = true, ["eventType"] = 1,
-                ["timeConstraint"] = new JObject { ["id"] = Guid.NewGuid(), ["days"] = 0, ["hours"] = 0, ["minutes"] = 10, ["seconds"] = 0 },
-                ["compositeRules"] = new JArray(new JObject
-                {
-                    ["id"] = Guid.NewGuid(), ["ruleState"] = 1, ["externalProgramTask"] = new JObject { ["id"] = first },
-                    ["operational"] = new JObject { ["id"] = ruleOperational["id"] }
-                }),
-                ["externalProgramTask"] = new JObject { ["id"] = second }, ["operational"] = new JObject { ["id"] = operational["id"] }
-            });
-            System.Threading.Thread.Sleep(2000);
+            var chained = Chain(600, (first, TaskSuccessful));
 
-            Master("POST", $"task/{first}/start?userinfo={Admin}");
+            Run(first, FinishedSuccess);
 
-            _master.WaitForResults(first, r => (int)r["status"] == FinishedSuccess);
-            _master.WaitForResults(second, r => (int)r["status"] == FinishedSuccess);
+            _master.WaitForResults(chained, r => (int)r["status"] == FinishedSuccess);
+        }
+
+        [Fact]
+        public void AChainNeedsEveryRuleWithinItsTimeLimit()
+        {
+            var succeeding = _master.AddProgramTask("succeeding", "/bin/echo", "");
+            var failing = _master.AddProgramTask("failing", "/nonexistent/program", "");
+            var chained = Chain(4, (succeeding, TaskSuccessful), (failing, TaskFail));
+
+            Run(succeeding, FinishedSuccess);
+            System.Threading.Thread.Sleep(6000);
+            Run(failing, FinishedFail);
+            Run(succeeding, FinishedSuccess);
+
+            var results = _master.WaitForResults(chained, r => (int)r["status"] == FinishedSuccess);
+            Assert.Single(results);
         }
 
         [Fact]
