@@ -23,9 +23,9 @@ using Xunit;
 namespace Scheduler.Tests
 {
     /// <summary>
-    /// The repository stand-in (stubs/RepositoryService, a process on its own port, seeded with
-    /// seed-scheduler.json) and the scheduler started as Service.Main starts it, `-standalone`, talking to
-    /// that repository. The stand-in refuses every licence, so tasks the tests name in
+    /// The repository and engine stand-ins (stubs/RepositoryService seeded with seed-scheduler.json,
+    /// stubs/Engine; processes on their own ports) and the scheduler started as Service.Main starts it,
+    /// `-standalone`, talking to them. The stand-in refuses every licence, so tasks the tests name in
     /// <see cref="BehindLicenceCheck"/> begin past the master's licence check; every other task meets it.
     /// </summary>
     public sealed class MasterFixture : IDisposable
@@ -83,7 +83,7 @@ namespace Scheduler.Tests
                 new JObject { ["settings"] = new JObject { ["id"] = "a0000000-0000-4000-8000-000000000014", ["modifiedByUserName"] = "INTERNAL\\sa_repository", ["listenerPorts"] = new JArray(EnginePort) } }).Status);
 
             var program = typeof(Runner).Assembly;
-            var _container = container = IoCContainer.CreateContainer(program, builder =>
+            var built = container = IoCContainer.CreateContainer(program, builder =>
             {
                 builder.RegisterType(program.GetType("Scheduler.Application.SchedulerLogEntityManagerWorker")).As<ILogEntityManagerWorker>().SingleInstance();
                 builder.RegisterType<ServiceCoordinator>().As<IServiceCoordinator>().SingleInstance();
@@ -96,9 +96,9 @@ namespace Scheduler.Tests
                 builder.RegisterType<ExecutionManager>().AsSelf().SingleInstance();
                 builder.Register(c => new BehindLicenceCheck(c.Resolve<ExecutionManager>(), TasksBehindLicenceCheck)).As<IExecutionManager>().SingleInstance();
             });
-            var configurationUtilProvider = _container.Resolve<Func<string, IConfigurationUtil>>();
-            _container.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtilProvider("Scheduler"));
-            var runner = _container.Resolve<IRunner>();
+            var configurationUtilProvider = built.Resolve<Func<string, IConfigurationUtil>>();
+            built.Resolve<Func<IConfigurationUtil, IQSLogManager>>()(configurationUtilProvider("Scheduler"));
+            var runner = built.Resolve<IRunner>();
             new Thread(() => runner.Run(new[] { "-standalone" })) { IsBackground = true }.Start();
             WaitFor(() => Call("GET", "http://localhost:5252/monitor/slaves").Body.Contains("\"isAlive\":true"), "The scheduler did not start");
             // Near the end of the master's start: the seed's time trigger has its next run written back.
