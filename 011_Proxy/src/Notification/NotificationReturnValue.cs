@@ -9,5 +9,8 @@ namespace Proxy.Notification
     public class NotificationReturnValue
     {
         public Guid value { get; set; }
+
+        /// <summary>The repository may answer the handle as a bare JSON string.</summary>
+        public static implicit operator NotificationReturnValue(string handle) => new NotificationReturnValue { value = Guid.Parse(handle) };
     }
 }
