@@ -256,8 +256,9 @@ namespace Proxy.Tests
         [Fact]
         public void AHeaderLogsInWithAStaticOrADynamicUserDirectory()
         {
+            // Without the header there is no login: a header virtual proxy has no login module to send to.
             var withoutHeader = Send("GET", Http + "/hdr/hub/");
-            Assert.Equal(302, withoutHeader.Status);
+            Assert.Equal(401, withoutHeader.Status);
 
             var refused = Send("GET", Http + "/hdr/hub/", new Dictionary<string, string> { ["X-Fwd-User"] = "hal" });
             Assert.Equal(403, refused.Status);
@@ -272,7 +273,7 @@ namespace Proxy.Tests
         [Fact]
         public void AnonymousAccessGivesAnAnonymousSessionAndAlwaysAnonymousIgnoresTickets()
         {
-            Assert.Equal(401, Send("GET", Http + "/hub/").Status);
+            Assert.Equal(302, Send("GET", Http + "/hub/").Status);
 
             var anonymous = Send("GET", Http + "/anon/hub/");
             Assert.Equal(403, anonymous.Status);
