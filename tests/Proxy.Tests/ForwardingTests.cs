@@ -341,5 +341,41 @@ namespace Proxy.Tests
             Assert.Contains("\"session\":\"inactive\"", Send("GET", Http + "/qps/user", cookie).Body);
             Assert.Equal(200, Send("GET", Http + "/qps/logout", cookie).Status);
         }
+    
+        [Fact]
+        public void RedirectsPreflightsErrorPagesAndTheContentCache()
+        {
+            var login = Send("GET", Http + "/login");
+            Assert.Equal(301, login.Status);
+            Assert.Equal("http://localhost:8080/hub/", login.Headers["Location"]);
+            var unknown = Send("GET", Http + "/nothing/here");
+            Assert.Equal(404, unknown.Status);
+            Assert.Contains("Unknown URL", unknown.Body);
+
+            var preflight = new Dictionary<string, string> { ["Origin"] = "http://localhost", ["Access-Control-Request-Method"] = "GET", ["Access-Control-Request-Headers"] = "X-Garvovex-Xrfkey" };
+            var allowed = Send("OPTIONS", Http + "/hub/data", preflight);
+            Assert.Equal(200, allowed.Status);
+            Assert.Equal("http://localhost", allowed.Headers["Access-Control-Allow-Origin"]);
+            preflight["Access-Control-Request-Headers"] = "X-Other";
+            Assert.Equal(400, Send("OPTIONS", Http + "/hub/data", preflight).Status);
+
+            var session = Send("GET", Http + "/hub/?garvovexTicket=" + Ticket("fwd6")).Cookie("X-Garvovex-Session-HTTP");
+            GrantAsTheLicenceStepWould(session);
+            var cookie = "X-Garvovex-Session-HTTP=" + session;
+            var first = Send("GET", Http + "/hub/cached", new Dictionary<string, string> { ["Cookie"] = cookie, ["X-Probe"] = "one" });
+            Assert.Equal("one", (string)JObject.Parse(first.Body)["headers"]["X-Probe"]);
+            // The answer is stored once it has gone to the client: a later request gets the stored one.
+            Answer cached = null;
+            for (var attempt = 0; attempt < 20 && cached == null; attempt++)
+            {
+                var answer = Send("GET", Http + "/hub/cached", new Dictionary<string, string> { ["Cookie"] = cookie, ["X-Probe"] = "try" + attempt });
+                if ((string)JObject.Parse(answer.Body)["headers"]["X-Probe"] != "try" + attempt) cached = answer;
+                else Thread.Sleep(200);
+            }
+            Assert.NotNull(cached);
+            Assert.NotNull(cached.Headers["Age"]);
+            var fetched = Send("GET", Http + "/hub/cached", new Dictionary<string, string> { ["Cookie"] = cookie, ["X-Probe"] = "three", ["Cache-Control"] = "no-cache" });
+            Assert.Equal("three", (string)JObject.Parse(fetched.Body)["headers"]["X-Probe"]);
+        }
     }
 }
