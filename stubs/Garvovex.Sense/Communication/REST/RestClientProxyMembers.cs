@@ -1,7 +1,9 @@
 // Stand-in for the maker's shared framework: the REST client calls in the form the proxy makes them (a client for
-// a base URI; asynchronous calls with onComplete/onError and extra headers).
+// a base URI; asynchronous calls with onComplete/onError and extra headers). Each call carries a fresh cross-site
+// request forgery key, as query parameter xrfkey and header X-Garvovex-XrfKey, which modules' REST hosts compare.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
 using Garvovex.Sense.Communication.Communication;
@@ -18,21 +20,30 @@ namespace Garvovex.Sense.Common.Communication.REST.Client
         public static void GetAsync(this IBaseRESTClient client, string uriSuffix, Action<IRestResponse> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null)
         {
+            uriSuffix = WithXrfKey(uriSuffix, ref headers);
             if (client is BaseRESTClient baseClient) baseClient.GetAsyncOrFail(uriSuffix, onComplete, onError, headers);
             else client.GetAsync(uriSuffix, onComplete, onError, headers, null);
         }
 
         public static void PostAsync(this IBaseRESTClient client, string uriSuffix, object content, Action<string> onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
-            client.PostAsync<object>(uriSuffix, content, onComplete, onError, RESTCallFlags.None, headers);
+            client.PostAsync<object>(WithXrfKey(uriSuffix, ref headers), content, onComplete, onError, RESTCallFlags.None, headers);
 
         public static void PutAsync(this IBaseRESTClient client, string uriSuffix, object content, Action onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
-            client.PutAsync<object>(uriSuffix, content, onComplete, onError, RESTCallFlags.None, headers);
+            client.PutAsync<object>(WithXrfKey(uriSuffix, ref headers), content, onComplete, onError, RESTCallFlags.None, headers);
 
         public static void DeleteAsync(this IBaseRESTClient client, string uriSuffix, object content, Action onComplete, Action<Exception> onError,
             IDictionary<string, string> headers = null) =>
-            client.DeleteAsync<object>(uriSuffix, content, onComplete, onError, RESTCallFlags.None, headers);
+            client.DeleteAsync<object>(WithXrfKey(uriSuffix, ref headers), content, onComplete, onError, RESTCallFlags.None, headers);
+
+        private static string WithXrfKey(string uriSuffix, ref IDictionary<string, string> headers)
+        {
+            var key = Guid.NewGuid().ToString("N").Substring(0, 16);
+            headers = (headers ?? new Dictionary<string, string>()).Where(h => h.Key != "X-Garvovex-XrfKey").ToDictionary(h => h.Key, h => h.Value);
+            headers["X-Garvovex-XrfKey"] = key;
+            return uriSuffix + (uriSuffix.Contains("?") ? "&" : "?") + "xrfkey=" + key;
+        }
     }
 }
 
