@@ -82,6 +82,8 @@ namespace Proxy.Tests
         private const string Repository = "https://localhost:4242/qrs";
         /// <summary>A load balancing module on this machine (LoadBalancingModuleBaseUri of "lbm").</summary>
         private const string LoadBalancingModule = "http://localhost:9410/lbm/";
+        /// <summary>examples/SessionModule (016's RESTHost over HTTPS), the session module of "sm".</summary>
+        private const string SessionModule = "https://localhost:9443/";
         private static readonly object _virtualProxiesLock = new object();
         private static bool _virtualProxiesAdded;
         private static readonly List<string> _prioritized = new List<string>();
@@ -111,7 +113,8 @@ namespace Proxy.Tests
                 ("f2", "hdrdyn", new JObject { ["authenticationMethod"] = 2, ["headerAuthenticationHeaderName"] = "X-Fwd-User", ["headerAuthenticationDynamicUserDirectory"] = "$ud\\\\$id" }),
                 ("f3", "anon", new JObject { ["anonymousAccessMode"] = 1 }),
                 ("f4", "anonalways", new JObject { ["anonymousAccessMode"] = 2 }),
-                ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule })
+                ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule }),
+                ("f6", "sm", new JObject { ["sessionModuleBaseUri"] = SessionModule })
             };
             foreach (var (id, prefix, settings) in added)
             {
@@ -376,6 +379,64 @@ namespace Proxy.Tests
             Assert.NotNull(cached.Headers["Age"]);
             var fetched = Send("GET", Http + "/hub/cached", new Dictionary<string, string> { ["Cookie"] = cookie, ["X-Probe"] = "three", ["Cache-Control"] = "no-cache" });
             Assert.Equal("three", (string)JObject.Parse(fetched.Body)["headers"]["X-Probe"]);
+        }
+    
+        [Fact]
+        public void AnExternalSessionModuleKeepsTheSessionsUntilLogout()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            string Run(string program, string arguments)
+            {
+                using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = root }))
+                {
+                    var output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    Assert.True(process.ExitCode == 0, program + " " + arguments + ": " + output);
+                    return output.Trim();
+                }
+            }
+            var output = Path.Combine(Path.GetTempPath(), "proxy-tests-sessionmodule");
+            Run("dotnet", $"build examples/SessionModule/SessionModule.csproj -o \"{output}\"");
+            var thumbprint = Run("sh", "examples/SessionModule/make-cert.sh " + Path.Combine(Path.GetTempPath(), "proxy-tests-sessionmodule-cert")).Split('\n').Last();
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(output, "SessionModule.exe")}\" -port=9443 -thumbprint={thumbprint}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.EnvironmentVariables["PATH"] = Path.Combine(root, "stubs", "netsh") + ":" + Environment.GetEnvironmentVariable("PATH");
+            using (var module = Process.Start(start))
+            {
+                try
+                {
+                    module.OutputDataReceived += (s, e) => { };
+                    module.ErrorDataReceived += (s, e) => { };
+                    module.BeginOutputReadLine();
+                    module.BeginErrorReadLine();
+                    string ModuleSessions()
+                    {
+                        const string key = "0123456789abcdef";
+                        return Send("GET", SessionModule + "session?xrfkey=" + key, new Dictionary<string, string> { ["X-Garvovex-XrfKey"] = key }).Body;
+                    }
+                    var watch = Stopwatch.StartNew();
+                    while (true)
+                    {
+                        try { if (ModuleSessions().StartsWith("[")) break; } catch (WebException) { }
+                        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "The session module did not start");
+                        Thread.Sleep(500);
+                    }
+
+                    var refused = Send("GET", Http + "/sm/hub/?garvovexTicket=" + Ticket("fwd7", "/sm"));
+                    Assert.Equal(403, refused.Status);
+                    var session = refused.Cookie("X-Fwd-Session-sm-HTTP");
+                    Assert.Contains(session, ModuleSessions());
+                    Assert.Contains(session, Call("GET", QpsApi + "/sm/session").Body);
+
+                    Assert.Equal(204, Send("DELETE", Http + "/sm/qps/user", new Dictionary<string, string> { ["Cookie"] = "X-Fwd-Session-sm-HTTP=" + session }).Status);
+                    Assert.DoesNotContain(session, ModuleSessions());
+                    Assert.Equal(404, Call("GET", QpsApi + "/sm/session/" + session).Status);
+                }
+                finally
+                {
+                    try { module.Kill(); } catch { }
+                }
+            }
         }
     }
 }
