@@ -114,7 +114,8 @@ namespace Proxy.Tests
                 ("f3", "anon", new JObject { ["anonymousAccessMode"] = 1 }),
                 ("f4", "anonalways", new JObject { ["anonymousAccessMode"] = 2 }),
                 ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule }),
-                ("f6", "sm", new JObject { ["sessionModuleBaseUri"] = SessionModule })
+                ("f6", "sm", new JObject { ["sessionModuleBaseUri"] = SessionModule }),
+                ("f7", "short", new JObject { ["sessionInactivityTimeout"] = 1 })
             };
             foreach (var (id, prefix, settings) in added)
             {
@@ -213,11 +214,13 @@ namespace Proxy.Tests
         {
             var socket = new ClientWebSocket();
             socket.Options.SetRequestHeader("Cookie", cookie);
+            // No pings of the client's own: each one the proxy passes on counts as the session's activity.
+            socket.Options.KeepAliveInterval = TimeSpan.Zero;
             socket.ConnectAsync(new Uri(uri), CancellationToken.None).Wait(20000);
             return socket;
         }
 
-        private static string Receive(ClientWebSocket socket)
+        private static string Receive(ClientWebSocket socket, int seconds = 20)
         {
             var buffer = new byte[65536];
             var text = new StringBuilder();
@@ -225,7 +228,7 @@ namespace Proxy.Tests
             do
             {
                 var receive = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                Assert.True(receive.Wait(20000), "no WebSocket message within 20 s");
+                Assert.True(receive.Wait(seconds * 1000), "no WebSocket message within " + seconds + " s");
                 result = receive.Result;
                 if (result.MessageType == WebSocketMessageType.Close) return null;
                 text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
@@ -437,6 +440,24 @@ namespace Proxy.Tests
                     try { module.Kill(); } catch { }
                 }
             }
+        }
+    
+        [Fact]
+        public void AnInactiveSessionTimesOutAndItsWebSocketIsTold()
+        {
+            var session = Send("GET", Http + "/short/hub/?garvovexTicket=" + Ticket("fwd8", "/short")).Cookie("X-Fwd-Session-short-HTTP");
+            GrantAsTheLicenceStepWould(session, "short");
+            using (var socket = OpenWebSocket("ws://localhost:8080/short/hub/ws", "X-Fwd-Session-short-HTTP=" + session))
+            {
+                // One minute of inactivity (sessionInactivityTimeout 1) ends the session; the proxy's
+                // own message and the engine's keep-alive pings may come first.
+                var watch = Stopwatch.StartNew();
+                string message;
+                do message = Receive(socket, 90);
+                while (message != null && !message.Contains("Session timed out due to inactivity") && watch.Elapsed < TimeSpan.FromSeconds(90));
+                Assert.Contains("Session timed out due to inactivity", message);
+            }
+            Assert.Equal(404, Call("GET", QpsApi + "/short/session/" + session).Status);
         }
     }
 }
