@@ -82,6 +82,8 @@ namespace Proxy.Tests
         private const string Repository = "https://localhost:4242/qrs";
         /// <summary>A load balancing module on this machine (LoadBalancingModuleBaseUri of "lbm").</summary>
         private const string LoadBalancingModule = "http://localhost:9410/lbm/";
+        /// <summary>examples/SessionModule (016's RESTHost over HTTPS), the session module of "sm".</summary>
+        private const string SessionModule = "https://localhost:9443/";
         private static readonly object _virtualProxiesLock = new object();
         private static bool _virtualProxiesAdded;
         private static readonly List<string> _prioritized = new List<string>();
@@ -111,7 +113,9 @@ namespace Proxy.Tests
                 ("f2", "hdrdyn", new JObject { ["authenticationMethod"] = 2, ["headerAuthenticationHeaderName"] = "X-Fwd-User", ["headerAuthenticationDynamicUserDirectory"] = "$ud\\\\$id" }),
                 ("f3", "anon", new JObject { ["anonymousAccessMode"] = 1 }),
                 ("f4", "anonalways", new JObject { ["anonymousAccessMode"] = 2 }),
-                ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule })
+                ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule }),
+                ("f6", "sm", new JObject { ["sessionModuleBaseUri"] = SessionModule }),
+                ("f7", "short", new JObject { ["sessionInactivityTimeout"] = 1 })
             };
             foreach (var (id, prefix, settings) in added)
             {
@@ -211,11 +215,13 @@ namespace Proxy.Tests
         {
             var socket = new ClientWebSocket();
             socket.Options.SetRequestHeader("Cookie", cookie);
+            // No pings of the client's own: each one the proxy passes on counts as the session's activity.
+            socket.Options.KeepAliveInterval = TimeSpan.Zero;
             socket.ConnectAsync(new Uri(uri), CancellationToken.None).Wait(20000);
             return socket;
         }
 
-        private static string Receive(ClientWebSocket socket)
+        private static string Receive(ClientWebSocket socket, int seconds = 20)
         {
             var buffer = new byte[65536];
             var text = new StringBuilder();
@@ -223,7 +229,7 @@ namespace Proxy.Tests
             do
             {
                 var receive = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                Assert.True(receive.Wait(20000), "no WebSocket message within 20 s");
+                Assert.True(receive.Wait(seconds * 1000), "no WebSocket message within " + seconds + " s");
                 result = receive.Result;
                 if (result.MessageType == WebSocketMessageType.Close) return null;
                 text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
@@ -378,6 +384,82 @@ namespace Proxy.Tests
             Assert.NotNull(cached.Headers["Age"]);
             var fetched = Send("GET", Http + "/hub/cached", new Dictionary<string, string> { ["Cookie"] = cookie, ["X-Probe"] = "three", ["Cache-Control"] = "no-cache" });
             Assert.Equal("three", (string)JObject.Parse(fetched.Body)["headers"]["X-Probe"]);
+        }
+    
+        [Fact]
+        public void AnExternalSessionModuleKeepsTheSessionsUntilLogout()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Program.sln"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            string Run(string program, string arguments)
+            {
+                using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = root }))
+                {
+                    var output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    Assert.True(process.ExitCode == 0, program + " " + arguments + ": " + output);
+                    return output.Trim();
+                }
+            }
+            var output = Path.Combine(Path.GetTempPath(), "proxy-tests-sessionmodule");
+            Run("dotnet", $"build examples/SessionModule/SessionModule.csproj -o \"{output}\"");
+            var thumbprint = Run("sh", "examples/SessionModule/make-cert.sh " + Path.Combine(Path.GetTempPath(), "proxy-tests-sessionmodule-cert")).Split('\n').Last();
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(output, "SessionModule.exe")}\" -port=9443 -thumbprint={thumbprint}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.EnvironmentVariables["PATH"] = Path.Combine(root, "stubs", "netsh") + ":" + Environment.GetEnvironmentVariable("PATH");
+            using (var module = Process.Start(start))
+            {
+                try
+                {
+                    module.OutputDataReceived += (s, e) => { };
+                    module.ErrorDataReceived += (s, e) => { };
+                    module.BeginOutputReadLine();
+                    module.BeginErrorReadLine();
+                    string ModuleSessions()
+                    {
+                        const string key = "0123456789abcdef";
+                        return Send("GET", SessionModule + "session?xrfkey=" + key, new Dictionary<string, string> { ["X-Garvovex-XrfKey"] = key }).Body;
+                    }
+                    var watch = Stopwatch.StartNew();
+                    while (true)
+                    {
+                        try { if (ModuleSessions().StartsWith("[")) break; } catch (WebException) { }
+                        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "The session module did not start");
+                        Thread.Sleep(500);
+                    }
+
+                    var refused = Send("GET", Http + "/sm/hub/?garvovexTicket=" + Ticket("fwd7", "/sm"));
+                    Assert.Equal(403, refused.Status);
+                    var session = refused.Cookie("X-Fwd-Session-sm-HTTP");
+                    Assert.Contains(session, ModuleSessions());
+                    Assert.Contains(session, Call("GET", QpsApi + "/sm/session").Body);
+
+                    Assert.Equal(204, Send("DELETE", Http + "/sm/qps/user", new Dictionary<string, string> { ["Cookie"] = "X-Fwd-Session-sm-HTTP=" + session }).Status);
+                    Assert.DoesNotContain(session, ModuleSessions());
+                    Assert.Equal(404, Call("GET", QpsApi + "/sm/session/" + session).Status);
+                }
+                finally
+                {
+                    try { module.Kill(); } catch { }
+                }
+            }
+        }
+    
+        [Fact]
+        public void AnInactiveSessionTimesOutAndItsWebSocketIsTold()
+        {
+            var session = Send("GET", Http + "/short/hub/?garvovexTicket=" + Ticket("fwd8", "/short")).Cookie("X-Fwd-Session-short-HTTP");
+            GrantAsTheLicenceStepWould(session, "short");
+            using (var socket = OpenWebSocket("ws://localhost:8080/short/hub/ws", "X-Fwd-Session-short-HTTP=" + session))
+            {
+                // One minute of inactivity (sessionInactivityTimeout 1) ends the session; the proxy's
+                // own message and the engine's keep-alive pings may come first.
+                var watch = Stopwatch.StartNew();
+                string message;
+                do message = Receive(socket, 90);
+                while (message != null && !message.Contains("Session timed out due to inactivity") && watch.Elapsed < TimeSpan.FromSeconds(90));
+                Assert.Contains("Session timed out due to inactivity", message);
+            }
+            Assert.Equal(404, Call("GET", QpsApi + "/short/session/" + session).Status);
         }
     }
 }
