@@ -117,7 +117,7 @@ namespace Scheduler.Tests
         {
             if (parts.Count == 0) return (404, null);
             if (parts[0] == "about") return (200, new JObject { ["buildVersion"] = "test" });
-            if (parts[0] == "notification") return method == "POST" ? (201, (JToken)Guid.NewGuid().ToString()) : (204, null);
+            if (parts[0] == "notification") return method == "POST" ? (201, new JObject { ["value"] = Guid.NewGuid().ToString() }) : (204, null);
             var entities = _store.GetOrAdd(parts[0], _ => new ConcurrentDictionary<string, JObject>());
             var rest = parts.Skip(1).Where(p => p != "full").ToList();
             switch (method)

@@ -1,12 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Linq;
 using System.Threading;
 using Xunit;
+using Xunit.Abstractions;
 
-// The scheduler binds fixed ports (4242 for its repository, 5050, 5151, 5252): one collection at a time.
+// The scheduler binds fixed ports (4242 for its repository, 5050, 5151, 5252): one collection at a time, and
+// this one first, as the in-process scheduler of the other keeps its monitor port open after it stopped.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Scheduler.Tests.ServiceCollectionFirst", "Scheduler.Tests")]
 
 namespace Scheduler.Tests
 {
@@ -14,6 +19,7 @@ namespace Scheduler.Tests
     /// The built Scheduler.exe run as the README starts it: under mono-service, with `@boot[service:...]`, with
     /// `-bootstrap`. Each run gets its own data folder (XDG_DATA_HOME), where the program writes its logs.
     /// </summary>
+    [Collection("service")]
     public class ServiceTests : IDisposable
     {
         private static readonly string BinFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
@@ -46,7 +52,7 @@ namespace Scheduler.Tests
                 finally
                 {
                     if (daemon != 0) Run("kill", daemon.ToString());
-                    WaitFor(() => !File.Exists(lockFile));
+                    WaitFor(() => !Process.GetProcesses().Any(p => p.Id == daemon));
                     repository.Kill();
                     repository.WaitForExit();
                 }
@@ -164,5 +170,11 @@ namespace Scheduler.Tests
         {
             Directory.Delete(_data, true);
         }
+    }
+
+    public class ServiceCollectionFirst : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) =>
+            testCollections.OrderBy(collection => collection.DisplayName == "service" ? 0 : 1);
     }
 }
