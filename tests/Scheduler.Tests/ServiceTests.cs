@@ -125,6 +125,7 @@ namespace Scheduler.Tests
             repository.BeginOutputReadLine();
             repository.BeginErrorReadLine();
             WaitFor(() => SchedulerFixture.Call("GET", 4242, "/qrs/about").Status == 200);
+            Assert.False(repository.HasExited, "port 4242 is taken");
             return repository;
         }
 
