@@ -51,10 +51,17 @@ namespace Scheduler.Tests
                 }
                 finally
                 {
-                    if (daemon != 0) Run("kill", daemon.ToString());
-                    WaitFor(() => !Process.GetProcesses().Any(p => p.Id == daemon));
-                    repository.Kill();
-                    repository.WaitForExit();
+                    try
+                    {
+                        if (daemon == 0 && File.Exists(lockFile)) int.TryParse(File.ReadAllText(lockFile).Trim(), out daemon);
+                        if (daemon != 0) Run("kill", daemon.ToString());
+                        WaitFor(() => !Process.GetProcesses().Any(p => p.Id == daemon));
+                    }
+                    finally
+                    {
+                        repository.Kill();
+                        repository.WaitForExit();
+                    }
                 }
             }
             var log = File.ReadAllText(Path.Combine(_data, "Garvovex", "Sense", "Log", "Scheduler", "SchedulerManager.txt"));
@@ -124,9 +131,17 @@ namespace Scheduler.Tests
             repository.ErrorDataReceived += (s, e) => { };
             repository.BeginOutputReadLine();
             repository.BeginErrorReadLine();
-            WaitFor(() => SchedulerFixture.Call("GET", 4242, "/qrs/about").Status == 200);
-            Assert.False(repository.HasExited, "port 4242 is taken");
-            return repository;
+            try
+            {
+                WaitFor(() => SchedulerFixture.Call("GET", 4242, "/qrs/about").Status == 200);
+                Assert.False(repository.HasExited, "port 4242 is taken");
+                return repository;
+            }
+            catch
+            {
+                if (!repository.HasExited) repository.Kill();
+                throw;
+            }
         }
 
         private ProcessStartInfo Start(string file, string arguments)
