@@ -17,7 +17,7 @@ namespace Scheduler.Tests
 {
     /// <summary>
     /// The built Scheduler.exe run as the README starts it: under mono-service, with `@boot[service:...]`, with
-    /// `-bootstrap`. Each run gets its own data folder (XDG_DATA_HOME), where the program writes its logs.
+    /// `-bootstrap`. Each run gets its own data folder (GARVOVEX_SENSE_PROGRAMDATA), where the program writes its logs.
     /// </summary>
     [Collection("service")]
     public class ServiceTests : IDisposable
@@ -64,7 +64,7 @@ namespace Scheduler.Tests
                     }
                 }
             }
-            var log = File.ReadAllText(Path.Combine(_data, "Garvovex", "Sense", "Log", "Scheduler", "SchedulerManager.txt"));
+            var log = File.ReadAllText(Path.Combine(_data, "Log", "Scheduler", "SchedulerManager.txt"));
             Assert.Contains("Successfully transitioned master into state Active.", log);
             Assert.Contains("Engine stopped. Scheduler stopped.", log);
         }
@@ -83,7 +83,7 @@ namespace Scheduler.Tests
             Assert.Contains("at System.ServiceProcess.UnixServiceController.GetServices", output);
             Assert.Contains($"at Scheduler.Booter+Service.{firstTask} ()", output);
             Assert.False(File.Exists(Path.ChangeExtension(Program, ".InstallState")));
-            Assert.False(Directory.Exists(Path.Combine(_data, "Garvovex")));
+            Assert.False(Directory.Exists(Path.Combine(_data, "Log")));
         }
 
         [Theory]
@@ -150,7 +150,7 @@ namespace Scheduler.Tests
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root
             };
-            start.EnvironmentVariables["XDG_DATA_HOME"] = _data;
+            start.EnvironmentVariables["GARVOVEX_SENSE_PROGRAMDATA"] = _data;
             return start;
         }
 
