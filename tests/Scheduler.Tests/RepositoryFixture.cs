@@ -130,7 +130,7 @@ namespace Scheduler.Tests
             if (parts[0] == "about") return (200, new JObject { ["buildVersion"] = "test" });
             // Unlicensed, as the repository stand-in always answers.
             if (parts[0] == "license") return (404, null);
-            if (parts[0] == "notification") return method == "POST" ? (201, new JObject { ["value"] = Guid.NewGuid().ToString() }) : (204, null);
+            if (parts[0] == "notification") return method == "POST" ? (201, (JToken)Guid.NewGuid().ToString()) : (204, null);
             if (parts[0] == "log/archive/folder/script") return (201, new JObject { ["id"] = Guid.NewGuid(), ["location"] = JToken.Parse(body), ["size"] = 0 });
             // "task" answers with the tasks of every kind, as the repository's task endpoint does.
             var entities = parts[0] == "task"

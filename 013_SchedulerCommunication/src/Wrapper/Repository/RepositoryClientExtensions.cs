@@ -57,9 +57,9 @@ namespace Scheduler.Communication.Wrapper.Repository
             return self.Post<string[], string>($"log/rolled/{GarvovexSenseService.Scheduler}", filenames);
         }
 
-        public static async Task<Guid> PostNotification(this IRepositoryClient self, string callbackUri, Dictionary<string, string> addedParameters)
+        public static Task<Guid> PostNotification(this IRepositoryClient self, string callbackUri, Dictionary<string, string> addedParameters)
         {
-            return (await self.Post<object, Notification.NotificationReturnValue>("notification", callbackUri, null, addedParameters)).value;
+            return self.Post<object, Guid>("notification", callbackUri, null, addedParameters);
         }
     }
 }
