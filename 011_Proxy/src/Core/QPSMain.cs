@@ -1,4 +1,3 @@
-using Proxy.Configuration;
 using Proxy.DefaultModules.Authentication;
 using Proxy.Domain.Model;
 using Proxy.Monitoring;
@@ -14,7 +13,6 @@ using Garvovex.Sense.Common.Security.Certificates;
 using Garvovex.Sense.Common.Security.Logging;
 using Garvovex.Sense.Communication.Communication;
 using Garvovex.Sense.Communication.Security;
-using Garvovex.Sense.Communication.Utility;
 using Garvovex.Sense.ExtendedFramework.Extensions;
 using Garvovex.Sense.Logging;
 using Proxy.Communication.Rest;
@@ -662,7 +660,7 @@ namespace Proxy.Core
             else
             {
                 // This is a new proxy service settings (i.e. changed ID) so start listening after we fetched it
-                if (notificationEventArgs.ChangeInfo.ChangeType == ChangeType.Create)
+                if (notificationEventArgs.ChangeInfo.ChangeType == ChangeType.Add)
                 {
                     PollForSettings("Waiting for new proxy settings from local repository (after add notification)");
                 }

@@ -2,12 +2,12 @@ namespace Proxy.Core.Connection
 {
     using Proxy.Domain.Model;
     using SessionEstablishment.Authentication;
-    using SelneTro.Communication.Communication;
-    using SelneTro.Communication.Communication.Proxy;
+    using Garvovex.Sense.Communication.Communication;
+    using Garvovex.Sense.Communication.Communication.Proxy;
     using System;
     using System.Text.RegularExpressions;
     using Proxy.Util;
-    using SelneTro.Logging;
+    using Garvovex.Sense.Logging;
 
     public static class ConnectionDataExtensions
     {
@@ -110,8 +110,8 @@ namespace Proxy.Core.Connection
 
         public static bool AuthenticationModuleAllowed(this IConnectionData cd)
         {
-            return cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.Static ||
-                   cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.Saml;
+            return cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.HeaderStaticUserDirectory ||
+                   cd.VirtualProxy.Settings.AuthenticationMethod == AuthenticationMethodEnum.SAML;
         }
 
         public static bool WindowsAuthenticationEnabledClient(this IConnectionData cd)

@@ -6,21 +6,15 @@ using System.Reflection;
 using Proxy.Communication.Rest;
 using Proxy.Core;
 using Proxy.Core.Connection;
-using Proxy.Core.Prefix;
 using IMetaSession = Proxy.SessionEstablishment.Session.IMetaSession;
 using MetaSessionData = Proxy.SessionEstablishment.Session.MetaSessionData;
 using Proxy.Ioc;
-using Proxy.Localization.GarvovexSenseProxy;
-using Proxy.Publish.Visualizations;
-using Proxy.Security.Settings;
 using Proxy.Settings;
 using Proxy.Util;
-using Proxy.WebSocketCommunication;
 using Garvovex.Sense.Common;
 using Garvovex.Sense.Common.Communication.REST.Server;
 using Garvovex.Sense.Common.Logging;
 using Garvovex.Sense.ExtendedFramework.Extensions;
-using Garvovex.Sense.ExtendedFramework.Threading;
 using Garvovex.Sense.Logging;
 using ModuleBase;
 using SessionLogic;
@@ -147,15 +141,15 @@ namespace Proxy.DefaultModules.Session
             AsyncHandler<bool> syncHandler = new AsyncHandler<bool>(connectionData,
                 success =>
                 {
-                    _auditLog.Info(new AuditLogData(connectionData, baseUser: user), $"Syncing user attributes for user {user} was " + (success ? "" : "not ") + "successful");
+                    _auditLog.Info(new AuditLogData(connectionData, user: user), $"Syncing user attributes for user {user} was " + (success ? "" : "not ") + "successful");
                     _auditActivityLog.LogInfoToAuditActivityLog(connectionData, UseCase.Raptor, $"Syncing user attributes for user '{user}'", "NotifyOfPostSession", 0); 
                 }, ex =>
                 {
-                    _auditLog.Error(new AuditLogData(connectionData, baseUser: user), $"Error when trying to sync user attributes for {user}", ex);
+                    _auditLog.Error(new AuditLogData(connectionData, user: user), $"Error when trying to sync user attributes for {user}", ex);
                     var customMessage = $"Syncing user attributes for user '{user}' failed";
                     _auditActivityLog.LogErrorToAuditActivityLog(connectionData, UseCase.Raptor, customMessage, "NotifyOfPostSession", ex.HResult, ex.Message);
                     _serviceLog.LogErrorToServiceLog(connectionData, UseCase.Raptor, customMessage, ex.HResult, ex.Message);
-                    _auditLog.Info(new AuditLogData(connectionData, baseUser: user), $"Syncing user attributes for user {user} was not successful");
+                    _auditLog.Info(new AuditLogData(connectionData, user: user), $"Syncing user attributes for user {user} was not successful");
                 });
 
             // Anonymous users are never synced; the handler built above is then just discarded.
