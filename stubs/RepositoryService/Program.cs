@@ -294,7 +294,7 @@ namespace RepositoryService
                 var text = await new StreamReader(ctx.Request.Body, Encoding.UTF8).ReadToEndAsync();
                 var callback = text.TrimStart().StartsWith("\"") ? JsonNode.Parse(text).GetValue<string>() : text.Trim();
                 var handle = _notifier.Register(name, id, callback);
-                await Json(ctx, 200, new JsonObject { ["value"] = handle.ToString() });
+                await Json(ctx, 200, JsonValue.Create(handle.ToString()));
                 return;
             }
             if (s.Length == 1 && method == "DELETE")
