@@ -45,7 +45,7 @@ namespace Scheduler.EngineWrapper
                 _processes.Add(handle, process);
             }
 
-            _log.System.Info($"Started new process '{process.ProcessName}' with PID:{process.Id}".AsInvariant());
+            _log.System.Info($"Started new process '{process.StartInfo.FileName}' with PID:{process.Id}".AsInvariant());
             _metrics.ProcessStarted();
             return handle;
         }
@@ -59,7 +59,7 @@ namespace Scheduler.EngineWrapper
             var process = _processes[handle];
             lock (_processes)
             {
-                _log.System.Info($"Stopping process '{_processes[handle].ProcessName}' with PID:{_processes[handle].Id}".AsInvariant());
+                _log.System.Info($"Stopping process '{_processes[handle].StartInfo.FileName}' with PID:{_processes[handle].Id}".AsInvariant());
 
                 _processes.Remove(handle);
             }

@@ -1,5 +1,6 @@
 // Stand-in for the maker's shared framework: logging (log manager, loggers per facility, trace facilities,
-// audit and service log entries) writing tab-separated lines to files under the service's log folder and to the console.
+// audit and service log entries) writing tab-separated lines to files under the service's log folder and to the console;
+// a file is rolled at the day change or at its facility's configured size and handed to the log archive workers.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -79,9 +80,13 @@ namespace Garvovex.Sense.Logging
         private readonly object _writeLock = new object();
         private readonly IQSLoggingConfiguration _configuration;
 
-        public QSLogManager(IConfigurationUtil configurationUtil, ISystemFolderInformation folders, IEnumerable<IQSLoggingConfiguration> configurations)
+        private readonly Lazy<IEnumerable<ILogEntityManagerWorker>> _archiveWorkers;
+
+        public QSLogManager(IConfigurationUtil configurationUtil, ISystemFolderInformation folders, IEnumerable<IQSLoggingConfiguration> configurations,
+            Lazy<IEnumerable<ILogEntityManagerWorker>> archiveWorkers = null)
         {
             _configuration = configurations.FirstOrDefault();
+            _archiveWorkers = archiveWorkers;
             LogFilePath = Path.Combine(folders.GetLogFolder(), configurationUtil.ServiceName);
             Directory.CreateDirectory(LogFilePath);
         }
@@ -109,14 +114,37 @@ namespace Garvovex.Sense.Logging
                 .Append(Clean(message?.ToString()));
             foreach (var column in columns) line.Append('\t').Append(Clean(data?[column]));
             if (ex != null) line.Append('\t').Append(Clean(ex.ToString()));
+            string rolled;
             lock (_writeLock)
             {
-                File.AppendAllText(Path.Combine(LogFilePath, facility + ".txt"), line + Environment.NewLine);
+                var file = Path.Combine(LogFilePath, facility + ".txt");
+                rolled = RollIfDue(facility, file);
+                File.AppendAllText(file, line + Environment.NewLine);
                 if (level <= QSLogLevel.Info)
                 {
                     Console.WriteLine("{0} [{1}] {2}: {3}{4}", facility, level, logger, message, ex == null ? "" : " " + ex.Message);
                 }
             }
+            if (rolled != null && _archiveWorkers != null)
+            {
+                foreach (var worker in _archiveWorkers.Value) worker.CopyToArchive(rolled);
+            }
+        }
+
+        /// <summary>
+        /// Rolls a facility's file when it was last written on an earlier day (UTC) or has reached the
+        /// configured maximum size for the facility: it is renamed to FACILITY_yyyyMMddTHHmmssfff.txt and
+        /// that name is returned, to be handed to the archive workers.
+        /// </summary>
+        private string RollIfDue(Facility facility, string file)
+        {
+            var info = new FileInfo(file);
+            if (!info.Exists) return null;
+            var maxSize = _configuration?.MaxFileSizes?.FirstOrDefault(m => m.Item1 == facility)?.Item2;
+            if (info.LastWriteTimeUtc.Date >= DateTime.UtcNow.Date && (maxSize == null || info.Length < maxSize)) return null;
+            var rolled = Path.Combine(LogFilePath, facility + "_" + DateTime.UtcNow.ToString("yyyyMMddTHHmmssfff", CultureInfo.InvariantCulture) + ".txt");
+            File.Move(file, rolled);
+            return rolled;
         }
 
         private static string Clean(string s) => s?.Replace('\t', ' ').Replace("\r", " ").Replace("\n", " ") ?? "";
