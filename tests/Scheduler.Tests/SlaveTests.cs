@@ -1,0 +1,320 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Garvovex.Sense.Logging;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Scheduler.Tests
+{
+    /// <summary>
+    /// The engine stand-in on 4747 (the port of the test repository's engine service) and the repository
+    /// stand-in on 4242 (the central repository the user sync task calls), started as processes from
+    /// their build output and stopped at the end.
+    /// </summary>
+    public sealed class StandInProcesses : IDisposable
+    {
+        public static readonly Guid FailingAppId = Guid.NewGuid();
+        public const string UserDirectoryId = "b0000000-0000-4000-8000-000000000002";
+
+        private readonly Process _engine;
+        private readonly Process _repository;
+
+        public StandInProcesses()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "slave-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            var seed = Path.Combine(Folder, "engine-seed.json");
+            File.WriteAllText(seed, new JObject { ["app"] = new JArray(new JObject { ["id"] = FailingAppId.ToString(), ["name"] = "Failing app" }) }.ToString());
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "Engine", "Engine.csproj"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+            _engine = Start(Path.Combine(root, "stubs", "Engine", "bin", configuration, "net10.0", "Engine.dll"),
+                $"--port 4747 --seed \"{seed}\" --reloadSeconds 4 --scriptLogFolder \"{ScriptLogFolder}\" --appFolder \"{Path.Combine(Folder, "Apps")}\"");
+            _repository = Start(Path.Combine(root, "stubs", "RepositoryService", "bin", configuration, "net10.0", "RepositoryService.dll"),
+                $"--port 4242 --seed \"{Path.Combine(root, "stubs", "RepositoryService", "seed-scheduler.json")}\" --syncDelaySeconds 1");
+            WaitFor("http://localhost:4747/");
+            WaitFor("https://localhost:4242/qrs/about");
+        }
+
+        public string Folder { get; }
+
+        public string ScriptLogFolder => Path.Combine(Folder, "ScriptLogs");
+
+        private static Process Start(string dll, string arguments)
+        {
+            var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            var process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        private static void WaitFor(string url)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                try
+                {
+                    Get(url);
+                    return;
+                }
+                catch (WebException) when (watch.Elapsed < TimeSpan.FromSeconds(30))
+                {
+                    Thread.Sleep(300);
+                }
+            }
+        }
+
+        public static string Get(string url)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in new[] { _engine, _repository })
+            {
+                try
+                {
+                    process.Kill();
+                    process.WaitForExit(10000);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                process.Dispose();
+            }
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// The slave's jobs. Tasks are started the way the master hands them to the slave
+    /// (`POST execution/{task}/start/{execution}` on 5151): the master's own start lies behind its licence
+    /// check, which the repository always refuses. So the master holds no execution of its own and logs the
+    /// states the slave reports ("Received execution state for unknown task(id) ...").
+    /// </summary>
+    [Collection("scheduler")]
+    public class SlaveTests : IClassFixture<StandInProcesses>
+    {
+        private readonly SchedulerFixture _scheduler;
+        private readonly StandInProcesses _standIns;
+
+        public SlaveTests(SchedulerFixture scheduler, StandInProcesses standIns)
+        {
+            _scheduler = scheduler;
+            _standIns = standIns;
+            MasterReceived(Guid.Empty.ToString());
+        }
+
+        private static readonly JArray None = new JArray();
+
+        private string ReloadTask(Guid appId, string appName)
+        {
+            var task = _scheduler.Repository.Entity("reloadtask", new JObject
+            {
+                ["name"] = "Reload " + appName, ["taskType"] = 0, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
+                ["app"] = new JObject { ["id"] = appId.ToString(), ["name"] = appName }, ["customProperties"] = None, ["tags"] = None
+            });
+            return (string)task["id"];
+        }
+
+        private string ExternalProgramTask(string path, string parameters)
+        {
+            var task = _scheduler.Repository.Entity("externalprogramtask", new JObject
+            {
+                ["name"] = "Program", ["taskType"] = 1, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
+                ["path"] = path, ["parameters"] = parameters, ["customProperties"] = None, ["tags"] = None
+            });
+            return (string)task["id"];
+        }
+
+        private static Guid Start(string taskId)
+        {
+            var execution = Guid.NewGuid();
+            Assert.Equal(204, SchedulerFixture.Call("POST", 5151, $"/qss/execution/{taskId}/start/{execution}?userinfo=INTERNAL;sa_scheduler").Status);
+            return execution;
+        }
+
+        private static string Slave(string path)
+        {
+            var answer = SchedulerFixture.Call("GET", 5151, "/qss/" + path);
+            Assert.Equal(200, answer.Status);
+            return answer.Body;
+        }
+
+        /// <summary>Where the master's log files ended before these tests: only what follows is read.</summary>
+        private static Dictionary<string, long> _logStart;
+
+        /// <summary>The states the master received from the slave for a task, from the master's log.</summary>
+        private string[] MasterReceived(string taskId)
+        {
+            var folder = _scheduler.Resolve<IQSLogManager>().LogFilePath;
+            var files = Directory.GetFiles(folder, "SchedulerManager*.txt");
+            if (_logStart == null) _logStart = files.ToDictionary(f => f, f => new FileInfo(f).Length);
+            var prefix = $"Received execution state for unknown task(id) {taskId}: ";
+            return files.SelectMany(f => ReadShared(f, _logStart.TryGetValue(f, out var start) ? start : 0))
+                .Select(line => line.IndexOf(prefix, StringComparison.Ordinal) is int at && at >= 0 ? line.Substring(at + prefix.Length).Split('\t')[0] : null)
+                .Where(state => state != null).ToArray();
+        }
+
+        private static string[] ReadShared(string file, long start)
+        {
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                stream.Position = Math.Min(start, stream.Length);
+                using (var reader = new StreamReader(stream, Encoding.UTF8)) return reader.ReadToEnd().Split('\n');
+            }
+        }
+
+        private string[] WaitForMaster(string taskId, string finalState, int seconds = 30)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!MasterReceived(taskId).Contains(finalState) && DateTime.UtcNow < deadline) Thread.Sleep(250);
+            return MasterReceived(taskId);
+        }
+
+        [Fact]
+        public void AReloadTaskOpensReloadsAndSavesTheAppInTheEngineArchivesTheScriptLogAndReportsSuccess()
+        {
+            var appId = Guid.NewGuid();
+            var taskId = ReloadTask(appId, "Sales");
+            Start(taskId);
+
+            var states = WaitForMaster(taskId, "FinishedSuccess");
+            Assert.Equal(new[] { "Started", "FinishedSuccess" }, states);
+            Assert.Contains("POST log/archive/folder/script", _scheduler.Repository.Requests);
+            var saved = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(_standIns.Folder, "Apps"), appId + "*").Single()));
+            Assert.True((bool)saved["lastReloadSucceeded"]);
+            Assert.Contains("Execution finished.", File.ReadAllText(Directory.GetFiles(_standIns.ScriptLogFolder, appId + "*").Single()));
+        }
+
+        [Fact]
+        public void AReloadThatFailsInTheEngineIsNotSavedAndIsReportedAsFailed()
+        {
+            var taskId = ReloadTask(StandInProcesses.FailingAppId, "Failing app");
+            Start(taskId);
+
+            var states = WaitForMaster(taskId, "FinishedFail");
+            Assert.Equal(new[] { "Started", "FinishedFail" }, states);
+            Assert.False(Directory.Exists(Path.Combine(_standIns.Folder, "Apps")) &&
+                         Directory.GetFiles(Path.Combine(_standIns.Folder, "Apps"), StandInProcesses.FailingAppId + "*").Any());
+        }
+
+        [Fact]
+        public void StopAbortsARunningReloadInTheEngine()
+        {
+            var appId = Guid.NewGuid();
+            var taskId = ReloadTask(appId, "Long");
+            var execution = Start(taskId);
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (!MasterReceived(taskId).Contains("Started") && DateTime.UtcNow < deadline) Thread.Sleep(100);
+            Thread.Sleep(1500);
+
+            Assert.Equal(204, SchedulerFixture.Call("POST", 5151, $"/qss/execution/{taskId}/stop/{execution}?userinfo=INTERNAL;sa_scheduler").Status);
+
+            deadline = DateTime.UtcNow.AddSeconds(20);
+            while (MasterReceived(taskId).Count(s => s == "Aborted") < 2 && DateTime.UtcNow < deadline) Thread.Sleep(250);
+            // Once from the slave's abort, once when the provider has seen the engine's reload end.
+            Assert.Equal(new[] { "Started", "Aborted", "Aborted" }, MasterReceived(taskId));
+            Assert.Contains("Execution aborted by CancelReload", File.ReadAllText(Directory.GetFiles(_standIns.ScriptLogFolder, appId + "*").Single()));
+        }
+
+        [Fact]
+        public void WhileATaskRunsTheVerificationExecutionAndLoadRoutesShowIt()
+        {
+            var taskId = ExternalProgramTask("/bin/sleep", "3");
+            var execution = Start(taskId);
+
+            Assert.Equal("true", Slave($"verification/execution/{execution}/isactive"));
+            Assert.Equal("true", Slave($"verification/task/{taskId}/isexecuting"));
+            Assert.Contains(taskId, JArray.Parse(Slave("execution/executingtasks")).Values<string>());
+            Assert.Contains(execution.ToString(), JArray.Parse(Slave("execution/activeexecutions")).Values<string>());
+            var canExecute = JObject.Parse(Slave($"verification/task/{taskId}/canexecute"));
+            Assert.True((bool)canExecute["canExecuteTask"]);
+            Assert.Equal("localhost", (string)canExecute["hostName"]);
+            var load = JObject.Parse(Slave("loadbalancing/currentLoad"));
+            Assert.NotEqual(Guid.Empty, (Guid)load["id"]);
+            Assert.InRange((int)load["load"], 0, 10000);
+
+            WaitForMaster(taskId, "FinishedSuccess");
+            Assert.Equal("false", Slave($"verification/execution/{execution}/isactive"));
+            Assert.Equal("false", Slave($"verification/task/{taskId}/isexecuting"));
+            var unknown = JObject.Parse(Slave($"verification/task/{Guid.NewGuid()}/canexecute"));
+            Assert.False((bool)unknown["canExecuteTask"]);
+        }
+
+        [Fact]
+        public void TheSlaveReportsAliveToTheMasterEverySecond()
+        {
+            DateTime LastCheck() => (DateTime)JArray.Parse(SchedulerFixture.Call("GET", 5252, "/monitor/slaves").Body).Single()["lastCheckTimestamp"];
+            var first = LastCheck();
+            Thread.Sleep(2500);
+            Assert.InRange(LastCheck() - first, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(4));
+        }
+
+        [Fact]
+        public void AnExternalProgramThatExitsWithAPositiveCodeIsReportedOnceAsSuccess()
+        {
+            var taskId = ExternalProgramTask("/bin/sh", "-c \"exit 3\"");
+            Start(taskId);
+
+            Assert.Equal(new[] { "Started", "FinishedSuccess" }, WaitForMaster(taskId, "FinishedSuccess"));
+        }
+
+        [Fact]
+        public void AUserSyncTaskSyncsTheDirectoryAtTheCentralRepositoryAndWaitsForTheEnd()
+        {
+            // The test repository filters on an entity's own fields only: the central repository service
+            // ("ServerNodeConfiguration.IsCentral eq true") carries that field of its node.
+            _scheduler.Repository.Entity("repositoryservice", new JObject { ["serverNodeConfiguration"] = new JObject { ["id"] = _scheduler.Repository.NodeId, ["isCentral"] = true } });
+            var task = _scheduler.Repository.Entity("usersynctask", new JObject
+            {
+                ["name"] = "Sync", ["taskType"] = 2, ["enabled"] = true, ["taskSessionTimeout"] = 10, ["maxRetries"] = 0,
+                ["userDirectory"] = new JObject { ["id"] = StandInProcesses.UserDirectoryId, ["name"] = "Local directory" },
+                ["customProperties"] = None, ["tags"] = None
+            });
+            var taskId = (string)task["id"];
+            Start(taskId);
+
+            Assert.Equal(new[] { "Started", "FinishedSuccess" }, WaitForMaster(taskId, "FinishedSuccess", 40));
+            var directory = JObject.Parse(StandInProcesses.Get("https://localhost:4242/qrs/userdirectory/" + StandInProcesses.UserDirectoryId));
+            Assert.Equal(0, (int)directory["syncStatus"]);
+            Assert.True((DateTime)directory["syncLastSuccessfulEnded"] > (DateTime)directory["syncLastStarted"]);
+        }
+
+        [Fact]
+        public void ARolledLogFileIsHandedToTheRepositoryForArchiving()
+        {
+            var manager = _scheduler.Resolve<IQSLogManager>();
+            var file = Path.Combine(manager.LogFilePath, "Service.txt");
+            File.AppendAllText(file, "");
+            File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddDays(-1));
+
+            manager.GetLogger(Facility.Service, GetType()).Info("after midnight");
+
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!_scheduler.Repository.Requests.Contains("POST log/rolled/scheduler") && DateTime.UtcNow < deadline) Thread.Sleep(100);
+            Assert.Contains("POST log/rolled/scheduler", _scheduler.Repository.Requests);
+            Assert.NotEmpty(Directory.GetFiles(manager.LogFilePath, "Service_*.txt"));
+        }
+    }
+}
