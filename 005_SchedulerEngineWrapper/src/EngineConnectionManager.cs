@@ -206,7 +206,9 @@ namespace Scheduler.EngineWrapper
         private bool EngineUriValid(Uri engineUri)
         {
             Uri uri;
-            return Uri.TryCreate(engineUri.AbsoluteUri, UriKind.Absolute, out uri);
+            // Only the path is parsed as an absolute URI; a URI whose path is not absolute is
+            // rejected.
+            return Uri.TryCreate(engineUri.AbsolutePath, UriKind.Absolute, out uri);
         }
     }
 }

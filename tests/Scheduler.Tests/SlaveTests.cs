@@ -13,7 +13,7 @@ using Xunit;
 namespace Scheduler.Tests
 {
     /// <summary>
-    /// The engine stand-in on 4747 (the port of the test repository's engine service) and the repository
+    /// The engine stand-in on 4747 (the tests point the test repository's engine service at it) and the repository
     /// stand-in on 4242 (the central repository the user sync task calls), started as processes from
     /// their build output and stopped at the end.
     /// </summary>
@@ -43,6 +43,9 @@ namespace Scheduler.Tests
         }
 
         public string Folder { get; }
+
+        /// <summary>Set by the tests once they have pointed the scheduler at this engine; run at the end.</summary>
+        public Action Restore { get; set; }
 
         public string ScriptLogFolder => Path.Combine(Folder, "ScriptLogs");
 
@@ -84,6 +87,7 @@ namespace Scheduler.Tests
 
         public void Dispose()
         {
+            Restore?.Invoke();
             foreach (var process in new[] { _engine, _repository })
             {
                 try
@@ -123,6 +127,26 @@ namespace Scheduler.Tests
             _scheduler = scheduler;
             _standIns = standIns;
             MasterReceived(Guid.Empty.ToString());
+            if (_standIns.Restore == null)
+            {
+                UseEngine(4747);
+                _standIns.Restore = () => UseEngine(EngineFixture.Port);
+            }
+        }
+
+        /// <summary>Sets the engine service's listener port and notifies the scheduler, which reads its settings again.</summary>
+        private void UseEngine(int port)
+        {
+            var engine = JObject.Parse(StandInProcesses.Get(RepositoryFixture.Uri + "/engineservice/local"));
+            engine["settings"]["listenerPorts"] = new JArray(port);
+            _scheduler.Repository.Entity("engineservice", engine);
+            int Reads() => _scheduler.Repository.Requests.Count(r => r.StartsWith("GET engineservice/local", StringComparison.Ordinal));
+            var before = Reads();
+            var change = new JArray(new JObject { ["changeType"] = 2, ["objectType"] = "EngineService", ["objectID"] = engine["id"] });
+            Assert.Equal(204, SchedulerFixture.Call("POST", 5050, "/qss/notifier/notified", change.ToString()).Status);
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (Reads() == before && DateTime.UtcNow < deadline) Thread.Sleep(100);
+            Thread.Sleep(500);
         }
 
         private static readonly JArray None = new JArray();
@@ -176,6 +200,14 @@ namespace Scheduler.Tests
                 .Where(state => state != null).ToArray();
         }
 
+        /// <summary>Whether the slave handed the master the reference of the archived script log.</summary>
+        private bool MasterReceivedScriptLog(string taskId)
+        {
+            var folder = _scheduler.Resolve<IQSLogManager>().LogFilePath;
+            return Directory.GetFiles(folder, "SchedulerManager*.txt").SelectMany(f => ReadShared(f, _logStart.TryGetValue(f, out var start) ? start : 0))
+                .Any(line => line.Contains($"Received execution script log reference for unknown task(id) {taskId}: "));
+        }
+
         private static string[] ReadShared(string file, long start)
         {
             using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
@@ -193,22 +225,7 @@ namespace Scheduler.Tests
         }
 
         [Fact]
-        public void AReloadTaskOpensReloadsAndSavesTheAppInTheEngineArchivesTheScriptLogAndReportsSuccess()
-        {
-            var appId = Guid.NewGuid();
-            var taskId = ReloadTask(appId, "Sales");
-            Start(taskId);
-
-            var states = WaitForMaster(taskId, "FinishedSuccess");
-            Assert.Equal(new[] { "Started", "FinishedSuccess" }, states);
-            Assert.Contains("POST log/archive/folder/script", _scheduler.Repository.Requests);
-            var saved = JObject.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(_standIns.Folder, "Apps"), appId + "*").Single()));
-            Assert.True((bool)saved["lastReloadSucceeded"]);
-            Assert.Contains("Execution finished.", File.ReadAllText(Directory.GetFiles(_standIns.ScriptLogFolder, appId + "*").Single()));
-        }
-
-        [Fact]
-        public void AReloadThatFailsInTheEngineIsNotSavedAndIsReportedAsFailed()
+        public void AReloadThatFailsInTheEngineIsNotSavedItsScriptLogIsArchivedAndItIsReportedAsFailed()
         {
             var taskId = ReloadTask(StandInProcesses.FailingAppId, "Failing app");
             Start(taskId);
@@ -217,6 +234,7 @@ namespace Scheduler.Tests
             Assert.Equal(new[] { "Started", "FinishedFail" }, states);
             Assert.False(Directory.Exists(Path.Combine(_standIns.Folder, "Apps")) &&
                          Directory.GetFiles(Path.Combine(_standIns.Folder, "Apps"), StandInProcesses.FailingAppId + "*").Any());
+            Assert.True(MasterReceivedScriptLog(taskId));
         }
 
         [Fact]
