@@ -13,7 +13,7 @@ using Xunit;
 namespace Scheduler.Tests
 {
     /// <summary>
-    /// The engine stand-in on 4747 (the tests point the test repository's engine service at it) and the repository
+    /// The engine stand-in on 14757 (the tests point the test repository's engine service at it) and the repository
     /// stand-in on 4242 (the central repository the user sync task calls), started as processes from
     /// their build output and stopped at the end.
     /// </summary>
@@ -21,6 +21,7 @@ namespace Scheduler.Tests
     {
         public static readonly Guid FailingAppId = Guid.NewGuid();
         public const string UserDirectoryId = "b0000000-0000-4000-8000-000000000002";
+        public const int EnginePort = 14757;
 
         private readonly Process _engine;
         private readonly Process _repository;
@@ -35,10 +36,10 @@ namespace Scheduler.Tests
             while (!File.Exists(Path.Combine(root, "stubs", "Engine", "Engine.csproj"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
             _engine = Start(Path.Combine(root, "stubs", "Engine", "bin", configuration, "net10.0", "Engine.dll"),
-                $"--port 4747 --seed \"{seed}\" --reloadSeconds 4 --scriptLogFolder \"{ScriptLogFolder}\" --appFolder \"{Path.Combine(Folder, "Apps")}\"");
+                $"--port {EnginePort} --seed \"{seed}\" --reloadSeconds 4 --scriptLogFolder \"{ScriptLogFolder}\" --appFolder \"{Path.Combine(Folder, "Apps")}\"");
             _repository = Start(Path.Combine(root, "stubs", "RepositoryService", "bin", configuration, "net10.0", "RepositoryService.dll"),
                 $"--port 4242 --seed \"{Path.Combine(root, "stubs", "RepositoryService", "seed-scheduler.json")}\" --syncDelaySeconds 1");
-            WaitFor("http://localhost:4747/");
+            WaitFor($"http://localhost:{EnginePort}/");
             WaitFor("https://localhost:4242/qrs/about");
         }
 
@@ -129,7 +130,7 @@ namespace Scheduler.Tests
             MasterReceived(Guid.Empty.ToString());
             if (_standIns.Restore == null)
             {
-                UseEngine(4747);
+                UseEngine(StandInProcesses.EnginePort);
                 _standIns.Restore = () => UseEngine(EngineFixture.Port);
             }
         }
