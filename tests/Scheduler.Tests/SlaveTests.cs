@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -35,9 +36,9 @@ namespace Scheduler.Tests
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "stubs", "Engine", "Engine.csproj"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
-            _engine = Start(Path.Combine(root, "stubs", "Engine", "bin", configuration, "net10.0", "Engine.dll"),
+            _engine = Start(EngineOutput, Path.Combine(root, "stubs", "Engine", "bin", configuration, "net10.0", "Engine.dll"),
                 $"--port {EnginePort} --seed \"{seed}\" --reloadSeconds 4 --scriptLogFolder \"{ScriptLogFolder}\" --appFolder \"{Path.Combine(Folder, "Apps")}\"");
-            _repository = Start(Path.Combine(root, "stubs", "RepositoryService", "bin", configuration, "net10.0", "RepositoryService.dll"),
+            _repository = Start(new ConcurrentQueue<string>(), Path.Combine(root, "stubs", "RepositoryService", "bin", configuration, "net10.0", "RepositoryService.dll"),
                 $"--port 4242 --seed \"{Path.Combine(root, "stubs", "RepositoryService", "seed-scheduler.json")}\" --syncDelaySeconds 1");
             WaitFor($"http://localhost:{EnginePort}/");
             WaitFor("https://localhost:4242/qrs/about");
@@ -50,11 +51,14 @@ namespace Scheduler.Tests
 
         public string ScriptLogFolder => Path.Combine(Folder, "ScriptLogs");
 
-        private static Process Start(string dll, string arguments)
+        /// <summary>What the engine stand-in writes to its console.</summary>
+        public ConcurrentQueue<string> EngineOutput { get; } = new ConcurrentQueue<string>();
+
+        private static Process Start(ConcurrentQueue<string> output, string dll, string arguments)
         {
             var info = new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             var process = Process.Start(info);
-            process.OutputDataReceived += (s, e) => { };
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) output.Enqueue(e.Data); };
             process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -218,11 +222,16 @@ namespace Scheduler.Tests
             }
         }
 
-        private string[] WaitForMaster(string taskId, string finalState, int seconds = 30)
+        /// <summary>
+        /// Waits until the master has received these states of the task. The slave posts each state on its
+        /// own, so they may arrive in any order.
+        /// </summary>
+        private void AssertMasterReceives(string taskId, int seconds, params string[] states)
         {
+            var expected = states.OrderBy(state => state).ToArray();
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
-            while (!MasterReceived(taskId).Contains(finalState) && DateTime.UtcNow < deadline) Thread.Sleep(250);
-            return MasterReceived(taskId);
+            while (!MasterReceived(taskId).OrderBy(state => state).SequenceEqual(expected) && DateTime.UtcNow < deadline) Thread.Sleep(250);
+            Assert.Equal(expected, MasterReceived(taskId).OrderBy(state => state));
         }
 
         [Fact]
@@ -231,8 +240,7 @@ namespace Scheduler.Tests
             var taskId = ReloadTask(StandInProcesses.FailingAppId, "Failing app");
             Start(taskId);
 
-            var states = WaitForMaster(taskId, "FinishedFail");
-            Assert.Equal(new[] { "Started", "FinishedFail" }, states);
+            AssertMasterReceives(taskId, 30, "Started", "FinishedFail");
             Assert.False(Directory.Exists(Path.Combine(_standIns.Folder, "Apps")) &&
                          Directory.GetFiles(Path.Combine(_standIns.Folder, "Apps"), StandInProcesses.FailingAppId + "*").Any());
             Assert.True(MasterReceivedScriptLog(taskId));
@@ -245,15 +253,12 @@ namespace Scheduler.Tests
             var taskId = ReloadTask(appId, "Long");
             var execution = Start(taskId);
             var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (!MasterReceived(taskId).Contains("Started") && DateTime.UtcNow < deadline) Thread.Sleep(100);
-            Thread.Sleep(1500);
+            while (!_standIns.EngineOutput.Any(line => line.Contains($"Reload of {appId}") && line.Contains(") started")) && DateTime.UtcNow < deadline) Thread.Sleep(100);
 
             Assert.Equal(204, SchedulerFixture.Call("POST", 5151, $"/qss/execution/{taskId}/stop/{execution}?userinfo=INTERNAL;sa_scheduler").Status);
 
-            deadline = DateTime.UtcNow.AddSeconds(20);
-            while (MasterReceived(taskId).Count(s => s == "Aborted") < 2 && DateTime.UtcNow < deadline) Thread.Sleep(250);
             // Once from the slave's abort, once when the provider has seen the engine's reload end.
-            Assert.Equal(new[] { "Started", "Aborted", "Aborted" }, MasterReceived(taskId));
+            AssertMasterReceives(taskId, 20, "Started", "Aborted", "Aborted");
             Assert.Contains("Execution aborted by CancelReload", File.ReadAllText(Directory.GetFiles(_standIns.ScriptLogFolder, appId + "*").Single()));
         }
 
@@ -274,7 +279,7 @@ namespace Scheduler.Tests
             Assert.NotEqual(Guid.Empty, (Guid)load["id"]);
             Assert.InRange((int)load["load"], 0, 10000);
 
-            WaitForMaster(taskId, "FinishedSuccess");
+            AssertMasterReceives(taskId, 30, "Started", "FinishedSuccess");
             Assert.Equal("false", Slave($"verification/execution/{execution}/isactive"));
             Assert.Equal("false", Slave($"verification/task/{taskId}/isexecuting"));
             var unknown = JObject.Parse(Slave($"verification/task/{Guid.NewGuid()}/canexecute"));
@@ -296,7 +301,7 @@ namespace Scheduler.Tests
             var taskId = ExternalProgramTask("/bin/sh", "-c \"exit 3\"");
             Start(taskId);
 
-            Assert.Equal(new[] { "Started", "FinishedSuccess" }, WaitForMaster(taskId, "FinishedSuccess"));
+            AssertMasterReceives(taskId, 30, "Started", "FinishedSuccess");
         }
 
         [Fact]
@@ -314,7 +319,7 @@ namespace Scheduler.Tests
             var taskId = (string)task["id"];
             Start(taskId);
 
-            Assert.Equal(new[] { "Started", "FinishedSuccess" }, WaitForMaster(taskId, "FinishedSuccess", 40));
+            AssertMasterReceives(taskId, 40, "Started", "FinishedSuccess");
             var directory = JObject.Parse(StandInProcesses.Get("https://localhost:4242/qrs/userdirectory/" + StandInProcesses.UserDirectoryId));
             Assert.Equal(0, (int)directory["syncStatus"]);
             Assert.True((DateTime)directory["syncLastSuccessfulEnded"] > (DateTime)directory["syncLastStarted"]);
