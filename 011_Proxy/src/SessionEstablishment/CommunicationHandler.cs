@@ -5,12 +5,10 @@ using Proxy.Communication.HttpChannel;
 using Proxy.Communication.WebSocketProtocol;
 using Proxy.Core;
 using Proxy.Core.Connection;
-using Proxy.Domain.Enum;
 using Proxy.Domain.Model;
 using Proxy.Exceptions;
 using Proxy.Localization;
 using Proxy.Settings;
-using Proxy.Settings.Model.SenseArgs;
 using Garvovex.Sense.Communication.Communication.Proxy;
 using Garvovex.Sense.Logging;
 
@@ -196,7 +194,7 @@ namespace Proxy.SessionEstablishment
             connectionData.AccessTypeResult = result;
             // This assumes the session already has a meta session. The result is applied to it so
             // it is shared across requests in the same session.
-            MetaSession metaSession = connectionData.VirtualProxy.SessionClient.GetMetaSession(connectionData.Session.SessionId);
+            var metaSession = connectionData.VirtualProxy.SessionClient.GetMetaSession(connectionData.Session.SessionId);
             metaSession.ProcessAccessTypeResult(result);
         }
 

@@ -2,18 +2,16 @@ using System;
 using System.Collections.Specialized;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using Proxy.Communication.Http.WebSocket;
 using Proxy.Core.Connection;
 using Proxy.DefaultModules.LoadBalancing;
 using Proxy.DefaultModules.Session;
 using Proxy.Domain.Model;
-using Proxy.ExtendedFramework.Http.Proxy;
-using Proxy.ExtendedLogging;
 using Proxy.Monitoring;
 using Proxy.SessionEstablishment;
 using Proxy.SessionEstablishment.Authentication;
 using Proxy.SessionEstablishment.Authentication.JWT;
 using Proxy.SessionEstablishment.Authentication.SAML;
+using Proxy.SessionEstablishment.Parsing;
 using Garvovex.Sense.Communication.Communication.Header;
 using Garvovex.Sense.ExtendedFramework.Collections;
 using Garvovex.Sense.Logging;
@@ -143,7 +141,7 @@ namespace Proxy.Settings
             // A malformed header setting yields an empty collection rather than failing the
             // virtual proxy.
             AdditionalResponseHeaders = Parse( settings.AdditionalResponseHeaders, settings.Prefix );
-            if ( Settings.AuthenticationMethod == AuthenticationMethodEnum.HeaderAuthentication )
+            if ( Settings.AuthenticationMethod == AuthenticationMethodEnum.HeaderDynamicUserDirectory )
             {
                 HeaderAuthenticationDictionary = CreateDynamicHeaderAuthenticationCache();
             }

@@ -8,15 +8,12 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Web;
-using Proxy.Communication.Http.Handlers;
 using Proxy.Domain.Model;
 using Proxy.Exceptions;
-using Proxy.ExtendedFramework.Http.Proxy;
 using Proxy.Ioc;
 using Proxy.Monitoring;
 using Garvovex.Sense.ExtendedFramework;
 using Garvovex.Sense.ExtendedFramework.Extensions;
-using Garvovex.Sense.ExtendedFramework.Http.Core;
 using Garvovex.Sense.Logging;
 
 namespace Proxy.Settings

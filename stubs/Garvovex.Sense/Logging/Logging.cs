@@ -28,7 +28,35 @@ namespace Garvovex.Sense.Logging
         SchedulerMonitoringService,
         Webservices,
         GarvovexSenseSchedulerService,
-        System
+        System,
+        AuditActivity,
+        AuditSecurity,
+        AuditSecurityLog,
+        ConnectionHandshake,
+        Configuration,
+        Default,
+        Event,
+        MessageOnly,
+        ModuleLoader,
+        PerformanceToolManager,
+        Proxies,
+        Proxy,
+        ProxyHttpStackEngine,
+        ProxyHttpStackRunner,
+        ProxyServiceInternal,
+        ProxyServiceOperations,
+        QPSAudit,
+        QPSCacheLogFacility,
+        RestAudit,
+        SaaS,
+        SENSE,
+        ServiceActivity,
+        ServiceHost,
+        ServiceLog,
+        ServiceSecurity,
+        SystemLog,
+        WebSocketPing,
+        SENSE_PROXY_SERVICE
     }
 
     public enum QSLogLevel
@@ -38,7 +66,8 @@ namespace Garvovex.Sense.Logging
         Error,
         Warning,
         Info,
-        Debug
+        Debug,
+        Warn = Warning
     }
 
     public interface IQSBasicLog
@@ -55,7 +84,7 @@ namespace Garvovex.Sense.Logging
         void Fatal(object message, Exception ex);
     }
 
-    public interface IQSLog : IQSBasicLog
+    public partial interface IQSLog : IQSBasicLog
     {
         bool IsDebugEnabled { get; }
         void Debug(ILogData logData, object message, Exception ex = null);
@@ -70,7 +99,7 @@ namespace Garvovex.Sense.Logging
         string LogFilePath { get; }
         IQSLog GetLogger(Facility facility, Type declaringType);
         IQSLog GetLogger(Facility facility, string logName);
-        void SetLogLevel(Dictionary<Facility, QSLogLevel> levels);
+        void SetLogLevel(IDictionary<Facility, QSLogLevel> levels);
     }
 
     /// <summary>Writes entries of all facilities: one file per facility in the log folder, Info and worse also to the console.</summary>
@@ -97,7 +126,7 @@ namespace Garvovex.Sense.Logging
 
         public IQSLog GetLogger(Facility facility, string logName) => new QSLog(this, facility, logName);
 
-        public void SetLogLevel(Dictionary<Facility, QSLogLevel> levels)
+        public void SetLogLevel(IDictionary<Facility, QSLogLevel> levels)
         {
             foreach (var level in levels) _levels[level.Key] = level.Value;
         }
@@ -150,7 +179,7 @@ namespace Garvovex.Sense.Logging
         private static string Clean(string s) => s?.Replace('\t', ' ').Replace("\r", " ").Replace("\n", " ") ?? "";
     }
 
-    internal class QSLog : IQSLog
+    internal partial class QSLog : IQSLog
     {
         private readonly QSLogManager _manager;
         private readonly Facility _facility;
@@ -268,8 +297,22 @@ namespace Garvovex.Sense.Logging
     {
         List<Tuple<Facility, IEnumerable<string>>> AdditionalColumns { get; }
         string LogConfigurationFilePath { get; }
-        List<Tuple<Facility, long>> MaxFileSizes { get; }
+        IList<Tuple<Facility, long>> MaxFileSizes { get; }
     }
+
+    public interface ILogData
+    {
+        string this[string column] { get; set; }
+    }
+
+    public class DefaultLoggingConfiguration : IQSLoggingConfiguration
+    {
+        public List<Tuple<Garvovex.Sense.Logging.Facility, IEnumerable<string>>> AdditionalColumns { get; protected set; }
+        public string LogConfigurationFilePath { get; protected set; }
+        public Garvovex.Sense.Common.Logging.LogDataFacilityMapping AdditionalColumnsLogDataMapping { get; protected set; }
+        public IList<Tuple<Garvovex.Sense.Logging.Facility, long>> MaxFileSizes { get; protected set; }
+    }
+
 
 }
 
@@ -358,16 +401,40 @@ namespace Garvovex.Sense.Common.Logging
         TaskAbort,
         TaskExecution,
         TaskStart,
-        TaskFinish
+        TaskFinish,
+        ServerStartup,
+        Shutdown,
+        ServiceAccountLogin,
+        LogProcessing,
+        Startup,
+        ProxyLicenseAccessApproval,
+        Setup,
+        MultipleSessionCookiesReceived,
+        ServerShutdown,
+        ReconfiguringCertificates,
+        Raptor,
+        Logout,
+        HttpResponseWarning,
+        ServiceStartup,
+        ServiceShutdown,
+        RequestListenerStop,
+        RequestListenerStart,
+        CommunicatioCleanup,
+        BackendWebSocketOpen,
+        StartupAuthetication,
+        SessionStart,
+        QvsClaimTicket,
+        ProxyStartupAndTermination,
+        ProxyServiceInbound,
+        LoginDescription,
+        GetWasRestarted,
+        GetSessionInfo,
+        BackendWebSocketClosed
     }
 
-    public interface ILogData
-    {
-        string this[string column] { get; set; }
-    }
 
     /// <summary>Values of a log entry's extra columns, by column name.</summary>
-    public class LogData : ILogData
+    public partial class LogData : Garvovex.Sense.Logging.ILogData
     {
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
 
@@ -384,16 +451,10 @@ namespace Garvovex.Sense.Common.Logging
         }
     }
 
-    public class DefaultLoggingConfiguration : Garvovex.Sense.Logging.IQSLoggingConfiguration
-    {
-        public List<Tuple<Garvovex.Sense.Logging.Facility, IEnumerable<string>>> AdditionalColumns { get; protected set; }
-        public string LogConfigurationFilePath { get; protected set; }
-        public LogDataFacilityMapping AdditionalColumnsLogDataMapping { get; protected set; }
-        public List<Tuple<Garvovex.Sense.Logging.Facility, long>> MaxFileSizes { get; protected set; }
-    }
-
     public class LogDataFacilityMapping
     {
+        /// <summary>The log data whose columns each facility's entries carry.</summary>
+        public Dictionary<Garvovex.Sense.Logging.Facility, Garvovex.Sense.Logging.ILogData> Map { get; } = new Dictionary<Garvovex.Sense.Logging.Facility, Garvovex.Sense.Logging.ILogData>();
     }
 
     /// <summary>Receives the names of log files that have been rolled, to be archived.</summary>
