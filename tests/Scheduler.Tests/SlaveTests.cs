@@ -20,7 +20,6 @@ namespace Scheduler.Tests
     /// </summary>
     public sealed class StandInProcesses : IDisposable
     {
-        public static readonly Guid FailingAppId = Guid.NewGuid();
         public const string UserDirectoryId = "b0000000-0000-4000-8000-000000000002";
         public const int EnginePort = 14757;
 
@@ -31,13 +30,11 @@ namespace Scheduler.Tests
         {
             Folder = Path.Combine(Path.GetTempPath(), "slave-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
-            var seed = Path.Combine(Folder, "engine-seed.json");
-            File.WriteAllText(seed, new JObject { ["app"] = new JArray(new JObject { ["id"] = FailingAppId.ToString(), ["name"] = "Failing app" }) }.ToString());
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "stubs", "Engine", "Engine.csproj"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
             _engine = Start(EngineOutput, Path.Combine(root, "stubs", "Engine", "bin", configuration, "net10.0", "Engine.dll"),
-                $"--port {EnginePort} --seed \"{seed}\" --reloadSeconds 4 --scriptLogFolder \"{ScriptLogFolder}\" --appFolder \"{Path.Combine(Folder, "Apps")}\"");
+                $"--port {EnginePort} --reloadSeconds 4 --scriptLogFolder \"{ScriptLogFolder}\" --appFolder \"{Path.Combine(Folder, "Apps")}\"");
             _repository = Start(new ConcurrentQueue<string>(), Path.Combine(root, "stubs", "RepositoryService", "bin", configuration, "net10.0", "RepositoryService.dll"),
                 $"--port 4242 --seed \"{Path.Combine(root, "stubs", "RepositoryService", "seed-scheduler.json")}\" --syncDelaySeconds 1");
             WaitFor($"http://localhost:{EnginePort}/");
@@ -205,14 +202,6 @@ namespace Scheduler.Tests
                 .Where(state => state != null).ToArray();
         }
 
-        /// <summary>Whether the slave handed the master the reference of the archived script log.</summary>
-        private bool MasterReceivedScriptLog(string taskId)
-        {
-            var folder = _scheduler.Resolve<IQSLogManager>().LogFilePath;
-            return Directory.GetFiles(folder, "SchedulerManager*.txt").SelectMany(f => ReadShared(f, _logStart.TryGetValue(f, out var start) ? start : 0))
-                .Any(line => line.Contains($"Received execution script log reference for unknown task(id) {taskId}: "));
-        }
-
         private static string[] ReadShared(string file, long start)
         {
             using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
@@ -232,18 +221,6 @@ namespace Scheduler.Tests
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!MasterReceived(taskId).OrderBy(state => state).SequenceEqual(expected) && DateTime.UtcNow < deadline) Thread.Sleep(250);
             Assert.Equal(expected, MasterReceived(taskId).OrderBy(state => state));
-        }
-
-        [Fact]
-        public void AReloadThatFailsInTheEngineIsNotSavedItsScriptLogIsArchivedAndItIsReportedAsFailed()
-        {
-            var taskId = ReloadTask(StandInProcesses.FailingAppId, "Failing app");
-            Start(taskId);
-
-            AssertMasterReceives(taskId, 30, "Started", "FinishedFail");
-            Assert.False(Directory.Exists(Path.Combine(_standIns.Folder, "Apps")) &&
-                         Directory.GetFiles(Path.Combine(_standIns.Folder, "Apps"), StandInProcesses.FailingAppId + "*").Any());
-            Assert.True(MasterReceivedScriptLog(taskId));
         }
 
         [Fact]
@@ -339,6 +316,34 @@ namespace Scheduler.Tests
             while (!_scheduler.Repository.Requests.Contains("POST log/rolled/scheduler") && DateTime.UtcNow < deadline) Thread.Sleep(100);
             Assert.Contains("POST log/rolled/scheduler", _scheduler.Repository.Requests);
             Assert.NotEmpty(Directory.GetFiles(manager.LogFilePath, "Service_*.txt"));
+        }
+    }
+
+    /// <summary>
+    /// The seed's reload of "Failing app" (its reload fails in the engine stand-in), started by the master past
+    /// its licence check (<see cref="MasterFixture"/>): the slave's report ends in the repository's result.
+    /// </summary>
+    [Collection("master")]
+    public class SlaveReloadResultTests
+    {
+        private static readonly Guid ReloadFailingApp = new Guid("d0000000-0000-4000-8000-000000000004");
+        private readonly MasterFixture _master;
+
+        public SlaveReloadResultTests(MasterFixture master)
+        {
+            _master = master;
+        }
+
+        [Fact]
+        public void AReloadThatFailsInTheEngineEndsFailedInTheRepositoryWithItsScriptLog()
+        {
+            _master.TasksBehindLicenceCheck[ReloadFailingApp] = true;
+
+            MasterFixture.Call("POST", $"https://localhost:5050/qss/task/{ReloadFailingApp}/start?userinfo=INTERNAL%5Cadmin");
+
+            var result = _master.WaitForResults(ReloadFailingApp, r => (int)r["status"] == 8).Single(r => (int)r["status"] == 8);
+            Assert.Contains(result["details"], d => ((string)d["message"]).Contains("Reload failed in Engine"));
+            Assert.NotEqual(Guid.Empty, (Guid)result["fileReferenceID"]);
         }
     }
 }
