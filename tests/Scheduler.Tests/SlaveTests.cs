@@ -37,6 +37,8 @@ namespace Scheduler.Tests
                 $"--port {EnginePort} --reloadSeconds 4 --scriptLogFolder \"{ScriptLogFolder}\" --appFolder \"{Path.Combine(Folder, "Apps")}\"");
             _repository = Start(new ConcurrentQueue<string>(), Path.Combine(root, "stubs", "RepositoryService", "bin", configuration, "net10.0", "RepositoryService.dll"),
                 $"--port 4242 --seed \"{Path.Combine(root, "stubs", "RepositoryService", "seed-scheduler.json")}\" --syncDelaySeconds 1");
+            // A test host that ends without disposing the fixtures still stops them.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
             WaitFor($"http://localhost:{EnginePort}/");
             WaitFor("https://localhost:4242/qrs/about");
         }
@@ -87,9 +89,8 @@ namespace Scheduler.Tests
             using (var reader = new StreamReader(response.GetResponseStream())) return reader.ReadToEnd();
         }
 
-        public void Dispose()
+        private void Stop()
         {
-            Restore?.Invoke();
             foreach (var process in new[] { _engine, _repository })
             {
                 try
@@ -100,8 +101,13 @@ namespace Scheduler.Tests
                 catch (InvalidOperationException)
                 {
                 }
-                process.Dispose();
             }
+        }
+
+        public void Dispose()
+        {
+            Restore?.Invoke();
+            Stop();
             try
             {
                 Directory.Delete(Folder, true);
