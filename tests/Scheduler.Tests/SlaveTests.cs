@@ -33,6 +33,14 @@ namespace Scheduler.Tests
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "stubs", "Engine", "Engine.csproj"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             var configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+            // 4242 is fixed (the central repository of the user sync task); other tests' repository stand-ins
+            // may hold it for a while.
+            var watch = Stopwatch.StartNew();
+            while (System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == 4242))
+            {
+                if (watch.Elapsed > TimeSpan.FromMinutes(5)) throw new TimeoutException("Port 4242 is taken");
+                Thread.Sleep(500);
+            }
             _engine = Start(EngineOutput, Path.Combine(root, "stubs", "Engine", "bin", configuration, "net10.0", "Engine.dll"),
                 $"--port {EnginePort} --reloadSeconds 4 --scriptLogFolder \"{ScriptLogFolder}\" --appFolder \"{Path.Combine(Folder, "Apps")}\"");
             _repository = Start(new ConcurrentQueue<string>(), Path.Combine(root, "stubs", "RepositoryService", "bin", configuration, "net10.0", "RepositoryService.dll"),
