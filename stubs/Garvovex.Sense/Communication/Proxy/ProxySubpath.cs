@@ -18,10 +18,13 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
         Ticket,
         Login,
         Sso,
-        SamlAcsExternal,
+        /// <summary>The assertion consumer: the same subpath as Sso.</summary>
+        SamlAcsExternal = Sso,
         SamlSlsExternal,
         DeviceFlow,
         DirectConnectStream,
+        /// <summary>The engine's client API ("api"), where the bot channel's /api/messages also arrives.</summary>
+        Api,
         Qrs
     }
 
@@ -65,11 +68,11 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
             [ProxySubpath.Ticket] = new ProxySubpathInfo("ticket", ProxyRouteType.Engine, ProxyRouteType.Engine),
             [ProxySubpath.Login] = new ProxySubpathInfo("login", ProxyRouteType.Engine, ProxyRouteType.Engine),
             [ProxySubpath.Sso] = new ProxySubpathInfo("sso", ProxyRouteType.Engine, ProxyRouteType.Engine),
-            [ProxySubpath.SamlAcsExternal] = new ProxySubpathInfo("samlacs", ProxyRouteType.Engine, ProxyRouteType.Engine),
             [ProxySubpath.SamlSlsExternal] = new ProxySubpathInfo("samlsls", ProxyRouteType.Engine, ProxyRouteType.Engine),
             // The proxy's own API on its listen port (/qps/user, /qps/logout, ...): answered by the proxy itself.
             [ProxySubpath.DeviceFlow] = new ProxySubpathInfo("qps", ProxyRouteType.PublicApi, ProxyRouteType.PublicApi),
             [ProxySubpath.DirectConnectStream] = new ProxySubpathInfo("dcs", ProxyRouteType.Engine, ProxyRouteType.Engine),
+            [ProxySubpath.Api] = new ProxySubpathInfo("api", ProxyRouteType.EngineClientApi, ProxyRouteType.EngineClientApi),
             [ProxySubpath.Qrs] = new ProxySubpathInfo("qrs", ProxyRouteType.GlobalService, ProxyRouteType.GlobalService, SubpathAnonymousAccess.Partial)
         };
 
