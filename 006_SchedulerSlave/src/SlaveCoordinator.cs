@@ -104,7 +104,7 @@ namespace Scheduler.Slave
             case ActivationState.ActivationStatus.Inactive:
               await TransitionToInactive();
               break;
-            // Shutdown deactivates exactly like INACTIVE; the two differ only in the status
+            // Shutdown deactivates exactly like Inactive; the two differ only in the status
             // recorded by the activation state.
             case ActivationState.ActivationStatus.Closed:
               await TransitionToInactive();

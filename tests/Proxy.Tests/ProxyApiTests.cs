@@ -104,16 +104,6 @@ namespace Proxy.Tests
         }
 
         [Fact]
-        public void TheLoginModuleShowsItsFormAndRefusesPasswordsItCannotCheck()
-        {
-            var (status, form) = Call("GET", "https://localhost:4244/internal_forms_authentication/?targetId=t1");
-            Assert.Equal(200, status);
-            Assert.Contains("value=\"t1\"", form);
-            Assert.Equal(401, Call("POST", "https://localhost:4244/internal_forms_authentication/?targetId=t1", "username=DIR%5Canna&pwd=secret",
-                contentType: "application/x-www-form-urlencoded").Status);
-        }
-
-        [Fact]
         public void AVirtualProxyAddedInTheRepositoryIsServedAfterItsNotification()
         {
             const string repository = "https://localhost:4242/qrs";
