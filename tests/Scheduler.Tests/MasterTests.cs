@@ -38,7 +38,7 @@ namespace Scheduler.Tests
         [Fact]
         public void StartSynchronousRunsTheTaskOnTheSlaveAndWritesTheResult()
         {
-            var task = _master.AddProgramTask("echo", "/bin/echo", "started by the master");
+            var task = _master.AddProgramTask("echo", "/bin/sleep", "1");
 
             var started = Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}");
 
@@ -131,7 +131,7 @@ namespace Scheduler.Tests
         [Fact]
         public void ATimeTriggerStartsItsTaskWhenDueAndRecordsIt()
         {
-            var task = _master.AddProgramTask("timed", "/bin/echo", "time trigger");
+            var task = _master.AddProgramTask("timed", "/bin/sleep", "1");
             var operational = _master.Add("schemaeventoperational", new JObject { ["timesTriggered"] = 0 });
             var start = DateTime.UtcNow.AddSeconds(5);
             // A once event at a wall-clock time of New York, a few seconds ahead.
@@ -154,7 +154,7 @@ namespace Scheduler.Tests
         /// <summary>A chain (composite event) starting its task when every rule (task, wanted outcome) holds within the time limit.</summary>
         private Guid Chain(int limitSeconds, params (Guid Task, int State)[] rules)
         {
-            var chained = _master.AddProgramTask("chained", "/bin/echo", "chained");
+            var chained = _master.AddProgramTask("chained", "/bin/sleep", "1");
             var operational = _master.Add("compositeeventoperational", new JObject { ["timesTriggered"] = 0 });
             _master.Add("compositeevent", new JObject
             {
@@ -180,7 +180,7 @@ namespace Scheduler.Tests
         [Fact]
         public void AChainStartsItsTaskWhenTheWatchedTaskSucceeds()
         {
-            var first = _master.AddProgramTask("first", "/bin/echo", "first");
+            var first = _master.AddProgramTask("first", "/bin/sleep", "1");
             var chained = Chain(600, (first, TaskSuccessful));
 
             Run(first, FinishedSuccess);
@@ -191,7 +191,7 @@ namespace Scheduler.Tests
         [Fact]
         public void AChainNeedsEveryRuleWithinItsTimeLimit()
         {
-            var succeeding = _master.AddProgramTask("succeeding", "/bin/echo", "");
+            var succeeding = _master.AddProgramTask("succeeding", "/bin/sleep", "1");
             var failing = _master.AddProgramTask("failing", "/nonexistent/program", "");
             var chained = Chain(4, (succeeding, TaskSuccessful), (failing, TaskFail));
 
@@ -217,7 +217,7 @@ namespace Scheduler.Tests
         [Fact]
         public void ARepositoryChangeReloadsTheTask()
         {
-            var task = _master.AddProgramTask("disabled later", "/bin/echo", "never");
+            var task = _master.AddProgramTask("disabled later", "/bin/sleep", "1");
             Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}");
             _master.WaitForResults(task, r => (int)r["status"] == FinishedSuccess);
 
