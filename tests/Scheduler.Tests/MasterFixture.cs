@@ -176,11 +176,11 @@ namespace Scheduler.Tests
             throw new TimeoutException(failure);
         }
 
-        public static (int Status, string Body) Call(string method, string url, string body = null)
+        public static (int Status, string Body) Call(string method, string url, string body = null, int timeout = 30000)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
-            request.Timeout = 30000;
+            request.Timeout = timeout;
             request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             if (method != "GET")
             {

@@ -80,31 +80,7 @@ namespace Scheduler.Tests
         public static (int Status, string Body) Call(string method, int port, string path, string body = null)
         {
             var scheme = port == 5252 ? "http" : "https";
-            var request = (HttpWebRequest)WebRequest.Create($"{scheme}://localhost:{port}{path}");
-            request.Method = method;
-            request.Timeout = 20000;
-            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-            if (method != "GET")
-            {
-                var bytes = Encoding.UTF8.GetBytes(body ?? string.Empty);
-                request.ContentType = "application/json";
-                request.ContentLength = bytes.Length;
-                using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-            }
-            HttpWebResponse response;
-            try
-            {
-                response = (HttpWebResponse)request.GetResponse();
-            }
-            catch (WebException e) when (e.Response is HttpWebResponse failed)
-            {
-                response = failed;
-            }
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream()))
-            {
-                return ((int)response.StatusCode, reader.ReadToEnd());
-            }
+            return MasterFixture.Call(method, $"{scheme}://localhost:{port}{path}", body, 20000);
         }
 
         public void Dispose()
