@@ -113,6 +113,16 @@ namespace Scheduler.Tests
 
         public T Resolve<T>() => _container.Resolve<T>();
 
+        /// <summary>What the scheduler has written so far to a facility's log file.</summary>
+        public string Log(string facility)
+        {
+            using (var file = new FileStream(Path.Combine(_dataFolder, "Log", "Scheduler", facility + ".txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(file))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         public (int Status, string Body) Repository(string method, string path, JToken body = null) =>
             Call(method, $"https://localhost:{RepositoryPort}/qrs/{path}", body?.ToString());
 

@@ -36,6 +36,20 @@ namespace Scheduler.Tests
         }
 
         [Fact]
+        public void AStartOfAnUnknownTaskAnswersAndAKnownTaskStillRunsAfterIt()
+        {
+            var unknown = Guid.NewGuid();
+
+            Assert.Equal(404, Master("POST", $"task/{unknown}/start/synchronous?userinfo={Admin}").Status);
+            Assert.Equal(204, Master("POST", $"task/{unknown}/start?userinfo={Admin}").Status);
+
+            MasterFixture.WaitFor(() => _master.Log("SchedulerManager").Contains($"Received start for unknown task(id) '{unknown}'"), "The unknown start was not logged", 30);
+            var task = _master.AddProgramTask("after unknown", "/bin/sleep", "1");
+            Assert.NotEqual(Guid.Empty, JToken.Parse(Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}").Body).ToObject<Guid>());
+            _master.WaitForResults(task, r => (int)r["status"] == FinishedSuccess);
+        }
+
+        [Fact]
         public void StartSynchronousRunsTheTaskOnTheSlaveAndWritesTheResult()
         {
             var task = _master.AddProgramTask("echo", "/bin/sleep", "1");

@@ -188,7 +188,7 @@ namespace Scheduler.Master.Task
                             // if it wasn't deleted, then mark it as "added" and continue
                             if (domainTask == null && _removeFromManagerFunc(this, false))
                             {
-                                await _eventProcessor.Delete(x => System.Threading.Tasks.Task.FromResult<object>(null));
+                                TaskUtil.Separate(_eventProcessor.Delete(x => System.Threading.Tasks.Task.FromResult<object>(null)));
                                 return false;
                             }
 
@@ -198,7 +198,7 @@ namespace Scheduler.Master.Task
                         {
                             if (_removeFromManagerFunc(this, false))
                             {
-                                await _eventProcessor.Delete(x => System.Threading.Tasks.Task.FromResult<object>(null));
+                                TaskUtil.Separate(_eventProcessor.Delete(x => System.Threading.Tasks.Task.FromResult<object>(null)));
                                 return false;
                             }
                         }
@@ -596,7 +596,7 @@ namespace Scheduler.Master.Task
             else
             {
                 _removeFromManagerFunc(this, true);
-                await _eventProcessor.Delete(x => System.Threading.Tasks.Task.FromResult<object>(null));
+                TaskUtil.Separate(_eventProcessor.Delete(x => System.Threading.Tasks.Task.FromResult<object>(null)));
                 return false;
             }
         }
