@@ -59,7 +59,7 @@ namespace ModuleBase
                 {
                     if (contract.IsDefined(typeof(ServiceContractAttribute), false))
                     {
-                        _host.AddServiceEndpoint(contract, webHttpBinding, "");
+                        _host.AddServiceEndpoint(contract, webHttpBinding, "").Behaviors.Add(new JsonBodyBehavior());
                     }
                 }
 

@@ -34,7 +34,7 @@ namespace ModuleBase.Tests
                 host.Run(false);
                 string baseUri = "https://localhost:" + port + "/";
 
-                var posted = Send("POST", baseUri + "session?xrfkey=" + XrfKey, XrfKey, "{\"UserDirectory\":\"dir\",\"UserId\":\"JDoe\",\"SessionId\":\"s1\"}");
+                var posted = Send("POST", baseUri + "session?xrfkey=" + XrfKey, XrfKey, "{\"UserDirectory\":\"dir\",\"UserId\":\"JDoe\",\"SessionId\":\"s1\",\"Attributes\":[{\"email\":\"kim@x\"},{\"group\":\"sales\"}]}");
                 Assert.Equal(HttpStatusCode.OK, posted.Item1);
                 Assert.Contains("\"NewUser\":true", posted.Item2);
                 Assert.Contains("\"UserDirectory\":\"DIR\"", posted.Item2);
@@ -42,6 +42,10 @@ namespace ModuleBase.Tests
                 var fetched = Send("GET", baseUri + "session/s1?xrfkey=" + XrfKey, XrfKey, null);
                 Assert.Equal(HttpStatusCode.OK, fetched.Item1);
                 Assert.Contains("\"UserId\":\"jdoe\"", fetched.Item2);
+                Assert.Contains("\"Attributes\":[{\"email\":\"kim@x\"},{\"group\":\"sales\"}]", fetched.Item2);
+                var user = Send("GET", baseUri + "user/dir/jdoe?xrfkey=" + XrfKey, XrfKey, null);
+                Assert.Equal(HttpStatusCode.OK, user.Item1);
+                Assert.Contains("\"Attributes\":[{\"email\":\"kim@x\"},{\"group\":\"sales\"}]", user.Item2);
 
                 Assert.Equal(HttpStatusCode.Forbidden, Send("GET", baseUri + "session/s1?xrfkey=" + XrfKey, null, null).Item1);
                 Assert.Equal(HttpStatusCode.Forbidden, Send("GET", baseUri + "session/s1?xrfkey=" + XrfKey, "fedcba9876543210", null).Item1);
