@@ -115,7 +115,8 @@ namespace Proxy.Tests
                 ("f4", "anonalways", new JObject { ["anonymousAccessMode"] = 2 }),
                 ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule }),
                 ("f6", "sm", new JObject { ["sessionModuleBaseUri"] = SessionModule }),
-                ("f7", "short", new JObject { ["sessionInactivityTimeout"] = 1 })
+                ("f7", "short", new JObject { ["sessionInactivityTimeout"] = 1 }),
+                ("f8", "changed", new JObject())
             };
             foreach (var (id, prefix, settings) in added)
             {
@@ -277,6 +278,20 @@ namespace Proxy.Tests
         }
 
         [Fact]
+        public void AVirtualProxyChangedAtTheRepositoryIsAppliedByTheRunningProxy()
+        {
+            Assert.Equal(302, Send("GET", Http + "/changed/hub/").Status);
+            var virtualProxy = JObject.Parse(Call("GET", Repository + "/virtualproxyconfig/b0000000-0000-4000-8000-0000000000f8").Body);
+            virtualProxy["sessionCookieHeaderName"] = "X-Fwd-Renamed";
+            virtualProxy["anonymousAccessMode"] = 1;
+
+            Assert.Equal(200, Call("PUT", Repository + "/virtualproxyconfig/" + virtualProxy["id"], virtualProxy.ToString()).Status);
+
+            // The repository notifies the proxy, which polls its settings again.
+            WaitFor(() => Send("GET", Http + "/changed/hub/").Cookie("X-Fwd-Renamed-HTTP") != null, "The changed virtual proxy was not applied");
+        }
+
+        [Fact]
         public void AnonymousAccessGivesAnAnonymousSessionAndAlwaysAnonymousIgnoresTickets()
         {
             Assert.Equal(302, Send("GET", Http + "/hub/").Status);
@@ -323,7 +338,7 @@ namespace Proxy.Tests
                 lock (calls)
                 {
                     Assert.Single(calls);
-                    Assert.Equal("__hubapp", (string)calls[0]["AppName"]);
+                    Assert.Equal("__hub", (string)calls[0]["AppName"]);
                     Assert.Equal("wss://localhost:4747/", (string)calls[0]["GarvovexSenseEngines"][0]);
                 }
             }

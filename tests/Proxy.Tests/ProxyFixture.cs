@@ -88,7 +88,7 @@ namespace Proxy.Tests
             }
         }
 
-        private static void WaitFor(Func<bool> condition, string failure)
+        public static void WaitFor(Func<bool> condition, string failure)
         {
             var watch = Stopwatch.StartNew();
             while (watch.Elapsed < TimeSpan.FromSeconds(120))

@@ -22,7 +22,7 @@ namespace Proxy.Monitoring
         public PerformanceLogger(IPerformanceInfo performanceInfo, IQSLogManager logManager)
         {
             _performanceInfo = performanceInfo;
-            _performanceLog = logManager.GetLogger(Facility.Performance, GetType());
+            _performanceLog = logManager.GetLogger(Facility.PerformanceToolManager, GetType());
         }
 
         public void Start()

@@ -3,7 +3,7 @@ namespace Proxy.Properties
     /// <summary>
     /// The proxy's built-in HTML pages. The error page takes [0] code, [1] description,
     /// [2] message, [3] help URL base and [4] support message; the logged-out page takes
-    /// %%target_uri%% and %%login_uri%%.
+    /// %%target_uri%%.
     /// </summary>
     internal static class Resources
     {
@@ -13,6 +13,6 @@ namespace Proxy.Properties
 
         public static string LoggedOutPage =>
             "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Logged out</title></head>" +
-            "<body><h1>You are logged out</h1><p><a href=\"%%login_uri%%\">Log in again</a> to %%target_uri%%</p></body></html>";
+            "<body><h1>You are logged out</h1><p><a href=\"%%target_uri%%\">Log in again</a></p></body></html>";
     }
 }

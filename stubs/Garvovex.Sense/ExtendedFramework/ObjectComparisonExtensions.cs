@@ -11,8 +11,8 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
     {
         /// <summary>
         /// True when the two objects hold the same values in every public property that <typeparamref name="T"/>
-        /// itself does not declare (its identity and audit members); values of type T are compared with
-        /// <paramref name="same"/>.
+        /// itself does not declare (its identity and audit members); nested values of type T are the same when
+        /// <paramref name="same"/> holds for them and they are equivalent themselves.
         /// </summary>
         public static bool Equivalent<T>(this T self, T other, Func<T, T, bool> same) where T : class
         {
@@ -22,17 +22,37 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
             }
             var identity = new HashSet<string>(typeof(T).GetProperties().Select(p => p.Name));
             return ReadableProperties(self).Where(p => !identity.Contains(p.Name))
-                .All(p => SameValue(p.GetValue(self), p.GetValue(other), (x, y) => x is T tx && y is T ty ? same(tx, ty) : Equals(x, y)));
+                .All(p => SameValue(p.GetValue(self), p.GetValue(other), (x, y) => x is T tx && y is T ty ? same(tx, ty) && tx.Equivalent(ty, same) : Equals(x, y)));
         }
 
         /// <summary>
         /// The public properties whose values differ between the two objects; items of collections are
-        /// compared by <paramref name="key"/>, in any order.
+        /// compared by <paramref name="key"/>, in any order. A nested object of type <typeparamref name="T"/>, and
+        /// each item of type T that the other collection holds under the same key, gives its own differing
+        /// properties in place of the property that holds it.
         /// </summary>
         public static IEnumerable<PropertyInfo> Difference<T>(this T self, T other, Func<object, int> key) where T : class
         {
-            return ReadableProperties(self).Where(p => other == null ||
-                !SameValue(p.GetValue(self), p.GetValue(other), Equals, key)).ToList();
+            return ReadableProperties(self).SelectMany(p => other == null ? new[] { p } :
+                Differing<T>(p, p.GetValue(self), p.GetValue(other), key)).ToList();
+        }
+
+        private static IEnumerable<PropertyInfo> Differing<T>(PropertyInfo property, object a, object b, Func<object, int> key) where T : class
+        {
+            if (a is T ta && b is T tb && a.GetType() == b.GetType())
+            {
+                return ta.Difference(tb, key);
+            }
+            if (!SameValue(a, b, Equals, key))
+            {
+                return new[] { property };
+            }
+            if (!(a is IEnumerable items) || a is string)
+            {
+                return Enumerable.Empty<PropertyInfo>();
+            }
+            var others = ((IEnumerable)b).OfType<T>().ToList();
+            return items.OfType<T>().SelectMany(x => others.Where(y => key(y) == key(x)).Take(1).SelectMany(y => Differing<T>(property, x, y, key)));
         }
 
         private static IEnumerable<PropertyInfo> ReadableProperties(object o)

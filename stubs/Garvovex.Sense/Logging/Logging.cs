@@ -137,6 +137,10 @@ namespace Garvovex.Sense.Logging
         {
             if (level == QSLogLevel.Off || level > LevelOf(facility)) return;
             var columns = _configuration?.AdditionalColumns?.Where(c => c.Item1 == facility).SelectMany(c => c.Item2) ?? Enumerable.Empty<string>();
+            if ((_configuration as DefaultLoggingConfiguration)?.AdditionalColumnsLogDataMapping?.Map.TryGetValue(facility, out var mapped) == true && mapped is LogData template)
+            {
+                columns = columns.Concat(template.Columns);
+            }
             var line = new StringBuilder();
             line.Append(DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)).Append('\t')
                 .Append(level.ToString().ToUpperInvariant()).Append('\t').Append(logger).Append('\t')
@@ -449,6 +453,9 @@ namespace Garvovex.Sense.Common.Logging
             get => _values.TryGetValue(column, out var v) ? v : null;
             set => _values[column] = value;
         }
+
+        /// <summary>The columns this log data has, in the order they were named.</summary>
+        internal IEnumerable<string> Columns => _values.Keys;
     }
 
     public class LogDataFacilityMapping

@@ -195,7 +195,7 @@ namespace Garvovex.Sense.Common.Logging
 
     public class LogEntityManager : ILogEntityManager
     {
-        private static readonly Regex CurrentFile = new Regex(@"^\w+\.txt$", RegexOptions.IgnoreCase);
+        private static readonly Regex CurrentFile = new Regex(@"^\w+(?<!_\d{8}T\d{9})\.txt$", RegexOptions.IgnoreCase);
         private readonly ILogEntityManagerWorker _worker;
         private readonly IQSLog _log;
         private readonly string _folder;

@@ -11,7 +11,8 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
         Unknown,
         RootPath,
         Hub,
-        HubApp,
+        /// <summary>The hub's own engine connections: the same subpath as Hub.</summary>
+        HubApp = Hub,
         Sense,
         Garvovex,
         Resources,
@@ -61,7 +62,6 @@ namespace Garvovex.Sense.Communication.Communication.Proxy
         public static readonly IReadOnlyDictionary<ProxySubpath, ProxySubpathInfo> Map = new Dictionary<ProxySubpath, ProxySubpathInfo>
         {
             [ProxySubpath.Hub] = new ProxySubpathInfo("hub", ProxyRouteType.Engine, ProxyRouteType.Engine),
-            [ProxySubpath.HubApp] = new ProxySubpathInfo("hubapp", ProxyRouteType.EngineData, ProxyRouteType.EngineData),
             [ProxySubpath.Sense] = new ProxySubpathInfo("sense", ProxyRouteType.Engine, ProxyRouteType.Resource),
             [ProxySubpath.Garvovex] = new ProxySubpathInfo("garvovex", ProxyRouteType.Engine, ProxyRouteType.Resource),
             [ProxySubpath.Resources] = new ProxySubpathInfo("resources", ProxyRouteType.Engine, ProxyRouteType.Engine),
