@@ -357,6 +357,11 @@ namespace Proxy.Tests
             GrantAsTheLicenceStepWould(session);
             using (var socket = OpenWebSocket("ws://localhost:8080/hub/ws", cookie["Cookie"]))
             {
+                // The proxy joins the socket to the session after it has passed on the engine's handshake answer;
+                // its own first message, ahead of the engine's first one, comes once it has.
+                socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes("hello engine")), WebSocketMessageType.Text, true, CancellationToken.None).Wait(20000);
+                Assert.Contains("fwd5", Receive(socket));
+                Assert.Equal("hello engine", Receive(socket));
                 Assert.Equal(204, Send("DELETE", Http + "/qps/user", cookie).Status);
                 Assert.Contains("Logout", Receive(socket));
             }

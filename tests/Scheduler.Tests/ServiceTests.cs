@@ -38,6 +38,7 @@ namespace Scheduler.Tests
         public void UnderMonoServiceOnStartRunsTheSchedulerAndSigtermStopsIt()
         {
             var lockFile = Path.Combine(_data, "scheduler.lock");
+            var logFile = Path.Combine(_data, "Log", "Scheduler", "SchedulerManager.txt");
             using (var repository = StartRepository())
             {
                 var daemon = 0;
@@ -48,6 +49,8 @@ namespace Scheduler.Tests
                     WaitFor(() => SchedulerFixture.Call("GET", 5252, "/monitor/slaves").Body.Contains("\"isAlive\":true"));
                     Assert.Equal(200, SchedulerFixture.Call("GET", 5050, "/qss/health").Status);
                     Assert.Contains("# of running engines", SchedulerFixture.Call("GET", 5252, "/monitor/metrics").Body);
+                    // The master activates on its own, after the slave and the monitor answer.
+                    WaitFor(() => File.ReadAllText(logFile).Contains("Successfully transitioned master into state Active."));
                 }
                 finally
                 {
@@ -64,7 +67,7 @@ namespace Scheduler.Tests
                     }
                 }
             }
-            var log = File.ReadAllText(Path.Combine(_data, "Log", "Scheduler", "SchedulerManager.txt"));
+            var log = File.ReadAllText(logFile);
             Assert.Contains("Successfully transitioned master into state Active.", log);
             Assert.Contains("Engine stopped. Scheduler stopped.", log);
         }
