@@ -55,7 +55,7 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
         public void Dispose()
         {
-            Entry.Dispose();
+            LDAPSearcher.DisposeConnected(Entry);
         }
     }
 }

@@ -38,14 +38,21 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
         public void Dispose()
         {
+            DisposeConnected(_searcher);
+        }
+
+        /// <summary>
+        /// Mono's LDAP library can race its own reader thread while disconnecting the connection of a
+        /// search or an entry; the work on it is complete by then.
+        /// </summary>
+        internal static void DisposeConnected(IDisposable searcherOrEntry)
+        {
             try
             {
-                _searcher.Dispose();
+                searcherOrEntry.Dispose();
             }
             catch (NullReferenceException)
             {
-                // Mono's LDAP library can race its own reader thread while disconnecting the search's
-                // connection; the search is complete by then.
             }
         }
     }
