@@ -20,7 +20,8 @@ namespace Scheduler.Tests
             _master = master;
         }
 
-        private static (int Status, string Body) Master(string method, string path) => MasterFixture.Call(method, "https://localhost:5050/qss/" + path);
+        private static (int Status, string Body) Master(string method, string path, int timeout = 30000) =>
+            MasterFixture.Call(method, "https://localhost:5050/qss/" + path, timeout: timeout);
 
         private static string[] Messages(JObject result) => result["details"].Select(d => (string)d["message"]).ToArray();
 
@@ -40,10 +41,11 @@ namespace Scheduler.Tests
         {
             var unknown = Guid.NewGuid();
 
-            Assert.Equal(404, Master("POST", $"task/{unknown}/start/synchronous?userinfo={Admin}").Status);
+            // The master looks the id up in the repository, retrying a failed access every 10 s.
+            Assert.Equal(404, Master("POST", $"task/{unknown}/start/synchronous?userinfo={Admin}", 120000).Status);
             Assert.Equal(204, Master("POST", $"task/{unknown}/start?userinfo={Admin}").Status);
 
-            MasterFixture.WaitFor(() => _master.Log("SchedulerManager").Contains($"Received start for unknown task(id) '{unknown}'"), "The unknown start was not logged", 30);
+            MasterFixture.WaitFor(() => _master.Log("SchedulerManager").Contains($"Received start for unknown task(id) '{unknown}'"), "The unknown start was not logged", 120);
             var task = _master.AddProgramTask("after unknown", "/bin/sleep", "1");
             Assert.NotEqual(Guid.Empty, JToken.Parse(Master("POST", $"task/{task}/start/synchronous?userinfo={Admin}").Body).ToObject<Guid>());
             _master.WaitForResults(task, r => (int)r["status"] == FinishedSuccess);
