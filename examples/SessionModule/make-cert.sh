@@ -11,15 +11,23 @@ password=sessionmodule
 mkdir -p "$dir"
 cd "$dir"
 
-# A certificate already made in DIR is put in the stores again rather than replaced.
-if [ ! -f cert.pfx ]; then
+# Mono's HttpListener joins the bound certificate to its key with CopyWithPrivateKey, which leaves out the key of
+# about one in twenty-five that openssl makes; the port then drops every connection.
+usable() {
+  x=System.Security.Cryptography.X509Certificates
+  csharp -e "var c = new $x.X509Certificate2(\"cert.pfx\", \"$password\", $x.X509KeyStorageFlags.Exportable);
+    if (!$x.RSACertificateExtensions.CopyWithPrivateKey(new $x.X509Certificate2(c.RawData), $x.RSACertificateExtensions.GetRSAPrivateKey(c)).HasPrivateKey) System.Environment.Exit(1);"
+}
+
+# A certificate already made in DIR is put in the stores again rather than replaced, unless its key is of no use.
+while [ ! -f cert.pfx ] || ! usable; do
   name=$(csharp -e 'print(System.Net.Dns.GetHostEntry(new System.Uri("http://localhost").DnsSafeHost).HostName)')
   openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=$name" -keyout key.pem -out cert.pem 2>/dev/null
   openssl x509 -in cert.pem -outform DER -out cert.cer
   # Mono reads PKCS#12 only with the old encryption.
   openssl pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout "pass:$password" \
     -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
-fi
+done
 
 certmgr -add -c -m My cert.cer >/dev/null
 certmgr -importKey -c -m -p "$password" My cert.pfx >/dev/null

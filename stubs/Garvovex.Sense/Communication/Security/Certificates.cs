@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 
 namespace Garvovex.Sense.Communication.Security
 {
@@ -32,10 +33,14 @@ namespace Garvovex.Sense.Communication.Security
                 try
                 {
                     var password = Guid.NewGuid().ToString("N");
-                    Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost " +
-                        "-addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout key.pem -out cert.pem", work);
-                    Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:" + password +
-                        " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", work);
+                    do
+                    {
+                        Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost " +
+                            "-addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout key.pem -out cert.pem", work);
+                        Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:" + password +
+                            " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", work);
+                    }
+                    while (!HttpListenerCanUse(Path.Combine(work, "cert.pfx"), password));
                     Run("httpcfg", "-add -port " + port.ToString(CultureInfo.InvariantCulture) + " -p12 cert.pfx -pwd " + password, work);
                 }
                 finally
@@ -43,6 +48,17 @@ namespace Garvovex.Sense.Communication.Security
                     Directory.Delete(work, true);
                 }
             }
+        }
+
+        /// <summary>
+        /// Mono's HttpListener joins a bound certificate to its key with CopyWithPrivateKey, which leaves out the key
+        /// of about one in twenty-five that openssl makes; the port then drops every connection. True when this
+        /// certificate's key is kept.
+        /// </summary>
+        private static bool HttpListenerCanUse(string pfx, string password)
+        {
+            var certificate = new X509Certificate2(pfx, password, X509KeyStorageFlags.Exportable);
+            return new X509Certificate2(certificate.RawData).CopyWithPrivateKey(certificate.GetRSAPrivateKey()).HasPrivateKey;
         }
 
         private static void Run(string program, string arguments, string folder)
