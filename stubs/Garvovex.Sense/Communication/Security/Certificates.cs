@@ -33,14 +33,7 @@ namespace Garvovex.Sense.Communication.Security
                 try
                 {
                     var password = Guid.NewGuid().ToString("N");
-                    do
-                    {
-                        Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost " +
-                            "-addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout key.pem -out cert.pem", work);
-                        Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:" + password +
-                            " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", work);
-                    }
-                    while (!HttpListenerCanUse(Path.Combine(work, "cert.pfx"), password));
+                    MakeCertificate(work, "cert", password);
                     Run("httpcfg", "-add -port " + port.ToString(CultureInfo.InvariantCulture) + " -p12 cert.pfx -pwd " + password, work);
                 }
                 finally
@@ -51,14 +44,23 @@ namespace Garvovex.Sense.Communication.Security
         }
 
         /// <summary>
-        /// Mono's HttpListener joins a bound certificate to its key with CopyWithPrivateKey, which leaves out the key
-        /// of about one in twenty-five that openssl makes; the port then drops every connection. True when this
-        /// certificate's key is kept.
+        /// Makes a self-signed certificate for localhost in FOLDER as NAME.pem, its key as NAME.key and both as NAME.pfx
+        /// (PKCS#12 with the old encryption Mono reads). Mono's HttpListener joins a bound certificate to its key with
+        /// CopyWithPrivateKey, which leaves out the key of about one in twenty-five that openssl makes, and the port
+        /// then drops every connection: such a key is made again.
         /// </summary>
-        private static bool HttpListenerCanUse(string pfx, string password)
+        private static void MakeCertificate(string folder, string name, string password)
         {
-            var certificate = new X509Certificate2(pfx, password, X509KeyStorageFlags.Exportable);
-            return new X509Certificate2(certificate.RawData).CopyWithPrivateKey(certificate.GetRSAPrivateKey()).HasPrivateKey;
+            X509Certificate2 certificate;
+            do
+            {
+                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost " +
+                    "-addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout " + name + ".key -out " + name + ".pem", folder);
+                Run("openssl", "pkcs12 -export -in " + name + ".pem -inkey " + name + ".key -out " + name + ".pfx -passout pass:" + password +
+                    " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", folder);
+                certificate = new X509Certificate2(Path.Combine(folder, name + ".pfx"), password, X509KeyStorageFlags.Exportable);
+            }
+            while (!new X509Certificate2(certificate.RawData).CopyWithPrivateKey(certificate.GetRSAPrivateKey()).HasPrivateKey);
         }
 
         private static void Run(string program, string arguments, string folder)

@@ -64,14 +64,7 @@ namespace Garvovex.Sense.Communication.Security
                 if (!File.Exists(pfx) || !File.Exists(pwd))
                 {
                     var password = Guid.NewGuid().ToString("N");
-                    do
-                    {
-                        Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost " +
-                            "-addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout service.key -out service.pem", CertificateFolder);
-                        Run("openssl", "pkcs12 -export -in service.pem -inkey service.key -out " + ServiceFile + " -passout pass:" + password +
-                            " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1", CertificateFolder);
-                    }
-                    while (!HttpListenerCanUse(pfx, password));
+                    MakeCertificate(CertificateFolder, Path.GetFileNameWithoutExtension(ServiceFile), password);
                     File.WriteAllText(pwd, password);
                     File.Delete(Path.Combine(CertificateFolder, "service.key"));
                 }
