@@ -116,7 +116,8 @@ namespace Proxy.Tests
                 ("f5", "lbm", new JObject { ["loadBalancingModuleBaseUri"] = LoadBalancingModule }),
                 ("f6", "sm", new JObject { ["sessionModuleBaseUri"] = SessionModule }),
                 ("f7", "short", new JObject { ["sessionInactivityTimeout"] = 1 }),
-                ("f8", "changed", new JObject())
+                ("f8", "changed", new JObject()),
+                ("f9", "nodes", new JObject())
             };
             foreach (var (id, prefix, settings) in added)
             {
@@ -289,6 +290,24 @@ namespace Proxy.Tests
 
             // The repository notifies the proxy, which polls its settings again.
             WaitFor(() => Send("GET", Http + "/changed/hub/").Cookie("X-Fwd-Renamed-HTTP") != null, "The changed virtual proxy was not applied");
+        }
+
+        [Fact]
+        public void ALoadBalancingNodeChangeIsAppliedInPlaceAndASessionOpenedBeforeItStays()
+        {
+            var session = Send("GET", Http + "/nodes/hub/?garvovexTicket=" + Ticket("fwd6", "/nodes")).Cookie("X-Fwd-Session-nodes-HTTP");
+            var settings = _proxy.Resolve<IProxyConfiguration>();
+            var before = settings.ProxySettings.ProxyService.Settings.VirtualProxies.Single(vp => vp.Prefix == "nodes");
+            var virtualProxy = JObject.Parse(Call("GET", Repository + "/virtualproxyconfig/b0000000-0000-4000-8000-0000000000f9").Body);
+            virtualProxy["loadBalancingServerNodes"] = new JArray();
+
+            Assert.Equal(200, Call("PUT", Repository + "/virtualproxyconfig/" + virtualProxy["id"], virtualProxy.ToString()).Status);
+
+            WaitFor(() => !settings.ProxySettings.ProxyService.Settings.VirtualProxies.Single(vp => vp.Prefix == "nodes").LoadBalancingServerNodes.Any(),
+                "The load balancing node change was not applied");
+            // Applied to the virtual proxy the proxy already had, not by a restart with new settings.
+            Assert.Same(before, settings.ProxySettings.ProxyService.Settings.VirtualProxies.Single(vp => vp.Prefix == "nodes"));
+            Assert.Contains(session, Call("GET", QpsApi + "/nodes/session/" + session).Body);
         }
 
         [Fact]

@@ -26,14 +26,15 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
         }
 
         /// <summary>
-        /// The public properties whose values differ between the two objects; items of collections are
-        /// compared by <paramref name="key"/>, in any order. A nested object of type <typeparamref name="T"/>, and
-        /// each item of type T that the other collection holds under the same key, gives its own differing
-        /// properties in place of the property that holds it.
+        /// The public properties whose values differ between the two objects, but those that <typeparamref name="T"/>
+        /// itself declares; items of collections are compared by <paramref name="key"/>, in any order. A nested
+        /// object of type T, and each item of type T that the other collection holds under the same key, gives its
+        /// own differing properties in place of the property that holds it.
         /// </summary>
         public static IEnumerable<PropertyInfo> Difference<T>(this T self, T other, Func<object, int> key) where T : class
         {
-            return ReadableProperties(self).SelectMany(p => other == null ? new[] { p } :
+            var identity = new HashSet<string>(typeof(T).GetProperties().Select(p => p.Name));
+            return ReadableProperties(self).Where(p => !identity.Contains(p.Name)).SelectMany(p => other == null ? new[] { p } :
                 Differing<T>(p, p.GetValue(self), p.GetValue(other), key)).ToList();
         }
 
