@@ -20,8 +20,7 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
             {
                 return false;
             }
-            var identity = new HashSet<string>(typeof(T).GetProperties().Select(p => p.Name));
-            return ReadableProperties(self).Where(p => !identity.Contains(p.Name))
+            return ComparedProperties<T>(self)
                 .All(p => SameValue(p.GetValue(self), p.GetValue(other), (x, y) => x is T tx && y is T ty ? same(tx, ty) && tx.Equivalent(ty, same) : Equals(x, y)));
         }
 
@@ -33,8 +32,7 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
         /// </summary>
         public static IEnumerable<PropertyInfo> Difference<T>(this T self, T other, Func<object, int> key) where T : class
         {
-            var identity = new HashSet<string>(typeof(T).GetProperties().Select(p => p.Name));
-            return ReadableProperties(self).Where(p => !identity.Contains(p.Name)).SelectMany(p => other == null ? new[] { p } :
+            return ComparedProperties<T>(self).SelectMany(p => other == null ? new[] { p } :
                 Differing<T>(p, p.GetValue(self), p.GetValue(other), key)).ToList();
         }
 
@@ -56,10 +54,12 @@ namespace Garvovex.Sense.ExtendedFramework.Extensions
             return items.OfType<T>().SelectMany(x => others.Where(y => key(y) == key(x)).Take(1).SelectMany(y => Differing<T>(property, x, y, key)));
         }
 
-        private static IEnumerable<PropertyInfo> ReadableProperties(object o)
+        /// <summary>The readable public properties of the object, but those that <typeparamref name="T"/> itself declares.</summary>
+        private static IEnumerable<PropertyInfo> ComparedProperties<T>(object o)
         {
+            var identity = new HashSet<string>(typeof(T).GetProperties().Select(p => p.Name));
             return o.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
-                .Where(p => p.CanRead && p.GetIndexParameters().Length == 0);
+                .Where(p => p.CanRead && p.GetIndexParameters().Length == 0 && !identity.Contains(p.Name));
         }
 
         private static bool SameValue(object a, object b, Func<object, object, bool> same, Func<object, int> key = null)
