@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
+using System.Linq;
 using Newtonsoft.Json.Linq;
+using Proxy.Domain.Model;
+using Proxy.Notification;
 using Proxy.Settings;
 using Xunit;
 using static Proxy.Tests.ProxyFixture;
@@ -77,6 +81,36 @@ namespace Proxy.Tests
         {
             Assert.Equal(204, Call("POST", QpsApi + "/notified", "[{\"ChangeType\":2,\"ObjectType\":\"MimeType\",\"ObjectID\":\"b0000000-0000-4000-8000-000000000021\"}]").Status);
             Assert.Equal(204, Call("POST", QpsApi + "/error", "{\"UserDirectory\":\"DIR\",\"UserId\":\"anna\",\"Message\":\"module failed\"}").Status);
+        }
+
+        [Fact]
+        public void AfterSettingsUpdatesOneChangeIsNotifiedOnce()
+        {
+            const string repository = "https://localhost:4242/qrs";
+            var settings = _proxy.Resolve<IProxyConfiguration>();
+            var notified = new ConcurrentQueue<Guid>();
+            EventHandler<NotificationEventArgs> taken = (sender, e) => notified.Enqueue(e.ChangeInfo.ObjectID);
+            _proxy.Resolve<IQrsNotifier>().NotificationEvent += taken;
+            try
+            {
+                var proxyService = JObject.Parse(Call("GET", repository + "/proxyservice/local").Body);
+                foreach (var level in new[] { LogVerbosityServiceEnum.Warning, LogVerbosityServiceEnum.Info })
+                {
+                    proxyService["settings"]["logVerbosity"]["logVerbosityAudit"] = (int)level;
+                    Assert.Equal(200, Call("PUT", repository + "/proxyservice/" + proxyService["id"], proxyService.ToString()).Status);
+                    WaitFor(() => settings.ProxySettings.ProxyService.Settings.LogVerbosity.LogVerbosityAudit == level, "The settings update was not applied");
+                }
+
+                // The repository notifies in order: once the mime type change is in, so is every notification of the updates.
+                var mimeType = Call("GET", repository + "/mimetype/b0000000-0000-4000-8000-000000000023").Body;
+                Assert.Equal(200, Call("PUT", repository + "/mimetype/b0000000-0000-4000-8000-000000000023", mimeType).Status);
+                WaitFor(() => notified.Contains(Guid.Parse("b0000000-0000-4000-8000-000000000023")), "The mime type change was not notified");
+                Assert.Equal(2, notified.Count(id => id == Guid.Parse((string)proxyService["id"])));
+            }
+            finally
+            {
+                _proxy.Resolve<IQrsNotifier>().NotificationEvent -= taken;
+            }
         }
 
         [Fact]

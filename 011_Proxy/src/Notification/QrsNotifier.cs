@@ -29,6 +29,7 @@ namespace Proxy.Notification
 
         private readonly object _lock = new object();
         private readonly List<string> _handles = new List<string>();
+        private string _endpoint;
         private readonly IProxyEnvironment _environment;
         private readonly IProxyConfiguration _proxyConfiguration;
         private readonly IQSLog _systemLog;
@@ -61,11 +62,15 @@ namespace Proxy.Notification
         {
             var endpoint = string.Format(CultureInfo.InvariantCulture, "https://{0}:{1}/{2}/notified",
                 _environment.HostName, _proxyConfiguration.ProxySettings.ProxyService.Settings.RestListenPort, _environment.ProxyRestRoot);
+            // A registration lasts: the same endpoint is registered once, another one takes the old one's place.
+            lock (_lock) if (endpoint == _endpoint) return;
+            UnregisterAllNotifications();
             foreach (var type in _types)
             {
                 var handle = _environment.LocalQrsRestClient.RegisterNotificationEndpoint(type, endpoint);
                 lock (_lock) _handles.Add(handle.value.ToString());
             }
+            lock (_lock) _endpoint = endpoint;
             _systemLog.Info("Registered for repository notifications at " + endpoint);
         }
 
@@ -76,6 +81,7 @@ namespace Proxy.Notification
             {
                 handles = _handles.ToArray();
                 _handles.Clear();
+                _endpoint = null;
             }
 
             foreach (var handle in handles)
