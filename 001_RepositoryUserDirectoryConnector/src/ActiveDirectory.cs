@@ -144,6 +144,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                     if (netbiosName == null)
                     {
                         Log(LogType.WARN, "No netbiosname found!");
+                        throw new UdcException(() => Localization.QRS.repository_userdirectoryconnectors_ldap_ldaproot_error_setting_up_connection);
                     }
                 }
                 catch (Exception exc)
@@ -154,8 +155,8 @@ namespace Repository.UserDirectoryConnectors.LDAP
                     throw;
                 }
 
-                // A null result, meaning no partition matched the domain suffix, yields no root at
-                // all rather than a root without a domain qualifier.
+                // When no partition matched the domain suffix, an exception was already thrown
+                // above, so a root is always returned here with its domain qualifier.
                 return netbiosName == null ? null : new LDAPRoot(engine, netbiosName, this);
             }
             catch (Exception rex)
