@@ -106,8 +106,8 @@ namespace Repository.UserDirectoryConnectors.LDAP
                     GetUdc("Custom Attributes", AttributesCategory, cultureInfo => cultureInfo.Localize(() => QRS.repository_userdirectoryconnectors_advancedldap_customattributes_setting))
                 },
             };
-            // The node attribute name is read once at construction. Later changes to the "node"
-            // setting do not affect the generated queries.
+            // The node attribute name is read at construction and read again at the start of
+            // each sync, so later changes to the "node" setting affect the generated queries.
             UserNodeType = _settings["node"];
             Log(LogType.InfoLog, "AdvancedLDAP: Settings initiated");
         }
@@ -129,6 +129,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             try
             {
                 Log(LogType.InfoLog, "AdvancedLDAP:SyncUsers start : " + _settings["host"].Value);
+                UserNodeType = _settings["node"];
                 // bool.Parse throws on anything other than "true" or "false". The setting is
                 // non-optional and defaults to "false".
                 bool optimizedMode = bool.Parse(_settings["useOptimizedQuery"].Value);
@@ -347,9 +348,13 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
 
             string query;
-            // The filter is used as entered, without stripping outer parentheses, so a value like
-            // "(x=y)" is wrapped a second time.
-            var filterIsEmpty = String.IsNullOrWhiteSpace(_settings["filter"]);
+            // One outer pair of parentheses is stripped so the filter can be rewrapped uniformly.
+            string filter = _settings["filter"];
+            if (filter.StartsWith("(") && filter.EndsWith(")"))
+            {
+                filter = filter.Substring(1, filter.Length - 2);
+            }
+            var filterIsEmpty = String.IsNullOrWhiteSpace(filter);
 
             if (filterIsEmpty && !filterOnUsers)
             {
@@ -357,7 +362,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
             else
             {
-                var mainQuery = filterIsEmpty ? "" : "(" + _settings["filter"] + ")";
+                var mainQuery = filterIsEmpty ? "" : "(" + filter + ")";
                 query = "(&" + userIdClause + mainQuery + ")" + groupClause;
             }
 

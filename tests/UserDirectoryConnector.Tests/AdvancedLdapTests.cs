@@ -22,7 +22,7 @@ namespace UserDirectoryConnector.Tests
             _slapd = slapd;
         }
 
-        private AdvancedLDAP Connector(bool optimized, string password = SlapdFixture.AdminPassword, string flags = "")
+        private AdvancedLDAP Connector(bool optimized, string password = SlapdFixture.AdminPassword, string flags = "", string filter = "")
         {
             var connector = new AdvancedLDAP();
             SlapdFixture.Configure(connector, new Dictionary<string, string>
@@ -36,7 +36,8 @@ namespace UserDirectoryConnector.Tests
                 { "Attribute name of account", "uid" },
                 { "Attribute name of display name", "cn" },
                 { "Use optimized query", optimized ? "true" : "false" },
-                { "Flags", flags }
+                { "Flags", flags },
+                { "LDAP Filter", filter }
             });
             connector.Setup((type, message) => { });
             return connector;
@@ -68,6 +69,18 @@ namespace UserDirectoryConnector.Tests
                 IList<UdcEntity> entities = connector.SyncUsers("alice");
 
                 Assert.Equal(new[] { Alice, Developers, Engineering }, entities.Select(e => e.ExternalId));
+            }
+        }
+
+        [Fact]
+        public void AdvancedLdapFullQueryTakesAFilterWrittenInParentheses()
+        {
+            using (AdvancedLDAP connector = Connector(optimized: false, filter: "(uid=alice)"))
+            {
+                IList<UdcEntity> entities = connector.SyncUsers();
+
+                Assert.Equal(new[] { Alice }, entities.Where(e => e.IsUser).Select(e => e.ExternalId));
+                Assert.Equal(3, entities.Count(e => !e.IsUser));
             }
         }
 
