@@ -112,9 +112,8 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 "objectClass",
                 true
                 );
-            // UserNodeType is a plain string copied from NodeType's value at construction. Later
-            // changes to NodeType do not reach the user part of the queries.
-            UserNodeType = NodeType;
+            // UserNodeType is set only where a connector fixes the user part's attribute
+            // (ActiveDirectory); otherwise the queries read NodeType's current value.
             NodeTypeGroup = new UdcSetting(
                 "Attribute value of node type identifying a group",
                 NodeAttributeCategory,
@@ -335,7 +334,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 throw new UdcException(new UdcLocalizedResource(() => QRS.repository_userdirectoryconnectors_ldap_genericldap_user_attribute_is_empty, UserDirectoryName));
             }
 
-            string nodeTypePartialString = "(" + UserNodeType + "=" + NodeTypeUser + ")";
+            string nodeTypePartialString = "(" + (UserNodeType ?? NodeType) + "=" + NodeTypeUser + ")";
             bool hasFilter = toFilterOn != null && toFilterOn.Length > 0;
             if (hasFilter)
             {
@@ -421,7 +420,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 throw new UdcException(new UdcLocalizedResource(() => QRS.repository_userdirectoryconnectors_ldap_genericldap_user_attribute_is_empty, UserDirectoryName));
             }
 
-            string userWilcardPartialString = "(" + UserNodeType + "=" + NodeTypeUser + ")";
+            string userWilcardPartialString = "(" + (UserNodeType ?? NodeType) + "=" + NodeTypeUser + ")";
             bool hasFilter = usersToFilterOn != null && usersToFilterOn.Length > 0;
             if (hasFilter)
             {
@@ -439,17 +438,21 @@ namespace Repository.UserDirectoryConnectors.LDAP
             string userWithGroupWildcardString;
 
 
-            // The generic path uses the raw Filter value without stripping outer parentheses,
-            // unlike the optimized path, so an already-parenthesised filter ends up
-            // double-wrapped.
-            bool connectorFilterIsNull = string.IsNullOrWhiteSpace(Filter);
+            // As in the optimized path, a single outer pair of parentheses is stripped so the
+            // filter is wrapped exactly once below.
+            string connectorFilter = (string)Filter;
+            if (connectorFilter != null && connectorFilter.StartsWith("(") && connectorFilter.EndsWith(")"))
+            {
+                connectorFilter = connectorFilter.Substring(1, connectorFilter.Length - 2);
+            }
+            bool connectorFilterIsNull = string.IsNullOrWhiteSpace(connectorFilter);
             if (connectorFilterIsNull && !hasFilter)
             {
                 userWithGroupWildcardString = userWilcardPartialString + groupsWilcardRequest;
             }
             else
             {
-                string connectorFilterString = connectorFilterIsNull ? "" : "(" + (string)Filter + ")";
+                string connectorFilterString = connectorFilterIsNull ? "" : "(" + connectorFilter + ")";
                 // Only the user part is restricted by the connector filter and the account list.
                 // Groups are appended outside the AND and are therefore all returned.
                 userWithGroupWildcardString = "(&" + userWilcardPartialString + connectorFilterString + ")" + groupsWilcardRequest;

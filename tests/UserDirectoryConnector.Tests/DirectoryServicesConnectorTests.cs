@@ -28,7 +28,7 @@ namespace UserDirectoryConnector.Tests
 
         private string Url => "ldap://127.0.0.1:" + _slapd.Port + "/" + SlapdFixture.BaseDn;
 
-        private GenericLDAP GenericLdap(bool optimized, string password = SlapdFixture.AdminPassword)
+        private GenericLDAP GenericLdap(bool optimized, string password = SlapdFixture.AdminPassword, string filter = "")
         {
             var connector = new GenericLDAP();
             SlapdFixture.Configure(connector, new Dictionary<string, string>
@@ -40,7 +40,8 @@ namespace UserDirectoryConnector.Tests
                 { "Attribute name of account", "uid" },
                 { "Attribute name of display name", "cn" },
                 { "Attribute value of node type identifying a group", "groupOfNames" },
-                { "Use optimized query", optimized ? "true" : "false" }
+                { "Use optimized query", optimized ? "true" : "false" },
+                { "LDAP Filter", filter }
             });
             return connector;
         }
@@ -63,6 +64,20 @@ namespace UserDirectoryConnector.Tests
                 Assert.Equal(new[] { "alice@example.com" }, SlapdFixture.Values(alice, "Email"));
                 Assert.Equal(new[] { Developers }, SlapdFixture.Values(alice, "GroupMembership"));
                 Assert.Equal(new[] { Developers, Testers }, SlapdFixture.Values(SlapdFixture.Entity(entities, Engineering), "GroupMember"));
+            }
+        }
+
+        [Fact]
+        public void GenericLdapFullQueryTakesAFilterWrittenInParentheses()
+        {
+            using (GenericLDAP connector = GenericLdap(optimized: false, filter: "(uid=alice)"))
+            {
+                connector.Setup((type, message) => { });
+
+                IList<UdcEntity> entities = connector.SyncUsers();
+
+                Assert.Equal(new[] { Alice }, entities.Where(e => e.IsUser).Select(e => e.ExternalId));
+                Assert.Equal(3, entities.Count(e => !e.IsUser));
             }
         }
 
