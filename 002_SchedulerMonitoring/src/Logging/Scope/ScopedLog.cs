@@ -68,8 +68,7 @@ namespace Scheduler.Monitoring.Logging.Scope
         /// </summary>
         public void Debug(string message, params object[] parameters)
         {
-            message = string.Format(CultureInfo.InvariantCulture, message, parameters);
-            Extend(logData => _log.Debug(logData, Format(message)));
+            Extend(logData => _log.Debug(logData, Format(string.Format(CultureInfo.InvariantCulture, message, parameters))));
         }
 
         public void Info(object message)
@@ -105,8 +104,7 @@ namespace Scheduler.Monitoring.Logging.Scope
 
         public void Warn(string message, params object[] parameters)
         {
-            message = string.Format(CultureInfo.InvariantCulture, message, parameters);
-            Extend(logData => _log.Warn(logData, Format(message)));
+            Extend(logData => _log.Warn(logData, Format(string.Format(CultureInfo.InvariantCulture, message, parameters))));
         }
 
         public void Error(object message)
@@ -121,8 +119,7 @@ namespace Scheduler.Monitoring.Logging.Scope
 
         public void Error(string message, params object[] parameters)
         {
-            message = string.Format(CultureInfo.InvariantCulture, message, parameters);
-            Extend(logData => _log.Error(logData, Format(message)));
+            Extend(logData => _log.Error(logData, Format(string.Format(CultureInfo.InvariantCulture, message, parameters))));
         }
 
         public void Fatal(object message)
@@ -137,8 +134,7 @@ namespace Scheduler.Monitoring.Logging.Scope
 
         public void Fatal(string message, params object[] parameters)
         {
-            message = string.Format(CultureInfo.InvariantCulture, message, parameters);
-            Extend(logData => _log.Fatal(logData, Format(message)));
+            Extend(logData => _log.Fatal(logData, Format(string.Format(CultureInfo.InvariantCulture, message, parameters))));
         }
 
         public void TraceInfo(TraceLogFacility facility, string message, params object[] parameters)
