@@ -75,7 +75,8 @@ namespace Scheduler.Monitoring.Util
                 }
                 // Cancel runs off the lock so that token callbacks cannot re-enter this lock on
                 // the calling thread.
-                Task.Run(() => _pendingCancellation.Cancel());
+                var cancellation = _pendingCancellation;
+                Task.Run(() => cancellation.Cancel());
                 return WaitToTransition(_pendingTask, status);
             }
         }
