@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Garvovex.Sense.Logging;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -104,6 +107,43 @@ namespace Scheduler.Tests
             Assert.NotNull(slave["paths"]["/execution/{id}/start/{executionid}"]);
             Assert.Null(slave["schemes"]);
             Assert.Equal(404, SchedulerFixture.Call("GET", 5050, "/qss/about/openapi/nosuch").Status);
+        }
+
+        [Fact]
+        public void ASchedulerDisabledAndEnabledAgainTakesUpItsRolesAgain()
+        {
+            var folder = _scheduler.Resolve<IQSLogManager>().LogFilePath;
+            int Transitions(string role, string state) => Directory.GetFiles(folder, "*.txt").Sum(file =>
+            {
+                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                    return Regex.Matches(reader.ReadToEnd(), $"Successfully transitioned {role} into state {state}\\.").Count;
+            });
+            void Enable(bool enabled)
+            {
+                var node = RepositoryFixture.Uri + "/servernodeconfiguration/" + _scheduler.Repository.NodeId;
+                var settings = JObject.Parse(MasterFixture.Call("GET", node).Body);
+                settings["schedulerEnabled"] = enabled;
+                Assert.Equal(200, MasterFixture.Call("PUT", node, settings.ToString()).Status);
+                var change = new JArray(new JObject { ["changeType"] = 2, ["objectType"] = "ServerNodeConfiguration", ["objectID"] = _scheduler.Repository.NodeId });
+                Assert.Equal(204, SchedulerFixture.Call("POST", 5050, "/qss/notifier/notified", change.ToString()).Status);
+            }
+            void WaitFor(Func<bool> condition, int seconds)
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!condition() && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(200);
+                Assert.True(condition());
+            }
+
+            var slaveActive = Transitions("slave", "Active");
+            var masterActive = Transitions("master", "Active");
+            var slaveInactive = Transitions("slave", "Inactive");
+            Enable(false);
+            WaitFor(() => Transitions("slave", "Inactive") > slaveInactive, 30);
+            Enable(true);
+            WaitFor(() => Transitions("slave", "Active") > slaveActive, 30);
+            // A master that takes over waits 30 seconds first; then it sees the slave alive again.
+            WaitFor(() => Transitions("master", "Active") > masterActive, 90);
+            WaitFor(() => JArray.Parse(SchedulerFixture.Call("GET", 5252, "/monitor/slaves").Body).SingleOrDefault()?["isAlive"]?.Value<bool>() == true, 60);
         }
 
         [Fact]

@@ -183,8 +183,7 @@ namespace Scheduler.Application
             }
 
             // Disabling deactivates both roles whatever the type; the stored type is still
-            // updated, so re-enabling with the same type finds no type change and activates
-            // nothing.
+            // updated, and re-enabling activates the roles of the stored type.
             if (isEnabledUpdated && _enabled == false)
             {
                 var tasks = new List<Task>();
@@ -194,25 +193,33 @@ namespace Scheduler.Application
                 return;
             }
 
+            if (enabled == false)
+            {
+                return;
+            }
+
+            // When just re-enabled, no role was active before.
+            SchedulerServiceTypeEnum? oldActiveType = isEnabledUpdated ? null : oldServiceType;
+
             var workerThreads = new List<Task>();
-            if (isServiceTypeUpdated)
+            if (isServiceTypeUpdated || isEnabledUpdated)
             {
                 // Each role is switched only on a transition; for example Master to MasterAndSlave
                 // activates only the worker, and MasterAndSlave to Slave deactivates only the
                 // master.
-                if (!oldServiceType.IsMaster() && newServiceType.IsMaster())
+                if (!oldActiveType.IsMaster() && newServiceType.IsMaster())
                 {
                     workerThreads.Add(_master.Activate(startup));
                 }
-                if (oldServiceType.IsMaster() && !newServiceType.IsMaster())
+                if (oldActiveType.IsMaster() && !newServiceType.IsMaster())
                 {
                     workerThreads.Add(_master.Deactivate());
                 }
-                if (!oldServiceType.IsSlave() && newServiceType.IsSlave())
+                if (!oldActiveType.IsSlave() && newServiceType.IsSlave())
                 {
                     workerThreads.Add(_slave.Activate(startup));
                 }
-                if (oldServiceType.IsSlave() && !newServiceType.IsSlave())
+                if (oldActiveType.IsSlave() && !newServiceType.IsSlave())
                 {
                     workerThreads.Add(_slave.Deactivate());
                 }
