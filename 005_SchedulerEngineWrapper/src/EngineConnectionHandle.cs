@@ -78,8 +78,8 @@ namespace Scheduler.EngineWrapper
         {
             try
             {
-                // The reservation is returned only when a live SDK was disposed. A handle released
-                // from New or Queued never held one.
+                // The reservation is returned only when a live SDK was held, even if disposing it
+                // throws. A handle released from New or Queued never held one.
                 if (_info.ReleaseEngineConnection())
                 {
                     _manager.ReleaseReservation();
@@ -88,6 +88,7 @@ namespace Scheduler.EngineWrapper
             }
             catch (Exception e)
             {
+                _manager.ReleaseReservation();
                 _metrics.EngineStopped();
                 _log.System.Info(
                     string.Format(CultureInfo.InvariantCulture,
