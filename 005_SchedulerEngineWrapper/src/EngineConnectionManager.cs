@@ -206,9 +206,9 @@ namespace Scheduler.EngineWrapper
         private bool EngineUriValid(Uri engineUri)
         {
             Uri uri;
-            // Only the path is parsed as an absolute URI; a URI whose path is not absolute is
+            // The whole address is parsed as an absolute URI; a URI that is not absolute is
             // rejected.
-            return Uri.TryCreate(engineUri.AbsolutePath, UriKind.Absolute, out uri);
+            return Uri.TryCreate(engineUri.OriginalString, UriKind.Absolute, out uri);
         }
     }
 }
