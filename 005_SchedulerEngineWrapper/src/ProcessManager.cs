@@ -52,13 +52,14 @@ namespace Scheduler.EngineWrapper
 
         public void Unregister(Guid handle)
         {
-            // Returns quietly for an unknown or already removed handle.
-            if (!_processes.ContainsKey(handle))
-                return;
-
-            var process = _processes[handle];
+            Process process;
             lock (_processes)
             {
+                // Returns quietly for an unknown or already removed handle.
+                if (!_processes.ContainsKey(handle))
+                    return;
+
+                process = _processes[handle];
                 _log.System.Info($"Stopping process '{_processes[handle].StartInfo.FileName}' with PID:{_processes[handle].Id}".AsInvariant());
 
                 _processes.Remove(handle);
