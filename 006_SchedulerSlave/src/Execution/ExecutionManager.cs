@@ -170,9 +170,9 @@ namespace Scheduler.Slave.Execution
         {
             lock (_executors)
             {
-                // The query runs lazily after the lock is released, so enumerating it can race
-                // with Start and Finished.
-                return _executors.Select(t => t.SchedulerTask.Id);
+                // The query is copied inside the lock, so enumerating it does not race with Start
+                // and Finished.
+                return _executors.Select(t => t.SchedulerTask.Id).ToList();
             }
         }
 
@@ -180,7 +180,7 @@ namespace Scheduler.Slave.Execution
         {
             lock (_executors)
             {
-                return _executors.Select(t => t.ExecutionId);
+                return _executors.Select(t => t.ExecutionId).ToList();
             }
         }
 
