@@ -24,6 +24,7 @@ namespace Scheduler.Slave.Execution
     internal class Executor : IExecutor
     {
         private readonly ILogScope _log;
+        private readonly ExecutionContext _context;
 
         public ISchedulerTask SchedulerTask { get; }
         public Guid ExecutionId { get; }
@@ -40,7 +41,8 @@ namespace Scheduler.Slave.Execution
 
             // The context calls OnExecutionFinished back, so the manager removes this executor
             // whether the task ends in success or failure.
-            SchedulerTask.SetContext(new ExecutionContext(_log, masterManager, metrics, OnExecutionFinished, task, ExecutionId));
+            _context = new ExecutionContext(_log, masterManager, metrics, OnExecutionFinished, task, ExecutionId);
+            SchedulerTask.SetContext(_context);
         }
 
         public void OnExecutionFinished()
@@ -190,9 +192,9 @@ namespace Scheduler.Slave.Execution
             }
 
             _log.System.Info("Starting task");
-            // Execute runs off the caller's thread; its exceptions are logged here and not
+            // Execute runs off the caller's thread; its exceptions are logged here and
             // reported as task failures.
-            TaskUtil.Run(() => SchedulerTask.Execute()).Catch((Exception ex) => { _log.System.Warn("Execute for task failed with exception as follows", ex); }).FailOnFaulted();
+            TaskUtil.Run(() => SchedulerTask.Execute()).Catch((Exception ex) => { _log.System.Warn("Execute for task failed with exception as follows", ex); _context.OnTaskFailed(ex); }).FailOnFaulted();
         }
 
         public void Abort()
