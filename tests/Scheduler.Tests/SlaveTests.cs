@@ -287,12 +287,12 @@ namespace Scheduler.Tests
         }
 
         [Fact]
-        public void AnExternalProgramThatExitsWithAPositiveCodeIsReportedOnceAsSuccess()
+        public void AnExternalProgramThatExitsWithAPositiveCodeIsReportedOnceAsFailed()
         {
             var taskId = ExternalProgramTask("/bin/sh", "-c \"exit 3\"");
             Start(taskId);
 
-            AssertMasterReceives(taskId, 30, "Started", "FinishedSuccess");
+            AssertMasterReceives(taskId, 30, "Started", "FinishedFail");
         }
 
         [Fact]

@@ -79,8 +79,8 @@ namespace Scheduler.Slave.Tasks
 
     private void ProcessExited(int exitCode, Guid handle)
     {
-      // Exit code 0 and any positive code count as success; only negative codes fail the task.
-      if (exitCode >= 0)
+      // Only exit code 0 counts as success; any other code fails the task.
+      if (exitCode == 0)
       {
         _log.System.Info(Format.AsInvariant($"ExternalProgramTask completed with exit code {exitCode}"));
         Context.OnTaskSucceeded();
