@@ -42,12 +42,12 @@ namespace Scheduler.Slave.Tasks
         }
 
         /// <summary>
-        /// Dispose here runs the disposing path from the finalizer thread, so it unsubscribes and
-        /// releases the provider even when the object is finalized.
+        /// The finalizer runs only the non-disposing path, so the managed provider is not touched
+        /// from the finalizer thread.
         /// </summary>
         ~ReloadTask()
         {
-            Dispose();
+            Dispose(false);
         }
 
         /// <summary>Initializes a new instance of the <see cref="ReloadTask" /> class.</summary>
