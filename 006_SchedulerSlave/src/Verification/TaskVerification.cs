@@ -165,11 +165,12 @@ namespace Scheduler.Slave.Verification
     /// </summary>
     public TaskVerificationResponse CanExecuteTask(Guid taskId)
     {
-      // Read before the try, so an unknown host name throws out of this method instead of
-      // producing a refusal.
-      var result = new TaskVerificationResponse {CanExecuteTask = true, HostName = LocalHostName };
+      // Read inside the try, so an unknown host name produces a refusal instead of throwing out
+      // of this method.
+      var result = new TaskVerificationResponse {CanExecuteTask = true };
       try
       {
+        result.HostName = LocalHostName;
         var repoTask = _repositoryWrapper.GetTask(taskId, CancellationToken.None).Result;
         if (repoTask == null)
         {
