@@ -102,6 +102,7 @@ namespace QdcCatalog.Tests
             var service = _qdc.CreateService();
 
             Assert.True(await service.TestServer(_qdc.Url, QdcFixture.User, QdcFixture.Password, _qdc.CertPath));
+            Assert.True(await service.TestServer(_qdc.Url + "/", QdcFixture.User, QdcFixture.Password, _qdc.CertPath));
             Assert.False(await service.TestServer(_qdc.Url, QdcFixture.User, "wrong", _qdc.CertPath));
             Assert.False(await service.TestServer(_qdc.Url, "someone", QdcFixture.Password, _qdc.CertPath));
         }

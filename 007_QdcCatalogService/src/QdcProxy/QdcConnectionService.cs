@@ -110,7 +110,8 @@ namespace QdcCatalogService.QdcProxy
                             // Evaluate the original chain.
                             var originalChainBuild = chain.Build(cert);
 
-                            return customRootMatch || originalChainBuild;
+                            return (customRootMatch || originalChainBuild) &&
+                                   (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.None;
                         }
 
                         return false;
@@ -131,7 +132,7 @@ namespace QdcCatalogService.QdcProxy
                 };
                 client.AddHeaders(headers);
 
-                var loginUri = new Uri(host, host.AbsolutePath + "/login");
+                var loginUri = new Uri(host, host.AbsolutePath.TrimEnd('/') + "/login");
                 var response = await client.GetAsync(loginUri);
                 string sessionCookie = string.Empty;
                 var dotNetCookieHeader = string.Empty;
@@ -139,7 +140,7 @@ namespace QdcCatalogService.QdcProxy
                 {
                     var headerCookies = response.Headers.GetValues("Set-Cookie");
                     dotNetCookieHeader = string.Empty;
-                    var cookies = headerCookies.First().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    var cookies = headerCookies.Select(h => h.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()).Where(c => c != null).Select(c => c.Trim());
                     foreach (var c in cookies)
                     {
                         if (c.IndexOf("XSRF-TOKEN") >= 0)
@@ -205,7 +206,8 @@ namespace QdcCatalogService.QdcProxy
                             // Evaluate the original chain.
                             var originalChainBuild = chain.Build(cert);
 
-                            return customRootMatch || originalChainBuild;
+                            return (customRootMatch || originalChainBuild) &&
+                                   (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.None;
                         }
 
                         return false;
@@ -226,15 +228,19 @@ namespace QdcCatalogService.QdcProxy
                     {"Mode", "cors"},
                 };
                 client.AddHeaders(headers);
-                var loginUri = string.Format("{0}/j_spring_security_check?j_username={1}&j_password={2}", host.ToString(), Uri.EscapeDataString(user ?? string.Empty), Uri.EscapeDataString(password ?? string.Empty));
+                var loginUri = string.Format("{0}/j_spring_security_check", host.ToString().TrimEnd('/'));
+                var loginInfo = new Dictionary<string, string>
+                {
+                    {"j_username", user ?? string.Empty},
+                    {"j_password", password ?? string.Empty},
+                };
                 if (token.Count > 1)
                 {
-                    loginUri = string.Format("{0}/j_spring_security_check?j_username={1}&j_password={2}&_csrf={3}", host.ToString(), Uri.EscapeDataString(user ?? string.Empty), Uri.EscapeDataString(password ?? string.Empty), token[0]);
+                    loginInfo.Add("_csrf", token[0]);
                     client.DefaultRequestHeaders.Add("Cookie", $"{token[1]}");
                 }
                 Uri uri = new Uri(loginUri);
 
-                var loginInfo = new Dictionary<string, string>();
                 HttpResponseMessage response = await client.PostAsync(
                     uri,
                     new FormUrlEncodedContent(loginInfo));
@@ -249,7 +255,7 @@ namespace QdcCatalogService.QdcProxy
                     {
                         foreach (string cookie in headerCookies)
                         {
-                            sessionCookie = cookie.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)[0];
+                            sessionCookie += (sessionCookie.Length > 0 ? "; " : string.Empty) + cookie.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)[0];
                             if (sessionCookie.IndexOf("XSRF-TOKEN") >= 0)
                             {
                                 sessionCookie.Replace("XSRF-TOKEN", "X-XSRF-TOKEN");
@@ -288,6 +294,12 @@ namespace QdcCatalogService.QdcProxy
             using (var uow = _sessionProvider.CreateUnitOfWork())
             {
                 server = await uow.QdcServer.GetById(_id);
+            }
+
+            if (server == null)
+            {
+                _configuration = new QdcConnectionConfiguration();
+                return;
             }
 
             var pw = Decrypt(server.Password);
