@@ -84,6 +84,16 @@ namespace AppDistribution.Tests
         }
 
         [Fact]
+        public async Task Table_WithAFailingColumnList_AnswersServerError()
+        {
+            var body = "{\"columns\":[{\"name\":\"A\",\"definition\":\"id\"},{\"name\":\"B\",\"definition\":\"id\"}]}";
+            using (var response = await _service.Client.SendAsync(_service.Request(HttpMethod.Post, "v1/AppDistributionStatus/table", body)))
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            }
+        }
+
+        [Fact]
         public async Task GetById_ReturnsReadableRowElseNotFound()
         {
             var readableApp = Guid.NewGuid();

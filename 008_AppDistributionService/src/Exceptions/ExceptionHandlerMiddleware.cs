@@ -38,9 +38,13 @@ namespace AppDistributionService.Exceptions
             }
             catch (Exception ex)
             {
-                // Any other exception is logged and swallowed without setting a status, so the
-                // response keeps whatever status was already set.
+                // Any other exception is logged and swallowed, and a response not yet started is
+                // marked as a server error.
                 _logger.LogError($"Something went wrong: {ex.Message}", ex);
+                if (!httpContext.Response.HasStarted)
+                {
+                    httpContext.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                }
             }
         }
     }
