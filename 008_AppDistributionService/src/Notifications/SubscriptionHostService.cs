@@ -159,7 +159,12 @@ namespace AppDistributionService.Notifications
                 // This token is never cancelled, so the ping cannot be cut short by service
                 // shutdown.
                 var cts = new CancellationTokenSource();
-                await _monitor.Wait(ct => _subscriptionManager.KeepAlive(), "Refresh Subscriptions", cts.Token);
+                var alive = true;
+                await _monitor.Wait(async ct => { alive = await _subscriptionManager.KeepAlive(); }, "Refresh Subscriptions", cts.Token);
+                if (!alive)
+                {
+                    await AddSubscriptions();
+                }
             }
             catch (Exception ex)
             {
