@@ -51,7 +51,8 @@ namespace AppDistributionService
 			// Builds the configuration so far to read the log path before logging is set up, so
 			// every source added above is visible here.
 			var configuration = config.Build();
-			var configLogPath = Environment.ExpandEnvironmentVariables(configuration["Server:Environment:LOGPATH"]);
+			var rawConfigLogPath = configuration["Server:Environment:LOGPATH"];
+			var configLogPath = rawConfigLogPath == null ? null : Environment.ExpandEnvironmentVariables(rawConfigLogPath);
 			// "/LogPath=" is nine characters, so Remove(0, 9) leaves only the value; a
 			// command-line path wins over the configured one.
 			var configOrCommandLineLogPath = args.FirstOrDefault(s => s.StartsWith("/LogPath="))?.Remove(0, 9) ?? configLogPath;
