@@ -155,7 +155,7 @@ namespace AppDistributionService.Sense
             // Like downloads, the path is resolved one level above the API base.
             var uri = QueryHelper.CreateUri("../" + path, _defaultParameters);
 
-            _logger.LogDebug("Get thumbnail with path {uri} for app with id {appId} from QRS with GET: {uri} ", uri, appId);
+            _logger.LogDebug("Get thumbnail with path {uri} for app with id {appId} from QRS with GET: {uri} ", uri, appId, uri);
 
             // A 404 means the app has no thumbnail, so null is returned instead of throwing.
             var response = await HandleHttpResponse(() => _client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead), uri, HttpStatusCode.NotFound);

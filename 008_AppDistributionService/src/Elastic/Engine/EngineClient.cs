@@ -35,9 +35,7 @@ namespace AppDistributionService.Elastic.Engine
 
         public async Task<List<EngineApp>> GetApps()
         {
-            // Only ENGINE_URL is passed, so it fills the first placeholder and the second has no
-            // value.
-            _logger.LogDebug("Getting all apps from engine with GET: {baseAddress}{ENGINE_URL}", ENGINE_URL);
+            _logger.LogDebug("Getting all apps from engine with GET: {ENGINE_URL}", ENGINE_URL);
 
             var request = new HttpRequest(HttpMethod.Get, ENGINE_URL);
             var response = await SendAsync(request: request);
