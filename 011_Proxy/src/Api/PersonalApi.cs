@@ -276,7 +276,7 @@ namespace Proxy.Api
                     // When no target URI is known, an empty id is passed, and the identity
                     // provider redirect carries no return target.
                     var uriId = string.Empty;
-                    if (targetUri != null)
+                    if (!string.IsNullOrEmpty(targetUri))
                     {
                         uriId = _clientTargetUriMap.CreateTargetId(new Uri(targetUri));
                     }
