@@ -126,8 +126,8 @@ namespace Proxy.Communication.Cache
 
             if (ResponseHeaders.Expires != null && ResponseHeaders.Date != null)
             {
-                // This branch does not subtract Age, unlike the branches above.
-                return ResponseHeaders.Expires - ResponseHeaders.Date;
+                // This branch subtracts Age, like the branches above.
+                return ResponseHeaders.Expires - ResponseHeaders.Date - Age;
             }
 
             // Null means no lifetime is known; Stale then reports false.
