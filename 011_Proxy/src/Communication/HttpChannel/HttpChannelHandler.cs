@@ -122,6 +122,13 @@ namespace Proxy.Communication.HttpChannel {
                     _headerParser.ParseResponseHeaders(
                         targetStream,
                         continueResponse => {
+                            if (continueResponse.Code != "100") {
+                                // The client may still send the body, so the connection ends
+                                // after this final response.
+                                connectionData.State = ConnectionState.Closed;
+                                ForwardResponseHeaders(connectionData, targetStream, continueResponse, onComplete, onError);
+                                return;
+                            }
                             continueResponse.WriteToStream(false, connectionData.ClientStream, () => {
                                 if (continueResponse.Code == "100") {
                                     ContinueWithRequest();
