@@ -165,8 +165,23 @@ namespace Proxy.Communication.Rest
 
         public void ArchiveLogFiles(AsyncHandler asyncHandler, params string[] files)
         {
-            // This call is synchronous, and the asyncHandler argument is not passed on.
-            CallSync<string[]>($"qrs/log/rolled/{GarvovexSenseService.Proxy}", RESTMethod.Post, files, GenerateProxyServiceAccountHeader());
+            // This call is asynchronous, and completion or errors are reported to the asyncHandler.
+            var innerAsyncHandler = new AsyncHandler<string[]>(result =>
+            {
+                try
+                {
+                    asyncHandler.OnComplete();
+                }
+                catch (Exception e)
+                {
+                    asyncHandler.OnError(e);
+                }
+            }, exception =>
+            {
+                asyncHandler.OnError(exception);
+            });
+
+            CallAsync(innerAsyncHandler, $"qrs/log/rolled/{GarvovexSenseService.Proxy}", RESTMethod.Post, files, null, GenerateProxyServiceAccountHeader());
         }
 
     }
