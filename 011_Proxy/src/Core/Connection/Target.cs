@@ -18,10 +18,9 @@ namespace Proxy.Core.Connection
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
-        /// Shared across all instances and never pruned, so it grows with every distinct request
-        /// path seen.
+        /// Held per instance, so it only ever holds the one request path of this target.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, string> _appMatches =
+        private readonly ConcurrentDictionary<string, string> _appMatches =
             new ConcurrentDictionary<string, string>();
 
         public Target(string originalRequestPathAndQuery = null)
