@@ -906,8 +906,9 @@ namespace Proxy.Core
 
         /// <summary>
         /// Always stops whatever is running first, so a call while already listening restarts
-        /// everything. _isListening is set only after every step succeeds. Any exception is logged
-        /// and not rethrown.
+        /// everything. _isListening stays set only after every step succeeds. Any exception is
+        /// logged and not rethrown, and whatever was already started, apart from the REST API, is
+        /// stopped again.
         /// </summary>
         private void StartListening()
         {
@@ -961,6 +962,10 @@ namespace Proxy.Core
                 {
                     _systemLog.Error("When starting up QPS: ", ex);
                     ProductionLogUtils.LogErrorToServiceLog(_serviceLog, null, UseCase.ServerStartup, "Error when starting listener services", ex.HResult, ex.Message);
+                    // The REST API stays open: repository notifications, which start the
+                    // listeners again, arrive through it.
+                    _isListening = true;
+                    StopListening(leaveApiOpen: true);
                 }
             }
         }
