@@ -337,6 +337,7 @@ namespace Proxy.Core
 			// Without a parsed logout response the method returns and sends nothing.
 			if (logoutResponse == null)
 			{
+				connectionData.Dispose();
 				return;
 			}
 			
@@ -345,6 +346,7 @@ namespace Proxy.Core
 			if (!connectionData.VirtualProxy.SamlAuthenticationHandler.ConsumeLogoutRequestId(logoutResponse))
 			{
 				_systemLog.Error("SAML Logout Response has been received without Garvovex Sense sending a request");
+				connectionData.Dispose();
 				return;
 			}
 
