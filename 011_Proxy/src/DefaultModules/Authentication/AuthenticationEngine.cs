@@ -153,7 +153,7 @@ namespace Proxy.DefaultModules.Authentication
                     Uri url = null;
                     if (context != null && context.Request != null) url = context.Request.Url;
 
-                    var errorMessage = string.Format(CultureInfo.InvariantCulture, "Authenticate request (ReceiveRequestAsync) failed " + (url != null ? "to " + url : string.Empty));
+                    var errorMessage = string.Format(CultureInfo.InvariantCulture, "Authenticate request (ReceiveRequestAsync) failed {0}", url != null ? "to " + url : string.Empty);
                     ProductionLogUtils.LogErrorToAuditSecurityLog(_auditSecurityLog, null, UseCase.DefaultCase, errorMessage, "ReceiveRequestAsync", SecurityClass.Authorization, e.HResult, e.Message);
                     ProductionLogUtils.LogErrorToServiceLog(_serviceLog, null, UseCase.DefaultCase, errorMessage, e.HResult, e.Message);
                     _auditLog.Error("Error handling authentication request" + (url != null ? "to " + url : string.Empty), e);
