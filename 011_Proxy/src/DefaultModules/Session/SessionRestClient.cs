@@ -31,10 +31,9 @@ namespace Proxy.DefaultModules.Session
         /// </summary>
         private readonly TimeSpan _maxWaitForConcurrentGetSession = TimeSpan.FromSeconds(10);
         /// <summary>
-        /// Static but reassigned by every constructor, so all instances share whichever dictionary
-        /// was created last.
+        /// Created by the constructor; each instance keeps its own dictionary.
         /// </summary>
-        private static ConcurrentDictionary<string, ManualResetEventSlim> _sessionsBeingEstablished;
+        private readonly ConcurrentDictionary<string, ManualResetEventSlim> _sessionsBeingEstablished;
 
         public SessionRestClient(IBaseRESTClientFactory restClientFactory, IQSLogManager logManager,
             Proxy.Settings.IVirtualProxy virtualProxy, Uri serviceUri) : base(restClientFactory, logManager, serviceUri)
@@ -123,7 +122,7 @@ namespace Proxy.DefaultModules.Session
             return false;
         }
 
-        private static bool AddNewSessionBeingEstablished(string sessionId, out ManualResetEventSlim resetEvent)
+        private bool AddNewSessionBeingEstablished(string sessionId, out ManualResetEventSlim resetEvent)
         {
             var sessionAdded = false;
 
@@ -141,7 +140,7 @@ namespace Proxy.DefaultModules.Session
             return sessionAdded;
         }
 
-        private static void RemoveNewSessionBeingEstablished(string sessionId)
+        private void RemoveNewSessionBeingEstablished(string sessionId)
         {
             lock (_sessionsBeingEstablished)
             {
