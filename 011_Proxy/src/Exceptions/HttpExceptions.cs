@@ -149,12 +149,22 @@ namespace Proxy.Exceptions
         }
 
         /// <summary>
-        /// The fields written by GetObjectData are not read back here, so after deserialization
-        /// HttpErrorCode is 0 and LazyLocalizedMessage is null. Calling ToString or Message on such
-        /// an instance then throws.
+        /// The fields written by GetObjectData are read back here; when the message text is absent,
+        /// the base message is used. HttpErrorCode stays 0 when it was not written.
         /// </summary>
         protected RequestHandlerException(SerializationInfo info, StreamingContext streamingContext) : base(info, streamingContext)
         {
+            string message = null;
+            foreach (SerializationEntry entry in info)
+            {
+                if (entry.Name == "HttpErrorCode" && entry.Value is int)
+                    HttpErrorCode = (int)entry.Value;
+                else if (entry.Name == "LazyLocalizedMessage")
+                    message = entry.Value as string;
+            }
+            if (message == null)
+                message = base.Message;
+            LazyLocalizedMessage = () => message;
         }
 
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -163,9 +173,9 @@ namespace Proxy.Exceptions
 
             if (HttpErrorCode != 0)
                 info.AddValue("HttpErrorCode", HttpErrorCode);
-            // Storing a delegate in SerializationInfo works only when its target is serializable;
-            // closures over connection data may fail to serialize.
-            info.AddValue("LazyLocalizedMessage", LazyLocalizedMessage);
+            // The message text is stored rather than the delegate, whose target may not be
+            // serializable.
+            info.AddValue("LazyLocalizedMessage", LazyLocalizedMessage.Invoke());
 
         }
 
