@@ -472,6 +472,10 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
 
             if (_samlSupport.GetNumberOfEncryptedAssertions(samlResponse) > 0)
             {
+                if ((!isRelayStateAGuid || _clientTargetUriMap.GetTargetUri(relayState) == null) && !IdpEntityDescriptor.SigningCertificates.Any())
+                {
+                    throw new SamlNotSignedException("Identity provider initiated flow requires signing certificates in the IdP metadata");
+                }
                 return GetEncryptedAssertion(samlResponse);
             }
 
