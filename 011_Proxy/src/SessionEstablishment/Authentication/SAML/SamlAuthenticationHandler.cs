@@ -176,7 +176,10 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
 
             // Keep track of the logoutRequest sends to IDP, so that
             // we can determine if the next logout response is valid or not.
-            SamlCleanLogoutRequestId.LogoutRequestIdList.Add(request.ID);
+            lock (SamlCleanLogoutRequestId.LogoutRequestIdList)
+            {
+                SamlCleanLogoutRequestId.LogoutRequestIdList.Add(request.ID);
+            }
             // The ID must be in the list before the timer is scheduled, because
             // PendingCleanSamlLogoutRequestId only starts a timer for IDs it finds there.
             SamlCleanLogoutRequestId.PendingCleanSamlLogoutRequestId(request.ID);
@@ -312,13 +315,16 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
         /// </summary>
         public bool ConsumeLogoutRequestId(LogoutResponse logoutResponse)
         {
-            if (!SamlCleanLogoutRequestId.LogoutRequestIdList.Contains(logoutResponse.InResponseTo))
+            lock (SamlCleanLogoutRequestId.LogoutRequestIdList)
             {
-                return false;
-            }
+                if (!SamlCleanLogoutRequestId.LogoutRequestIdList.Contains(logoutResponse.InResponseTo))
+                {
+                    return false;
+                }
 
-            SamlCleanLogoutRequestId.LogoutRequestIdList.Remove(logoutResponse.InResponseTo);
-            return true;
+                SamlCleanLogoutRequestId.LogoutRequestIdList.Remove(logoutResponse.InResponseTo);
+                return true;
+            }
         }
 
         public LogoutResponse GetLogoutResponse(IConnectionData connectionData)

@@ -19,7 +19,7 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
         private static readonly Type _declaringType = MethodInfo.GetCurrentMethod().DeclaringType;
         private readonly Func<WrappedTimerParameters, Owned<IWrappedTimer>> _wrappedTimerFactory;
         /// <summary>
-        /// The public list is shared, without locking, between request threads and timer callbacks.
+        /// The public list is shared between request threads and timer callbacks; access it while holding a lock on the list itself.
         /// </summary>
         public readonly List<string> LogoutRequestIdList;
         private readonly IQSLog _auditLog;
@@ -50,7 +50,11 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
                 throw new ArgumentNullException(nameof(logoutRequestId));
             }
 
-            var requestId = LogoutRequestIdList.Find(id => id.Equals(logoutRequestId));
+            string requestId;
+            lock (LogoutRequestIdList)
+            {
+                requestId = LogoutRequestIdList.Find(id => id.Equals(logoutRequestId));
+            }
             if (!string.IsNullOrEmpty(requestId))
             {
                 _wrappedTimerFactory(
@@ -65,7 +69,12 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
                                 // The removal finds nothing if a response already consumed the ID,
                                 // so the log line is written only for real timeouts. Any exception
                                 // is swallowed so the timer thread never fails.
-                                if (LogoutRequestIdList.Remove(logoutRequestId))
+                                bool removed;
+                                lock (LogoutRequestIdList)
+                                {
+                                    removed = LogoutRequestIdList.Remove(logoutRequestId);
+                                }
+                                if (removed)
                                 {
                                     _auditLog.InfoFormat(new AuditLogData(null), "No logout response has been received from IDP within {0} minute(s). LogoutRequestId: {1}",
                                         SAML_LOGOUT_REQUEST_ID_VALID_MINUTES, requestId);
