@@ -50,7 +50,7 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
 
         public SAMLResponse GetResponseFromRedirectUri(Uri uri, IList<X509Certificate2> signingCertificates)
         {
-            SAMLSignatureException lastThrownException = null;
+            Exception lastThrownException = null;
 
             if (signingCertificates.Count == 0)
             {
@@ -64,6 +64,10 @@ namespace Proxy.SessionEstablishment.Authentication.SAML
                     lastThrownException = null;
 
                     return new SAMLResponse(GetResponse(uri, signingCertificate.PublicKey.Key));
+                }
+                catch (SamlNotSignedException notSignedException)
+                {
+                    lastThrownException = notSignedException;
                 }
                 catch (SAMLSignatureException samlException)
                 {
