@@ -149,12 +149,12 @@ namespace Proxy.SessionEstablishment
 
                     break;
                 case ProxyRouteType.Printing:
-                    MakeNodeChoice(asyncHandler, connectionData.VirtualProxy.EngineLoadBalancingHandler, ClientMessageMethod.PrintingRequest);
+                    MakeNodeChoice(asyncHandler, connectionData.VirtualProxy.PrintingLoadBalancingHandler, ClientMessageMethod.PrintingRequest);
                     break;
                 case ProxyRouteType.SsoLogin:
-                    // The SsoLogin route balances over the printing handler, while the printing
-                    // route uses the engine handler.
-                    MakeNodeChoice(asyncHandler, connectionData.VirtualProxy.PrintingLoadBalancingHandler, ClientMessageMethod.SsoLogin);
+                    // The SsoLogin route balances over the engine handler, while the printing
+                    // route uses the printing handler.
+                    MakeNodeChoice(asyncHandler, connectionData.VirtualProxy.EngineLoadBalancingHandler, ClientMessageMethod.SsoLogin);
                     break;
                 case ProxyRouteType.SsoAuthentication:
                     MakeNodeChoice(asyncHandler, connectionData.VirtualProxy.EngineLoadBalancingHandler, ClientMessageMethod.LoginSuccessful);
