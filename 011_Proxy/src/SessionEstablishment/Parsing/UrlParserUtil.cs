@@ -94,6 +94,10 @@ namespace Proxy.SessionEstablishment.Parsing
 
             var virtualProxyPrefixStartIndex =
                 url.IndexOf(virtualProxyPrefixUrlSegment, StringComparison.OrdinalIgnoreCase);
+            if (virtualProxyPrefixStartIndex == -1)
+            {
+                return url;
+            }
             // Example: "/vp/" starts at 0 and is 4 long, so indexAfterPrefix is 4, and the "- 1"
             // keeps the slash at 3.
             var indexAfterPrefix = virtualProxyPrefixStartIndex + virtualProxyPrefixUrlSegment.Length;
@@ -172,7 +176,12 @@ namespace Proxy.SessionEstablishment.Parsing
             // Uses the first culture-insensitive match of "/prefix". The end index covers
             // everything from the start of the url through the prefix, so any earlier segments are
             // lowercased as well.
-            var prefixEndIndex = url.IndexOf(virtualProxyPrefixEnd, StringComparison.CurrentCultureIgnoreCase) +
+            var prefixStartIndex = url.IndexOf(virtualProxyPrefixEnd, StringComparison.CurrentCultureIgnoreCase);
+            if (prefixStartIndex == -1)
+            {
+                return url;
+            }
+            var prefixEndIndex = prefixStartIndex +
                                  virtualProxyPrefixEnd.Length;
             var virtualProxyPrefixAndFirstSlash = url.Substring(0, prefixEndIndex);
             if (virtualProxyPrefixAndFirstSlash.Any(Char.IsUpper))
