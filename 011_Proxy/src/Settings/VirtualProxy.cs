@@ -195,13 +195,14 @@ namespace Proxy.Settings
 
         /// <summary>
         /// Turns the dynamic setting into a regex with named groups, e.g. "$ud\$id" becomes
-        /// "(?&lt;ud&gt;.+)\(?&lt;id&gt;.+)".
+        /// "(?&lt;ud&gt;.+)\\(?&lt;id&gt;.+)".
         /// </summary>
         private RegexConcurrentDictionary CreateDynamicHeaderAuthenticationCache()
         {
-            // Only the placeholders are replaced; other regex characters in the setting stay
-            // active in the pattern.
-            string pattern = _reformatHeaderAuthenticationPatternUserDirectory.Replace( Settings.HeaderAuthenticationDynamicUserDirectory, "(?<" + USERDIRECTORY_CAPTUREGROUP + ">.+)" );
+            // Only the placeholders, and a single backslash directly before one, are rewritten;
+            // other regex characters in the setting stay active in the pattern.
+            string setting = Regex.Replace( Settings.HeaderAuthenticationDynamicUserDirectory, @"(?<!\\)\\(?=\$(?:ud|id))", @"\\", RegexOptions.IgnoreCase );
+            string pattern = _reformatHeaderAuthenticationPatternUserDirectory.Replace( setting, "(?<" + USERDIRECTORY_CAPTUREGROUP + ">.+)" );
             pattern = _reformatHeaderAuthenticationPatternUserId.Replace( pattern, "(?<" + USERID_CAPTUREGROUP + ">.+)" );
 
             return new RegexConcurrentDictionary( new Regex( pattern, RegexOptions.Compiled ) );
