@@ -75,6 +75,7 @@ namespace Scheduler.Domain.Model
             Name = "";
             // New composite events start enabled.
             Enabled = true;
+            EventType = EventTypeEnum.Composite;
         }
 
         /// <summary>
