@@ -37,7 +37,7 @@ namespace Scheduler.Communication.Notification
         /// </summary>
         private readonly object _lock = new object();
         private readonly List<ListenerRegistration> _listenerRegistrations = new List<ListenerRegistration>();
-        private readonly IDictionary<string, RepositoryRegistration> _repositoryRegistrations = new Dictionary<string, RepositoryRegistration>();
+        private readonly IDictionary<string, RepositoryRegistration> _repositoryRegistrations = new Dictionary<string, RepositoryRegistration>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Separate from _lock so that disruption callbacks, which can be slow, do not block
@@ -80,8 +80,8 @@ namespace Scheduler.Communication.Notification
         {
             foreach (var info in changeInfos)
             {
-                // Lookups below use the default case-sensitive dictionary comparer, so only types
-                // registered in upper case ever match. A null ObjectType throws here.
+                // Lookups below use a case-insensitive dictionary comparer, so types registered in
+                // any casing match. A null ObjectType throws here.
                 var type = info.ObjectType.ToUpper(CultureInfo.InvariantCulture);
                 if (type == NotifierConstants.REPOSITORY_STARTED)
                 {
