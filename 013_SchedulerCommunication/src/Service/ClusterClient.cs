@@ -54,8 +54,12 @@ namespace Scheduler.Communication.Service
             var localEngine = await _repositoryClient.GetLocal<EngineService>(full: false);
             if (localEngine != null)
             {
-                localEngine.ServerNodeConfiguration =
+                var serverNodeConfiguration =
                     await _repositoryClient.Get<ServerNodeConfiguration>(localEngine.ServerNodeConfiguration.ID);
+                if (serverNodeConfiguration != null)
+                {
+                    localEngine.ServerNodeConfiguration = serverNodeConfiguration;
+                }
             }
 
             return localEngine;
