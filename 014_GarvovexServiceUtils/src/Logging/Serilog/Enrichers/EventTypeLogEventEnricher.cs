@@ -17,7 +17,20 @@ namespace Garvovex.ServiceUtils.Logging.Serilog.Enrichers
             logEvent.AddPropertyIfAbsent(
                 propertyFactory.CreateProperty(
                     name: "EventType",
-                    value: logEvent.MessageTemplate.Text.GetHashCode().ToString("X8")));
+                    value: StableHash(logEvent.MessageTemplate.Text).ToString("X8")));
+        }
+
+        private static uint StableHash(string text)
+        {
+            unchecked
+            {
+                uint hash = 2166136261;
+                foreach (char c in text)
+                {
+                    hash = (hash ^ c) * 16777619;
+                }
+                return hash;
+            }
         }
     }
     public static class EventTypeLogEventEnricherExtension
