@@ -22,6 +22,7 @@ namespace Garvovex.ServiceUtils.MessageQueue
         private readonly TimeSpan _notificationTimeout;
         private readonly IMessageReader<T> _reader;
         private readonly string _topic;
+        private readonly CancellationTokenSource _disposeCts = new CancellationTokenSource();
         private bool _disposed;
 
         /// <summary>
@@ -78,6 +79,7 @@ namespace Garvovex.ServiceUtils.MessageQueue
         public void Run(CancellationToken token)
         {
             ThrowIfDisposed();
+            token = CancellationTokenSource.CreateLinkedTokenSource(token, _disposeCts.Token).Token;
             Task.Run(async () =>
             {
                 while (!token.IsCancellationRequested)
@@ -104,6 +106,8 @@ namespace Garvovex.ServiceUtils.MessageQueue
             {
                 if (disposing)
                 {
+                    _disposeCts.Cancel();
+                    _event.Set();
                     _event.Dispose();
                     _reader.Dispose();
                 }
