@@ -90,6 +90,30 @@ namespace AppDistribution.Tests
         }
 
         [Fact]
+        public async Task MessageQueue_StoppedAndStartedAgainDeliversToItsSubscribers()
+        {
+            var config = QueueConfiguration(maxRetries: 3);
+            config.Table = "restarted";
+            var received = new ConcurrentQueue<Message<UpdateNotificationsEvent>>();
+            using (var queue = CreateQueue(config))
+            {
+                queue.Start();
+                queue.Subscribe<UpdateNotificationsEvent>("app.update", message =>
+                {
+                    received.Enqueue(message);
+                    return Task.CompletedTask;
+                });
+                await ServiceFixture.WaitFor(async () => await Scalar<bool>(config, "SELECT to_regclass('\"mq_test\".\"restarted\"') IS NOT NULL"));
+                queue.Stop();
+                queue.Start();
+
+                var appId = Guid.NewGuid().ToString();
+                await Insert(config, "app.update", $"{{\"entityId\":\"{appId}\"}}");
+                await ServiceFixture.WaitFor(() => Task.FromResult(received.Any(m => m.Payload.ResourceId == appId)));
+            }
+        }
+
+        [Fact]
         public async Task MessageQueue_FailingHandlerIsRetriedThenMessageGivenUp()
         {
             var config = QueueConfiguration(maxRetries: 2);

@@ -18,6 +18,10 @@ namespace Garvovex.ServiceUtils.MessageQueue
         /// </summary>
         private CancellationTokenSource _cts = new();
         private bool _started;
+        /// <summary>
+        /// Set by Stop, which cancels the consumer loops; the next Start runs them again.
+        /// </summary>
+        private bool _consumersStopped;
         private bool _disposed;
 
         public MessageQueue(ILogger<MessageQueue> logger, IEventListener listener, IConsumerFactory consumerFactory)
@@ -40,6 +44,17 @@ namespace Garvovex.ServiceUtils.MessageQueue
             // _started is set after scheduling, so two concurrent Start calls can both get past
             // the check.
             Task.Run(Listen, _cts.Token);
+            lock (_consumers)
+            {
+                if (_consumersStopped)
+                {
+                    foreach (var consumer in _consumers.Values)
+                    {
+                        consumer.Run(_cts.Token);
+                    }
+                    _consumersStopped = false;
+                }
+            }
             _started = true;
         }
 
@@ -56,6 +71,10 @@ namespace Garvovex.ServiceUtils.MessageQueue
 
                 _cts.Dispose();
                 _cts = new CancellationTokenSource();
+                lock (_consumers)
+                {
+                    _consumersStopped = true;
+                }
                 _started = false;
             }
         }
@@ -83,9 +102,12 @@ namespace Garvovex.ServiceUtils.MessageQueue
                 var newConsumer = _consumerFactory.Create<T>(topic);
                 _consumers.Add(topic, newConsumer);
                 var token = newConsumer.AddHandler(messageHandler);
-                // Consumers started here use the current token, so Stop cancels them and they are
-                // not restarted by a later Start.
-                newConsumer.Run(_cts.Token);
+                // Consumers run on the current token: Stop cancels them and the next Start runs
+                // them again; one subscribed while stopped first runs at that Start.
+                if (!_consumersStopped)
+                {
+                    newConsumer.Run(_cts.Token);
+                }
 
                 return token;
             }
