@@ -86,6 +86,7 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql
 
             // An explicitly passed validator wins over the one this factory would look up.
             _validator = validator ?? GetCertificateValidator();
+            var connectionValidator = _validator;
 
             if (_validator is null)
             {
@@ -98,7 +99,7 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql
             {
                return new NpgsqlConnection(ConnectionString)
                {
-                   UserCertificateValidationCallback = (_, cert, chain, errors) => _validator.Validate(cert, chain, errors)
+                   UserCertificateValidationCallback = (_, cert, chain, errors) => connectionValidator.Validate(cert, chain, errors)
                };
             }
 
