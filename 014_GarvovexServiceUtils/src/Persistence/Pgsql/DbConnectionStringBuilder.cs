@@ -60,7 +60,7 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql
 
             if (!string.IsNullOrWhiteSpace(Password))
             {
-                connectionString = $"{connectionString};password={GetPassword(Password, Debug)}";
+                connectionString = $"{connectionString};{new NpgsqlConnectionStringBuilder { Password = GetPassword(Password, Debug) }.ConnectionString}";
             }
 
             if (ConnectionPoolSize != null)
