@@ -126,8 +126,8 @@ namespace Garvovex.ServiceUtils.QueryExpressions.ComparisonOperators
         }
 
         /// <summary>
-        /// Builds left.Method(right, OrdinalIgnoreCase) as an instance call, so a null left value
-        /// at evaluation time throws NullReferenceException.
+        /// Builds left.Method(right, OrdinalIgnoreCase) as an instance call, guarded so a null left
+        /// value at evaluation time does not match.
         /// </summary>
         private static Expression CreateStringComparisonExpression(Expression left, Expression right,
             MethodInfo stringComparisonMethod, bool negate = false)
@@ -148,7 +148,8 @@ namespace Garvovex.ServiceUtils.QueryExpressions.ComparisonOperators
             var expression =
                 Expression.Call(left, stringComparisonMethod, right, comparisonExpression);
 
-            return negate ? Expression.Not(expression) : expression;
+            return Expression.AndAlso(Expression.NotEqual(left, Expression.Constant(null, typeof(string))),
+                negate ? Expression.Not(expression) : expression);
         }
     }
 }
