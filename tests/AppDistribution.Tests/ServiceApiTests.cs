@@ -84,6 +84,27 @@ namespace AppDistribution.Tests
         }
 
         [Fact]
+        public async Task Table_FiltersANullableDateByValue()
+        {
+            var tag = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var app = Guid.NewGuid();
+            var deployment = Guid.NewGuid();
+            // The second sync updates the row, which stamps its modification date.
+            await _service.StatusManager.Initialize(app, deployment, $"{tag}-app", $"{tag}-dep");
+            await _service.StatusManager.Initialize(app, deployment, $"{tag}-app", $"{tag}-dep");
+            await _service.AllowRead(app);
+
+            var body = "{\"columns\":[{\"name\":\"App\",\"definition\":\"sourceAppName\"}]}";
+            var filter = Uri.EscapeDataString($"sourceAppName sw '{tag}' and modifiedDate gt '2000-01-01'");
+            using (var response = await _service.Client.SendAsync(_service.Request(HttpMethod.Post, "v1/AppDistributionStatus/table?filter=" + filter, body)))
+            {
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                var rows = JObject.Parse(await response.Content.ReadAsStringAsync())["rows"];
+                Assert.Equal($"{tag}-app", (string)Assert.Single(rows)[0]);
+            }
+        }
+
+        [Fact]
         public async Task Table_WithAFailingColumnList_AnswersServerError()
         {
             var body = "{\"columns\":[{\"name\":\"A\",\"definition\":\"id\"},{\"name\":\"B\",\"definition\":\"id\"}]}";

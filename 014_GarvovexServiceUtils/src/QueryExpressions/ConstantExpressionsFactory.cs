@@ -28,8 +28,9 @@ namespace Garvovex.ServiceUtils.QueryExpressions
                     if (value == "null")
                         return NullConstant;
                 }
+                var valueType = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
                 // try to conver strictly
-                if (propertyType == typeof(char) || propertyType == typeof(string) || propertyType == typeof(string[]) || propertyType == typeof(DateTime))
+                if (valueType == typeof(char) || valueType == typeof(string) || valueType == typeof(string[]) || valueType == typeof(DateTime))
                 {
                     // Textual and date values must be wrapped in single quotes, e.g. 'abc' becomes
                     // abc; a lone quote fails the length check.
@@ -39,11 +40,16 @@ namespace Garvovex.ServiceUtils.QueryExpressions
                     }
                     value = value.Substring(1, value.Length - 2);
                 }
-                // Nullable types resolve to a converter only through an enum check or a full name
-                // lookup, so Nullable of int has no entry and throws here.
+                // Nullable types resolve to a converter through their underlying type, via an enum
+                // check or a full name lookup.
                 if (!TryConvertValue(value, propertyType, out result))
                 {
                     throw new InvalidExpressionException($"Constant type conversion failed for type '{propertyType.Name}' in : {value}");
+                }
+                // A Nullable property gets a constant of its own type, so both operands match.
+                if (valueType != propertyType)
+                {
+                    return Expression.Constant(result, propertyType);
                 }
 
             }
@@ -88,6 +94,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
         private static bool TryConvertValue(string value, Type conversionType, out object result)
         {
             result = null;
+            conversionType = Nullable.GetUnderlyingType(conversionType) ?? conversionType;
             if (conversionType.IsEnum)
             {
                 try
