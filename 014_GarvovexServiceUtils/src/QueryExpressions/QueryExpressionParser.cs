@@ -430,9 +430,9 @@ namespace Garvovex.ServiceUtils.QueryExpressions
             var type = property.PropertyType;
             if (type != typeof(string) && typeof(IEnumerable).IsAssignableFrom(type))
             {
-                // The element type is taken as the first generic argument. A non-generic
-                // collection has none, so First throws.
-                var innerType = type.GetGenericArguments().First();
+                // The element type is the array's element type, or else the first generic
+                // argument. Any other non-generic collection has none, so First throws.
+                var innerType = type.IsArray ? type.GetElementType() : type.GetGenericArguments().First();
                 var innerParameter = Expression.Parameter(innerType);
                 // The two-parameter overload is Any(source, predicate). The one-parameter overload
                 // only tests for emptiness.
