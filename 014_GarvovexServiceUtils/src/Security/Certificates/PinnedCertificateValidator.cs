@@ -49,7 +49,8 @@ namespace Garvovex.ServiceUtils.Security.Certificates
 
         private bool Validate(string url, X509Certificate2 cert, IX509ChainWrapper chain, SslPolicyErrors errors)
         {
-            if (!errors.HasFlag(SslPolicyErrors.RemoteCertificateNotAvailable))
+            if (!errors.HasFlag(SslPolicyErrors.RemoteCertificateNotAvailable) &&
+                !errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch))
             {
                 var trustedRoot = (X509Certificate2)_trustedRootCertificateProvider(url);
 
