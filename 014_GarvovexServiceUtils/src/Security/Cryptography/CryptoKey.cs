@@ -69,12 +69,15 @@ namespace Garvovex.ServiceUtils.Security.Cryptography
                 return new byte[0];
 
             var cipherBytes = GetCipherBytes(bytes, out byte[] vector);
-            _cipherFactory.InitializationVector = vector;
+            lock (_lockObject)
+            {
+                _cipherFactory.InitializationVector = vector;
 
-            return
-                AlgorithmInfo.Name == CipherName.None
-                    ? cipherBytes
-                    : RemoveConfounder(ProcessBytes(cipherBytes, false));
+                return
+                    AlgorithmInfo.Name == CipherName.None
+                        ? cipherBytes
+                        : RemoveConfounder(ProcessBytes(cipherBytes, false));
+            }
         }
 
         private static byte[] GenerateRandomKey(ICipherAlgorithmInfo algorithm)
