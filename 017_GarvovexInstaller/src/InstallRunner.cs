@@ -204,6 +204,13 @@ namespace Garvovex.Installer
                 // Blocks until the UI sends apply; cancelling exits the process from Program
                 // instead.
                 _uiFinishedResetEvent.WaitOne();
+
+                // The background loop may have been stopped from the welcome view, so the
+                // messages are evaluated once more before they are checked.
+                if (_killPrerequisiteLoop)
+                {
+                    _currentMessageEntities = ValidatePrerequisites(manifest);
+                }
             }
 
             var installer = new Domain.Installer(_serviceManager, _fileOperationManagerFactory,
