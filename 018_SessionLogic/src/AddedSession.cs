@@ -18,7 +18,13 @@ namespace SessionLogic
         /// Every public property reads and writes through this one instance, so the serialized
         /// fields and Session always agree.
         /// </summary>
-        private readonly SessionData _sessionData = new SessionData();
+        private SessionData _sessionData = new SessionData();
+
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            _sessionData = new SessionData();
+        }
 
         [DataMember(Name = "UserDirectory", IsRequired = true)]
         public string UserDirectory
