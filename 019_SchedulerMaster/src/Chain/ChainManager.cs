@@ -99,6 +99,7 @@ namespace Scheduler.Master.Chain
             try
             {
                 await Task.WhenAll(tasks);
+                TaskUtil.CancelIfRequested(cancellation, "Activation cancelled");
                 lock (_statusLock)
                 {
                     _active = true;

@@ -361,6 +361,7 @@ namespace Scheduler.Master.Task
             try
             {
                 await System.Threading.Tasks.Task.WhenAll(result);
+                TaskUtil.CancelIfRequested(cancellation, "Activation cancelled");
                 _log.System.Info("Loading tasks from repository finished successfully");
             }
             catch (Exception)
