@@ -281,7 +281,10 @@ namespace Scheduler.Master.Chain
                 foreach (CompositeEventRule rule in _info.CompositeRules)
                 {
                     var task = rule.ReloadTask ?? rule.ExternalProgramTask as ITask ?? rule.UserSyncTask;
-                    _dependencies.Add(task.ID);
+                    if (task != null)
+                    {
+                        _dependencies.Add(task.ID);
+                    }
                 }
             }
             return true;
