@@ -83,14 +83,13 @@ namespace Scheduler.Master.Executor
 
         public async Task Start(DateTime startTime, Guid sessionId, IUserInfo userInfo)
         {
-            // This check runs outside the lock before the id is set, so two concurrent Start calls
-            // can both pass it.
-            if (IsRunning) return;
-
+            // The check and the marking happen together under the lock, so only one concurrent
+            // Start call can pass it.
             // Running is marked before the remote call so state events for sessionId are accepted
             // while the start is in flight. The id and the flag are rolled back if the call fails.
             lock (_statusLock)
             {
+                if (_running) return;
                 _executionId = sessionId;
                 _running = true;
             }
