@@ -19,6 +19,7 @@ namespace Scheduler.Master.Schedule
         private readonly ILogScope _log;
         private readonly Task.ITaskManager _taskManager;
         private bool _active;
+        private bool _loopRunning;
         private readonly List<SchemaEvent> _schemas;
         private IEnumerable<SchemaEvent> _schemasByAscendingTarget;
         private readonly AutoResetEvent _checkSchemas;
@@ -79,6 +80,13 @@ namespace Scheduler.Master.Schedule
                     return;
                 }
                 _active = true;
+
+                // A loop left from before a Stop that is still waiting carries on instead.
+                if (_loopRunning)
+                {
+                    return;
+                }
+                _loopRunning = true;
             }
 
             SchemaHandling();
@@ -92,7 +100,8 @@ namespace Scheduler.Master.Schedule
             lock (_lockObject)
             {
                 // The running loop is not interrupted; it ends after its current wait and
-                // dispatch, when it reads _active as false.
+                // dispatch, when it reads _active as false; if Start has run again by then, it
+                // carries on instead.
                 _active = false;
             }
         }
@@ -176,9 +185,21 @@ namespace Scheduler.Master.Schedule
         private void SchemaHandling()
         {
             // Each round waits on a worker, dispatches due events, then schedules the next round
-            // from CallScheduleEngine; an exception is logged and ends the loop.
-            TaskUtil.RunShort<List<SchemaEvent>>(() => GetPassedSchemas()).Then(schemas => CallScheduleEngine(schemas))
-                .Catch<Exception>(ex => _log.System.Error("ScheduleEngine failed!", ex)).FailOnFaulted();
+            // from CallScheduleEngine. A failed wait is logged and ends the loop; a failed
+            // dispatch is logged and the next round, already queued, goes on.
+            var passedSchemas = TaskUtil.RunShort<List<SchemaEvent>>(() => GetPassedSchemas());
+            passedSchemas.Then(schemas => CallScheduleEngine(schemas))
+                .Catch<Exception>(ex =>
+                {
+                    if (passedSchemas.IsFaulted)
+                    {
+                        lock (_lockObject)
+                        {
+                            _loopRunning = false;
+                        }
+                    }
+                    _log.System.Error("ScheduleEngine failed!", ex);
+                }).FailOnFaulted();
         }
 
         private System.Threading.Tasks.Task CallScheduleEngine(List<SchemaEvent> schemaEvents)
@@ -221,6 +242,10 @@ namespace Scheduler.Master.Schedule
             lock (_lockObject)
             {
                 active = _active;
+                if (!active)
+                {
+                    _loopRunning = false;
+                }
             }
 
             // The next round is queued whether or not this one failed, as long as the engine is
