@@ -405,9 +405,8 @@ namespace Scheduler.Master.Schedule
 
         public override int GetHashCode()
         {
-            // Mixes in the object-based base hash, so two instances with the same ID usually hash
-            // differently even though Equals calls them equal.
-            var hash = base.GetHashCode();
+            // Based on the ID only, so two instances with the same ID hash alike, matching Equals.
+            var hash = 0;
 
             unchecked
             {
