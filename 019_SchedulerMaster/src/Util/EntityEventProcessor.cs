@@ -191,7 +191,7 @@ namespace Scheduler.Master.Util
         {
             _log.System.TraceInfo(ENTITY_EVENTS, "Stopping event processor, stopped={0}, count={1}", IsStopped, Count);
             _sequenceTaskExecutor.Stop();
-            _cancellationTokenSource.Cancel();
+            if (!_released) _cancellationTokenSource.Cancel();
         }
 
         private void MarkEntityUpdated()
