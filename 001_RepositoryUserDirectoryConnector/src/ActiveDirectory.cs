@@ -13,7 +13,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
     {
         private const string GlobalCatalogName = "GC";
         private const string NetBiosName = "nETBIOSName";
-        private const string ldapDisplayName = "nCName";
+        private const string NCName = "nCName";
 
         public ActiveDirectory()
         {
@@ -30,11 +30,11 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 // Binding to "GC:" lists the global catalog servers in the forest. Swapping the
                 // "GC" scheme for "LDAP" turns the first one into an ordinary LDAP path for the
                 // default Path value.
-                var c = Instantiator.NewNode("GC:", null, null, authTypes).Children;
-                if (c.Any())
+                var globalCatalogs = Instantiator.NewNode("GC:", null, null, authTypes).Children;
+                if (globalCatalogs.Any())
                 {
                     // If there are global catalogs we pick the first one as a dynamic default
-                    Path.Value = c[0].Path.Replace(GlobalCatalogName, "LDAP");
+                    Path.Value = globalCatalogs[0].Path.Replace(GlobalCatalogName, "LDAP");
                 }
             }
             catch (Exception)
@@ -61,24 +61,24 @@ namespace Repository.UserDirectoryConnectors.LDAP
         {
             try
             {
-                var engine = LDAPRoot.ExtractCorrectAdPath(
+                var adPath = LDAPRoot.ExtractCorrectAdPath(
                     Path,
                     Log,
                     out var server,
                     out var adsuffix,
-                    out var ldapserver);
+                    out var rootDsePath);
 
                 string netbiosName = null;
 
                 try
                 {
-                    var configurationNamingContext = LDAPRoot.FindEntry(ldapserver, this).Properties["configurationNamingContext"].Value.ToString();
+                    var configurationNamingContext = LDAPRoot.FindEntry(rootDsePath, this).Properties["configurationNamingContext"].Value.ToString();
 
-                    // The secure scheme is kept when the configured engine uses ldaps. The server
+                    // The secure scheme is kept when the configured path uses ldaps. The server
                     // prefix is only added when one was extracted, so a serverless path binds to
                     // the default domain.
                     var configurationPath =
-                        $"{(engine.StartsWith("ldaps://", StringComparison.InvariantCultureIgnoreCase) ? "LDAPS://" : "LDAP://")}{(string.IsNullOrEmpty(server) ? string.Empty : $"{server}/")}CN=Partitions,{configurationNamingContext}";
+                        $"{(adPath.StartsWith("ldaps://", StringComparison.InvariantCultureIgnoreCase) ? "LDAPS://" : "LDAP://")}{(string.IsNullOrEmpty(server) ? string.Empty : $"{server}/")}CN=Partitions,{configurationNamingContext}";
 
 
                     // Without a suffix in the configured path, the bound node's own
@@ -86,7 +86,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                     // nCName.
                     if (string.IsNullOrEmpty(adsuffix))
                     {
-                        using (var ldapServerNode = LDAPRoot.FindEntry(engine, this))
+                        using (var ldapServerNode = LDAPRoot.FindEntry(adPath, this))
                         {
                             try
                             {
@@ -106,7 +106,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                     {
                         // Only the NetBIOS name and nCName are requested, since these are the only
                         // two properties read from each result.
-                        var propsToLoad = new[] { NetBiosName, ldapDisplayName };
+                        var propsToLoad = new[] { NetBiosName, NCName };
                         Log(LogType.DEBUG, "Looking up node: " + configurationPath);
                         using (var configurationNode = LDAPRoot.FindEntry(configurationPath, this))
                         {
@@ -122,7 +122,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                                 foreach (LDAPResult result in searchForNetBiosName.FindAll())
                                 {
                                     var foundNetBiosName = result.Properties[NetBiosName][0].ToString().ToLower();
-                                    var foundNCName = result.Properties[ldapDisplayName][0].ToString().ToLower();
+                                    var foundNCName = result.Properties[NCName][0].ToString().ToLower();
                                     Log(LogType.DEBUG, "Search hit: " + result.Path + " with netbiosname " + foundNetBiosName + " and ncname: " + foundNCName);
                                     // Every hit is checked with no break after a match, so if more
                                     // than one partition matches, the last one wins.
@@ -149,15 +149,15 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 }
                 catch (Exception exc)
                 {
-                    // The engine path is logged here, then the exception is rethrown unchanged so
+                    // The AD path is logged here, then the exception is rethrown unchanged so
                     // the outer handler can log the setup failure as an error.
-                    Log(LogType.WARN, "Exception while initializing " + engine + ": " + exc.Message);
+                    Log(LogType.WARN, "Exception while initializing " + adPath + ": " + exc.Message);
                     throw;
                 }
 
                 // When no partition matched the domain suffix, an exception was already thrown
                 // above, so a root is always returned here with its domain qualifier.
-                return netbiosName == null ? null : new LDAPRoot(engine, netbiosName, this);
+                return netbiosName == null ? null : new LDAPRoot(adPath, netbiosName, this);
             }
             catch (Exception rex)
             {

@@ -355,17 +355,16 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
 
             string returnValue;
-            string rPartOfRequest1 = (string)Filter;
+            string connectorFilter = (string)Filter;
             // A single outer pair of parentheses is stripped so the filter can be rewrapped
             // exactly once below. "(a=b)" becomes "a=b", but "(a=b)(c=d)" becomes "a=b)(c=d",
             // which is still balanced once rewrapped.
-            if (rPartOfRequest1.StartsWith("(") && rPartOfRequest1.EndsWith(")"))
+            if (connectorFilter.StartsWith("(") && connectorFilter.EndsWith(")"))
             {
-                rPartOfRequest1 = rPartOfRequest1.Substring(1, rPartOfRequest1.Length - 2);
+                connectorFilter = connectorFilter.Substring(1, connectorFilter.Length - 2);
             }
-            // Despite the name, this is true when no connector filter is configured.
-            bool hasConnectorFilter = String.IsNullOrWhiteSpace(rPartOfRequest1);
-            if (hasConnectorFilter && !hasFilter)
+            bool connectorFilterIsEmpty = String.IsNullOrWhiteSpace(connectorFilter);
+            if (connectorFilterIsEmpty && !hasFilter)
             {
                 returnValue = nodeTypePartialString;
             }
@@ -374,7 +373,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 // The type clause, the optional account clause and the connector filter are
                 // combined with AND. With no account filter and no connector filter, the type
                 // clause is used alone.
-                returnValue = "(&" + nodeTypePartialString + (hasConnectorFilter ? "" : "(" + rPartOfRequest1 + ")") + ")";
+                returnValue = "(&" + nodeTypePartialString + (connectorFilterIsEmpty ? "" : "(" + connectorFilter + ")") + ")";
             }
             return returnValue;
         }

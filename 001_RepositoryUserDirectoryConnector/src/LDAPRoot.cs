@@ -74,9 +74,9 @@ namespace Repository.UserDirectoryConnectors.LDAP
             {
                 ValidateUserInput(username, password);
                 var isAnonymous = string.IsNullOrEmpty(username);
-                var isJustANDPathNode = path.StartsWith("ldaps://", StringComparison.InvariantCultureIgnoreCase);
+                var isLdaps = path.StartsWith("ldaps://", StringComparison.InvariantCultureIgnoreCase);
                 var pathMatch = Regex.Match(path, LDAP_PATTERN, RO);
-                if (isJustANDPathNode && !pathMatch.Groups[5].Success)
+                if (isLdaps && !pathMatch.Groups[5].Success)
                 {
                     path = Regex.Replace(path, LDAP_PATTERN, "$2$4:636$6", RO); // use LDAPS if not hardcoded
                 }

@@ -158,8 +158,8 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
 
             if (!string.IsNullOrEmpty(_settings["certPath"].Value))
             {
-                var x509COllection = new X509Certificate2(_settings["certPath"].Value);
-                ldapConnection.ClientCertificates.Add(x509COllection);
+                var clientCertificate = new X509Certificate2(_settings["certPath"].Value);
+                ldapConnection.ClientCertificates.Add(clientCertificate);
             }
             //Certificate debug is useful for SSL issue diagnostics if cert is configured.
             if (flags.Contains("certdebug"))
@@ -207,15 +207,15 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
             try
             {
                 var convertedCertificate = new X509Certificate2(certificate);
-                var verifystatus = convertedCertificate.Verify();
-                if (verifystatus)
+                var verified = convertedCertificate.Verify();
+                if (verified)
                 {
                     Log(LogType.Info, "VerifyServerCertificate::Verify returned true");
                     return true;
                 }
                 var chain = new X509Chain {ChainPolicy = {RevocationMode = X509RevocationMode.NoCheck}};
-                var chainstatus = chain.Build(convertedCertificate);
-                if (chainstatus)
+                var chainBuilt = chain.Build(convertedCertificate);
+                if (chainBuilt)
                 {
                     Log(LogType.Error,
                         "VerifyServerCertificate::Certificate chain Build() returned true;But Certificate Verify() returned false");
