@@ -74,7 +74,7 @@ namespace QdcCatalogService.QdcProxy
 
         public async Task<List<string>> GeLoginToken(Uri host, string path)
         {
-            List<string> resultSession = new List<string>();
+            List<string> loginToken = new List<string>();
             try
             {
                 var httpHandler = new HttpClientHandler()
@@ -134,7 +134,7 @@ namespace QdcCatalogService.QdcProxy
 
                 var loginUri = new Uri(host, host.AbsolutePath.TrimEnd('/') + "/login");
                 var response = await client.GetAsync(loginUri);
-                string sessionCookie = string.Empty;
+                string xsrfToken = string.Empty;
                 var dotNetCookieHeader = string.Empty;
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -145,14 +145,14 @@ namespace QdcCatalogService.QdcProxy
                     {
                         if (c.IndexOf("XSRF-TOKEN") >= 0)
                         {
-                            sessionCookie = c.Substring(11);
-                            resultSession.Add(sessionCookie);
+                            xsrfToken = c.Substring(11);
+                            loginToken.Add(xsrfToken);
                         }
                         dotNetCookieHeader = dotNetCookieHeader + c + "; ";
                     }
-                    resultSession.Add(dotNetCookieHeader);
+                    loginToken.Add(dotNetCookieHeader);
                 }
-                return resultSession;
+                return loginToken;
             }
             catch (Exception ex)
             {
@@ -168,11 +168,10 @@ namespace QdcCatalogService.QdcProxy
             return !string.IsNullOrEmpty(session);
         }
 
-        private async Task<string> Authenticate(Uri host, string user, string password, string path, List<string> token)
+        private async Task<string> Authenticate(Uri host, string user, string password, string certPath, List<string> token)
         {
             try
             {
-                var clientCertPath = path;
                 var httpHandler = new HttpClientHandler()
                 {
                     ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) =>
@@ -190,7 +189,7 @@ namespace QdcCatalogService.QdcProxy
                             customChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                             customChain.ChainPolicy.VerificationFlags =
                                 X509VerificationFlags.AllowUnknownCertificateAuthority;
-                            customChain.ChainPolicy.ExtraStore.Add(new X509Certificate2(clientCertPath));
+                            customChain.ChainPolicy.ExtraStore.Add(new X509Certificate2(certPath));
 
                             // Evaluate the certificate with the custom chain.
                             var chainBuild = customChain.Build(cert);
@@ -201,7 +200,7 @@ namespace QdcCatalogService.QdcProxy
                             // Compare the custom chain to the preferred one.
                             var customRootMatch = chainBuild &&
                                                   chainRoot.RawData.SequenceEqual(
-                                                      new X509Certificate2(clientCertPath).RawData);
+                                                      new X509Certificate2(certPath).RawData);
 
                             // Evaluate the original chain.
                             var originalChainBuild = chain.Build(cert);
