@@ -146,10 +146,10 @@ namespace AppDistributionService.Authorization
             try
             {
                 SetGarvovexHeaders();
-                var c = await _qrsClient.EvaluateSecurityRules(request);
+                var rulesEvaluationResponse = await _qrsClient.EvaluateSecurityRules(request);
                 // Only the first response item is looked at. An empty response means access is
                 // denied and null is returned.
-                var item = c.FirstOrDefault();
+                var item = rulesEvaluationResponse.FirstOrDefault();
                 return item != null && privileges.All(p => item.Privileges.Contains(p))
                     ? status
                     : null;

@@ -63,7 +63,7 @@ namespace AppDistributionService.DataAccess
         {
             // Ordering by id gives stable pages; without top and skip this returns the first 25
             // rows.
-            return await Query.Where(expression).OrderBy(o => o.Id).Skip(skip ?? 0).Take(top ?? 25).ToListAsync();
+            return await Query.Where(expression).OrderBy(o => o.Id).Skip(skip ?? PagingConstants.NO_SKIP).Take(top ?? PagingConstants.DEFAULT_PAGE_SIZE).ToListAsync();
         }
 
         public async Task<IEnumerable<T>> GetWhere<TKey>(
@@ -81,7 +81,7 @@ namespace AppDistributionService.DataAccess
 
             // Paging is applied after sorting so skip and take act on the ordered result, e.g.
             // skip 50, top 25 returns rows 51 to 75.
-            query = query.Skip(skip ?? 0).Take(top ?? 25);
+            query = query.Skip(skip ?? PagingConstants.NO_SKIP).Take(top ?? PagingConstants.DEFAULT_PAGE_SIZE);
 
             return await query.ToListAsync();
         }

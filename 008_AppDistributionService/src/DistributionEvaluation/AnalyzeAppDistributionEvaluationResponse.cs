@@ -36,11 +36,11 @@ namespace AppDistributionService.DistributionEvaluation
         {
             // Only the first result with the "App" resource type is checked. Any later App results
             // are ignored.
-            foreach (var i in response.Result)
+            foreach (var result in response.Result)
             {
-                if (i.ResourceType != ResourceType) continue;
+                if (result.ResourceType != ResourceType) continue;
                 // Needs an entry for this exact app id that has the Distribute privilege.
-                return i.Resources.Any(resource =>
+                return result.Resources.Any(resource =>
                     resource.Id == appId && resource.Privileges.Contains(DistributedPrivileges.Distribute));
             }
 

@@ -36,7 +36,7 @@ namespace AppDistributionService.Elastic
         /// Stays null unless the token provider caches tokens; the request handlers only wrap it
         /// around the configured policy when it is set.
         /// </summary>
-        private readonly IAsyncPolicy<HttpResponseMessage> _defaultRetryPolicy;
+        private readonly IAsyncPolicy<HttpResponseMessage> _unauthorizedRetryPolicy;
 
         public ElasticClientFactory(
             IElasticConfiguration config,
@@ -61,7 +61,7 @@ namespace AppDistributionService.Elastic
             if (tokenProvider is CachingAuthenticationTokenProvider cache)
             {
                 //On unauthorized reset the token and invalidate the cache
-                _defaultRetryPolicy = Policy.HandleResult<HttpResponseMessage>(response => response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                _unauthorizedRetryPolicy = Policy.HandleResult<HttpResponseMessage>(response => response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     .RetryAsync((exception, retryCount) =>
                     {
                         // Clearing the cache makes the retried attempt fetch a fresh token, since
@@ -82,12 +82,12 @@ namespace AppDistributionService.Elastic
 
             IElasticRestClient elasticRestClient = new ElasticRestClient();
 
-            elasticRestClient.Collections = new CollectionsClient(CreateRequestHandlerAsync(deploymentId, serviceUrl, _config));
+            elasticRestClient.Collections = new CollectionsClient(CreateRequestHandler(deploymentId, serviceUrl, _config));
 
             // Engine uploads get their own timeout and retry settings, while other engine calls
             // use the general configuration.
-            var engineUploadRequestHandler = CreateRequestHandlerAsync(deploymentId, serviceUrl, _engineUploadConfig);
-            var engineOtherRequestHandler = CreateRequestHandlerAsync(deploymentId, serviceUrl, _config);
+            var engineUploadRequestHandler = CreateRequestHandler(deploymentId, serviceUrl, _engineUploadConfig);
+            var engineOtherRequestHandler = CreateRequestHandler(deploymentId, serviceUrl, _config);
             elasticRestClient.Engine = new EngineClient(engineOtherRequestHandler, engineUploadRequestHandler);
 
             //The app service used to be a http client passed by reference in the buildup and contained lazy created clients as member variables.
@@ -96,7 +96,7 @@ namespace AppDistributionService.Elastic
             //Could be improved further by connecting multiple upload sessions into one large connection, buffer chunks and so on more.
             //This is just a little bit better since there is no longer any impact with concurring http clients, while I/O issue is still present.
             //Nevertheless it's better than before and assures no bad usage can arise with multithreaded calls added in the future.
-            ITusClient tusClient = CreateTusClientAsync(deploymentId, serviceUrl, _tempContentConfig);
+            ITusClient tusClient = CreateTusClient(deploymentId, serviceUrl, _tempContentConfig);
             elasticRestClient.TempContent = new TempContentClient(tusClient);
             return elasticRestClient;
         }
@@ -105,7 +105,7 @@ namespace AppDistributionService.Elastic
         /// Each call creates a fresh HttpClient with its own base address and timeout, so different
         /// configurations never change a shared client.
         /// </summary>
-        private Func<IHttpRequest, Task<HttpResponseMessage>> CreateRequestHandlerAsync(
+        private Func<IHttpRequest, Task<HttpResponseMessage>> CreateRequestHandler(
             string deploymentId,
             string serviceUrl,
             IElasticConfiguration config)
@@ -131,10 +131,10 @@ namespace AppDistributionService.Elastic
                 // The policy is built per request, so each call starts with its own retry state.
                 var policy = config.RetryPolicy.CreateRetryPolicy();
 
-                if (_defaultRetryPolicy != null)
+                if (_unauthorizedRetryPolicy != null)
                 {
                     //If the token provider caches tokens, wrap with the unauthorized retry policy.
-                    policy = _defaultRetryPolicy.WrapAsync(policy);
+                    policy = _unauthorizedRetryPolicy.WrapAsync(policy);
                 }
 
                 return policy.ExecuteAsync(async () =>
@@ -149,7 +149,7 @@ namespace AppDistributionService.Elastic
             };
         }
 
-        private ITusClient CreateTusClientAsync(
+        private ITusClient CreateTusClient(
           string deploymentId,
           string serviceUrl,
           IElasticConfiguration config)

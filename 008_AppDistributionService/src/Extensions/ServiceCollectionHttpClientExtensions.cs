@@ -54,10 +54,10 @@ namespace AppDistributionService.Extensions
                     })
                     .ConfigurePrimaryHttpMessageHandler((serviceProvider) =>
                     {
-                        var cert = GetCertificateProvider(serviceProvider, config.ClientCertificate);
-                        var rootCert = CreateCertificateValidator(serviceProvider, config.RootCertificate);
+                        var certificateProvider = GetCertificateProvider(serviceProvider, config.ClientCertificate);
+                        var serverCertificateValidator = CreateCertificateValidator(serviceProvider, config.RootCertificate);
 
-                        var handler = new HttpClientHandler().ConfigureMutualTls(cert, rootCert);
+                        var handler = new HttpClientHandler().ConfigureMutualTls(certificateProvider, serverCertificateValidator);
                         return handler;
                     })
                     .AddPolicyHandler(config.RetryPolicy.CreateRetryPolicy());
@@ -84,10 +84,10 @@ namespace AppDistributionService.Extensions
                     })
                     .ConfigurePrimaryHttpMessageHandler((serviceProvider) =>
                     {
-                        var cert = GetCertificateProvider(serviceProvider, config.ClientCertificate);
-                        var rootCert = CreateCertificateValidator(serviceProvider, config.RootCertificate);
+                        var certificateProvider = GetCertificateProvider(serviceProvider, config.ClientCertificate);
+                        var serverCertificateValidator = CreateCertificateValidator(serviceProvider, config.RootCertificate);
 
-                        var handler = new HttpClientHandler().ConfigureMutualTls(cert, rootCert);
+                        var handler = new HttpClientHandler().ConfigureMutualTls(certificateProvider, serverCertificateValidator);
                         return handler;
                     })
                     .AddPolicyHandler(config.RetryPolicy.CreateRetryPolicy());
@@ -153,8 +153,8 @@ namespace AppDistributionService.Extensions
         /// </summary>
         private static ICertificateValidator CreateCertificateValidator(System.IServiceProvider serviceProvider, ICertificateConfiguration rootCertificateConfig)
         {
-            var rootCert = GetCertificateProvider(serviceProvider, rootCertificateConfig);
-            return rootCert != null ? new PinnedCertificateValidator(rootCert) : null;
+            var rootCertificateProvider = GetCertificateProvider(serviceProvider, rootCertificateConfig);
+            return rootCertificateProvider != null ? new PinnedCertificateValidator(rootCertificateProvider) : null;
         }
     }
 }

@@ -276,12 +276,12 @@ namespace AppDistributionService.Sense
 
         /// <summary>
         /// Runs the call and throws through WorkflowExceptionStrategy for any non-success status
-        /// not listed in ignoreExceptions. Listed statuses are returned for the caller to check.
+        /// not listed in ignoreResponseCodes. Listed statuses are returned for the caller to check.
         /// Any exception is logged with the full address and rethrown.
         /// </summary>
         private async Task<HttpResponseMessage> HandleHttpResponse(
             Func<Task<HttpResponseMessage>> clientCall, string uri,
-            params HttpStatusCode[] ignoreExceptions)
+            params HttpStatusCode[] ignoreResponseCodes)
         {
             HttpResponseMessage response;
             try
@@ -298,7 +298,7 @@ namespace AppDistributionService.Sense
                         response.RequestMessage.RequestUri,
                         responseContent);
                 }
-                if (!response.IsSuccessStatusCode && !ignoreExceptions.Contains(response.StatusCode))
+                if (!response.IsSuccessStatusCode && !ignoreResponseCodes.Contains(response.StatusCode))
                 {
                     _logger.LogWarning(
                         "Could not {method} on {requestUri} - Response code: {responseCode} Reason phrase: {reason}",

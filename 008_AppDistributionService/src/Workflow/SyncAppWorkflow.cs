@@ -268,9 +268,9 @@ namespace AppDistributionService.Workflow
         private async Task AddItem(IWorkflowContext ctx)
         {
             // An existing item is updated rather than duplicated.
-            var itemsExist = await _elasticClient.Collections.GetItemsByAppId(ctx.EngineApp.Attributes.AppId);
+            var existingItems = await _elasticClient.Collections.GetItemsByAppId(ctx.EngineApp.Attributes.AppId);
 
-            var elasticItemEntities = itemsExist as ElasticItemEntity[] ?? itemsExist.ToArray();
+            var elasticItemEntities = existingItems as ElasticItemEntity[] ?? existingItems.ToArray();
             if (!elasticItemEntities.Any())
             {
                 _logger.LogDebug("Engine app {EngineAppId} was not found as item in collection service. Adding it.",

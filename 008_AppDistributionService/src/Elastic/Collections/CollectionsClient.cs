@@ -105,9 +105,7 @@ namespace AppDistributionService.Elastic.Collections
             // If the body reads as null, "{}" is used so deserializing gives an empty entity and
             // not null.
             var responseContent = await response.Content.ReadAsStringAsync() ?? "{}";
-            var collections = JsonConvert.DeserializeObject<ElasticCollectionEntity>(responseContent);
-
-            return collections;
+            return JsonConvert.DeserializeObject<ElasticCollectionEntity>(responseContent);
         }
 
         /// <summary>
@@ -311,10 +309,10 @@ namespace AppDistributionService.Elastic.Collections
                  { "limit", COLLECTIONS_PAGE_LIMIT }
             };
 
-            var item = (await GetItemsByAppId(appId)).ToList();
+            var items = (await GetItemsByAppId(appId)).ToList();
 
-            return item.Any() ?
-                        await GetCollectionsByItemId(parameters, item.Single(i => i.ResourceId == appId).Id) :
+            return items.Any() ?
+                        await GetCollectionsByItemId(parameters, items.Single(i => i.ResourceId == appId).Id) :
                         new List<ElasticCollectionEntity>();
         }
 

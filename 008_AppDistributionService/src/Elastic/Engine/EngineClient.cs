@@ -23,14 +23,14 @@ namespace AppDistributionService.Elastic.Engine
     {
         private const string ENGINE_URL = "api/v1/apps";
         private readonly ILogger _logger = LoggingProvider.CreateLogger<EngineClient>();
-        private readonly EngineClient _directUploadRequestHandler;
+        private readonly EngineClient _uploadClient;
 
         public EngineClient(Func<IHttpRequest, Task<HttpResponseMessage>> requestHandler, Func<IHttpRequest, Task<HttpResponseMessage>> uploadRequestHandler = null)
             : base(requestHandler)
         {
             // When no upload handler is given, the inner client stays null and UploadAppDirectly
             // refuses to run.
-            if (uploadRequestHandler != null) _directUploadRequestHandler = new EngineClient(uploadRequestHandler);
+            if (uploadRequestHandler != null) _uploadClient = new EngineClient(uploadRequestHandler);
         }
 
         public async Task<List<EngineApp>> GetApps()
@@ -129,7 +129,7 @@ namespace AppDistributionService.Elastic.Engine
         /// </summary>
         public async Task<EngineApp> UploadAppDirectly(System.IO.Stream appStream)
         {
-            if (_directUploadRequestHandler == null) throw new Exception("Direct upload could not be executed. Configured request handler not provided.");
+            if (_uploadClient == null) throw new Exception("Direct upload could not be executed. Configured request handler not provided.");
 
             // An 8 KB buffer over the source stream, sent in 64 KB chunks.
             using (var bufferedStream = new System.IO.BufferedStream(appStream, 8 * 1024))
@@ -149,7 +149,7 @@ namespace AppDistributionService.Elastic.Engine
                     var request = new HttpRequest(HttpMethod.Post, QueryHelper.CreateUri(uri, parameters)) {Content = contentStream};
                     // Too-large and gateway-timeout are passed as accepted statuses so they come
                     // back as responses and reach the switch below.
-                    var response = await _directUploadRequestHandler.SendAsync(request, HttpStatusCode.RequestEntityTooLarge, HttpStatusCode.GatewayTimeout);
+                    var response = await _uploadClient.SendAsync(request, HttpStatusCode.RequestEntityTooLarge, HttpStatusCode.GatewayTimeout);
 
                     switch (response.StatusCode)
                     {

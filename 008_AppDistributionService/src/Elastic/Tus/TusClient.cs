@@ -329,8 +329,7 @@ namespace AppDistributionService.Elastic.Tus
 		{
 			try
 			{
-				var sendClient = await _requestHandler(tusHttpRequest, true, null, null);
-				return sendClient;
+				return await _requestHandler(tusHttpRequest, true, null, null);
 			}
 			catch (TusException ex)
 			{
