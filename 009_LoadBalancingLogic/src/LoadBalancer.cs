@@ -35,22 +35,22 @@ namespace LoadBalancingLogic
         {
             // The key joins the engines sorted by OriginalString, so every ordering of the same
             // set shares one rotation counter.
-            var i = data.GarvovexSenseEngines
+            var engineSetKey = data.GarvovexSenseEngines
                 .OrderBy(engine => engine.OriginalString)
                 .Aggregate(string.Empty, (current, engineUri) => current + engineUri?.ToString());
-            _roundRobinDecisions.TryAdd(i, 0);
-            var l = 0;
-            _roundRobinDecisions.TryGetValue(i, out l);
+            _roundRobinDecisions.TryAdd(engineSetKey, 0);
+            var offset = 0;
+            _roundRobinDecisions.TryGetValue(engineSetKey, out offset);
             const int nrSkips = 1;
-            data.GarvovexSenseEngines = OrderEngines(data.GarvovexSenseEngines, l).ToList();
-            var j = l;
-            l = l + nrSkips;
+            data.GarvovexSenseEngines = OrderEngines(data.GarvovexSenseEngines, offset).ToList();
+            var readOffset = offset;
+            offset = offset + nrSkips;
             // The counter wraps to zero at the engine count, e.g. with 3 engines it cycles 0, 1,
             // 2, 0.
-            l = l >= data.GarvovexSenseEngines.Count ? 0 : l;
+            offset = offset >= data.GarvovexSenseEngines.Count ? 0 : offset;
             // The update applies only if the counter is still the value read, so a concurrent
             // caller that advanced it first wins and this increment is dropped.
-            _roundRobinDecisions.TryUpdate(i, l, j);
+            _roundRobinDecisions.TryUpdate(engineSetKey, offset, readOffset);
             return data;
         }
 
