@@ -94,9 +94,9 @@ namespace Proxy.Core
                 {
                     OnError(exception);
                 }
-                catch (Exception errorerror)
+                catch (Exception onErrorException)
                 {
-                    onFatalError(errorerror);
+                    onFatalError(onErrorException);
                 }
             }
         }

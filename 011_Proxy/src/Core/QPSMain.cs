@@ -795,10 +795,10 @@ namespace Proxy.Core
 
         private bool IsCentralServerNodeConfiguration(Guid serverNodeConfigurationId)
         {
-            var localServerNodeConfiguration = _proxyConfiguration.ProxySettings.CentralNode;
+            var centralServerNodeConfiguration = _proxyConfiguration.ProxySettings.CentralNode;
 
-            return localServerNodeConfiguration != null
-                   && localServerNodeConfiguration.ID == serverNodeConfigurationId;
+            return centralServerNodeConfiguration != null
+                   && centralServerNodeConfiguration.ID == serverNodeConfigurationId;
         }
 
         /// <summary>

@@ -72,11 +72,11 @@ namespace Proxy.SessionEstablishment
             }
             // Example: with 3 nodes A, B, C and a counter value of 4, the shift is 4 % 3 = 1, so
             // the order is B, C, A.
-            var premutationSize = ((oldLbPointer % nodeCount) + nodeCount) % nodeCount;
+            var rotationOffset = ((oldLbPointer % nodeCount) + nodeCount) % nodeCount;
             var newArrangement = new ServerNodeConfiguration[nodeCount];
             for (var oldNodePosition = 0; oldNodePosition < nodeCount; oldNodePosition++)
             {
-                newArrangement[oldNodePosition] = ordered[(oldNodePosition + premutationSize) % nodeCount];
+                newArrangement[oldNodePosition] = ordered[(oldNodePosition + rotationOffset) % nodeCount];
             }
             return newArrangement;
         }

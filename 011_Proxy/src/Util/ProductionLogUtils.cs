@@ -136,8 +136,8 @@ namespace Proxy.Util
 				// Any other TLogData yields no record.
 				return null;
 			}
-			var st = typeof(TLogData).GetConstructor(types);
-			return st.Invoke(parameters) as ProductionLogData;
+			var constructor = typeof(TLogData).GetConstructor(types);
+			return constructor.Invoke(parameters) as ProductionLogData;
 		}
 
 		private enum Verbosity

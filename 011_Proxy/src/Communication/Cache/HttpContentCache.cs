@@ -73,9 +73,9 @@ namespace Proxy.Communication.Cache
             var contentBytes = cacheStream.GetContent();
             if (contentBytes == null) return;
 
-            var expires = responseHeaders.Date;
+            var responseDate = responseHeaders.Date;
             // Set Date of response if not set
-            if (expires == null)
+            if (responseDate == null)
             {
                 responseHeaders["Date"] = DateTime.UtcNow.ToString("r", CultureInfo.InvariantCulture);
             }

@@ -313,7 +313,7 @@ namespace Proxy.Communication.Rest
                     var result = streamReader.Read(buffer, 0, 256);
                     // The text is passed through FilterExternalErrorMessage and is written only to
                     // the system log, never to the handler.
-                    var errorString = ((string)new string(buffer, 0, result)).FilterExternalErrorMessage();
+                    var errorString = new string(buffer, 0, result).FilterExternalErrorMessage();
                     //user message
                     string formatString = $"Web exception: Protocol error: Response stream exists. Remote endpoint '{_serviceUri}'";
                     ProductionLogUtils.LogWarningToServiceLog(_serviceLog, null, UseCase.HttpResponseWarning, formatString, we.HResult, we.Message);

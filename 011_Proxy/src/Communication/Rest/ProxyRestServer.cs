@@ -127,12 +127,12 @@ namespace Proxy.Communication.Rest
                 ProductionLogUtils.LogInfoToServiceLog(_serviceLog, null, UseCase.Setup, formatString, 0, "Success");
                 _systemLog.Info(formatString);
             }
-            catch (SocketException obSocketException)
+            catch (SocketException socketException)
             {
                 var formatString =
                     Format.AsInvariant($"Proxy REST API was not started at port '{_engine.Configuration.ListenerPort}', most likely bound by another process");
-                ProductionLogUtils.LogErrorToServiceLog(_serviceLog, null, UseCase.Setup, formatString, obSocketException.HResult, obSocketException.Message);
-                _systemLog.Error(formatString, obSocketException);
+                ProductionLogUtils.LogErrorToServiceLog(_serviceLog, null, UseCase.Setup, formatString, socketException.HResult, socketException.Message);
+                _systemLog.Error(formatString, socketException);
             }
         }
 

@@ -41,8 +41,8 @@ namespace Proxy.Communication.WebSocketProtocol {
             // never stalls the caller.
             Send(new Frame(WebSocketOpcode.Text, false, message.JsonBytes), onMessageSent,
                 exception => {
-                    var message1 = exception.Message + string.Format(CultureInfo.InvariantCulture, "Failed to send client notification");
-                    ProductionLogUtils.LogErrorToServiceLog(_serviceLog, null, UseCase.LoginDescription, message1, exception.HResult, "Failed to send client notification");
+                    var errorMessage = exception.Message + string.Format(CultureInfo.InvariantCulture, "Failed to send client notification");
+                    ProductionLogUtils.LogErrorToServiceLog(_serviceLog, null, UseCase.LoginDescription, errorMessage, exception.HResult, "Failed to send client notification");
                     _systemLog.Warn("Failed to send client notification", exception);
                     onMessageSent.Invoke();
                 });

@@ -327,7 +327,7 @@ namespace Proxy.Core.Connection
             if (_configuration?.ProxySettings != null)
             {
                 headers["X-Garvovex-ProxyId"] = HttpConstants.GenerateProxyHeaderValue(
-                   (Guid)_configuration.ProxySettings.ProxyService.ID,
+                   _configuration.ProxySettings.ProxyService.ID,
                    VirtualProxy.Settings.Prefix,
                    Request.RouteType);
             }
