@@ -25,16 +25,16 @@ namespace Garvovex.ServiceUtils.Configuration
             // Validation runs first, so a null config or an empty Path throws before any file
             // provider is built.
             Validate(config);
-            var certificate = new FileCertificateProvider(config.Path, config.Password);
+            var provider = new FileCertificateProvider(config.Path, config.Password);
 
             // The private key is optional; a blank or whitespace PrivateKeyPath leaves the
             // provider with only the certificate file.
             if (!string.IsNullOrWhiteSpace(config.PrivateKeyPath))
             {
-                certificate.SetPrivateKey(config.PrivateKeyPath);
+                provider.SetPrivateKey(config.PrivateKeyPath);
             }
 
-            return certificate;
+            return provider;
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace Garvovex.ServiceUtils.Configuration
                     throw new ArgumentException("Missing server certificate section in security configuration", nameof(config));
                 }
 
-                Validate((ICertificateConfiguration)config.ServerCertificate);
+                Validate(config.ServerCertificate);
             }
 
             return config;

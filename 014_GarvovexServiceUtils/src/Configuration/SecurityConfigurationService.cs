@@ -111,7 +111,7 @@ namespace Garvovex.ServiceUtils.Configuration
                         // The empty name asks the provider for its single configured certificate.
                         var serverCertificate = certProvider.GetCertificate(string.Empty);
 
-                        var options1 = new HttpsConnectionAdapterOptions
+                        var httpsOptions = new HttpsConnectionAdapterOptions
                         {
                             // hosting certificate
                             ServerCertificate = serverCertificate
@@ -124,11 +124,11 @@ namespace Garvovex.ServiceUtils.Configuration
                             var certValidator = new PinnedCertificateValidator(securityConfig.RootCertificate.CreateProvider());
 
                             // client certificate
-                            options1.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
-                            options1.ClientCertificateValidation = certValidator.Validate;
+                            httpsOptions.ClientCertificateMode = ClientCertificateMode.RequireCertificate;
+                            httpsOptions.ClientCertificateValidation = certValidator.Validate;
                         }
 
-                        options.UseHttps(options1);
+                        options.UseHttps(httpsOptions);
                     });
                 }
             );

@@ -53,7 +53,7 @@ namespace Garvovex.ServiceUtils.Http
             IDictionary<string, string> headers,
             IEnumerable<Cookie> cookies,
             Policy<HttpResponseMessage> retryPolicy = null,
-            TimeSpan? timeoutInSeconds = null)
+            TimeSpan? timeout = null)
         {
             var context = new Dictionary<string, string>();
 
@@ -111,10 +111,9 @@ namespace Garvovex.ServiceUtils.Http
                 }
             }
 
-            if (timeoutInSeconds != null)
+            if (timeout != null)
             {
-                // Despite its name, the value is a full TimeSpan and is used as is.
-                httpClient.Timeout = timeoutInSeconds.Value;
+                httpClient.Timeout = timeout.Value;
             }
 
             return httpClient;

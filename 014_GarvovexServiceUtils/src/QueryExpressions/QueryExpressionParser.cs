@@ -201,15 +201,15 @@ namespace Garvovex.ServiceUtils.QueryExpressions
                 throw new InvalidExpressionException("Empty expression");
 
             var exprOriginal = expr;
-            var contineu = true;
+            var rescan = true;
             var embeddedString = false;
             var parenthesisStack = new Stack<int>();
 
             // The scan restarts after every replacement, because positions after the group shift.
             // The stack is then empty again, since it was just popped to zero.
-            while (contineu)
+            while (rescan)
             {
-                contineu = false;
+                rescan = false;
                 for (var i = 0; i < expr.Length; i++)
                 {
                     if (expr[i] == '\'')
@@ -247,7 +247,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
                                 expr = (parenthesisIndex > 0 ? expr.Substring(0, parenthesisIndex) : string.Empty) +
                                        placeholder +
                                        (i < expr.Length - 1 ? expr.Substring(i + 1) : string.Empty);
-                                contineu = true;
+                                rescan = true;
                                 break;
                             }
                         }
@@ -258,8 +258,7 @@ namespace Garvovex.ServiceUtils.QueryExpressions
             {
                 throw new InvalidExpressionException("Parentheses uneven: " + exprOriginal);
             }
-            var split = SplitConditionalExpression(expr);
-            var expressionEntries = split.ToList();
+            var expressionEntries = SplitConditionalExpression(expr).ToList();
             return ParseConditionalExpression(parameter, expressions, expressionEntries);
         }
         

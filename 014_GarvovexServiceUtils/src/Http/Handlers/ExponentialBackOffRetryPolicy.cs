@@ -30,7 +30,7 @@ namespace Garvovex.ServiceUtils.Http.Handlers
         public static RetryPolicy<HttpResponseMessage> Create(int maxRetries, int retryTimeMs, Action<HttpResponseMessage, int, int, Exception> onRetry = null, params HttpStatusCode[] retryableStatusCodes)
         {
             // Union removes duplicates. If retryableStatusCodes is null, Union throws, unlike the
-            // overload at 473.
+            // Create<T1, T2> overload.
             IEnumerable<HttpStatusCode> allRetryableStatusCodes = _retryableStatusCodes.Union(retryableStatusCodes);
 
             // https://github.com/App-vNext/Polly/wiki/Retry#providing-an-onretry-delegate-with-the-delegateresult-to-act-on

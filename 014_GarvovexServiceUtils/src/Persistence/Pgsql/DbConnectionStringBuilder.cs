@@ -88,18 +88,16 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql
             }
 
             // Outside debug the password must be Base64; invalid text throws FormatException.
-            var command = Convert.FromBase64String(password);
+            var encodedPassword = Convert.FromBase64String(password);
 
             if (Cipher is not null)
             {
                  try
                  {
-                    var passwordBytes = Cipher?.Decrypt(command) ?? command;
+                    var passwordBytes = Cipher?.Decrypt(encodedPassword) ?? encodedPassword;
                     // Decrypted bytes are read as UTF-16, so the stored value must be encoded the
                     // same way.
-                    var passwordString = Encoding.Unicode.GetString(passwordBytes);
-
-                    return passwordString;
+                    return Encoding.Unicode.GetString(passwordBytes);
                  }
                  catch(CryptographicException exception)
                  {
@@ -111,7 +109,7 @@ namespace Garvovex.ServiceUtils.Persistence.Pgsql
             else
             {
                 // Without a cipher the Base64 bytes are only decoded, again as UTF-16.
-                return Encoding.Unicode.GetString(command);
+                return Encoding.Unicode.GetString(encodedPassword);
             }
         }
     }
