@@ -172,8 +172,7 @@ namespace Scheduler.Monitoring.Util
                             Release(semaphore, executingEntries);
                             return;
                         }
-                        var result = await _taskFactory.Invoke();
-                        _result = result;
+                        _result = await _taskFactory.Invoke();
                         // The slot is freed before completion is signalled, so continuations see
                         // the permit returned.
                         Release(semaphore, executingEntries);

@@ -47,8 +47,7 @@ namespace Scheduler.Monitoring.Logging.Scope
         {
             Guid taskId;
             string taskName;
-            var infoSupplierSource = _infoSupplierSource;
-            var taskInfoSupplier = (infoSupplierSource != null) ? infoSupplierSource.TaskInfoSupplier : null;
+            var taskInfoSupplier = _infoSupplierSource?.TaskInfoSupplier;
             if (taskInfoSupplier != null)
             {
                 taskInfoSupplier.SupplyTaskInfo(out taskId, out taskName);
@@ -61,8 +60,7 @@ namespace Scheduler.Monitoring.Logging.Scope
 
             Guid appId;
             string appName;
-            var infoSupplierSource1 = _infoSupplierSource;
-            var appInfoSupplier = (infoSupplierSource1 != null) ? infoSupplierSource1.AppInfoSupplier : null;
+            var appInfoSupplier = _infoSupplierSource?.AppInfoSupplier;
             if (appInfoSupplier != null)
             {
                 appInfoSupplier.SupplyAppInfo(out appId, out appName);
@@ -119,8 +117,7 @@ namespace Scheduler.Monitoring.Logging.Scope
             var executionId = Guid.Empty;
             IUserInfo userFromSession = null;
 
-            var infoSupplierSource2 = _infoSupplierSource;
-            var sessionInfoSupplier = (infoSupplierSource2 != null) ? infoSupplierSource2.SessionInfoSupplier : null;
+            var sessionInfoSupplier = _infoSupplierSource?.SessionInfoSupplier;
             if (sessionInfoSupplier != null)
             {
                 TaskExecutionStatus? status;
@@ -137,7 +134,7 @@ namespace Scheduler.Monitoring.Logging.Scope
 
             // Any non-zero resultCode is a failure; its outcome text is the error message, or
             // "Failed" when that is null or empty.
-            var outcome = resultCode == 0
+            var outcome = resultCode == LogConstants.OK
                 ? "Success"
                 : GetErrorMessage(errorMessage);
 
@@ -167,7 +164,7 @@ namespace Scheduler.Monitoring.Logging.Scope
                 outcome,
                 message,
                 exception,
-                resultCode != 0,
+                resultCode != LogConstants.OK,
                 QSLogLevel.Error);
         }
 

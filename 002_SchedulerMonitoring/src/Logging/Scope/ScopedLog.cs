@@ -226,8 +226,7 @@ namespace Scheduler.Monitoring.Logging.Scope
             // taskName starts as "" here, while AuditLog starts it as null.
             var taskName = "";
             var taskId = Guid.Empty;
-            var infoSupplierSource = _infoSupplierSource;
-            var taskInfoSupplier = (infoSupplierSource != null) ? infoSupplierSource.TaskInfoSupplier : null;
+            var taskInfoSupplier = _infoSupplierSource?.TaskInfoSupplier;
             if (taskInfoSupplier != null)
             {
                 taskInfoSupplier.SupplyTaskInfo(out taskId, out taskName);
@@ -235,11 +234,10 @@ namespace Scheduler.Monitoring.Logging.Scope
 
             var appId = Guid.Empty;
             string appName = null;
-            var infoSupplierSource1 = _infoSupplierSource;
-            var appSubscope = (infoSupplierSource1 != null) ? infoSupplierSource1.AppInfoSupplier : null;
-            if (appSubscope != null)
+            var appInfoSupplier = _infoSupplierSource?.AppInfoSupplier;
+            if (appInfoSupplier != null)
             {
-                appSubscope.SupplyAppInfo(out appId, out appName);
+                appInfoSupplier.SupplyAppInfo(out appId, out appName);
             }
 
             var executionId = Guid.Empty;
@@ -249,8 +247,7 @@ namespace Scheduler.Monitoring.Logging.Scope
             DateTime? stopTime = null;
             double? duration = null;
             string failureReason = null;
-            var infoSupplierSource2 = _infoSupplierSource;
-            var sessionInfoSupplier = (infoSupplierSource2 != null) ? infoSupplierSource2.SessionInfoSupplier : null;
+            var sessionInfoSupplier = _infoSupplierSource?.SessionInfoSupplier;
             if (sessionInfoSupplier != null)
             {
                 sessionInfoSupplier.SupplySessionInfo(out executionId, out userFromSession, out status, out startTime,
@@ -259,8 +256,7 @@ namespace Scheduler.Monitoring.Logging.Scope
 
             var executorId = Guid.Empty;
             string executingNodeName = null;
-            var infoSupplierSource3 = _infoSupplierSource;
-            var executorInfoSupplier = (infoSupplierSource3 != null) ? infoSupplierSource3.ExecutorInfoSupplier : null;
+            var executorInfoSupplier = _infoSupplierSource?.ExecutorInfoSupplier;
             if (executorInfoSupplier != null)
             {
                 executorInfoSupplier.SupplyExecutorInfo(out executorId, out executingNodeName);

@@ -48,22 +48,22 @@ namespace Scheduler.Monitoring.Logging.Scope
                     var taskID = Guid.Empty;
                     string taskName = null;
 
-                    var executorId = Guid.Empty;
-                    string executorName = null;
+                    var appId = Guid.Empty;
+                    string appName = null;
 
                     _infoSupplierSource?.TaskInfoSupplier?.SupplyTaskInfo(out taskID, out taskName);
-                    _infoSupplierSource?.AppInfoSupplier?.SupplyAppInfo(out executorId, out executorName);
+                    _infoSupplierSource?.AppInfoSupplier?.SupplyAppInfo(out appId, out appName);
 
                     if (taskID == Guid.Empty)
                     {
                         // With no task and no app the id stays null rather than becoming the empty
                         // Guid's text.
-                        objectId = executorId == Guid.Empty ? null : executorId.ToString();
-                        objectName = executorName;
+                        objectId = appId == Guid.Empty ? null : appId.ToString();
+                        objectName = appName;
                     }
                     else
                     {
-                        if (executorId == Guid.Empty)
+                        if (appId == Guid.Empty)
                         {
                             objectId = taskID.ToString();
                             objectName = taskName;
@@ -72,8 +72,8 @@ namespace Scheduler.Monitoring.Logging.Scope
                         {
                             // With both known, task and app are joined with a pipe, e.g.
                             // "task-guid|app-guid" and "Reload|Sales".
-                            objectId = $"{taskID}|{executorId}";
-                            objectName = $"{taskName}|{executorName}";
+                            objectId = $"{taskID}|{appId}";
+                            objectName = $"{taskName}|{appName}";
                         }
                     }
                 }
