@@ -267,11 +267,11 @@ namespace Scheduler.EngineWrapper
         {
             _state.Advance(ReloadState.Finished);
             ReleaseEngineConnection();
-            var message2 = message ?? "Task failed";
+            var failureMessage = message ?? "Task failed";
             // The exception carries the raw message, which may be null, while the event gets the
             // defaulted text.
             _completionSource.SetException(new Exception(message));
-            ReloadFailed?.Invoke(this, new ReloadFailedEventArgs(string.Empty, message2));
+            ReloadFailed?.Invoke(this, new ReloadFailedEventArgs(string.Empty, failureMessage));
         }
 
         private void FinishAborted()

@@ -188,15 +188,15 @@ namespace Scheduler.Master
             _executionManager.ActivateEventListening();
 
             // Wait before performing take-over to give previous master a chance to shut down.
-            bool startup;
+            bool takingOver;
             // The delay runs only when the activation was not flagged as startup. For example,
             // Activate(false) waits 30 seconds and Activate(true) starts at once.
             lock (_lock)
             {
-                startup = !_startupActivation;
+                takingOver = !_startupActivation;
             }
 
-            if (startup)
+            if (takingOver)
             {
                 _log.Service.Log(UseCase.ServiceStarted, "Master is taking over, waiting for {0} to start processing".With(MasterTakeoverDelay), "Start master");
                 _log.System.Info("Master is starting, waiting for {0} to let other masters finish up processing".With(MasterTakeoverDelay));

@@ -11,6 +11,7 @@ using Scheduler.Communication.Wrapper.Repository;
 using Scheduler.Core;
 using Scheduler.Domain.Model;
 using Scheduler.Monitoring.Health;
+using Scheduler.Monitoring.Logging;
 using Scheduler.Monitoring.Logging.Scope;
 using Task = System.Threading.Tasks.Task;
 
@@ -109,7 +110,7 @@ namespace Scheduler.Application
             catch (Exception e)
             {
                 _log.System.Error("Failed when logging hardware information", e);
-                _log.Service.Log(UseCase.HardwareInformation, e.Message, "Hardware information", resultCode: 50, errorMessage: "Failed when logging hardware information", exception: e);
+                _log.Service.Log(UseCase.HardwareInformation, e.Message, "Hardware information", resultCode: LogConstants.UNEXPECTED_EXCEPTION_CAUGHT, errorMessage: "Failed when logging hardware information", exception: e);
                 // Rethrows so a hardware logging failure stops Start.
                 throw;
             }

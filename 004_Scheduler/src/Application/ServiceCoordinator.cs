@@ -266,10 +266,8 @@ namespace Scheduler.Application
         /// </summary>
         public void ActivateRestEngines()
         {
-            var port = 5050;
-
             // Make sure to initialize certificate if not present.
-           _certSetup.InstallSSLIfNotPresent(port);
+           _certSetup.InstallSSLIfNotPresent(CoreRestApiConfigurator.Master.Port);
 
             //Start master rest server
             _masterRestEngine = CoreRestApiConfigurator.Master.CreateEngine(_restEngineFactory, "Scheduler Master REST Server");
@@ -278,7 +276,7 @@ namespace Scheduler.Application
             _masterRestEngine.Activate(THREADING_FACTOR_PER_CORE);
 
             //Make sure to initialize certificate if not present.
-            _certSetup.InstallSSLIfNotPresent(5151);
+            _certSetup.InstallSSLIfNotPresent(CoreRestApiConfigurator.Slave.Port);
 
             //Start slave rest server
             _slaveRestEngine = CoreRestApiConfigurator.Slave.CreateEngine(_restEngineFactory, "Scheduler Slave REST Server");

@@ -31,14 +31,14 @@ namespace Scheduler.Slave.Execution
         IMasterManager masterManager,
         IMetrics metrics,
         ITaskFactory taskFactory,
-        ILogScope logPool)
+        ILogScope logScope)
         {
             _executorFactory = executorFactory;
             _masterManager = masterManager;
             _metrics = metrics;
             _taskFactory = taskFactory;
 
-            _log = logPool.SubScope(GetType());
+            _log = logScope.SubScope(GetType());
             _executors = new List<IExecutor>();
         }
 
@@ -74,9 +74,9 @@ namespace Scheduler.Slave.Execution
                 executor.Start();
                 _metrics.TaskStartedSlave();
             }
-            catch (TaskNotFoundException not)
+            catch (TaskNotFoundException notFound)
             {
-                Failed(taskId, executionId, not);
+                Failed(taskId, executionId, notFound);
             }
             catch (TaskDisabledException disabled)
             {

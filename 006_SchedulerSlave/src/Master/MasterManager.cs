@@ -146,7 +146,7 @@ namespace Scheduler.Slave.Master
                     var load = _loadBalanceHelper.CurrentLoad;
 
                     // -1 means no CPU load reading, which counts as a failed send.
-                    if (load == -1)
+                    if (load == LoadBalanceHelper.CURRENTLOAD_INVALID)
                         throw new Exception("Could not obtain the current CPU load.");
 
                     client.Alive(load).Separate();

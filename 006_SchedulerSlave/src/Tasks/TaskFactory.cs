@@ -57,8 +57,8 @@ namespace Scheduler.Slave.Tasks
                     }
                 case TaskTypeEnum.ExternalProgram:
                     {
-                        var reloadTask = (Domain.Model.ExternalProgramTask) abstractTask;
-                        return new ExternalProgramTask(reloadTask, user, _processManager, logScope);
+                        var externalProgramTask = (Domain.Model.ExternalProgramTask) abstractTask;
+                        return new ExternalProgramTask(externalProgramTask, user, _processManager, logScope);
                     }
                 case TaskTypeEnum.UserSync:
                     {

@@ -86,12 +86,12 @@ namespace Scheduler.Master.Chain
         /// </summary>
         private async Task<T> DeactivateIfCancelled<T>(Task<T> task, CancellationToken? cancellation)
         {
-            using (cancellation?.Register(Action))
+            using (cancellation?.Register(ShutDownOnCancellation))
             {
                 return await task;
             }
 
-            void Action()
+            void ShutDownOnCancellation()
             {
                 _log.System.Info("Deactiving on cancellation");
                 TaskUtil.Separate(TaskUtil.RunShort(async () => await Shutdown(true).IgnoreException()));

@@ -108,7 +108,7 @@ namespace Scheduler.Master.Executor
                 throw new ExecutorEligibilityException(
                     "Scheduler is not licensed. Not allowed to run Tasks",
                     "License not found",
-                    10);
+                    LogConstants.NO_LICENSE);
             }
 
             if (_settingsManager.MasterScheduler == null)
@@ -116,7 +116,7 @@ namespace Scheduler.Master.Executor
                 throw new ExecutorEligibilityException(
                     "No Master Scheduler found to run task.",
                     "No Master Scheduler found", 
-                    15);
+                    LogConstants.NOT_MASTER);
             }
 
             // Eligible only when the local scheduler is Master or Both. A missing local scheduler
@@ -127,7 +127,7 @@ namespace Scheduler.Master.Executor
                 throw new ExecutorEligibilityException(
                     "Scheduler is not Master. Not allowed to run Tasks",
                     "Scheduler is not Master", 
-                    15);
+                    LogConstants.NOT_MASTER);
             }
         }
 
@@ -200,7 +200,7 @@ namespace Scheduler.Master.Executor
                 throw new AppNotExecutableException(
                     FormatHelper.With("App {0} has empty ID", app.Name),
                     "App has no ID",
-                    75);
+                    LogConstants.APP_NOT_FOUND);
             }
 
             bool appReserved = false;
@@ -214,7 +214,7 @@ namespace Scheduler.Master.Executor
                         throw new AppNotExecutableException(
                             FormatHelper.With("TaskExecutionSession already exist for App {0}", app.Name),
                             "App already updating.",
-                            30);
+                            LogConstants.TASK_EXECUTION_SESSION_EXIST_FOR_APP);
                     }
                 }
 
@@ -291,7 +291,7 @@ namespace Scheduler.Master.Executor
                         throw new AppNotExecutableException(
                             FormatHelper.With("TaskExecutionSession already exist for App {0}", taskInfo.App.Name),
                             "App already updating.",
-                            30);
+                            LogConstants.TASK_EXECUTION_SESSION_EXIST_FOR_APP);
                     }
                 }
 

@@ -38,7 +38,7 @@ namespace Scheduler.Master.Resources
         {
             // The integer goes through its string form so Enum.TryParse can reject it; note
             // TryParse still accepts numbers outside the defined members.
-            if (!Enum.TryParse(newstate.ToString(CultureInfo.InvariantCulture), out TaskExecutionStatus statused))
+            if (!Enum.TryParse(newstate.ToString(CultureInfo.InvariantCulture), out TaskExecutionStatus status))
             {
                 // An unparsable state is logged and dropped instead of thrown back to the
                 // reporting node.
@@ -46,7 +46,7 @@ namespace Scheduler.Master.Resources
                     FormatHelper.With("Failed to parse ExecutionStatus {0} to TaskExecutionStatus for TaskId {1} and ExecutionId {2}", newstate, taskid, executionid));
                 return;
             }
-            _executionManager.ExecutionStateChanged(taskid, executionid, statused, message);
+            _executionManager.ExecutionStateChanged(taskid, executionid, status, message);
         }
 
         public void ScriptLogArchived(ArchivedScriptLog archivedScriptLog, Guid taskid, Guid executionid)

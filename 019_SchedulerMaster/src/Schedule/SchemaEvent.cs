@@ -16,7 +16,7 @@ using Scheduler.Domain.Model;
 using Scheduler.Monitoring.Logging.Scope;
 using Scheduler.Monitoring.Util;
 
-using ISystemTime = Garvovex.Sense.Common.SystemTime;
+using SystemTime = Garvovex.Sense.Common.SystemTime;
 
 namespace Scheduler.Master.Schedule
 {
@@ -112,7 +112,7 @@ namespace Scheduler.Master.Schedule
             {
                 if (_now == null)
                 {
-                    return ISystemTime.Now;
+                    return SystemTime.Now;
                 }
                 return _now();
             }

@@ -57,7 +57,7 @@ namespace Scheduler.Master.Task
                     IMetrics metrics,
                     IExecutionManager executionManager,
                     Func<ILogScope, Action<Exception>, CancellationToken, ITaskStore> taskStoreFactory,
-                    Func<MasterTask, /* asyncDeletion = */ bool, bool> removeFromManagerFunc,
+                    Func<MasterTask, /* delete = */ bool, bool> removeFromManagerFunc,
                     Action<MasterTask, Guid, TaskSessionProgress, IUserInfo> sessionProgressListener,
                     Guid id,
                     ITaskSessionProgressTranslator progressTranslator,
@@ -409,7 +409,7 @@ namespace Scheduler.Master.Task
                         }
 
                         _log.System.Info("Cannot start task, already active");
-                        _log.Audit.Log((UseCase)141, null, null, null, "Found active session for Task. Task not started", null, 20, null, null, null, null);
+                        _log.Audit.Log((UseCase)141, null, null, null, "Found active session for Task. Task not started", null, LogConstants.FOUND_ACTIVE_SESSION, null, null, null, null);
                         return Guid.Empty;
                     }
                 },

@@ -219,7 +219,7 @@ namespace Scheduler.Master.Task
                 // waiting.
                 waitForAbortedFromExecutor = false;
                 this._log.System.Error("Failed to abort task at slave scheduler", e);
-                this._log.Audit.Log(UseCase.TaskAbort, message: FormatHelper.With("Unexpected exception in TryStopTask {0}. Exception message: {1}", this.GetTaskName(), e.Message), resultCode: 50);
+                this._log.Audit.Log(UseCase.TaskAbort, message: FormatHelper.With("Unexpected exception in TryStopTask {0}. Exception message: {1}", this.GetTaskName(), e.Message), resultCode: LogConstants.UNEXPECTED_EXCEPTION_CAUGHT);
                 detail = this._state.Detail(DetailsTypeEnum.Error, FormatHelper.With("Failed to abort task in slave scheduler: {0}", e.Message));
             }
 
@@ -392,14 +392,14 @@ namespace Scheduler.Master.Task
             catch (MaxRetriesReachedException e)
             {
                 this._log.System.Info("Could not execute task: {0}", e.Message);
-                this._log.Audit.Log(UseCase.TaskStart, message: "Max number of retries reached", resultCode: 80);
+                this._log.Audit.Log(UseCase.TaskStart, message: "Max number of retries reached", resultCode: LogConstants.NO_RETRY);
                 detail = this._state.Detail(DetailsTypeEnum.Information, e.Message);
                 status = TaskExecutionStatus.Error;
             }
             catch (NoExecutorFoundException e)
             {
                 this._log.System.Error("Could not reserve an executor for task: {0}", e.Message);
-                this._log.Audit.Log(UseCase.TaskStart, message: "No slaves found to execute task", resultCode: 40);
+                this._log.Audit.Log(UseCase.TaskStart, message: "No slaves found to execute task", resultCode: LogConstants.NO_SLAVES_FOUND);
                 detail = this._state.Detail(DetailsTypeEnum.Information, e.ShortMessage);
                 status = TaskExecutionStatus.Error;
             }
@@ -413,7 +413,7 @@ namespace Scheduler.Master.Task
             catch (Exception e)
             {
                 this._log.System.Error("Could not reserve an executor for task", e);
-                this._log.Audit.Log(UseCase.TaskStart, message: "Failed to find a slave to execute task", resultCode: 50);
+                this._log.Audit.Log(UseCase.TaskStart, message: "Failed to find a slave to execute task", resultCode: LogConstants.UNEXPECTED_EXCEPTION_CAUGHT);
                 status = TaskExecutionStatus.Error;
             }
 
@@ -438,8 +438,7 @@ namespace Scheduler.Master.Task
             // with a stop time and then attempts a retry.
             if (abortReason != AbortReasonEnum.Manual && abortReason != AbortReasonEnum.Inactive)
             {
-                Func<Task> updateAction = () => this._state.Update("Execution failed", newState, detail, stopTime: this._clock.Now);
-                await updateAction();
+                await this._state.Update("Execution failed", newState, detail, stopTime: this._clock.Now);
                 await this.Retry();
             }
             else
@@ -510,7 +509,7 @@ namespace Scheduler.Master.Task
             catch (TaskDisabledException e)
             {
                 this._log.System.Info("Task disabled", e);
-                this._log.Audit.Log(UseCase.TaskStart, message: "Task disabled", resultCode: 25);
+                this._log.Audit.Log(UseCase.TaskStart, message: "Task disabled", resultCode: LogConstants.TASK_DISABLED);
                 status = TaskExecutionStatus.Skipped;
                 detail = this._state.Detail(DetailsTypeEnum.Information, e.Message);
             }
@@ -556,7 +555,7 @@ namespace Scheduler.Master.Task
                 if (this._state.Status.HasValue)
                 {
                     // Any end state other than Success is audited with result code 65.
-                    int resultCode = (taskSessionEndstatus == TaskSessionProgress.Success) ? 0 : 65;
+                    int resultCode = (taskSessionEndstatus == TaskSessionProgress.Success) ? LogConstants.OK : LogConstants.TASK_FINISHED_UNSUCCESSFUL;
 
                     this._log.Audit.Log(UseCase.TaskFinish, message: FormatHelper.With("Task finished with state {0}", this._state.Status), resultCode: resultCode);
                 }
@@ -571,7 +570,7 @@ namespace Scheduler.Master.Task
         {
             // The placeholder is kept when the log scope supplies no task info.
             string taskName = "<unknown>";
-            ((IInfoSupplierSource)this._log).TaskInfoSupplier?.SupplyTaskInfo(out _, out taskName);
+            this._log.TaskInfoSupplier?.SupplyTaskInfo(out _, out taskName);
             return taskName;
         }
 

@@ -223,12 +223,12 @@ namespace Scheduler.Master.Util
             if (reset || updated)
             {
                 _log.System.TraceInfo(ENTITY_EVENTS, "Loading updated entity, stopped={0}, count={1}", IsStopped, Count);
-                bool entity = await _loadEntityFunc(reset);
-                _log.System.TraceInfo(ENTITY_EVENTS, "Loaded updated entity ({0}), stopped={1}, count={2}", entity, IsStopped, Count);
+                bool entityFound = await _loadEntityFunc(reset);
+                _log.System.TraceInfo(ENTITY_EVENTS, "Loaded updated entity ({0}), stopped={1}, count={2}", entityFound, IsStopped, Count);
 
                 // A false result means the entity is gone: after a short pause the processor
                 // deletes itself in the background, and the throw aborts the current event.
-                if (!entity)
+                if (!entityFound)
                 {
                     _log.System.TraceInfo(ENTITY_EVENTS, "Loading updated entity failed, was deleted");
                     await _clock.DelayTask(DeletedSleepDuration, CancellationToken);

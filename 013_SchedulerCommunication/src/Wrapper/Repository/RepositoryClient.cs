@@ -174,14 +174,13 @@ namespace Scheduler.Communication.Wrapper.Repository {
             try {
 
                 _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Waiting to GET {0}", uri));
-                var o = await Execute(FormatHelper.With("GET {0}", uri), async client => {
+                var result = await Execute(FormatHelper.With("GET {0}", uri), async client => {
                     _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sending GET {0}", uri));
-                    var t = client.Get<T>(uri, null, parameters, cancellation);
-                    return await t;
+                    return await client.Get<T>(uri, null, parameters, cancellation);
                 }, cancellation);
                 _log.System.TraceInfo(Monitoring.Logging.TraceLogFacility.RepositoryCommunication, FormatHelper.With("Sent GET {0}", uri));
 
-                return o;
+                return result;
             } catch (TaskCanceledException t) {
                 _log.System.Debug(FormatHelper.With("Get for Entity {0} with URI {1} was cancelled", typeof(T).Name, uri), t);
                 throw;

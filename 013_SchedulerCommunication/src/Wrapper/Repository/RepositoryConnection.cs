@@ -65,7 +65,7 @@ namespace Scheduler.Communication.Wrapper.Repository {
             _connectExecutor.Close();
         }
 
-        private Task OnFailNotification(TimeSpan elapsedSeconds, int tries, bool slowdown) {
+        private Task OnFailNotification(TimeSpan retryInterval, int tries, bool slowdown) {
             if (slowdown) {
                 _log.System.Debug(FormatHelper.With("Have tried to contact the repository {0} times. Slowing down...", tries));
             }
