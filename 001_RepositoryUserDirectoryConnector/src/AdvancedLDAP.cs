@@ -271,15 +271,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
                 }
             }
 
-            string filter = _settings["filter"];
-
-            // One outer pair of parentheses is stripped so the filter can be rewrapped uniformly.
-            // Example: "(dept=x)" becomes "dept=x" and is wrapped again as "(dept=x)".
-            if (filter.StartsWith("(") && filter.EndsWith(")"))
-            {
-                filter = filter.Substring(1, filter.Length - 2);
-            }
-
+            string filter = UnwrappedFilter();
             bool filterIsEmpty = String.IsNullOrWhiteSpace(filter);
 
             // The AND wrapper is needed whenever a user list or a filter adds clauses. Otherwise
@@ -305,6 +297,20 @@ namespace Repository.UserDirectoryConnectors.LDAP
             return fetchAllGroups
                 ? "(" + UserNodeType + "=" + _settings["groupId"] + ")"
                 : groupDns.Aggregate("(&(" + UserNodeType + "=" + _settings["groupId"] + ")(|", (current, nodeMemberDn) => current + "(" + _settings["member"] + "=" + FilterSupport.EscapeFilter(nodeMemberDn) + ")") + "))";
+        }
+
+        /// <summary>
+        /// The LDAP filter with one outer pair of parentheses stripped, so the queries wrap it
+        /// uniformly. Example: "(dept=x)" becomes "dept=x" and is wrapped again as "(dept=x)".
+        /// </summary>
+        private string UnwrappedFilter()
+        {
+            string filter = _settings["filter"];
+            if (filter.StartsWith("(") && filter.EndsWith(")"))
+            {
+                filter = filter.Substring(1, filter.Length - 2);
+            }
+            return filter;
         }
 
         /// <summary>
@@ -348,12 +354,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
 
             string query;
-            // One outer pair of parentheses is stripped so the filter can be rewrapped uniformly.
-            string filter = _settings["filter"];
-            if (filter.StartsWith("(") && filter.EndsWith(")"))
-            {
-                filter = filter.Substring(1, filter.Length - 2);
-            }
+            string filter = UnwrappedFilter();
             var filterIsEmpty = String.IsNullOrWhiteSpace(filter);
 
             if (filterIsEmpty && !filterOnUsers)

@@ -355,14 +355,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             }
 
             string returnValue;
-            string connectorFilter = (string)Filter;
-            // A single outer pair of parentheses is stripped so the filter can be rewrapped
-            // exactly once below. "(a=b)" becomes "a=b", but "(a=b)(c=d)" becomes "a=b)(c=d",
-            // which is still balanced once rewrapped.
-            if (connectorFilter.StartsWith("(") && connectorFilter.EndsWith(")"))
-            {
-                connectorFilter = connectorFilter.Substring(1, connectorFilter.Length - 2);
-            }
+            string connectorFilter = UnwrappedConnectorFilter();
             bool connectorFilterIsEmpty = String.IsNullOrWhiteSpace(connectorFilter);
             if (connectorFilterIsEmpty && !hasFilter)
             {
@@ -437,13 +430,7 @@ namespace Repository.UserDirectoryConnectors.LDAP
             string userWithGroupWildcardString;
 
 
-            // As in the optimized path, a single outer pair of parentheses is stripped so the
-            // filter is wrapped exactly once below.
-            string connectorFilter = (string)Filter;
-            if (connectorFilter != null && connectorFilter.StartsWith("(") && connectorFilter.EndsWith(")"))
-            {
-                connectorFilter = connectorFilter.Substring(1, connectorFilter.Length - 2);
-            }
+            string connectorFilter = UnwrappedConnectorFilter();
             bool connectorFilterIsNull = string.IsNullOrWhiteSpace(connectorFilter);
             if (connectorFilterIsNull && !hasFilter)
             {
@@ -459,6 +446,21 @@ namespace Repository.UserDirectoryConnectors.LDAP
             // When groups are wanted, the user part and the group part are OR'ed together. Without
             // groups, the user expression is returned as it stands.
             return String.IsNullOrEmpty(groupsWilcardRequest) ? userWithGroupWildcardString : "(|" + userWithGroupWildcardString + ")";
+        }
+
+        /// <summary>
+        /// The connector filter with a single outer pair of parentheses stripped, so the queries
+        /// wrap it exactly once. "(a=b)" becomes "a=b", but "(a=b)(c=d)" becomes "a=b)(c=d",
+        /// which is still balanced once rewrapped. An unset filter stays null.
+        /// </summary>
+        private string UnwrappedConnectorFilter()
+        {
+            string connectorFilter = (string)Filter;
+            if (connectorFilter != null && connectorFilter.StartsWith("(") && connectorFilter.EndsWith(")"))
+            {
+                connectorFilter = connectorFilter.Substring(1, connectorFilter.Length - 2);
+            }
+            return connectorFilter;
         }
 
         private IEnumerable<LDAPResult> SearchForEntities(string query)
