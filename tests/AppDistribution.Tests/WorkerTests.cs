@@ -67,13 +67,11 @@ namespace AppDistribution.Tests
             var received = new ConcurrentQueue<Message<UpdateNotificationsEvent>>();
             using (var queue = CreateQueue(config))
             {
-                queue.Start();
-                queue.Subscribe<UpdateNotificationsEvent>("app.update", message =>
+                await StartWithHandler(queue, config, message =>
                 {
                     received.Enqueue(message);
                     return Task.CompletedTask;
                 });
-                await ServiceFixture.WaitFor(async () => await Scalar<bool>(config, "SELECT to_regclass('\"mq_test\".\"messages\"') IS NOT NULL"));
 
                 var appId = Guid.NewGuid().ToString();
                 await Insert(config, "app.update", $"{{\"entityId\":\"{appId}\",\"changeType\":\"Update\"}}");
@@ -97,13 +95,11 @@ namespace AppDistribution.Tests
             var received = new ConcurrentQueue<Message<UpdateNotificationsEvent>>();
             using (var queue = CreateQueue(config))
             {
-                queue.Start();
-                queue.Subscribe<UpdateNotificationsEvent>("app.update", message =>
+                await StartWithHandler(queue, config, message =>
                 {
                     received.Enqueue(message);
                     return Task.CompletedTask;
                 });
-                await ServiceFixture.WaitFor(async () => await Scalar<bool>(config, "SELECT to_regclass('\"mq_test\".\"restarted\"') IS NOT NULL"));
                 queue.Stop();
                 queue.Start();
 
@@ -121,13 +117,11 @@ namespace AppDistribution.Tests
             var attempts = 0;
             using (var queue = CreateQueue(config))
             {
-                queue.Start();
-                queue.Subscribe<UpdateNotificationsEvent>("app.update", message =>
+                await StartWithHandler(queue, config, message =>
                 {
                     Interlocked.Increment(ref attempts);
                     throw new InvalidOperationException("handler failed");
                 });
-                await ServiceFixture.WaitFor(async () => await Scalar<bool>(config, "SELECT to_regclass('\"mq_test\".\"failing\"') IS NOT NULL"));
                 await Insert(config, "app.update", $"{{\"entityId\":\"{Guid.NewGuid()}\"}}");
 
                 await ServiceFixture.WaitFor(async () => await Scalar<long>(config, "SELECT count(*) FROM \"mq_test\".\"failing\"") == 0);
@@ -172,6 +166,14 @@ namespace AppDistribution.Tests
             return new MessageQueue(NullLogger<MessageQueue>.Instance,
                 new PostgresEventListener(config, factory, NullLogger<PostgresEventListener>.Instance),
                 new PostgresConsumerFactory(config, new DbConnectionFactory(NullLoggerFactory.Instance), NullLoggerFactory.Instance));
+        }
+
+        /// <summary>Starts the queue with one app.update handler and waits until the queue has made its table.</summary>
+        private static async Task StartWithHandler(MessageQueue queue, EventSourceConfiguration config, Func<Message<UpdateNotificationsEvent>, Task> handler)
+        {
+            queue.Start();
+            queue.Subscribe("app.update", handler);
+            await ServiceFixture.WaitFor(async () => await Scalar<bool>(config, $"SELECT to_regclass('\"{config.Schema}\".\"{config.Table}\"') IS NOT NULL"));
         }
 
         private static async Task Insert(EventSourceConfiguration config, string topic, string payload)

@@ -216,7 +216,7 @@ namespace Scheduler.Tests
                 .Where(state => state != null).ToArray();
         }
 
-        private static string[] ReadShared(string file, long start)
+        internal static string[] ReadShared(string file, long start)
         {
             using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Garvovex.Sense.Logging;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -113,11 +112,8 @@ namespace Scheduler.Tests
         public void ASchedulerDisabledAndEnabledAgainTakesUpItsRolesAgain()
         {
             var folder = _scheduler.Resolve<IQSLogManager>().LogFilePath;
-            int Transitions(string role, string state) => Directory.GetFiles(folder, "*.txt").Sum(file =>
-            {
-                using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
-                    return Regex.Matches(reader.ReadToEnd(), $"Successfully transitioned {role} into state {state}\\.").Count;
-            });
+            int Transitions(string role, string state) => Directory.GetFiles(folder, "*.txt")
+                .SelectMany(file => SlaveTests.ReadShared(file, 0)).Count(line => line.Contains($"Successfully transitioned {role} into state {state}."));
             void Enable(bool enabled)
             {
                 var node = RepositoryFixture.Uri + "/servernodeconfiguration/" + _scheduler.Repository.NodeId;
