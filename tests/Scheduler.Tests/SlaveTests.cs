@@ -248,8 +248,8 @@ namespace Scheduler.Tests
 
             Assert.Equal(204, SchedulerFixture.Call("POST", 5151, $"/qss/execution/{taskId}/stop/{execution}?userinfo=INTERNAL;sa_scheduler").Status);
 
-            // Once from the slave's abort, once when the provider has seen the engine's reload end.
-            AssertMasterReceives(taskId, 20, "Started", "Aborted", "Aborted");
+            // Once, when the provider has seen the engine's reload end.
+            AssertMasterReceives(taskId, 20, "Started", "Aborted");
             Assert.Contains("Execution aborted by CancelReload", File.ReadAllText(Directory.GetFiles(_standIns.ScriptLogFolder, appId + "*").Single()));
         }
 

@@ -94,14 +94,15 @@ namespace Scheduler.Slave.Tasks
 
     public void Abort()
     {
-      // The Aborted state is reported before the subclass hook runs, so it is sent even if that
-      // hook reports something else.
-      Context.OnTaskStateChange(Id, Context.ExecutionId, TaskExecutionStatus.Aborted, string.Empty);
       InternalAbort();
     }
 
+    /// <summary>
+    /// Reports Aborted; a subclass that reports its own abort state overrides it.
+    /// </summary>
     protected virtual void InternalAbort()
     {
+      Context.OnTaskStateChange(Id, Context.ExecutionId, TaskExecutionStatus.Aborted, string.Empty);
     }
   }
 }

@@ -72,6 +72,7 @@ namespace Scheduler.Slave.Tasks
 
     protected override void InternalAbort()
     {
+      base.InternalAbort();
       //Abort is not supported by external program tasks
       Context.OnPostbackMessage("Abort is not supported. TaskId:" + this.Id.ToString());
       Context.OnTaskStateChange(this.Id, Context.ExecutionId, TaskExecutionStatus.AbortInitiated, string.Empty);
