@@ -63,13 +63,12 @@ namespace AppDistributionService.Workflow
                     await AddItem(ctx);
 
                     _logger.LogInformation("Publishing app {app} to {cnt} collections", ctx.AppId, ctx.CollectionObjects.Count);
-                    // Finish is called after every collection, so the status is marked finished
-                    // once per collection and never when the list is empty.
+                    // The status is marked finished once, after every collection is published.
                     foreach (var collection in ctx.CollectionObjects)
                     {
                         await PublishAppToElasticCollection(ctx, collection.Id, collection.Name);
-                        await Finish(ctx);
                     }
+                    await Finish(ctx);
                 }
                 catch (Exception e)
                 {
