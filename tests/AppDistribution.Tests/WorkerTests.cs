@@ -141,7 +141,7 @@ namespace AppDistribution.Tests
 
             var first = notificationLock.Lock(async () => { Interlocked.Increment(ref runs); await release.Task; }, payload, CancellationToken.None);
             await ServiceFixture.WaitFor(() => Task.FromResult(Volatile.Read(ref runs) == 1));
-            Assert.True(await notificationLock.Lock(() => { Interlocked.Increment(ref runs); return Task.CompletedTask; }, payload, CancellationToken.None));
+            Assert.False(await notificationLock.Lock(() => { Interlocked.Increment(ref runs); return Task.CompletedTask; }, payload, CancellationToken.None));
             release.SetResult(true);
             Assert.True(await first);
             Assert.Equal(1, runs);

@@ -46,12 +46,12 @@ namespace AppDistributionService.Workflow.Locking
                     return true;
                 }
 
-                // Only update notifications are dropped when the same resource is already in
-                // progress here; other types go on to wait on the database lock.
+                // Only update notifications are dropped, reported as not run, when the same resource
+                // is already in progress here; other types go on to wait on the database lock.
                 if (!_appNotificationBookkeping.TryAdd(payload.ResourceId, key) && payload is UpdateNotificationsEvent)
                 {
                     _logger.LogInformation("ADS is busy processing the same entity {key} for another notification, exit locking", payload.ResourceId);
-                    return true;
+                    return false;
                 }
 
                 using (var connection = await _connectionFactory.ConnectAsync(
