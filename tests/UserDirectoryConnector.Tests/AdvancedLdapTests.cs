@@ -96,6 +96,11 @@ namespace UserDirectoryConnector.Tests
                 Assert.Equal("The flags setting of user directory 'EXAMPLE' holds an unknown flag.",
                     Assert.Throws<UdcException>(() => connector.SyncUsers()).Message);
             }
+            // A flag written after a comma and a space takes effect: ssl on slapd's plain port fails.
+            using (AdvancedLDAP connector = Connector(optimized: false, flags: "allprops, ssl"))
+            {
+                Assert.Throws<LdapException>(() => connector.SyncUsers());
+            }
         }
     }
 }

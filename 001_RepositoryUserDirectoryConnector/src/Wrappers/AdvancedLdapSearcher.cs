@@ -59,8 +59,8 @@ namespace Repository.UserDirectoryConnectors.LDAP.Wrappers
                 props.AddRange(customAttrs);
             }
             _props = props.Where(nodeProp => !string.IsNullOrEmpty(nodeProp)).ToArray();
-            _lcFlags = (_settings["lcFlags"].Value ?? "").ToLower(System.Globalization.CultureInfo.InvariantCulture).Split(',');
-            _flags = (_settings["flags"].Value ?? "").ToLower(System.Globalization.CultureInfo.InvariantCulture).Split(',');
+            _lcFlags = (_settings["lcFlags"].Value ?? "").ToLower(System.Globalization.CultureInfo.InvariantCulture).Split(',').Select(flag => flag.Trim()).ToArray();
+            _flags = (_settings["flags"].Value ?? "").ToLower(System.Globalization.CultureInfo.InvariantCulture).Split(',').Select(flag => flag.Trim()).ToArray();
             ThrowIfInvalidFlag(_flags);
 
             _authType = GetAuthType(_settings["authType"].Value, _settings["username"].Value);
