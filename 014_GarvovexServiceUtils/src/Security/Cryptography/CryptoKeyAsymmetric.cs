@@ -16,9 +16,9 @@ namespace Garvovex.ServiceUtils.Security.Cryptography
         private readonly CipherFactory _cipherFactory;
         private IAsymmetricBlockCipher _cipher;
         /// <summary>
-        /// Defaults to CryptoKeyAsymmetric RSA 2048 bits
+        /// Defaults to CryptoKeyAsymmetric RSA 2048 bits with OAEP (SHA-1) padding
         /// </summary>
-        public CryptoKeyAsymmetric() : this(new CipherAlgorithmInfo(CipherName.RSA, 2048, CipherMode.None, CipherPadding.None, CipherDigest.None))
+        public CryptoKeyAsymmetric() : this(new CipherAlgorithmInfo(CipherName.RSA, 2048, CipherMode.None, CipherPadding.OAEP, CipherDigest.SHA1))
         {
         }
 
